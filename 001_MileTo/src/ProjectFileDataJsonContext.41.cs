@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+using MileTo.Qubix;
+
+namespace MileTo;
+
+[JsonSourceGenerationOptions(WriteIndented = false)]
+[JsonSerializable(typeof(ProjectFileData))]
+public sealed partial class ProjectFileDataJsonContext : JsonSerializerContext
+{
+}

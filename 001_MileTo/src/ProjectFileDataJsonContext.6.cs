@@ -1,0 +1,9 @@
+using System.Text.Json.Serialization;
+
+namespace MileTo;
+
+[JsonSourceGenerationOptions(WriteIndented = false)]
+[JsonSerializable(typeof(ProjectFileData))]
+public sealed partial class ProjectFileDataJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace MileTo;
+
+/// <summary>
+/// Without a string converter, enums serialize as numbers; reordering breaks saved files.
+/// </summary>
+public enum WorkbookScope { Estimate, Accounting }
+
+[JsonSourceGenerationOptions(WriteIndented = false)]
+[JsonSerializable(typeof(ProjectFileData))]
+public sealed partial class ProjectFileDataJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,14 @@
+using MileTo.Infrastructure;
+
+namespace MileTo;
+
+/// <summary>
+/// Ordered from least to most severe.
+/// </summary>
+public enum AppLogSeverity
+{
+    Info,
+    Warning,
+    Error,
+    Critical
+}

@@ -1,0 +1,63 @@
+using System;
+
+namespace MileTo.Wpf.Auth;
+
+/// <summary>
+/// Singleton que mantiene la sesión activa y los permisos del usuario actual.
+/// Punto único de consulta de rol desde cualquier vista / ViewModel.
+/// </summary>
+public static class SessionManager
+{
+    /// <summary>
+    /// Replaceable through BindPermissions; until then a default UserRolePermissionService is used.
+    /// </summary>
+    internal static IPermissionService Permissions { get; private set; } = new UserRolePermissionService();
+    private static UserSession? _current;
+
+    public static UserSession? Current
+    {
+        get => _current;
+        private set
+        {
+            // CurrentChanged fires on every assignment, even when the same session is set again.
+            _current = value;
+            CurrentChanged?.Invoke(null, EventArgs.Empty);
+        }
+    }
+
+    public static bool IsLoggedIn => _current?.IsValid ?? false;
+    public static string UserDisplayName => _current?.DisplayName ?? "";
+    /// <summary>
+    /// "US" is shown when there is no session.
+    /// </summary>
+    public static string UserInitials => _current?.Initials ?? "US";
+    public static string UserEmail => _current?.Email ?? "";
+
+    // ── Delegación de permisos ────────────────────────────────────────────────
+    public static UserRole CurrentRole => Permissions.CurrentRole;
+    public static bool CanExportDocuments => Permissions.CanExportDocuments;
+    public static bool CanManageAppSettings => Permissions.CanManageAppSettings;
+    public static string RoleDisplayName => Permissions.RoleDisplayName;
+
+    public static event EventHandler? CurrentChanged;
+
+    internal static void BindPermissions(IPermissionService permissions)
+    {
+        Permissions = permissions ?? throw new ArgumentNullException(nameof(permissions));
+    }
+
+    public static void SetSession(UserSession session)
+    {
+        Current = session;
+        // A null session or account falls back to Visor, the minimum role.
+        Permissions.SetRole(session?.Account?.Role ?? UserRole.Visor);
+    }
+
+    public static void ClearSession()
+    {
+        // Current changes before the role, so CurrentChanged handlers still read the previous
+        // role.
+        Current = null;
+        Permissions.SetRole(UserRole.Visor); // reset al rol mínimo
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace MileTo.Wpf.Features.Costo;
+
+public partial class CostoPalancasSection : UserControl
+{
+    public CostoPalancasSection()
+    {
+        InitializeComponent();
+    }
+}

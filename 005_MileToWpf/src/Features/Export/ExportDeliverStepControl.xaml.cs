@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace MileTo.Wpf.Features.Export;
+
+public partial class ExportDeliverStepControl : UserControl
+{
+    /// <summary>
+    /// The DataContext is set from outside; this constructor only builds the XAML.
+    /// </summary>
+    public ExportDeliverStepControl()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace MileTo.Wpf.Features.Export;
+
+public partial class ExportPreviewStepControl : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the view holds no logic of its own.
+    /// </summary>
+    public ExportPreviewStepControl()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,13 @@
+using MileTo.Domain.Documents;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace MileTo.Wpf.Features.Versions;
+
+public enum RevisionDiffFilterMode
+{
+    Todos,
+    SoloAdicionales,
+    SoloModificados,
+    SoloDeductivos,
+    SoloSinCambios,
+}
