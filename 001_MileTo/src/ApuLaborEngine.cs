@@ -43,7 +43,7 @@ public static decimal CostoUnitLabor(ApuRecursoRow recurso, ApuCondicionesLabora
 
     // Only MO, HH and subcontract resources are scaled by working conditions. Other resource types
     // keep their base cost.
-    var aplica = recurso.Tipo == ApuTipoRecurso.MO ||
+    var aplica = recurso.Tipo == ApuTipoRecurso.ManoObra ||
                  recurso.Tipo == ApuTipoRecurso.HH ||
                  recurso.Tipo == ApuTipoRecurso.Subcontrato;
     if (!aplica)

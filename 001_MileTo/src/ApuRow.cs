@@ -36,29 +36,29 @@ public sealed class ApuRow
     public string NotaRevision { get; set; } = "";
 
     // ---------------- Cálculos derivados ----------------
-    public decimal CostoMaterialUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.MAT).Sum(r => r.CostoUnitUf);
+    public decimal CostoMaterialUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.Material).Sum(r => r.CostoUnitUf);
     /// <summary>
     /// Material sobre el cual corresponde calcular la merma: sólo materiales SIN merma propia.
     /// La merma del APU no se aplica a los materiales que ya llevan su merma propia (serían dobles).
     /// </summary>
-    public decimal MermaBaseUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.MAT && r.MermaPct <= 0m).Sum(r => r.CostoBaseUf);
+    public decimal MermaBaseUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.Material && r.MermaPct <= 0m).Sum(r => r.CostoBaseUf);
 
     /// <summary>
     /// Indica si la merma se aplica en 2 niveles: merma del APU y además materiales con merma propia.
     /// </summary>
     public bool TieneMermaEnDosNiveles =>
-        MermaPct > 0m && Recursos.Any(r => r.Tipo == ApuTipoRecurso.MAT && r.MermaPct > 0m);
+        MermaPct > 0m && Recursos.Any(r => r.Tipo == ApuTipoRecurso.Material && r.MermaPct > 0m);
 
     /// <summary>
     /// Labor, subcontract and man-hour lines are costed through the labor engine with employer
     /// factors, not their plain unit cost.
     /// </summary>
-    public decimal CostoMoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.MO).Sum(r => ApuLaborEngine.CostoUnitLabor(r, CondicionesLaborales));
-    public decimal CostoEquipoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.EQ).Sum(r => r.CostoUnitUf);
-    public decimal CostoScUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.SC).Sum(r => ApuLaborEngine.CostoUnitLabor(r, CondicionesLaborales));
+    public decimal CostoMoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.ManoObra).Sum(r => ApuLaborEngine.CostoUnitLabor(r, CondicionesLaborales));
+    public decimal CostoEquipoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.Equipo).Sum(r => r.CostoUnitUf);
+    public decimal CostoScUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.Subcontrato).Sum(r => ApuLaborEngine.CostoUnitLabor(r, CondicionesLaborales));
     public decimal CostoHhUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.HH).Sum(r => ApuLaborEngine.CostoUnitLabor(r, CondicionesLaborales));
-    public decimal CostoHerramientasRecursoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.HERR).Sum(r => r.CostoUnitUf);
-    public decimal CostoTransporteRecursoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.TR).Sum(r => r.CostoUnitUf);
+    public decimal CostoHerramientasRecursoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.EquipoMenor).Sum(r => r.CostoUnitUf);
+    public decimal CostoTransporteRecursoUf => Recursos.Where(r => r.Tipo == ApuTipoRecurso.Transporte).Sum(r => r.CostoUnitUf);
 
     public decimal CostoDirectoBaseUf => CostoMaterialUf + CostoMoUf + CostoEquipoUf + CostoScUf + CostoHhUf + CostoHerramientasRecursoUf + CostoTransporteRecursoUf;
     /// <summary>

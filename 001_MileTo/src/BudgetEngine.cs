@@ -143,7 +143,7 @@ public sealed class BudgetEngine
             // incremental run.
             var itemQty = GetItemQuantity(itemById, apu.ItemId, result);
             if (itemQty <= 0m) continue;
-            foreach (var rec in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.MAT))
+            foreach (var rec in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.Material))
             {
                 var recRendimiento = rec.Rendimiento * itemQty;
                 var recCosto = rec.CostoUnitUf * itemQty;
@@ -752,7 +752,7 @@ public sealed class BudgetEngine
         // Materiales individuales: se emiten para el detalle solo con APU completo.
         if (fullApu && matUf > 0m)
         {
-            foreach (var rec in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.MAT))
+            foreach (var rec in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.Material))
             {
                 var matRendimiento = rec.Rendimiento * cantidadPartida;
                 var matCosto = rec.CostoUnitUf * cantidadPartida;

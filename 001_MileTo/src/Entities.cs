@@ -1,6 +1,5 @@
 namespace MileTo;
 
-using MileTo.Abstractions;
 using System.Text.Json.Serialization;
 
 // ── Proyecto (Presupuesto) ─────────────────────────────────────────────────────
@@ -52,58 +51,7 @@ public sealed class Cubicacion
 
 // ── CubicacionRow ───────────────────────────────────────────────────────────────
 
-public sealed class CubicacionRow
-{
-    public string Id { get; set; } = Guid.NewGuid().ToString();
-    public string CubicacionId { get; set; } = string.Empty;
-    public string? Codigo { get; set; }
-    public string? Descripcion { get; set; }
-    public string? Ficha { get; set; }
-    public decimal? PefTier { get; set; }
-    public decimal? Porcentaje { get; set; }
-    public string? Familia { get; set; }
-    public string? Parent { get; set; }
-    public int Item { get; set; }
-    public int Orden { get; set; }
-    public string UsuarioModificacion { get; set; } = string.Empty;
-    public DateTime? FechaModificacion { get; set; }
-}
-
 // ── MeasurementLineRow ──────────────────────────────────────────────────────────
-
-public sealed class MeasurementLineRow
-{
-    public string Id { get; set; } = Guid.NewGuid().ToString();
-    public string ItemId { get; set; } = string.Empty;
-    public int Orden { get; set; }
-    public string Comentario { get; set; } = string.Empty;
-    /// <summary>
-    /// Defaults to +1 so that a new line adds rather than subtracts. MedicionValidator rejects
-    /// zero.
-    /// </summary>
-    public int Signo { get; set; } = 1;
-    /// <summary>
-    /// Defaults to one unit, because MedicionValidator rejects zero units.
-    /// </summary>
-    public decimal Unidades { get; set; } = 1;
-    public decimal Longitud { get; set; }
-    public decimal Anchura { get; set; }
-    public decimal Altura { get; set; }
-    public string FormulaParcial { get; set; } = string.Empty;
-    public string Area { get; set; } = string.Empty;
-    public string CubicacionRowId { get; set; } = string.Empty;
-    public string RecursoId { get; set; } = string.Empty;
-    public int ZonaOffset { get; set; }
-    public string Plano { get; set; } = string.Empty;
-    public string RevisionPlano { get; set; } = string.Empty;
-    public string Piso { get; set; } = string.Empty;
-    public string Sector { get; set; } = string.Empty;
-    public string Nota { get; set; } = string.Empty;
-    public string Estado { get; set; } = string.Empty;
-    public string Origen { get; set; } = string.Empty;
-    public string UsuarioModificacion { get; set; } = string.Empty;
-    public DateTime? FechaModificacion { get; set; }
-}
 
 // ── Recurso ─────────────────────────────────────────────────────────────────────
 
@@ -268,31 +216,6 @@ public sealed class TransformCubicacion
 {
     public Cubicacion Cubicacion { get; set; } = null!;
     public List<CubicacionRow> Rows { get; set; } = [];
-}
-
-public sealed class ProjectFileData
-{
-    /// <summary>
-    /// The property order fixes the JSON layout: metadata first, then the entity lists from parent
-    /// to child.
-    /// </summary>
-    [JsonPropertyOrder(1)]
-    public ProjectMetadata? Project { get; set; }
-
-    [JsonPropertyOrder(2)]
-    public List<Proyecto> Projects { get; set; } = [];
-
-    [JsonPropertyOrder(3)]
-    public List<Item> Items { get; set; } = [];
-
-    [JsonPropertyOrder(4)]
-    public List<Cubicacion> Cubicaciones { get; set; } = [];
-
-    [JsonPropertyOrder(5)]
-    public List<CubicacionRow> CubicacionRows { get; set; } = [];
-
-    [JsonPropertyOrder(6)]
-    public List<MeasurementLineRow> MedicionLineas { get; set; } = [];
 }
 
 public sealed class ProjectMetadata

@@ -156,16 +156,16 @@ public static class EstadoPagoCalculator
         var iva = base_ * config.IvaPct / 100M;
 
         return new EstadoPagoMesCalc(
-            Trabajo: trabajoMes,
-            AcumAnterior: acumAntes,
-            AcumPeriodo: acum,
-            PagadoPct: total > 0M ? (acum / total * 100M) : 0M,
-            DescAnticipo: descAnticipoMes,
-            AnticipoMonto: anticipoMonto,
-            AmortizacionAcum: anticipoMonto - anticipoAcum,
-            RetMes: retmes,
-            RetAcumulada: retAcum,
-            Base: base_,
+            TrabajoMes: trabajoMes,
+            AcumAntes: acumAntes,
+            Acum: acum,
+            PctAcum: total > 0M ? (acum / total * 100M) : 0M,
+            RecuperoMes: descAnticipoMes,
+            AnticipoTotal: anticipoMonto,
+            AnticipoSaldo: anticipoMonto - anticipoAcum,
+            RetencionMes: retmes,
+            RetencionAcum: retAcum,
+            Neto: base_,
             Iva: iva,
             Total: base_ + iva);
     }

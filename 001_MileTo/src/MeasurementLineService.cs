@@ -246,55 +246,6 @@ public static class ApuUbicacionLabor
 }
 
 /// <summary>
-/// Condiciones laborales/contextuales del trabajo que afectan la productividad y los
-/// recargos del APU. Editable por partida.
-/// </summary>
-public sealed class ApuCondicionesLaboralesRow
-{
-    /// <summary>Interior / Altura / Subterráneo / Fachada / Espacio confinado.</summary>
-    public string Ubicacion { get; set; } = ApuUbicacionLabor.Interior;
-    /// <summary>% de recargo aplicado a la mano de obra cuando la ubicación es Altura.</summary>
-    public decimal FactorAlturaPct { get; set; }
-    /// <summary>Marca obra nocturna (fuera del horario diurno estándar).</summary>
-    public bool TrabajoNocturno { get; set; }
-    /// <summary>Recargo en MO aplicado cuando <see cref="TrabajoNocturno"/> es verdadero.</summary>
-    public decimal RecargoNocturnoPct { get; set; } = 25m;
-    /// <summary>El edificio está en operación durante la obra.</summary>
-    public bool EdificioEnOperacion { get; set; }
-    /// <summary>Recargo en MO cuando el edificio está en operación.</summary>
-    public decimal RecargoOperacionPct { get; set; } = 20m;
-    /// <summary>Factor de repetitividad (0 = única, 100 = totalmente repetitivo).</summary>
-    public decimal FactorRepetitividadPct { get; set; }
-
-    /// <summary>Días estimados de plazo para ejecutar el ítem.</summary>
-    public decimal DiasEstimados { get; set; }
-    /// <summary>Recargo cuando hay horas extras planificadas.</summary>
-    public decimal HorasExtraordinariasPct { get; set; }
-    /// <summary>Recargo por ubicación confinada/altura (consolidado, además del Altura ya definido).</summary>
-    public decimal FactorUbicacionPct { get; set; }
-    /// <summary>
-    /// Recargo sobre la hora extra (por defecto 50 %).
-    /// </summary>
-    public decimal RecargoHoraExtraPct { get; set; } = 50m;
-    /// <summary>Factor adicional de productividad cuando hay condiciones especiales no contempladas en otros factores.</summary>
-    public decimal FactorCondicionesEspecialesPct { get; set; }
-    /// <summary>Texto libre con descripción de las condiciones especiales consideradas en la estimación.</summary>
-    public string CondicionesEspeciales { get; set; } = "";
-    /// <summary>Nivel de dificultad técnica del trabajo.</summary>
-    public string NivelDificultad { get; set; } = ApuNivelDificultad.Normal;
-    /// <summary>Horas efectivas de trabajo por jornada (típicamente 8).</summary>
-    public decimal HorasPorJornada { get; set; } = 8m;
-    /// <summary>Días hábiles por semana considerados en el plazo (típicamente 5).</summary>
-    public decimal DiasPorSemana { get; set; } = 5m;
-    /// <summary>Cuadrilla referencia para el plazo (texto libre).</summary>
-    public string CuadrillaReferencia { get; set; } = "";
-    /// <summary>Rendimiento base estimado por hora-hombre. Solo referencia.</summary>
-    public decimal RendimientoEstimadoHH { get; set; }
-    /// <summary>Rendimiento real observado por hora-hombre. Solo referencia.</summary>
-    public decimal RendimientoRealHH { get; set; }
-}
-
-/// <summary>
 /// Recurso del APU (analítico HH/MO): cada fila es una línea de costo
 /// (material, mano de obra, equipo, subcontrato u otro gasto) con su
 /// rendimiento por unidad del ítem. El costo unitario del ítem = Σ(rend × precio).
@@ -302,7 +253,7 @@ public sealed class ApuCondicionesLaboralesRow
 public sealed class ApuRecursoRow
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public ApuTipoRecurso Tipo { get; set; } = ApuTipoRecurso.MAT;
+    public ApuTipoRecurso Tipo { get; set; } = ApuTipoRecurso.Material;
     public string CodigoMaterial { get; set; } = "";
     /// <summary>Alias de <see cref="CodigoMaterial"/>; null se guarda como vacío.</summary>
     public string Codigo
@@ -338,7 +289,7 @@ public sealed class ApuRecursoRow
     public decimal ConsumoUnitario => Rendimiento;
 
     /// <summary>Precio base usado por el recurso antes de merma e imprevistos. Para MO/HH con ValorHHUf &gt; 0 es ValorHHUf.</summary>
-    public decimal PrecioBaseUf => (Tipo == ApuTipoRecurso.MO || Tipo == ApuTipoRecurso.HH) && ValorHHUf > 0m
+    public decimal PrecioBaseUf => (Tipo == ApuTipoRecurso.ManoObra || Tipo == ApuTipoRecurso.HH) && ValorHHUf > 0m
         ? ValorHHUf
         : PrecioUf;
 
@@ -360,7 +311,7 @@ public sealed class ApuRecursoRow
     /// Otros tipos: 0 (no aplican a HH).
     /// </summary>
     public decimal HHUnitarias =>
-        Tipo != ApuTipoRecurso.MO && Tipo != ApuTipoRecurso.HH
+        Tipo != ApuTipoRecurso.ManoObra && Tipo != ApuTipoRecurso.HH
             ? 0m
             : (RendHH > 0m ? RendHH : Rendimiento);
 

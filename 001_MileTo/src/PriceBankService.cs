@@ -205,7 +205,7 @@ public sealed class PriceBankService
         // When the bank has MO in CLP, the MatUf field goes through the legacy conversion instead
         // of a plain UF-to-CLP conversion.
         if (bank.MoClp > 0)
-            return PriceConversion.LegacyUfFieldToClp(bank.MatUf, valorUfClp, forMo: false);
+            return PriceConversion.LegacyUfFieldToClp(bank.MatUf, valorUfClp, isMo: false);
         return PriceConversion.UfToClp(bank.MatUf, valorUfClp);
     }
 
@@ -216,7 +216,7 @@ public sealed class PriceBankService
         // This mirrors ResolveBankMatClp. A CLP material price makes MoUf go through the legacy
         // conversion with forMo set.
         if (bank.MatClp > 0)
-            return PriceConversion.LegacyUfFieldToClp(bank.MoUf, valorUfClp, forMo: true);
+            return PriceConversion.LegacyUfFieldToClp(bank.MoUf, valorUfClp, isMo: true);
         return PriceConversion.UfToClp(bank.MoUf, valorUfClp);
     }
 }

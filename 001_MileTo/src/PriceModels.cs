@@ -104,7 +104,7 @@ public static class PriceConversion
     /// (anything above 1,000 for materials, 15 for MO) and returns the CLP
     /// value to use as the truth.
     /// </summary>
-    public static decimal LegacyUfFieldToClp(decimal ufField, decimal valorUfClp, bool isMo)
+    public static decimal LegacyUfFieldToClp(decimal ufField, decimal valorUfClp, bool isMo = false)
     {
         if (ufField <= 0m) return 0m;
         var threshold = isMo ? 15m : 1000m;

@@ -61,11 +61,3 @@ public class PartidaSummary
     public string? ExtraData { get; set; }
 }
 
-/// <summary>
-/// Source-generated JSON context for ProjectFileData.
-/// </summary>
-[JsonSourceGenerationOptions(WriteIndented = false)]
-[JsonSerializable(typeof(ProjectFileData))]
-public sealed partial class ProjectFileDataJsonContext : JsonSerializerContext
-{
-}

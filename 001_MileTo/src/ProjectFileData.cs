@@ -53,4 +53,17 @@ public sealed class ProjectFileData
     /// an entry in Versiones.
     /// </summary>
     public string ActiveVersionId { get; set; } = "";
+
+    /// <summary>
+    /// Contenido del archivo de cotización que guarda <see cref="QCElectricalProjectFileService"/>:
+    /// null cuando el archivo no trae la sección.
+    /// </summary>
+    public List<MaterialRow>? Materials { get; set; }
+    public List<MOTableRow>? MORows { get; set; }
+    public List<TotalesRow>? TotalesRows { get; set; }
+    /// <summary>1 sin libro embebido; LoadProject lo sube a 2 al extraer uno.</summary>
+    public int Version { get; set; } = 1;
+    public List<PartidaWorkflowRow>? WorkflowStates { get; set; }
+    public List<PrecioCongeladoRow>? FrozenPrices { get; set; }
+    public List<ProactiveAlertRuleRow>? ProactiveAlertRules { get; set; }
 }

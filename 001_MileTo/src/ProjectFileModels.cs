@@ -7,8 +7,3 @@ namespace MileTo;
 /// </summary>
 public enum WorkbookScope { Estimate, Accounting }
 
-[JsonSourceGenerationOptions(WriteIndented = false)]
-[JsonSerializable(typeof(ProjectFileData))]
-public sealed partial class ProjectFileDataJsonContext : JsonSerializerContext
-{
-}

@@ -149,7 +149,7 @@ public static class ProjectSnapshotIntegrity
         foreach (var v in data.CubicacionValorizaciones)
         {
             if (v.MatClp == 0 && v.MatUf > 0) v.MatClp = PriceConversion.LegacyUfFieldToClp(v.MatUf, uf);
-            if (v.MoClp == 0 && v.MoUf > 0) v.MoClp = PriceConversion.LegacyUfFieldToClp(v.MoUf, uf, dividePorFactorMo: true);
+            if (v.MoClp == 0 && v.MoUf > 0) v.MoClp = PriceConversion.LegacyUfFieldToClp(v.MoUf, uf, isMo: true);
             // Re-derives the UF fields from CLP so both stay consistent, e.g. MatClp 78,000 at
             // 39,000 per UF gives MatUf 2.
             if ((v.MatClp > 0 || v.MoClp > 0) && uf > 0)
@@ -169,7 +169,7 @@ public static class ProjectSnapshotIntegrity
                 r.RecalcularUf(uf);
             }
             if (r.MatClp == 0 && r.MatUf > 0) r.MatClp = PriceConversion.LegacyUfFieldToClp(r.MatUf, uf);
-            if (r.MoClp == 0 && r.MoUf > 0) r.MoClp = PriceConversion.LegacyUfFieldToClp(r.MoUf, uf, dividePorFactorMo: true);
+            if (r.MoClp == 0 && r.MoUf > 0) r.MoClp = PriceConversion.LegacyUfFieldToClp(r.MoUf, uf, isMo: true);
             if (r.MatClp > 0 || r.MoClp > 0)
                 r.RecalcularUf(uf);
         }
@@ -195,7 +195,7 @@ public static class ProjectSnapshotIntegrity
                 mat.RecalcularUf(uf);
             }
             if (mat.MatClp == 0 && mat.MatUf > 0) mat.MatClp = PriceConversion.LegacyUfFieldToClp(mat.MatUf, uf);
-            if (mat.MoClp == 0 && mat.MoUf > 0) mat.MoClp = PriceConversion.LegacyUfFieldToClp(mat.MoUf, uf, dividePorFactorMo: true);
+            if (mat.MoClp == 0 && mat.MoUf > 0) mat.MoClp = PriceConversion.LegacyUfFieldToClp(mat.MoUf, uf, isMo: true);
             if (mat.MatClp > 0 || mat.MoClp > 0) mat.RecalcularUf(uf);
 
             if (mat.PrecioCongelado is not null)

@@ -10,45 +10,6 @@ using MileTo.Services;
 
 namespace MileTo
 {
-    /// <summary>
-    /// Archive payload stored as data.json. Version is not set by SaveProject, so saved files carry
-    /// 1; LoadProject raises it to 2 only when it finds and extracts an embedded workbook.
-    /// </summary>
-    public class ProjectFileData
-    {
-        public List<MaterialRow>? Materials { get; set; }
-        public List<MOTableRow>? MORows { get; set; }
-        public List<TotalesRow>? TotalesRows { get; set; }
-        /// <summary>
-        /// Stays 1 when the JSON omits the field, because the deserializer keeps the initializer
-        /// value.
-        /// </summary>
-        public int Version { get; set; } = 1;
-        public List<PartidaWorkflowRow>? WorkflowStates { get; set; }
-        public List<PrecioCongeladoRow>? FrozenPrices { get; set; }
-
-        /// <summary>Reglas de alerta proactiva por partida (TORNERIA-030/031). Versión en JSON del alert-engine.</summary>
-        public List<ProactiveAlertRuleRow>? ProactiveAlertRules { get; set; }
-    }
-
-    public class MaterialRow
-    {
-        public string ItemId { get; set; } = string.Empty;
-        public string Part { get; set; } = string.Empty;
-        public string? Code { get; set; }
-        public string? Descripcion { get; set; }
-        public string Unit { get; set; } = string.Empty;
-        public decimal CostClp { get; set; }
-        public decimal CostUsd { get; set; }
-        public decimal CostUf { get; set; }
-        public decimal UfRate { get; set; }
-        public decimal UsdRate { get; set; }
-        public decimal Cant { get; set; }
-        public decimal TotalClp { get; set; }
-        public decimal TotalUsd { get; set; }
-        public decimal TotalUf { get; set; }
-        public string? Nota { get; set; }
-    }
 
     public class MOTableRow
     {
@@ -77,41 +38,6 @@ namespace MileTo
         /// <summary>Moneda de reporte en este ítem (p. ej. RUT con "RUT en UF"). Vacío = equipo por defecto.</summary>
         public string? ItemMoneda { get; set; }
     }
-
-    public class PartidaWorkflowRow
-    {
-        public string ItemId { get; set; } = string.Empty;
-        public string Estado { get; set; } = string.Empty;
-        public string Responsable { get; set; } = string.Empty;
-        /// <summary>
-        /// If the JSON lacks this field, the default is the local time at load, not the time of the
-        /// change.
-        /// </summary>
-        public DateTime FechaCambio { get; set; } = DateTime.Now;
-        public string Nota { get; set; } = string.Empty;
-    }
-
-    public class PrecioCongeladoRow
-    {
-        public decimal MatClp { get; set; }
-        public decimal MoClp { get; set; }
-        public decimal MatUf { get; set; }
-        public decimal MoUf { get; set; }
-        public string Proveedor { get; set; } = string.Empty;
-        public DateTime FechaPrecio { get; set; } = DateTime.Now;
-        public string MonedaPrecio { get; set; } = "CLP";
-        public decimal UfUsadaClp { get; set; }
-        public decimal TipoCambioUsdClp { get; set; }
-        /// <summary>
-        /// The DateTime.Now defaults apply whenever a field is absent from the JSON, so a missing
-        /// date reads back as the load time.
-        /// </summary>
-        public DateTime CongeladoEn { get; set; } = DateTime.Now;
-    }
-
-    [JsonSourceGenerationOptions(WriteIndented = false)]
-    [JsonSerializable(typeof(ProjectFileData))]
-    public sealed partial class ProjectFileDataJsonContext : JsonSerializerContext { }
 
     /// <summary>
     /// Project file layout: a zip with data.json (required for a load to succeed) and an optional

@@ -430,8 +430,8 @@ public sealed class CubicacionCompositionService
 
         // Material and labor UF fields are converted with separate rules, chosen by the laborField
         // flag.
-        var matClp = PriceConversion.LegacyUfFieldToClp(valorizacion.MatUf, valorUfClp, laborField: false);
-        var moClp = PriceConversion.LegacyUfFieldToClp(valorizacion.MoUf, valorUfClp, laborField: true);
+        var matClp = PriceConversion.LegacyUfFieldToClp(valorizacion.MatUf, valorUfClp, isMo: false);
+        var moClp = PriceConversion.LegacyUfFieldToClp(valorizacion.MoUf, valorUfClp, isMo: true);
         if (matClp > 0m || moClp > 0m)
         {
             row.MatClp = matClp;
