@@ -36,7 +36,7 @@ public static class BackendComposition
     /// Los proveedores <see cref="IProjectDbContext"/> y <see cref="IPriceBankStore"/> son singleton; resolverlos
     /// al arranque evita instanciar la base en el primer clic (rendimiento percibido).
     /// </summary>
-    public static void InitializeBackend(IServiceProvider provider)
+    public static void InitializeBackend(this IServiceProvider provider)
     {
         // Seeding must precede first use of the price bank; the caller has to invoke this once
         // after building the provider, since AddBackendServices does not seed.
