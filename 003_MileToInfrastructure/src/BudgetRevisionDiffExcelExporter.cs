@@ -1,5 +1,3 @@
-using MileTo.Application.Abstractions.Services;
-using MileTo.Application.Models;
 using System.IO;
 
 namespace MileTo.Infrastructure;

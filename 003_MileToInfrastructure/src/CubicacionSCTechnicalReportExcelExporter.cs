@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using MileTo.Application;
 using System.Drawing;
 using System.Globalization;
 

@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using MileTo.Application.Abstractions.Documents;
 
 namespace MileTo.Infrastructure;
 

@@ -1,9 +1,4 @@
 using ClosedXML.Excel;
-using MileTo.Application.Services.Calculations;
-using MileTo.Domain;
-using MileTo.Infrastructure.Services.Compra;
-using MileTo.Infrastructure.Services.Export;
-using MileTo.Infrastructure.Services.Offer.PDF;
 using System.Drawing;
 using System.Globalization;
 using System.Text.RegularExpressions;

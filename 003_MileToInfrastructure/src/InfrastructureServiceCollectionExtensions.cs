@@ -1,7 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application;
-using MileTo.Application.Licensing;
-using MileTo.Application.Workspace;
 
 namespace MileTo.Infrastructure;
 

@@ -1,5 +1,3 @@
-using MileTo.Application.Services;
-using MileTo.Domain.Models; using MileTo.Domain.Enums;
 using ClosedXML.Excel;
 
 namespace MileTo.Infrastructure;

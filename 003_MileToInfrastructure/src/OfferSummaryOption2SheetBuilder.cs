@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ClosedXML.Excel;
-using MileTo.Application.Interfaces;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Infrastructure;
 

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
-using MileTo.Application;
-using MileTo.Application.Services;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Infrastructure;
 

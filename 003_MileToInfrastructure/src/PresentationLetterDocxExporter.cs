@@ -2,8 +2,6 @@ using System.Globalization;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using MileTo.Application.Offers;
-using MileTo.Domain;
 
 namespace MileTo.Infrastructure;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using ClosedXML.Excel;
-using MileTo.Application.Contracts.Persistence;
 
 namespace MileTo.Infrastructure;
 

@@ -5,8 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.Data.Sqlite;
-using MileTo.Application;
-using MileTo.Domain;
 
 namespace MileTo.Infrastructure;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using MileTo.Application;
 
 namespace MileTo.Infrastructure;
 

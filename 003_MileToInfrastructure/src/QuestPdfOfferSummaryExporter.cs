@@ -2,8 +2,6 @@ using System.Globalization;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using MileTo.Application;
-using MileTo.Domain;
 
 namespace MileTo.Infrastructure;
 

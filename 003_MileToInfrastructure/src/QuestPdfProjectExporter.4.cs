@@ -3,7 +3,6 @@ using QuestPDF;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using MileTo.Application.Costing;
 
 namespace MileTo.Infrastructure;
 

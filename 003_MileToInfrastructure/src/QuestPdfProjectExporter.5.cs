@@ -1,7 +1,6 @@
 using System.Globalization;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
-using MileTo.Application.Entradas.DTOs;
 
 namespace MileTo.Infrastructure;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using MileTo.Application.CommercialTerms;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using MileTo.Application;
 
 namespace MileTo.Infrastructure;
 
@@ -136,10 +135,10 @@ public sealed class RemoteLicenseService : IRemoteLicenseService
             {
                 return new RemoteLicenseVerificationResult(false, nombre, fechaExpiracion, $"La suscripción de {orgName ?? "la empresa"} se encuentra suspendida por falta de pago. Contacta al administrador.", "license_suspended")
                 {
-                    Rol = rol,
+                    Role = rol,
                     OrgId = orgId,
                     OrgName = orgName,
-                    CuposTotales = cuposTotales
+                    TotalSeats = cuposTotales
                 };
             }
 
@@ -150,28 +149,28 @@ public sealed class RemoteLicenseService : IRemoteLicenseService
             {
                 return new RemoteLicenseVerificationResult(false, nombre, fechaExpiracion, $"Tu período de evaluación gratuita de Tormetor Cost ha finalizado el {expDate:dd/MM/yyyy}. Contacta a ventas@empresa.example para activar tu licencia comercial.", "trial_expired")
                 {
-                    Rol = rol,
+                    Role = rol,
                     OrgId = orgId,
                     OrgName = orgName,
-                    CuposTotales = cuposTotales
+                    TotalSeats = cuposTotales
                 };
             }
 
             return new RemoteLicenseVerificationResult(true, nombre, fechaExpiracion, null, "ok")
             {
-                AccessToken = accessToken,
-                Rol = rol,
+                UpdateToken = accessToken,
+                Role = rol,
                 OrgId = orgId,
                 OrgName = orgName,
-                CuposTotales = cuposTotales,
+                TotalSeats = cuposTotales,
                 OrgRut = orgRut,
-                OrgDireccion = orgDireccion,
-                OrgTelefono = orgTelefono,
+                OrgAddress = orgDireccion,
+                OrgPhone = orgTelefono,
                 OrgEmail = orgEmail,
-                OrgSitioWeb = orgSitio,
+                OrgWebsite = orgSitio,
                 OrgLogoUrl = orgLogo,
-                OrgCondiciones = orgCondiciones,
-                OrgPiePagina = orgPiePagina
+                OrgConditions = orgCondiciones,
+                OrgFooter = orgPiePagina
             };
         }
         catch (HttpRequestException)

@@ -1,6 +1,5 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
-using MileTo.Models;
 
 namespace MileTo.Infrastructure;
 

@@ -1,5 +1,3 @@
-using MileTo.Application.Budget;
-using MileTo.Application.Currency;
 
 namespace MileTo.Infrastructure;
 

@@ -1,7 +1,5 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using MileTo.Application.Auth;
-using MileTo.Domain.Auth;
 
 namespace MileTo.Infrastructure;
 

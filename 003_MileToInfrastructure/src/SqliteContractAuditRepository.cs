@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using MileTo.Domain.Projects;
 
 #nullable enable
 namespace MileTo.Infrastructure;

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using MileTo.Application.Contracts;
-using MileTo.Domain.ValueObjects;
 
 namespace MileTo.Infrastructure;
 

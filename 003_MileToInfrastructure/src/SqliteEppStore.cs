@@ -1,7 +1,6 @@
 namespace MileTo.Infrastructure;
 
 using Microsoft.Data.Sqlite;
-using MileTo.Domain;
 using System.Text.Json;
 
 internal static class SqliteEppStore

@@ -1,7 +1,6 @@
 namespace MileTo.Infrastructure;
 
 using Microsoft.Data.Sqlite;
-using MileTo.Domain;
 
 /// <summary>
 /// Upserts operating expenses by id inside the caller's transaction; this method removes no rows.

@@ -1,7 +1,6 @@
 namespace MileTo.Infrastructure;
 
 using Microsoft.Data.Sqlite;
-using MileTo.Domain;
 
 /// <summary>
 /// Upserts bill-of-quantities rows by id, storing key fields as columns next to the full row JSON.

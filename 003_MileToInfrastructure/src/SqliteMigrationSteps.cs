@@ -3,10 +3,6 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Microsoft.Data.Sqlite;
-using MileTo.Application.Features.Diagnostics;
-using MileTo.Application.Interfaces;
-using MileTo.Application.Models;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Infrastructure;
 

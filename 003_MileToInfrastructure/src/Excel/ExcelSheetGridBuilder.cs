@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using MileTo.Domain.Models;
 
 namespace MileTo.Infrastructure.Excel;
 

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using ClosedXML.Excel.Drawings;
-using MileTo.Domain.Models;
 
 namespace MileTo.Infrastructure.Excel;
 

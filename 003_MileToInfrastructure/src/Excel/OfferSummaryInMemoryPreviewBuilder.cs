@@ -1,5 +1,4 @@
 using System.Globalization;
-using MileTo.Domain.Models;
 
 namespace MileTo.Infrastructure.Excel;
 
@@ -222,7 +221,7 @@ public static class OfferSummaryInMemoryPreviewBuilder
             1, 1, true, true, true, true, corp, corp, "#6496C8", corp, false);
 
         // ── Filas 8..N: Items o títulos ──
-        var calculationService = new MileTo.Infrastructure.Services.BudgetCalculationService();
+        var calculationService = new BudgetCalculationService();
         // Without budget settings, an empty breakdown is used, so general costs, profit and direct
         // cost are its defaults.
         var costBreakdown = ctx.BudgetSettings != null
@@ -619,7 +618,7 @@ public static class OfferSummaryInMemoryPreviewBuilder
         // Rows de items. Acumulamos subtotal por capítulo para mostrarlo en la fila del capítulo.
         int currentRow = tableHeaderRow + 1;
 
-        var calculationService = new MileTo.Infrastructure.Services.BudgetCalculationService();
+        var calculationService = new BudgetCalculationService();
         var costBreakdown = ctx.BudgetSettings != null
             ? calculationService.CalculateBudget(ctx.Cubicacion, ctx.BudgetSettings, ctx.Apus, ctx.Itemizado, ctx.OrdenesCambio)
             : new CostBreakdown();
@@ -831,7 +830,7 @@ public static class OfferSummaryInMemoryPreviewBuilder
             2, 1, false, false, false, false, null, null, null, null, false);
 
         // Rows de items.
-        var calculationService = new MileTo.Infrastructure.Services.BudgetCalculationService();
+        var calculationService = new BudgetCalculationService();
         var costBreakdown = ctx.BudgetSettings != null
             ? calculationService.CalculateBudget(ctx.Cubicacion, ctx.BudgetSettings, ctx.Apus, ctx.Itemizado, ctx.OrdenesCambio)
             : new CostBreakdown();
