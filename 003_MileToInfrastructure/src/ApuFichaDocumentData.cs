@@ -96,7 +96,7 @@ public sealed class ApuFichaDocumentData
         var moRows = new List<ApuFichaItemRow>();
         decimal subtotalMoUf = 0m;
         decimal totalHh = 0m;
-        foreach (var r in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.ManoObra || x.Tipo == ApuTipoRecurso.ManoObraEspecialidad))
+        foreach (var r in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.ManoObra || x.Tipo == ApuTipoRecurso.HH))
         {
             // Labour cost comes from the labour engine under the item's labour conditions, not
             // from the stored unit cost, so it reflects those conditions.

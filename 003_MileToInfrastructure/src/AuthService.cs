@@ -34,19 +34,19 @@ public sealed class AuthService : IAuthService, IDisposable
             return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.UserNotFound));
 
         if (!account.IsActive)
-            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.Inactive));
+            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.AccountInactive));
 
         // A lock whose LockedUntil time has passed is ignored here, so login proceeds to PIN
         // verification without a separate unlock step.
         if (account.LockedUntil is not null && account.LockedUntil > AppClock.Now)
-            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.Locked));
+            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.AccountLocked));
 
         // The lock and active checks run before verification, so a locked or inactive account gets
         // no failed attempt recorded even for a wrong PIN.
         if (!PinHasher.Verify(pin, account.PinHash))
         {
             _store.RecordFailedAttempt(email);
-            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.WrongPin));
+            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.InvalidCredentials));
         }
 
         // Success clears the failure counter and lock in the store; the in-memory account is then
@@ -143,14 +143,14 @@ public sealed class AuthService : IAuthService, IDisposable
             return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.UsersAlreadyExist));
 
         if (!ValidatePin(pin, allowLicenseCredential))
-            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.PinTooWeak));
+            return Task.FromResult(Result<UserSession, AuthError>.Failure(AuthError.PinTooShort));
 
         var account = new UserAccount
         {
             Email = email,
             PinHash = PinHasher.Hash(pin),
             DisplayName = displayName,
-            Role = UserRole.Administrador
+            Role = UserRole.Admin
         };
 
         _store.CreateUser(account);
@@ -195,12 +195,12 @@ public sealed class AuthService : IAuthService, IDisposable
         {
             var reason = PinSecurityPolicy.IsCompliant(pin, LoadPinPolicy())
                 ? AuthAdminError.InvalidInput
-                : AuthAdminError.PinTooWeak;
+                : AuthAdminError.WeakPin;
             return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(reason));
         }
 
         if (_store.EmailExists(email))
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.EmailDuplicated));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.EmailAlreadyExists));
 
         var account = new UserAccount
         {
@@ -224,16 +224,16 @@ public sealed class AuthService : IAuthService, IDisposable
     {
         var existing = _store.FindById(userId);
         if (existing is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         // The account is read before and after the update: the earlier copy supplies the audit
         // target email, the later one the returned summary.
         if (!_store.UpdateUserRole(userId, role))
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         var account = _store.FindById(userId);
         if (account is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         LogAdmin(actorEmail, "SetUserRole", existing.Email, $"Nuevo rol: {role}.");
 
@@ -244,7 +244,7 @@ public sealed class AuthService : IAuthService, IDisposable
     {
         var existing = _store.FindById(userId);
         if (existing is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         // An administrator cannot deactivate their own account; the email comparison ignores case
         // and surrounding spaces in the caller's value.
@@ -255,11 +255,11 @@ public sealed class AuthService : IAuthService, IDisposable
         }
 
         if (!_store.UpdateUserActive(userId, isActive))
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         var account = _store.FindById(userId);
         if (account is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         LogAdmin(
             currentUserEmail,
@@ -280,7 +280,7 @@ public sealed class AuthService : IAuthService, IDisposable
     {
         var existing = _store.FindById(userId);
         if (existing is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         if (!ValidatePin(newPin, allowLicenseCredential))
         {
@@ -288,17 +288,17 @@ public sealed class AuthService : IAuthService, IDisposable
             // PinTooWeak, unlike CreateUserAsync.
             var reason = string.IsNullOrWhiteSpace(newPin)
                 ? AuthAdminError.InvalidInput
-                : AuthAdminError.PinTooWeak;
+                : AuthAdminError.WeakPin;
             return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(reason));
         }
 
         var newHash = PinHasher.Hash(newPin);
         if (!_store.UpdateUserPin(userId, newHash))
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         var account = _store.FindById(userId);
         if (account is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         LogAdmin(actorEmail, "ResetPin", existing.Email, "PIN restablecido por administrador.");
 
@@ -309,14 +309,14 @@ public sealed class AuthService : IAuthService, IDisposable
     {
         var existing = _store.FindById(userId);
         if (existing is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         if (!_store.UnlockUser(userId))
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         var account = _store.FindById(userId);
         if (account is null)
-            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.NotFound));
+            return Task.FromResult(Result<AuthUserSummary, AuthAdminError>.Failure(AuthAdminError.UserNotFound));
 
         LogAdmin(actorEmail, "UnlockUser", existing.Email, "Cuenta desbloqueada por administrador.");
 

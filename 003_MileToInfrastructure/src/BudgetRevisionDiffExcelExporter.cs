@@ -131,7 +131,7 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
         wsResumen.Cell(r, 1).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#059669");
         // The count covers items that were added plus modified items whose total went up. Modified
         // items with a zero delta appear in neither this count nor the deductions count.
-        wsResumen.Cell(r, 2).SetValue(summary.AddedCount + summary.Rows.Count(row => row.DiffKind == RevisionDiffKind.Modified && row.DeltaUf > 0));
+        wsResumen.Cell(r, 2).SetValue(summary.AddedCount + summary.Rows.Count(row => row.DiffKind == RevisionDiffKind.Modificado && row.DeltaUf > 0));
         wsResumen.Cell(r, 3).SetValue(ClosedXmlExportStyler.ToDouble(summary.TotalAdicionalesUf));
         wsResumen.Cell(r, 3).Style.NumberFormat.Format = ufClpFormat;
         wsResumen.Cell(r, 3).Style.Font.Bold = true;
@@ -151,7 +151,7 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
         wsResumen.Cell(r, 1).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#DC2626");
         // This mirrors the additions count: removed items plus modified items whose total went
         // down.
-        wsResumen.Cell(r, 2).SetValue(summary.RemovedCount + summary.Rows.Count(row => row.DiffKind == RevisionDiffKind.Modified && row.DeltaUf < 0));
+        wsResumen.Cell(r, 2).SetValue(summary.RemovedCount + summary.Rows.Count(row => row.DiffKind == RevisionDiffKind.Modificado && row.DeltaUf < 0));
         wsResumen.Cell(r, 3).SetValue(ClosedXmlExportStyler.ToDouble(summary.TotalDeductivosUf));
         wsResumen.Cell(r, 3).Style.NumberFormat.Format = ufClpFormat;
         wsResumen.Cell(r, 3).Style.Font.Bold = true;
@@ -262,21 +262,21 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
             wsDetalle.Cell(dr, 14).Style.Alignment.Horizontal = ClosedXML.Excel.XLAlignmentHorizontalValues.Left;
             wsDetalle.Cell(dr, 14).Style.Font.Bold = true;
 
-            if (cr.DiffKind == RevisionDiffKind.Added)
+            if (cr.DiffKind == RevisionDiffKind.Adicional)
             {
                 wsDetalle.Cell(dr, 14).Style.Fill.BackgroundColor = ClosedXML.Excel.XLColor.FromHtml("#ECFDF5");
                 wsDetalle.Cell(dr, 14).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#059669");
                 wsDetalle.Cell(dr, 12).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#059669");
                 wsDetalle.Cell(dr, 13).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#059669");
             }
-            else if (cr.DiffKind == RevisionDiffKind.Removed)
+            else if (cr.DiffKind == RevisionDiffKind.Deductivo)
             {
                 wsDetalle.Cell(dr, 14).Style.Fill.BackgroundColor = ClosedXML.Excel.XLColor.FromHtml("#FEF2F2");
                 wsDetalle.Cell(dr, 14).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#DC2626");
                 wsDetalle.Cell(dr, 12).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#DC2626");
                 wsDetalle.Cell(dr, 13).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#DC2626");
             }
-            else if (cr.DiffKind == RevisionDiffKind.Modified)
+            else if (cr.DiffKind == RevisionDiffKind.Modificado)
             {
                 wsDetalle.Cell(dr, 14).Style.Fill.BackgroundColor = ClosedXML.Excel.XLColor.FromHtml("#FFFBEB");
                 wsDetalle.Cell(dr, 14).Style.Font.FontColor = ClosedXML.Excel.XLColor.FromHtml("#D97706");

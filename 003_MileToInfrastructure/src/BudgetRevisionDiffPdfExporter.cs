@@ -289,19 +289,19 @@ public sealed class BudgetRevisionDiffPdfExporter : IBudgetRevisionDiffPdfExport
                             var badgeFg = CMuted;
                             var deltaFg = CText;
 
-                            if (r.DiffKind == RevisionDiffKind.Added)
+                            if (r.DiffKind == RevisionDiffKind.Adicional)
                             {
                                 badgeBg = CGreenBg;
                                 badgeFg = CGreen;
                                 deltaFg = CGreen;
                             }
-                            else if (r.DiffKind == RevisionDiffKind.Removed)
+                            else if (r.DiffKind == RevisionDiffKind.Deductivo)
                             {
                                 badgeBg = CRedBg;
                                 badgeFg = CRed;
                                 deltaFg = CRed;
                             }
-                            else if (r.DiffKind == RevisionDiffKind.Modified)
+                            else if (r.DiffKind == RevisionDiffKind.Modificado)
                             {
                                 badgeBg = CAmberBg;
                                 badgeFg = CAmber;
@@ -320,7 +320,7 @@ public sealed class BudgetRevisionDiffPdfExporter : IBudgetRevisionDiffPdfExport
                                 c.Item().Text(r.Descripcion).Bold().FontSize(8);
                                 // The change detail is shown only for rows that are not Unchanged
                                 // and have non-blank text; its colour matches the status badge.
-                                if (!string.IsNullOrWhiteSpace(r.DetalleCambio) && r.DiffKind != RevisionDiffKind.Unchanged)
+                                if (!string.IsNullOrWhiteSpace(r.DetalleCambio) && r.DiffKind != RevisionDiffKind.SinCambio)
                                 {
                                     c.Item().Text(r.DetalleCambio!).FontSize(7).FontColor(badgeFg);
                                 }

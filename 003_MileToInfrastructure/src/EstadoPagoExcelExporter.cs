@@ -49,7 +49,7 @@ public sealed class EstadoPagoExcelExporter : IEstadoPagoExcelExporter
             "SALDO CANT.", Hdr("SALDO MONTO")
         };
         if (request.MuestraUf) headers.Add("EQUIV. $");
-        ClosedXmlExportStyler.SetHeaderRow(ws, headerRow, headers, firstColumn: 1);
+        ClosedXmlExportStyler.SetHeaderRow(ws, headerRow, headers, startColumn: 1);
 
         int row = headerRow + 1;
         foreach (var seccion in mes.Secciones)
@@ -170,7 +170,7 @@ public sealed class EstadoPagoExcelExporter : IEstadoPagoExcelExporter
         int headerRow = 4;
         var headers = new List<string> { "MES", "FOLIO", "ESTADO", totalHdr };
         if (request.MuestraUf) headers.Add("EQUIV. $");
-        ClosedXmlExportStyler.SetHeaderRow(ws, headerRow, headers, firstColumn: 1);
+        ClosedXmlExportStyler.SetHeaderRow(ws, headerRow, headers, startColumn: 1);
 
         int row = headerRow + 1;
         int firstDataRow = row;

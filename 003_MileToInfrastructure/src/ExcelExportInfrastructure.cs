@@ -111,7 +111,7 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         }
         finally
         {
-            ClosedXmlExportStyler.ConfigureCorporateTheme(null);
+            ClosedXmlExportStyler.ConfigureCorporateTheme((CorporateThemePreferences?)null);
         }
     }
 

@@ -239,7 +239,7 @@ public static class OfferSummaryOption2SheetBuilder
         // --- CÁLCULO UNIFICADO DEL PRESUPUESTO
         var breakdown = ctx.BudgetSettings != null
             ? budgetCalculation.CalculateBudget(ctx.Cubicacion, ctx.BudgetSettings, ctx.Apus, ctx.Itemizado, ctx.OrdenesCambio)
-            : new Domain.Entities.CostBreakdown();
+            : new CostBreakdown();
 
         bool hideIndirect = offerSettings.OcultarGgYUtilidadEnResumen;
         // When indirect costs are hidden, the client base is the offer net amount if it is

@@ -30,7 +30,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
 
         var ws = wb.Worksheets.Add("ListaCompra");
         ClosedXmlExportStyler.PrepareClosedXmlSheet(ws);
-        ClosedXmlExportStyler.AddSheetTitle(ws, "LISTA DE COMPRA CONSOLIDADA", columns: 12);
+        ClosedXmlExportStyler.AddSheetTitle(ws, "LISTA DE COMPRA CONSOLIDADA", columnCount: 12);
 
         ws.Cell(2, 1).Value = "Proyecto";
         ws.Cell(2, 2).Value = request.ProjectTitle;
@@ -89,7 +89,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
         // With no rows, lastRow stays on the header row so the table range is never above its
         // header.
         var lastRow = Math.Max(r - 1, headerRow);
-        ClosedXmlExportStyler.StyleClosedXmlTable(ws, headerRow, firstCol: 1, lastRow, lastCol: 12, "tbl_lista_compra");
+        ClosedXmlExportStyler.StyleClosedXmlTable(ws, headerRow, firstColumn: 1, lastRow, lastColumn: 12, "tbl_lista_compra");
         // The format ranges take at least one data row below the header, so an empty list still
         // gets a formatted row.
         ws.Range(headerRow + 1, 6, Math.Max(lastRow, headerRow + 1), 6).Style.NumberFormat.Format = "#,##0.00";
@@ -162,7 +162,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
 
         var ws = wb.Worksheets.Add("Cotizacion_RFQ");
         ClosedXmlExportStyler.PrepareClosedXmlSheet(ws);
-        ClosedXmlExportStyler.AddSheetTitle(ws, "SOLICITUD DE COTIZACIÓN DE MATERIALES (RFQ)", columns: 12);
+        ClosedXmlExportStyler.AddSheetTitle(ws, "SOLICITUD DE COTIZACIÓN DE MATERIALES (RFQ)", columnCount: 12);
 
         var empresa = string.IsNullOrWhiteSpace(request.CompanyName) ? "MileTo" : request.CompanyName.Trim();
         ws.Cell(2, 1).Value = "Proyecto:";
@@ -221,7 +221,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
         }
 
         var lastRow = Math.Max(r - 1, headerRow);
-        ClosedXmlExportStyler.StyleClosedXmlTable(ws, headerRow, firstCol: 1, lastRow, lastCol: 12, "tbl_rfq_proveedor");
+        ClosedXmlExportStyler.StyleClosedXmlTable(ws, headerRow, firstColumn: 1, lastRow, lastColumn: 12, "tbl_rfq_proveedor");
         ws.Range(headerRow + 1, 1, Math.Max(lastRow, headerRow + 1), 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
         ws.Range(headerRow + 1, 4, Math.Max(lastRow, headerRow + 1), 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
         ws.Range(headerRow + 1, 5, Math.Max(lastRow, headerRow + 1), 5).Style.NumberFormat.Format = "#,##0.00";
@@ -278,7 +278,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
 
         var ws = wb.Worksheets.Add("OrdenDeCompra");
         ClosedXmlExportStyler.PrepareClosedXmlSheet(ws);
-        ClosedXmlExportStyler.AddSheetTitle(ws, "ORDEN DE COMPRA — MATERIALES ELÉCTRICOS", columns: 7);
+        ClosedXmlExportStyler.AddSheetTitle(ws, "ORDEN DE COMPRA — MATERIALES ELÉCTRICOS", columnCount: 7);
 
         var empresa = string.IsNullOrWhiteSpace(request.CompanyName) ? "MileTo" : request.CompanyName.Trim();
         // Without a given number, one is built from the current time to the minute, e.g.
@@ -338,7 +338,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
         }
 
         var lastRow = Math.Max(r - 1, headerRow);
-        ClosedXmlExportStyler.StyleClosedXmlTable(ws, headerRow, firstCol: 1, lastRow, lastCol: 7, "tbl_orden_compra");
+        ClosedXmlExportStyler.StyleClosedXmlTable(ws, headerRow, firstColumn: 1, lastRow, lastColumn: 7, "tbl_orden_compra");
         ws.Range(headerRow + 1, 1, Math.Max(lastRow, headerRow + 1), 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
         ws.Range(headerRow + 1, 4, Math.Max(lastRow, headerRow + 1), 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
         ws.Range(headerRow + 1, 5, Math.Max(lastRow, headerRow + 1), 5).Style.NumberFormat.Format = "#,##0.00";

@@ -362,20 +362,20 @@ internal static class QuestPdfCoverComposer
             card.Item().Text(t => t.Span(CoverSectionTitle(section, ctx.MuestraUf)).FontSize(10).Bold().FontColor(primaryColor));
             switch (section)
             {
-                case ReportCoverSectionKind.Proyecto:
+                case ReportCoverSectionKind.Project:
                     CoverField(card, "Proyecto", ctx.ProjectTitle);
                     CoverField(card, "Obra", ctx.Location);
                     CoverField(card, "Oferta", $"{SafeText(offer.OfferNumber)}  ·  {SafeText(offer.RevisionTag)}");
                     CoverField(card, "Fecha", date.ToString("dd/MM/yyyy", cultureES));
                     break;
-                case ReportCoverSectionKind.Cliente:
+                case ReportCoverSectionKind.Client:
                     CoverField(card, "Cliente", ctx.ClientName);
                     CoverField(card, "Destinatario", SafeText(offer.RecipientName));
                     var empresa = !string.IsNullOrWhiteSpace(offer.RecipientCompany) ? offer.RecipientCompany : ctx.ClientName;
                     CoverField(card, "Empresa", SafeText(empresa));
                     CoverField(card, "Referencia", SafeText(offer.Reference));
                     break;
-                case ReportCoverSectionKind.ResumenUf:
+                case ReportCoverSectionKind.Summary:
                     // A project UF value of zero or less falls back to 39000 CLP per UF for the
                     // conversion below.
                     var valorUfCover = ctx.Project.ValorUfClp > 0 ? ctx.Project.ValorUfClp : 39000m;
@@ -396,7 +396,7 @@ internal static class QuestPdfCoverComposer
                         card.Item().PaddingTop(8).Text(t => t.Span("Valores netos · agregar IVA cuando corresponda.").FontSize(7.5f).FontColor(CMuted).Italic());
                     }
                     break;
-                case ReportCoverSectionKind.Itemizado:
+                case ReportCoverSectionKind.Itemized:
                     // Entries flagged EsTitulo are headings. Partidas counts only the non-title
                     // rows, so both counts add up to the itemizado total.
                     CoverField(card, "Partidas", ctx.Itemizado.Count(x => !x.EsTitulo).ToString(cultureES));
@@ -404,7 +404,7 @@ internal static class QuestPdfCoverComposer
                     CoverField(card, "Cubicaciones", ctx.Cubicacion.Count.ToString(cultureES));
                     CoverField(card, "APU", ctx.Apus.Count.ToString(cultureES));
                     break;
-                case ReportCoverSectionKind.Condiciones:
+                case ReportCoverSectionKind.Conditions:
                     // The valid-until date comes from the caller and is not recomputed from
                     // ValidityDays here.
                     CoverField(card, "Validez", $"{offer.ValidityDays} días · hasta {valid:dd/MM/yyyy}");
@@ -412,7 +412,7 @@ internal static class QuestPdfCoverComposer
                     CoverExcerpt(card, "Condiciones", offer.CommercialConditionsText);
                     CoverExcerpt(card, "Exclusiones", offer.ExclusionsText);
                     break;
-                case ReportCoverSectionKind.Firma:
+                case ReportCoverSectionKind.Signature:
                     CoverField(card, "Folio", folio);
                     CoverField(card, "Hash", hash);
                     if (template.ShowCoverTraceability)
@@ -461,12 +461,12 @@ internal static class QuestPdfCoverComposer
 
     private static string CoverSectionTitle(ReportCoverSectionKind section, bool muestraUf) => section switch
     {
-        ReportCoverSectionKind.Proyecto => "Proyecto",
-        ReportCoverSectionKind.Cliente => "Cliente",
-        ReportCoverSectionKind.ResumenUf => muestraUf ? "Resumen UF" : "Resumen $",
-        ReportCoverSectionKind.Itemizado => "Itemizado",
-        ReportCoverSectionKind.Condiciones => "Condiciones",
-        ReportCoverSectionKind.Firma => "Firma",
+        ReportCoverSectionKind.Project => "Proyecto",
+        ReportCoverSectionKind.Client => "Cliente",
+        ReportCoverSectionKind.Summary => muestraUf ? "Resumen UF" : "Resumen $",
+        ReportCoverSectionKind.Itemized => "Itemizado",
+        ReportCoverSectionKind.Conditions => "Condiciones",
+        ReportCoverSectionKind.Signature => "Firma",
         _ => "Portada"
     };
 

@@ -21,7 +21,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
         IReadOnlyList<ProjectExportImageOptions>? imageOptions = null,
         string? coverTitle = null,
         string? coverSubtitle = null,
-        ReportTemplateCoverLayout coverLayout = ReportTemplateCoverLayout.Standard)
+        ReportTemplateCoverLayout? coverLayout = null)
     {
         // The license is set on every call, before any document is built, so generation never
         // starts without it.
@@ -135,7 +135,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     valid,
                     cultureES,
                     signatureBytes,
-                    coverLayout,
+                    coverLayout ?? ReportTemplateCoverLayout.Resolve(null),
                     CNavy,
                     CBlue,
                     currencyConversion);

@@ -10,7 +10,7 @@ namespace MileTo.Infrastructure;
 /// total), an optional Annex B by area, Annex C with itemised lines, and a closing acceptance
 /// block. Corporate theme values override the fallback palette only when the theme is enabled.
 /// </summary>
-public sealed class QuestPdfProjectExporter : IPdfProjectExporter
+public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
 {
     /// <summary>Respaldo si no hay tema corporativo ni color en oferta (paleta azul profesional).</summary>
     private const string FallbackNavy = "#0B2442";
@@ -32,18 +32,6 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
     {
         this.budgetCalculation = budgetCalculation;
         this.currencyConversion = currencyConversion;
-    }
-
-    /// <summary>Tabla cerrada integrada en el dossier: una fila por ítem del itemizado (TituloSeccion o Partida).</summary>
-    private sealed class OfferRow
-    {
-        public string Item { get; set; } = "";
-        public string Descripcion { get; set; } = "";
-        public string Unidad { get; set; } = "";
-        public decimal Cantidad { get; set; }
-        public decimal TotalUf { get; set; }
-        public bool EsTitulo { get; set; }
-        public string Observaciones { get; set; } = "";
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────

@@ -76,7 +76,7 @@ WHERE type = 'table'
     /// <summary>
     /// IF NOT EXISTS makes this safe to call on every open.
     /// </summary>
-    internal static void CreateMigrationLedger(SqliteConnection connection, SqliteTransaction transaction)
+    internal static void CreateMigrationLedger(SqliteConnection connection, SqliteTransaction? transaction = null)
     {
         SqliteMigratorHelpers.Execute(connection, transaction, """
 CREATE TABLE IF NOT EXISTS schema_migrations (

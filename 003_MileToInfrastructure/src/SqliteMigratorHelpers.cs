@@ -73,7 +73,7 @@ internal static class SqliteMigratorHelpers
         return value == null || value == DBNull.Value ? 0 : Convert.ToInt32(value);
     }
 
-    internal static void SetUserVersion(SqliteConnection connection, int version, SqliteTransaction transaction)
+    internal static void SetUserVersion(SqliteConnection connection, int version, SqliteTransaction? transaction = null)
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
