@@ -47,7 +47,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     AddSummaryRow(table, "TOTAL REEMBOLSABLE + FEE (NETO)", netClp, true, bold: true, highlight: true);
                     return;
                 }
-                case ClosingPolicyType.LumpSum:
+                case ClosingPolicyType.LumpSumEpc:
                 {
                     AddSummaryRow(table, "Gastos generales y utilidad", cost.GastosGeneralesUf + cost.UtilidadUf, false);
                     // Contingency is whatever the net price carries above the project cost, or
@@ -72,11 +72,11 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     AddSummaryRow(table, "PRECIO OBJETIVO OFERTADO (NETO)", netClp, true, bold: true, highlight: true);
                     return;
                 }
-                case ClosingPolicyType.UnitPriceSchedule:
+                case ClosingPolicyType.UnitPricePure:
                     AddSummaryRow(table, "Margen embebido en precios unitarios", cost.GastosGeneralesUf + cost.UtilidadUf, false);
                     AddSummaryRow(table, "TOTAL SERIE PRECIOS UNITARIOS (NETO)", netClp, true, bold: true, highlight: true);
                     return;
-                case ClosingPolicyType.TargetCostContract:
+                case ClosingPolicyType.GainsharePainshare:
                     AddSummaryRow(table, "Gastos generales y utilidad base", cost.GastosGeneralesUf + cost.UtilidadUf, false);
                     AddSummaryRow(table, "TOTAL OFERTA BASE (TARGET COST CONTRACT)", netClp, true, bold: true, highlight: true);
                     return;

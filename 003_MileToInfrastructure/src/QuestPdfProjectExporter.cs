@@ -202,12 +202,11 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     col.Item().Background(CLight).PaddingVertical(7).PaddingHorizontal(14).Row(row =>
                     {
                         row.RelativeItem().Text(t => t.Span("Plazo de Ejecución:").FontSize(7.5f).FontColor(CMuted));
-                        // A negative execution period is shown as 0 months. The footer uses the
-                        // same clamp.
+                        // The offer's own execution period text; the footer repeats it.
                         row.ConstantItem(80)
                             .AlignCenter()
-                            .Text(t => t.Span($"{Math.Max(0, offer.ExecutionMonths)} Meses").FontSize(8).Bold().FontColor(CBlue));
-                        row.RelativeItem().AlignRight().Text(t => t.Span(SafeText(offer.ContractType)).FontSize(8).Bold().FontColor(CBlue));
+                            .Text(t => t.Span(SafeText(offer.ProjectDuration)).FontSize(8).Bold().FontColor(CBlue));
+                        row.RelativeItem().AlignRight().Text(t => t.Span(SafeText(cost.ClosingPolicy.ToString())).FontSize(8).Bold().FontColor(CBlue));
                         row.RelativeItem().AlignRight().Text(t => t.Span("Modalidad de Contrato:").FontSize(7.5f).FontColor(CMuted));
                     });
                 });
@@ -229,7 +228,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                             info.AutoItem().Text(t => t.Span("VALIDEZ OFERTA:").FontSize(6.5f).Bold().FontColor(CMuted));
                             info.AutoItem().Text(t => t.Span(" " + valid.ToString("dd-MM-yyyy") + " | ").FontSize(6.5f).FontColor(CMuted));
                             info.AutoItem().Text(t => t.Span("PLAZO EJECUCIÓN:").FontSize(6.5f).Bold().FontColor(CMuted));
-                            info.AutoItem().Text(t => t.Span($" {Math.Max(0, offer.ExecutionMonths)} Meses | ").FontSize(6.5f).FontColor(CMuted));
+                            info.AutoItem().Text(t => t.Span($" {SafeText(offer.ProjectDuration)} | ").FontSize(6.5f).FontColor(CMuted));
                             info.AutoItem().Text(t => t.Span("MONEDA BASE:").FontSize(6.5f).Bold().FontColor(CMuted));
                             info.AutoItem().Text(t => t.Span($" {HdrMoneda}").FontSize(6.5f).FontColor(CMuted));
                         });
@@ -259,8 +258,8 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
 
                         letter.Item().PaddingTop(10).Column(n =>
                         {
-                            n.Item().Text(t => t.Span($"Señores {SafeText(offer.ClientCompanyName)}").FontSize(9.5f).Bold().FontColor(CNavy));
-                            n.Item().Text(t => t.Span($"Att. {SafeText(offer.ClientRecipientName)}").FontSize(8.5f).FontColor(CText));
+                            n.Item().Text(t => t.Span($"Señores {SafeText(offer.RecipientCompany)}").FontSize(9.5f).Bold().FontColor(CNavy));
+                            n.Item().Text(t => t.Span($"Att. {SafeText(offer.RecipientName)}").FontSize(8.5f).FontColor(CText));
                             n.Item().Text(t => t.Span($"RUT: {SafeText(offer.ClientRut)}").FontSize(8.5f).FontColor(CText));
                             n.Item().Text(t => t.Span($"Dirección: {SafeText(offer.ClientAddress)}").FontSize(8.5f).FontColor(CText));
                         });
@@ -268,7 +267,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                         letter.Item().PaddingTop(8).Text(t =>
                         {
                             t.Span("Estimados, junto con saludarles reciban cordialmente, adjuntamos nuestra propuesta económica ");
-                            t.Span($"para el proyecto '{SafeText(offer.ClientProjectName)}', el cual cotizamos a continuación:");
+                            t.Span($"para el proyecto '{SafeText(ctx.ProjectTitle)}', el cual cotizamos a continuación:");
                         });
 
                         letter.Item().PaddingTop(16).Table(tbl =>
@@ -289,7 +288,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                 headerRow.Cell().Background(CNavy).Padding(5).AlignRight().Text(t => t.Span("Total UF").FontSize(8).Bold().FontColor(CWhite));
                             });
 
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).Text(t => t.Span($"Presupuesto {SafeText(offer.ClientProjectName)} (Kilómetro {offer.ClientKilometer:0,00})").FontSize(8.5f).FontColor(CText));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).Text(t => t.Span($"Presupuesto {SafeText(ctx.ProjectTitle)} (Kilómetro {offer.ClientKilometer:0,00})").FontSize(8.5f).FontColor(CText));
                             tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {netUf:0,00}").FontSize(8.5f).FontColor(CText));
                             // VAT is rounded to 2 decimals, away from zero, before it is added.
                             // For example, net 100.05 gives 19.0095, which rounds to 19.01, for a
@@ -315,8 +314,8 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                             row.RelativeItem().Column(n =>
                             {
                                 // Nombre y Cargo como líneas informativas
-                                if (!string.IsNullOrWhiteSpace(offer.Responsible)) n.Item().Text(t => t.Span(offer.Responsible).FontSize(9).Bold().FontColor(CNavy));
-                                if (!string.IsNullOrWhiteSpace(offer.Position)) n.Item().Text(t => t.Span(offer.Position).FontSize(8.5f).Italic().FontColor(CMuted));
+                                if (!string.IsNullOrWhiteSpace(offer.SignatureName)) n.Item().Text(t => t.Span(offer.SignatureName).FontSize(9).Bold().FontColor(CNavy));
+                                if (!string.IsNullOrWhiteSpace(offer.SignatureRole)) n.Item().Text(t => t.Span(offer.SignatureRole).FontSize(8.5f).Italic().FontColor(CMuted));
 
                                 // Espacio para la firma manual del cliente
                                 n.Item().PaddingTop(34).Text(t => t.Span("______________________________").FontColor(CMuted));
@@ -463,8 +462,8 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                         // A size of zero or less uses the defaults of 36 by 18.
                                         // Larger values are capped at 80 wide and 35 high, so a
                                         // large signature cannot push out the text column.
-                                        var mw = offer.SignatureImageWidthMm <= 0 ? 36 : Math.Min(offer.SignatureImageWidthMm, 80);
-                                        var mh = offer.SignatureImageHeightMm <= 0 ? 18 : Math.Min(offer.SignatureImageHeightMm, 35);
+                                        var mw = offer.SignatureWidthMm <= 0 ? 36 : Math.Min(offer.SignatureWidthMm, 80);
+                                        var mh = offer.SignatureHeightMm <= 0 ? 18 : Math.Min(offer.SignatureHeightMm, 35);
                                         imgCol.Item().Width(mw).Height(mh).AlignMiddle().AlignCenter()
                                             .Element(x => { if (signatureBytes is not null) x.Image(signatureBytes).FitArea(); });
                                         imgCol.Item().PaddingTop(6).AlignCenter().Text(t => t.Span("______________________________").FontSize(7.5f).FontColor(CMuted));
