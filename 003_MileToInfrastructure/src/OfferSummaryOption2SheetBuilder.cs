@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ClosedXML.Excel;
-using MileTo.Application.Interfaces;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Infrastructure;
 
@@ -241,7 +239,7 @@ public static class OfferSummaryOption2SheetBuilder
         // --- CÁLCULO UNIFICADO DEL PRESUPUESTO
         var breakdown = ctx.BudgetSettings != null
             ? budgetCalculation.CalculateBudget(ctx.Cubicacion, ctx.BudgetSettings, ctx.Apus, ctx.Itemizado, ctx.OrdenesCambio)
-            : new Domain.Entities.CostBreakdown();
+            : new CostBreakdown();
 
         bool hideIndirect = offerSettings.OcultarGgYUtilidadEnResumen;
         // When indirect costs are hidden, the client base is the offer net amount if it is

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MileTo.Application.Services;
-using MileTo.Domain;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -23,7 +21,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
         IReadOnlyList<ProjectExportImageOptions>? imageOptions = null,
         string? coverTitle = null,
         string? coverSubtitle = null,
-        ReportTemplateCoverLayout coverLayout = ReportTemplateCoverLayout.Standard)
+        ReportTemplateCoverLayout? coverLayout = null)
     {
         // The license is set on every call, before any document is built, so generation never
         // starts without it.
@@ -137,7 +135,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     valid,
                     cultureES,
                     signatureBytes,
-                    coverLayout,
+                    coverLayout ?? ReportTemplateCoverLayout.Resolve(null),
                     CNavy,
                     CBlue,
                     currencyConversion);
