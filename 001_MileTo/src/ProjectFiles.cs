@@ -171,7 +171,11 @@ public sealed class GastoOperacionalRow
 }
 public sealed record ItemizadoMutationResult(
     int SelectedIndex,
-    IReadOnlyList<string> RemovedItemIds);
+    IReadOnlyList<string> RemovedItemIds)
+{
+    /// <summary>Resultado que no elimina partidas.</summary>
+    public ItemizadoMutationResult(int selectedIndex) : this(selectedIndex, Array.Empty<string>()) { }
+}
 
 public sealed class ItemizadoRow
 {

@@ -1,4 +1,3 @@
-using MileTo.Infrastructure;
 
 namespace MileTo;
 

@@ -255,9 +255,9 @@ public static class ApuFromCubicacionService
                     continue;
                 }
 
-                // Labour and "Rebajando" resources read labour prices; all others read material
+                // Labour and HH resources read labour prices; all others read material
                 // prices.
-                var esMano = rec.Tipo is ApuTipoRecurso.ManoObra or ApuTipoRecurso.Rebajando;
+                var esMano = rec.Tipo is ApuTipoRecurso.ManoObra or ApuTipoRecurso.HH;
 
                 decimal precio;
                 if (project is null)

@@ -46,55 +46,55 @@ public static class ApuShortcutCatalog
             "Agregar material con IntelliSense",
             "Ctrl+M",
             "Inserta una fila de material desplegando el autocompletado predictivo.",
-            SupportsRebinding: true),
+            IsConfigurable: true),
         new KeyboardShortcutDefinition(
             AddRow,
             Scope,
             "Nueva fila de insumo",
             "Insert",
             "Agrega una nueva línea de insumo (material, mano de obra o equipo) en el APU.",
-            SupportsRebinding: true),
+            IsConfigurable: true),
         new KeyboardShortcutDefinition(
             SuggestionNavigate,
             Scope,
             "Navegar sugerencias IntelliSense",
             "Down / Up",
             "Desplaza la selección arriba y abajo dentro de las sugerencias del Banco de Precios.",
-            SupportsRebinding: false),
+            IsConfigurable: false),
         new KeyboardShortcutDefinition(
             SuggestionConfirm,
             Scope,
             "Confirmar insumo y saltar a Rendimiento",
             "Enter / Tab",
             "Inserta el insumo seleccionado y traslada el cursor a la celda de rendimiento.",
-            SupportsRebinding: false),
+            IsConfigurable: false),
         new KeyboardShortcutDefinition(
             FlowCascade,
             Scope,
             "Flujo continuo de insumos (Zero Friction)",
             "Enter",
             "Al presionar Enter en Rendimiento, crea automáticamente la siguiente fila de insumo.",
-            SupportsRebinding: false),
+            IsConfigurable: false),
         new KeyboardShortcutDefinition(
             SuggestionDismiss,
             Scope,
             "Cerrar sugerencias",
             "Escape",
             "Cierra la ventana emergente de sugerencias predictivas sin alterar el texto.",
-            SupportsRebinding: false),
+            IsConfigurable: false),
         new KeyboardShortcutDefinition(
             Search,
             Scope,
             "Buscar en APU",
             "Ctrl+F",
             "Enfoca la barra de búsqueda para filtrar insumos dentro del APU.",
-            SupportsRebinding: true),
+            IsConfigurable: true),
         new KeyboardShortcutDefinition(
             DeleteResource,
             Scope,
             "Eliminar insumo",
             "Delete",
             "Elimina el insumo seleccionado del análisis de precio unitario.",
-            SupportsRebinding: true)
+            IsConfigurable: true)
     };
 }

@@ -101,7 +101,7 @@ public sealed class BudgetCalculationService : IBudgetCalculationService
             budget.UfM2);
     }
 
-    public List<(string Area, decimal TotalUf)> GetAreaTotals(IEnumerable<CubicacionRow> cubicacion)
+    public List<(string Area, decimal Total)> GetAreaTotals(IEnumerable<CubicacionRow> cubicacion)
     {
         return [.. engine.CalculateByArea(cubicacion ?? [])
             .Select(x => (x.Area, x.TotalUf))];

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MileTo.Domain.Models;
 
 namespace MileTo;
 

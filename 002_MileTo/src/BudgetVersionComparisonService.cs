@@ -682,12 +682,12 @@ namespace MileTo
                     Codigo: sample.Codigo,
                     Descripcion: sample.Descripcion,
                     Unidad: sample.Unidad,
-                    BaselineQty: bQty,
-                    CurrentQty: cQty,
-                    DeltaQty: deltaQty,
-                    UfUnit: uUnit,
-                    DeltaUf: deltaUf,
-                    Kind: kind
+                    CantidadBase: bQty,
+                    CantidadActual: cQty,
+                    DeltaCantidad: deltaQty,
+                    UfUnitario: uUnit,
+                    DeltaTotalUf: deltaUf,
+                    DiffKind: kind
                 ));
             }
 

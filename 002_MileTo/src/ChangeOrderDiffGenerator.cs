@@ -38,7 +38,7 @@ public static class ChangeOrderDiffGenerator
 
         // Only changed rows become lines; an empty result means no change order, returned as null.
         var transversales = summary.Rows
-            .Where(r => r.DiffKind != RevisionDiffKind.Unchanged)
+            .Where(r => r.DiffKind != RevisionDiffKind.SinCambio)
             .ToList();
         if (transversales.Count == 0)
             return null;

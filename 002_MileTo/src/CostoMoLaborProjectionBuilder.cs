@@ -70,15 +70,15 @@ namespace MileTo
                 : (totalCosto > 0m ? (totalIndirecta / totalCosto) * 100m : 0m);
 
             var totals = new CostoMoLaborTotals(
-                TotalCostoDirectaMensual: totalDirecta,
-                TotalCostoIndirectaMensual: totalIndirecta,
-                TotalCostoMO: totalCosto,
-                PctDirectoSobreTotalMO: pctDir,
-                PctIndirectoSobreTotalMO: pctInd,
-                TotalDotacionDirecta: directaLines.Sum(r => r.Dotacion),
-                TotalDotacionIndirecta: directaLines.Sum(r => r.Dotacion) + indirectaLines.Sum(r => r.Dotacion),
-                TotalObraDirectaClp: totalDirectaObra,
-                TotalObraIndirectaClp: totalIndirectaObra,
+                DirectaClp: totalDirecta,
+                IndirectaClp: totalIndirecta,
+                TotalClp: totalCosto,
+                DirectaPct: pctDir,
+                IndirectaPct: pctInd,
+                DirectaDotacion: directaLines.Sum(r => r.Dotacion),
+                TotalDotacion: directaLines.Sum(r => r.Dotacion) + indirectaLines.Sum(r => r.Dotacion),
+                DirectaObraClp: totalDirectaObra,
+                IndirectaObraClp: totalIndirectaObra,
                 TotalObraClp: grandObra);
 
             return new CostoMoLaborProjection(directaLines, indirectaLines, totals);
@@ -143,7 +143,7 @@ namespace MileTo
                             x.Sueldo,
                             pct,
                             IsDirecta: true,
-                            FraccionEfectiva: 1m,
+                            FraccionObra: 1m,
                             x.TotalMensual,
                             x.Meses,
                             x.TotalObra);
@@ -157,7 +157,7 @@ namespace MileTo
                     t.SueldoDefaultClp,
                     0m,
                     IsDirecta: true,
-                    FraccionEfectiva: 1m,
+                    FraccionObra: 1m,
                     0m,
                     defaultMeses,
                     0m))
@@ -218,7 +218,7 @@ namespace MileTo
                             x.Sueldo,
                             pct,
                             IsDirecta: false,
-                            FraccionEfectiva: x.Fracc,
+                            FraccionObra: x.Fracc,
                             x.TotalMensual,
                             x.Meses,
                             x.TotalObra);
@@ -232,7 +232,7 @@ namespace MileTo
                     t.SueldoDefaultClp,
                     0m,
                     IsDirecta: false,
-                    FraccionEfectiva: 1m,
+                    FraccionObra: 1m,
                     0m,
                     defaultMeses,
                     0m))

@@ -42,27 +42,27 @@ public static class CubicacionScShortcutCatalog
             "Agregar tablero",
             "Ctrl+T",
             "Agrega un nuevo tablero general o de distribución al proyecto.",
-            SupportsRebinding: true),
+            IsConfigurable: true),
         new KeyboardShortcutDefinition(
             AddCircuito,
             Scope,
             "Agregar circuito",
             "Ctrl+Shift+T",
             "Agrega un nuevo circuito alimentador o de carga al tablero activo.",
-            SupportsRebinding: true),
+            IsConfigurable: true),
         new KeyboardShortcutDefinition(
             Recalculate,
             Scope,
             "Recalcular alimentadores y cargas",
             "F5",
             "Ejecuta el recálculo de corrientes, caídas de tensión y protecciones.",
-            SupportsRebinding: true),
+            IsConfigurable: true),
         new KeyboardShortcutDefinition(
             DeleteElement,
             Scope,
             "Eliminar tablero/circuito",
             "Delete",
             "Elimina el circuito o tablero seleccionado en la jerarquía SC.",
-            SupportsRebinding: true)
+            IsConfigurable: true)
     };
 }

@@ -158,7 +158,7 @@ namespace MileTo
     /// <param name="qtyColumnCount">Número de columnas de cantidad</param>
     public void RecalculateForItem(BudgetProjectSession session, string itemId, int qtyColumnCount = 400)
     {
-        var itemRows = CubicacionItemIndex.FilterRows(session.Cubicacion, itemId, includeNotes: false);
+        var itemRows = CubicacionItemIndex.FilterRows(session.Cubicacion, itemId, onlyWithCode: false);
         RecalculateItemRows(session, itemId, itemRows, qtyColumnCount);
     }
 
@@ -173,7 +173,7 @@ namespace MileTo
     /// <param name="qtyColumnCount">Numero de columnas de cantidad</param>
     public void RecalculateForItem(BudgetProjectSession session, string itemId, IReadOnlyDictionary<string, List<CubicacionRow>> index, int qtyColumnCount = 400)
     {
-        var itemRows = CubicacionItemIndex.GetRows(index, itemId, includeNotes: false);
+        var itemRows = CubicacionItemIndex.GetRows(index, itemId, onlyWithCode: false);
         RecalculateItemRows(session, itemId, itemRows, qtyColumnCount);
     }
 
@@ -443,7 +443,7 @@ namespace MileTo
 
         // Resuelve los vecinos de la misma partida; las referencias fuera de
         // rango o circulares se toman como cero en lugar de detener el calculo.
-        siblingRows ??= CubicacionItemIndex.FilterRows(session.Cubicacion, row.ItemId, includeNotes: false);
+        siblingRows ??= CubicacionItemIndex.FilterRows(session.Cubicacion, row.ItemId, onlyWithCode: false);
         visiting ??= new HashSet<(string, int)>();
         // added stays false when this cell is already being visited, so only the call that
         // inserted the entry removes it afterwards.

@@ -1,4 +1,3 @@
-using MileTo.Domain;
 
 namespace MileTo;
 
@@ -57,52 +56,52 @@ public sealed class DashboardExecutiveService
         var kpis = new[]
         {
             new DashboardExecutiveKpiDefinition(
-                Label: "TOTAL VENTA",
-                Description: "Valor comercial oficial",
-                Hint: "Total venta calculado por BudgetEngine: costo directo + riesgo + gastos generales + utilidad - descuento + IVA si corresponde.",
+                Title: "TOTAL VENTA",
+                Caption: "Valor comercial oficial",
+                HelpTooltip: "Total venta calculado por BudgetEngine: costo directo + riesgo + gastos generales + utilidad - descuento + IVA si corresponde.",
                 IsPrimary: true,
                 Accent: DashboardExecutiveKpiAccent.Primary,
                 ValueKind: DashboardExecutiveKpiValueKind.Money,
-                Value: cost.TotalVentaUf,
-                MetricText: null),
+                MoneyValueUf: cost.TotalVentaUf,
+                TextValue: null),
 
             new DashboardExecutiveKpiDefinition(
-                Label: "PARTIDAS LISTAS",
-                Description: $"Confianza {review.ConfidencePct:N0}%",
-                Hint: "Partidas listas según revisión final: sin vacíos críticos y con APU cuando corresponde. Corrige pendientes en Revisión final.",
+                Title: "PARTIDAS LISTAS",
+                Caption: $"Confianza {review.ConfidencePct:N0}%",
+                HelpTooltip: "Partidas listas según revisión final: sin vacíos críticos y con APU cuando corresponde. Corrige pendientes en Revisión final.",
                 IsPrimary: false,
                 Accent: ProgressAccent(partidasListas, totalPartidas),
                 ValueKind: DashboardExecutiveKpiValueKind.Text,
-                Value: null,
-                MetricText: totalPartidas > 0 ? $"{partidasListas:N0}/{totalPartidas:N0}" : "0/0"),
+                MoneyValueUf: null,
+                TextValue: totalPartidas > 0 ? $"{partidasListas:N0}/{totalPartidas:N0}" : "0/0"),
 
             new DashboardExecutiveKpiDefinition(
-                Label: $"{moneda} / m²",
-                Description: "Costo comercial por superficie",
-                Hint: "Total venta / m². Configura m² en Datos del proyecto si falta.",
+                Title: $"{moneda} / m²",
+                Caption: "Costo comercial por superficie",
+                HelpTooltip: "Total venta / m². Configura m² en Datos del proyecto si falta.",
                 IsPrimary: false,
                 Accent: DashboardExecutiveKpiAccent.Orange,
                 ValueKind: cost.UfM2 > 0 ? DashboardExecutiveKpiValueKind.Money : DashboardExecutiveKpiValueKind.Text,
-                Value: cost.UfM2 > 0 ? cost.UfM2 : null,
-                MetricText: null),
+                MoneyValueUf: cost.UfM2 > 0 ? cost.UfM2 : null,
+                TextValue: null),
 
             new DashboardExecutiveKpiDefinition(
-                Label: "RIESGO OFERTA",
-                Description: $"+10% materiales: {impacto10:N1}%",
-                Hint: "Riesgo de oferta combina críticos del checklist, advertencias y sensibilidad ante alza de materiales.",
+                Title: "RIESGO OFERTA",
+                Caption: $"+10% materiales: {impacto10:N1}%",
+                HelpTooltip: "Riesgo de oferta combina críticos del checklist, advertencias y sensibilidad ante alza de materiales.",
                 IsPrimary: false,
                 Accent: RiskAccent(riesgoLabel),
                 ValueKind: DashboardExecutiveKpiValueKind.Text,
-                Value: null,
-                MetricText: riesgoLabel)
+                MoneyValueUf: null,
+                TextValue: riesgoLabel)
         };
 
         return new DashboardExecutiveViewModel(
             Kpis: kpis,
-            PartidasRanking: RankPartidas(cost, itemList),
-            MaterialesRanking: RankMateriales(cost),
-            Sensibilidad: BuildSensitivityCurveOnSale(cost, project, DefaultSensitivityPcts),
-            ImpactoMaterialPct: impacto10);
+            TopPartidas: RankPartidas(cost, itemList),
+            TopMateriales: RankMateriales(cost),
+            SensitivityCurve: BuildSensitivityCurveOnSale(cost, project, DefaultSensitivityPcts),
+            MaterialImpact10Pct: impacto10);
     }
 
     /// <summary>

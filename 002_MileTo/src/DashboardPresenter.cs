@@ -1,5 +1,4 @@
 using System;
-using MileTo.Domain.Models;
 
 namespace MileTo;
 
@@ -96,7 +95,7 @@ public sealed class DashboardPresenter
             executive,
             isDirty,
             stateVersion,
-            Application.Timestamps.AppClock.Now);
+            AppClock.Now);
     }
 
     /// <summary>

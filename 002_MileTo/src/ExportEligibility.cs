@@ -1,16 +1,5 @@
 namespace MileTo;
 
-public enum ExportEligibilityStatus
-{
-    Allowed,
-    NoProject,
-    NoPermission,
-    ReadOnly,
-    HasBlockers,
-    NoDocumentsSelected,
-    Busy
-}
-
 public sealed record ExportEligibility(
     ExportEligibilityStatus Status,
     bool CanExportActions,

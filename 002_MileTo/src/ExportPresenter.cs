@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MileTo.Domain.Models;
 
 namespace MileTo;
 
@@ -62,7 +61,7 @@ public sealed class ExportPresenter(ExportPresenterServices services, BudgetProj
             Data = data,
             CurrentProjectPath = _session.CurrentProjectPath,
             ExportedBy = _session.CurrentUserName,
-            ExportedAt = Application.Timestamps.AppClock.Now,
+            ExportedAt = AppClock.Now,
             OfferNetAmountUf = pageState.Cost.TotalVentaNetoUf,
             ReviewSummary = pageState.Alerts,
             CorporateTheme = corporateTheme,

@@ -1,5 +1,3 @@
-using MileTo.Domain;
-using MileTo.Domain.Pricing;
 
 namespace MileTo;
 

@@ -41,7 +41,7 @@ public static class ExportScopeService
     public static ProjectFileData ApplyScope(ProjectFileData? source, ExportScopeMode mode, string? partidaId, string? area)
     {
         source ??= new ProjectFileData();
-        if (mode == ExportScopeMode.TodoElProyecto)
+        if (mode == ExportScopeMode.Complete)
         {
             return Clone(source);
         }

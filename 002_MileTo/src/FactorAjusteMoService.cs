@@ -1,4 +1,3 @@
-using MileTo.Domain;
 
 namespace MileTo;
 

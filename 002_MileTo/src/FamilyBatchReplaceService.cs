@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using MileTo.Application.Services.Interfaces;
-using MileTo.Domain.Models;
 
 namespace MileTo
 {

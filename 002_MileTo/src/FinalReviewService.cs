@@ -59,7 +59,7 @@ public sealed class FinalReviewService : IFinalReviewService
         // model) are priced by that rule. The cubicación, global-valuation, APU and engine checks
         // skip them, so they are not reported as unmeasured.
         var overriddenItemIds = itemList
-            .Where(i => commercialRules.Any(r => !r.UseProjectModel && r.PartidaId == i.PartidaId && r.Model != CommercialPricingModel.Cost))
+            .Where(i => commercialRules.Any(r => !r.UseProjectModel && r.PartidaId == i.PartidaId && r.Model != CommercialCostingModel.Apu))
             .Select(i => S(i.Id))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -143,17 +143,17 @@ public sealed class FinalReviewService : IFinalReviewService
             if (!hasCompleted || hasIncomplete)
             {
                 issues.Add(new FinalReviewIssue(
-                    Key: $"INCOMPLETE|{S(item.Id)}",
+                    Id: $"INCOMPLETE|{S(item.Id)}",
                     Severity: FinalReviewSeverity.Warning,
                     Category: FinalReviewCategory.EmptyPartida,
                     ItemId: S(item.Id),
                     Item: S(item.Item),
-                    Descripcion: S(item.Descripcion),
+                    Partida: S(item.Descripcion),
                     Codigo: "",
-                    Recurso: S(item.Descripcion),
-                    Afectados: 1,
-                    Problema: "La partida tiene cubicación incompleta.",
-                    Solucion: "Revisar código, descripción y cantidades; al menos una línea debe tener código y cantidad mayor que cero."));
+                    Descripcion: S(item.Descripcion),
+                    Count: 1,
+                    Problem: "La partida tiene cubicación incompleta.",
+                    Recommendation: "Revisar código, descripción y cantidades; al menos una línea debe tener código y cantidad mayor que cero."));
             }
         }
 
@@ -162,17 +162,17 @@ public sealed class FinalReviewService : IFinalReviewService
         if (incompleteRemaining.Count > 0)
         {
             issues.Add(new FinalReviewIssue(
-                Key: "EMPTY|SUMMARY",
+                Id: "EMPTY|SUMMARY",
                 Severity: FinalReviewSeverity.Warning,
                 Category: FinalReviewCategory.EmptyPartida,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Itemizado",
+                Partida: "Itemizado",
                 Codigo: "",
-                Recurso: "Partidas sin cubicación",
-                Afectados: incompleteRemaining.Count,
-                Problema: $"{incompleteRemaining.Count:N0} partidas del ítemizado todavía no tienen cubicación. Es el avance normal del presupuesto y no impide seguir trabajando.",
-                Solucion: "Cubique las que entren en la oferta. Si una queda fuera de alcance, márquela «No cubicar» en Itemizado."));
+                Descripcion: "Partidas sin cubicación",
+                Count: incompleteRemaining.Count,
+                Problem: $"{incompleteRemaining.Count:N0} partidas del ítemizado todavía no tienen cubicación. Es el avance normal del presupuesto y no impide seguir trabajando.",
+                Recommendation: "Cubique las que entren en la oferta. Si una queda fuera de alcance, márquela «No cubicar» en Itemizado."));
         }
     }
 
@@ -209,17 +209,17 @@ public sealed class FinalReviewService : IFinalReviewService
                 ? "Informativo: no suma costo a la oferta. Puede mantenerla en cero para referencia o eliminar la fila si no aplica."
                 : "Corregir cantidad, eliminar línea o justificarla fuera de la oferta final.";
             issues.Add(new FinalReviewIssue(
-                Key: "ZEROQTY|" + S(row.ItemId) + "|" + S(row.Codigo),
+                Id: "ZEROQTY|" + S(row.ItemId) + "|" + S(row.Codigo),
                 Severity: severity,
                 Category: FinalReviewCategory.ZeroQuantity,
                 ItemId: S(row.ItemId),
                 Item: item?.Item ?? "",
-                Descripcion: item?.Descripcion ?? "Partida no encontrada",
+                Partida: item?.Descripcion ?? "Partida no encontrada",
                 Codigo: S(row.Codigo),
-                Recurso: S(row.Descripcion),
-                Afectados: group.Count(),
-                Problema: problema,
-                Solucion: solucion));
+                Descripcion: S(row.Descripcion),
+                Count: group.Count(),
+                Problem: problema,
+                Recommendation: solucion));
         }
     }
 
@@ -255,17 +255,17 @@ public sealed class FinalReviewService : IFinalReviewService
                         : "La partida tiene materiales cubicados pero no tiene unidad de medida global en el encabezado.";
 
                 issues.Add(new FinalReviewIssue(
-                    Key: $"GLOBAL_VAL|{S(item.Id)}",
+                    Id: $"GLOBAL_VAL|{S(item.Id)}",
                     Severity: FinalReviewSeverity.Blocker,
                     Category: FinalReviewCategory.PartidaSinValorizacionGlobal,
                     ItemId: S(item.Id),
                     Item: S(item.Item),
-                    Descripcion: S(item.Descripcion),
+                    Partida: S(item.Descripcion),
                     Codigo: "",
-                    Recurso: S(item.Descripcion),
-                    Afectados: 1,
-                    Problema: problema,
-                    Solucion: "Completar la Unidad y Cantidad en el encabezado de Cubicación o en el Ítemizado para valorizar la partida en el presupuesto."));
+                    Descripcion: S(item.Descripcion),
+                    Count: 1,
+                    Problem: problema,
+                    Recommendation: "Completar la Unidad y Cantidad en el encabezado de Cubicación o en el Ítemizado para valorizar la partida en el presupuesto."));
             }
         }
     }
@@ -301,17 +301,17 @@ public sealed class FinalReviewService : IFinalReviewService
             var hasMaterial = materialByCode.ContainsKey(S(row.Codigo).Trim());
             var source = hasMaterial ? "lista de precios" : "cubicación sin precio en lista";
             issues.Add(new FinalReviewIssue(
-                Key: "PRICE|" + S(row.ItemId) + "|" + S(row.Codigo),
+                Id: "PRICE|" + S(row.ItemId) + "|" + S(row.Codigo),
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.MaterialWithoutPrice,
                 ItemId: S(row.ItemId),
                 Item: item?.Item ?? "",
-                Descripcion: item?.Descripcion ?? "Partida no encontrada",
+                Partida: item?.Descripcion ?? "Partida no encontrada",
                 Codigo: S(row.Codigo),
-                Recurso: S(row.Descripcion),
-                Afectados: group.Count(),
-                Problema: $"Material usado con precio unitario cero o no encontrado en {source}.",
-                Solucion: "Abrir la lista de precios y completar MAT/M.O. en UF o en la moneda del proyecto."));
+                Descripcion: S(row.Descripcion),
+                Count: group.Count(),
+                Problem: $"Material usado con precio unitario cero o no encontrado en {source}.",
+                Recommendation: "Abrir la lista de precios y completar MAT/M.O. en UF o en la moneda del proyecto."));
         }
     }
 
@@ -339,17 +339,17 @@ public sealed class FinalReviewService : IFinalReviewService
             var row = group.First();
             itemById.TryGetValue(S(row.ItemId), out var item);
             issues.Add(new FinalReviewIssue(
-                Key: "AREA|" + S(row.ItemId),
+                Id: "AREA|" + S(row.ItemId),
                 Severity: FinalReviewSeverity.Warning,
                 Category: FinalReviewCategory.AreaNotAssigned,
                 ItemId: S(row.ItemId),
                 Item: item?.Item ?? "",
-                Descripcion: item?.Descripcion ?? "Partida no encontrada",
+                Partida: item?.Descripcion ?? "Partida no encontrada",
                 Codigo: "",
-                Recurso: item?.Descripcion ?? "",
-                Afectados: group.Count(),
-                Problema: $"{group.Count():N0} línea(s) cubicadas siguen en área 'General' o sin área.",
-                Solucion: "Asignar un área real: Servicios Comunes, Departamentos, Subterráneo, Corrientes Débiles, etc."));
+                Descripcion: item?.Descripcion ?? "",
+                Count: group.Count(),
+                Problem: $"{group.Count():N0} línea(s) cubicadas siguen en área 'General' o sin área.",
+                Recommendation: "Asignar un área real: Servicios Comunes, Departamentos, Subterráneo, Corrientes Débiles, etc."));
         }
     }
 
@@ -379,7 +379,7 @@ public sealed class FinalReviewService : IFinalReviewService
             // Labour and subcontract resources also need positive unit man-hours in addition to
             // yield. Other resource types only need yield.
             var noPrice = apu.Recursos.Count(r => r.PrecioBaseUf <= 0);
-            var noYield = apu.Recursos.Count(r => r.Rendimiento <= 0 || ((r.Tipo == ApuTipoRecurso.Mano_de_obra || r.Tipo == ApuTipoRecurso.Subcontrato) && r.HHUnitarias <= 0));
+            var noYield = apu.Recursos.Count(r => r.Rendimiento <= 0 || ((r.Tipo == ApuTipoRecurso.ManoObra || r.Tipo == ApuTipoRecurso.Subcontrato) && r.HHUnitarias <= 0));
 
             if (noPrice > 0 || noYield > 0)
             {
@@ -387,17 +387,17 @@ public sealed class FinalReviewService : IFinalReviewService
                 // counted twice. The issue is only a Warning because the APU does not feed the
                 // budget total.
                 issues.Add(new FinalReviewIssue(
-                    Key: $"APU_INCOMPLETE|{S(item.Id)}",
+                    Id: $"APU_INCOMPLETE|{S(item.Id)}",
                     Severity: FinalReviewSeverity.Warning,
                     Category: FinalReviewCategory.ApuIncomplete,
                     ItemId: S(item.Id),
                     Item: S(item.Item),
-                    Descripcion: S(item.Descripcion),
+                    Partida: S(item.Descripcion),
                     Codigo: "",
-                    Recurso: S(item.Descripcion),
-                    Afectados: noPrice + noYield,
-                    Problema: $"El APU tiene recursos sin precio o rendimiento. No frena el presupuesto.",
-                    Solucion: "Si usa el APU como lista de precios, complete precio y rendimiento. Si no lo usa, puede ignorar este aviso."));
+                    Descripcion: S(item.Descripcion),
+                    Count: noPrice + noYield,
+                    Problem: $"El APU tiene recursos sin precio o rendimiento. No frena el presupuesto.",
+                    Recommendation: "Si usa el APU como lista de precios, complete precio y rendimiento. Si no lo usa, puede ignorar este aviso."));
             }
         }
     }
@@ -416,7 +416,7 @@ public sealed class FinalReviewService : IFinalReviewService
 
         // Only explicit, non-Cost rules need extra commercial data. Null rules, rules that follow
         // the project model, and Cost rules are skipped.
-        foreach (var rule in rules.Where(x => x != null && !x.UseProjectModel && x.Model != CommercialPricingModel.Cost))
+        foreach (var rule in rules.Where(x => x != null && !x.UseProjectModel && x.Model != CommercialCostingModel.Apu))
         {
             // A rule whose partida is not in the item list is ignored rather than reported.
             if (!byId.TryGetValue(rule.PartidaId, out var item)) continue;
@@ -425,17 +425,17 @@ public sealed class FinalReviewService : IFinalReviewService
             // the count goes into Afectados.
             if (missing.Count == 0) continue;
             issues.Add(new FinalReviewIssue(
-                Key: "COMMERCIAL|" + S(item.Id),
+                Id: "COMMERCIAL|" + S(item.Id),
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.CommercialModelIncomplete,
                 ItemId: S(item.Id),
                 Item: S(item.Item),
-                Descripcion: S(item.Descripcion),
+                Partida: S(item.Descripcion),
                 Codigo: "",
-                Recurso: S(item.Descripcion),
-                Afectados: missing.Count,
-                Problema: string.Join(" ", missing),
-                Solucion: "Abrir Modelo comercial de la partida y completar los datos requeridos."));
+                Descripcion: S(item.Descripcion),
+                Count: missing.Count,
+                Problem: string.Join(" ", missing),
+                Recommendation: "Abrir Modelo comercial de la partida y completar los datos requeridos."));
         }
     }
 
@@ -461,18 +461,18 @@ public sealed class FinalReviewService : IFinalReviewService
         var costoSinFactor = sinConfigurar.Sum(f => f.CostoClp);
 
         issues.Add(new FinalReviewIssue(
-            Key: "PRESENTACION|FAMILIAS",
+            Id: "PRESENTACION|FAMILIAS",
             Severity: FinalReviewSeverity.Warning,
             Category: FinalReviewCategory.FamiliaSinFactorPresentacion,
             ItemId: "",
             Item: "",
-            Descripcion: "Factores de presentación",
+            Partida: "Factores de presentación",
             Codigo: "Familias",
-            Recurso: "Familias sin factor",
-            Afectados: sinConfigurar.Count,
-            Problema: $"{sinConfigurar.Count} familia(s) en uso no tienen factor de presentación configurado: {detalle}. " +
+            Descripcion: "Familias sin factor",
+            Count: sinConfigurar.Count,
+            Problem: $"{sinConfigurar.Count} familia(s) en uso no tienen factor de presentación configurado: {detalle}. " +
                 $"El motor aplica el valor por defecto del proyecto sobre {costoSinFactor:N0} CLP de costo.",
-            Solucion: "Configurar el factor de cada familia en Costos → Factores de presentación (o usar «Fijar factores actuales»)."));
+            Recommendation: "Configurar el factor de cada familia en Costos → Factores de presentación (o usar «Fijar factores actuales»)."));
     }
 
     private static void AddLineasDeEquipoSinClasificar(
@@ -491,18 +491,18 @@ public sealed class FinalReviewService : IFinalReviewService
         var mas = detectadas.Count > 8 ? $" y {detectadas.Count - 8} más" : string.Empty;
 
         issues.Add(new FinalReviewIssue(
-            Key: "EQUIPOS|CLASIFICACION",
+            Id: "EQUIPOS|CLASIFICACION",
             Severity: FinalReviewSeverity.Warning,
             Category: FinalReviewCategory.EquipoSinClasificar,
             ItemId: "",
             Item: "",
-            Descripcion: "Clasificación de equipos",
+            Partida: "Clasificación de equipos",
             Codigo: "Equipos",
-            Recurso: "Líneas de equipo como material",
-            Afectados: detectadas.Count,
-            Problema: $"{detectadas.Count} línea(s) de familia Tableros/Equipos están como material: {ejemplos}{mas}. " +
+            Descripcion: "Líneas de equipo como material",
+            Count: detectadas.Count,
+            Problem: $"{detectadas.Count} línea(s) de familia Tableros/Equipos están como material: {ejemplos}{mas}. " +
                 $"Afecta {costo:N0} CLP de costo: la ferretería se calcula sobre un base mayor, la base de gastos generales y utilidad se infla y no se aplica el valor agregado sobre equipos.",
-            Solucion: "Usar «Corregir clasificación de equipos» en Revisión (o marcar las líneas como equipo en la cubicación)."));
+            Recommendation: "Usar «Corregir clasificación de equipos» en Revisión (o marcar las líneas como equipo en la cubicación)."));
     }
 
     private void AddFinancialGuards(
@@ -527,33 +527,33 @@ public sealed class FinalReviewService : IFinalReviewService
         if (moneda == "UF" && (settings.Currency?.ValorUfClp ?? proyecto.ValorUfClp) <= 0)
         {
             issues.Add(new FinalReviewIssue(
-                Key: "CURRENCY|UF",
+                Id: "CURRENCY|UF",
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.MissingCurrencyUf,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Datos del proyecto",
+                Partida: "Datos del proyecto",
                 Codigo: "UF",
-                Recurso: "Valor UF",
-                Afectados: 1,
-                Problema: "La exportación en UF requiere valor UF mayor que cero.",
-                Solucion: "Configurar valor UF del día antes de exportar en esa moneda."));
+                Descripcion: "Valor UF",
+                Count: 1,
+                Problem: "La exportación en UF requiere valor UF mayor que cero.",
+                Recommendation: "Configurar valor UF del día antes de exportar en esa moneda."));
         }
 
         if (moneda == "USD" && (settings.Currency?.TipoCambioUsdClp ?? proyecto.TipoCambioUsdClp) <= 0)
         {
             issues.Add(new FinalReviewIssue(
-                Key: "CURRENCY|USD",
+                Id: "CURRENCY|USD",
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.MissingCurrencyUf,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Datos del proyecto",
+                Partida: "Datos del proyecto",
                 Codigo: "USD",
-                Recurso: "Tipo de cambio USD",
-                Afectados: 1,
-                Problema: "La exportación USD requiere tipo de cambio USD/CLP.",
-                Solucion: "Configurar tipo de cambio USD/CLP en Monedas."));
+                Descripcion: "Tipo de cambio USD",
+                Count: 1,
+                Problem: "La exportación USD requiere tipo de cambio USD/CLP.",
+                Recommendation: "Configurar tipo de cambio USD/CLP en Monedas."));
         }
 
         // Missing markup settings are a Blocker too, since IVA cannot be read from them. The
@@ -561,17 +561,17 @@ public sealed class FinalReviewService : IFinalReviewService
         if (settings.Markup == null || settings.Markup.IvaPct < 0 || settings.Markup.IvaPct > 30)
         {
             issues.Add(new FinalReviewIssue(
-                Key: "IVA|PCT",
+                Id: "IVA|PCT",
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.IvaInconsistent,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Datos del proyecto",
+                Partida: "Datos del proyecto",
                 Codigo: "IVA",
-                Recurso: "IVA",
-                Afectados: 1,
-                Problema: "El IVA configurado está fuera de rango razonable.",
-                Solucion: "Configurar IVA entre 0% y 30%. Para Chile, usar 19%."));
+                Descripcion: "IVA",
+                Count: 1,
+                Problem: "El IVA configurado está fuera de rango razonable.",
+                Recommendation: "Configurar IVA entre 0% y 30%. Para Chile, usar 19%."));
         }
 
         // One Blocker is raised for each markup validation error. They all share the same Key and
@@ -579,17 +579,17 @@ public sealed class FinalReviewService : IFinalReviewService
         foreach (var error in settings.Markup?.Validate() ?? Array.Empty<string>())
         {
             issues.Add(new FinalReviewIssue(
-                Key: "MARKUP|INVALID",
+                Id: "MARKUP|INVALID",
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.MarkupInvalid,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Política de recargo",
+                Partida: "Política de recargo",
                 Codigo: "",
-                Recurso: "Markup",
-                Afectados: 1,
-                Problema: error,
-                Solucion: "Corregir el porcentaje a un valor entre 0% y 100%."));
+                Descripcion: "Markup",
+                Count: 1,
+                Problem: error,
+                Recommendation: "Corregir el porcentaje a un valor entre 0% y 100%."));
         }
 
         var engine = _engineFactory();
@@ -608,17 +608,17 @@ public sealed class FinalReviewService : IFinalReviewService
                 ? FinalReviewSeverity.Info
                 : FinalReviewSeverity.Warning;
             issues.Add(new FinalReviewIssue(
-                Key: $"ENGINE|{first.Tipo}|{S(first.ItemId)}",
+                Id: $"ENGINE|{first.Tipo}|{S(first.ItemId)}",
                 Severity: sev,
                 Category: FinalReviewCategory.EngineInconsistency,
                 ItemId: S(first.ItemId),
                 Item: "",
-                Descripcion: S(first.Descripcion),
+                Partida: S(first.Descripcion),
                 Codigo: "",
-                Recurso: S(first.Descripcion),
-                Afectados: grp.Count(),
-                Problema: S(first.Detalle),
-                Solucion: "Revisar la partida/APU indicada antes de exportar."));
+                Descripcion: S(first.Descripcion),
+                Count: grp.Count(),
+                Problem: S(first.Detalle),
+                Recommendation: "Revisar la partida/APU indicada antes de exportar."));
         }
 
         // Política de cierre: advertencias y validaciones adicionales
@@ -634,38 +634,38 @@ public sealed class FinalReviewService : IFinalReviewService
             var isCriticalPolicyWarning = msg.IndexOf("margen negativo", StringComparison.OrdinalIgnoreCase) >= 0
                 || msg.IndexOf("no cubre", StringComparison.OrdinalIgnoreCase) >= 0;
             issues.Add(new FinalReviewIssue(
-                Key: $"CLOSINGPOLICY|{msg.GetHashCode()}",
+                Id: $"CLOSINGPOLICY|{msg.GetHashCode()}",
                 Severity: isCriticalPolicyWarning ? FinalReviewSeverity.Warning : FinalReviewSeverity.Info,
                 Category: FinalReviewCategory.EngineInconsistency,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Política de cierre",
+                Partida: "Política de cierre",
                 Codigo: "",
-                Recurso: S(calc.ClosingPolicyResult?.Explicacion),
-                Afectados: adv.Count(),
-                Problema: msg,
-                Solucion: "Revisar la política de cierre comercial y sus parámetros antes de exportar."));
+                Descripcion: S(calc.ClosingPolicyResult?.Explicacion),
+                Count: adv.Count(),
+                Problem: msg,
+                Recommendation: "Revisar la política de cierre comercial y sus parámetros antes de exportar."));
         }
 
         // When no closing policy is set, the default selection is checked.
         var closing = settings.ClosingPolicy ?? ClosingPolicySelection.Default();
         switch (closing.Policy)
         {
-            case ClosingPolicyType.FixedPrice:
+            case ClosingPolicyType.TargetPrice:
                 if (closing.TargetPriceClp <= 0m)
                 {
                     issues.Add(new FinalReviewIssue(
-                        Key: "CLOSING|TARGET_ZERO",
+                        Id: "CLOSING|TARGET_ZERO",
                         Severity: FinalReviewSeverity.Blocker,
                         Category: FinalReviewCategory.EngineInconsistency,
                         ItemId: "",
                         Item: "",
-                        Descripcion: "Política de cierre",
+                        Partida: "Política de cierre",
                         Codigo: "Precio Objetivo",
-                        Recurso: "Precio Objetivo en cero",
-                        Afectados: 1,
-                        Problema: "El proyecto tiene política de Precio Objetivo pero no se ha definido el monto contractual en CLP.",
-                        Solucion: "Ingresar el Precio Objetivo contractual en la pantalla de Costo/Cierre."));
+                        Descripcion: "Precio Objetivo en cero",
+                        Count: 1,
+                        Problem: "El proyecto tiene política de Precio Objetivo pero no se ha definido el monto contractual en CLP.",
+                        Recommendation: "Ingresar el Precio Objetivo contractual en la pantalla de Costo/Cierre."));
                 }
                 break;
 
@@ -675,71 +675,71 @@ public sealed class FinalReviewService : IFinalReviewService
                 if (closing.FeeClp <= 0m && closing.FeePct <= 0m)
                 {
                     issues.Add(new FinalReviewIssue(
-                        Key: "CLOSING|FEE_ZERO",
+                        Id: "CLOSING|FEE_ZERO",
                         Severity: FinalReviewSeverity.Blocker,
                         Category: FinalReviewCategory.EngineInconsistency,
                         ItemId: "",
                         Item: "",
-                        Descripcion: "Política de cierre",
+                        Partida: "Política de cierre",
                         Codigo: "Costo + Fee",
-                        Recurso: "Honorario en cero",
-                        Afectados: 1,
-                        Problema: "El proyecto tiene política de Costo + Fee pero no se ha definido el Fee en CLP ni el porcentaje de Fee.",
-                        Solucion: "Configurar el Fee fijo o el % de Fee en la pantalla de Costo/Cierre."));
+                        Descripcion: "Honorario en cero",
+                        Count: 1,
+                        Problem: "El proyecto tiene política de Costo + Fee pero no se ha definido el Fee en CLP ni el porcentaje de Fee.",
+                        Recommendation: "Configurar el Fee fijo o el % de Fee en la pantalla de Costo/Cierre."));
                 }
                 // This reads the project's overhead percentage. When no project was given, that
                 // comes from the empty default project.
                 if (proyecto.GastosGeneralesPct > 0m)
                 {
                     issues.Add(new FinalReviewIssue(
-                        Key: "CLOSING|FEE_GG_INVALID",
+                        Id: "CLOSING|FEE_GG_INVALID",
                         Severity: FinalReviewSeverity.Warning,
                         Category: FinalReviewCategory.EngineInconsistency,
                         ItemId: "",
                         Item: "",
-                        Descripcion: "Política de cierre",
+                        Partida: "Política de cierre",
                         Codigo: "Gastos Generales",
-                        Recurso: "GG en contrato reembolsable",
-                        Afectados: 1,
-                        Problema: $"El proyecto tiene política Costo + Fee pero mantiene Gastos Generales en {proyecto.GastosGeneralesPct:0.#}%. En contratos reembolsables no se carga GG sobre el costo.",
-                        Solucion: "Ajustar Gastos Generales a 0% o incluirlos dentro del Fee de administración."));
+                        Descripcion: "GG en contrato reembolsable",
+                        Count: 1,
+                        Problem: $"El proyecto tiene política Costo + Fee pero mantiene Gastos Generales en {proyecto.GastosGeneralesPct:0.#}%. En contratos reembolsables no se carga GG sobre el costo.",
+                        Recommendation: "Ajustar Gastos Generales a 0% o incluirlos dentro del Fee de administración."));
                 }
                 break;
 
-            case ClosingPolicyType.LumpSum:
+            case ClosingPolicyType.LumpSumEpc:
                 // Any Lump Sum contingency below 5% is a Blocker. 5% itself passes.
                 if (closing.LumpSumMinRiskPct < 5m)
                 {
                     issues.Add(new FinalReviewIssue(
-                        Key: "CLOSING|LUMPSUM_RISK_LOW",
+                        Id: "CLOSING|LUMPSUM_RISK_LOW",
                         Severity: FinalReviewSeverity.Blocker,
                         Category: FinalReviewCategory.EngineInconsistency,
                         ItemId: "",
                         Item: "",
-                        Descripcion: "Política de cierre",
+                        Partida: "Política de cierre",
                         Codigo: "Suma Alzada",
-                        Recurso: "Contingencia insuficiente",
-                        Afectados: 1,
-                        Problema: $"La contingencia para Suma Alzada ({closing.LumpSumMinRiskPct:0.#}%) es menor al 5% mínimo de seguridad contractual.",
-                        Solucion: "Aumentar la contingencia de riesgo de Suma Alzada al menos al 10% o 15% para absorber imprevistos."));
+                        Descripcion: "Contingencia insuficiente",
+                        Count: 1,
+                        Problem: $"La contingencia para Suma Alzada ({closing.LumpSumMinRiskPct:0.#}%) es menor al 5% mínimo de seguridad contractual.",
+                        Recommendation: "Aumentar la contingencia de riesgo de Suma Alzada al menos al 10% o 15% para absorber imprevistos."));
                 }
                 break;
 
-            case ClosingPolicyType.Gainshare:
+            case ClosingPolicyType.GainsharePainshare:
                 if (closing.TargetCostClp <= 0m)
                 {
                     issues.Add(new FinalReviewIssue(
-                        Key: "CLOSING|GAINSHARE_TARGET_ZERO",
+                        Id: "CLOSING|GAINSHARE_TARGET_ZERO",
                         Severity: FinalReviewSeverity.Blocker,
                         Category: FinalReviewCategory.EngineInconsistency,
                         ItemId: "",
                         Item: "",
-                        Descripcion: "Política de cierre",
+                        Partida: "Política de cierre",
                         Codigo: "Gainshare / Painshare",
-                        Recurso: "Costo objetivo no definido",
-                        Afectados: 1,
-                        Problema: "El contrato colaborativo requiere definir el Costo Objetivo pactado con el mandante.",
-                        Solucion: "Ingresar el Costo Objetivo pactado en la pantalla de Costo/Cierre."));
+                        Descripcion: "Costo objetivo no definido",
+                        Count: 1,
+                        Problem: "El contrato colaborativo requiere definir el Costo Objetivo pactado con el mandante.",
+                        Recommendation: "Ingresar el Costo Objetivo pactado en la pantalla de Costo/Cierre."));
                 }
                 break;
         }
@@ -749,33 +749,33 @@ public sealed class FinalReviewService : IFinalReviewService
         if (calc.TotalVentaUf <= 0)
         {
             issues.Add(new FinalReviewIssue(
-                Key: "TOTAL|ZERO",
+                Id: "TOTAL|ZERO",
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.ZeroTotalSale,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Presupuesto",
+                Partida: "Presupuesto",
                 Codigo: "",
-                Recurso: "Total venta",
-                Afectados: 1,
-                Problema: "El total de venta es cero.",
-                Solucion: "Revisar cubicación, APU, precios y políticas de recargo antes de exportar."));
+                Descripcion: "Total venta",
+                Count: 1,
+                Problem: "El total de venta es cero.",
+                Recommendation: "Revisar cubicación, APU, precios y políticas de recargo antes de exportar."));
         }
 
         if (calc.TotalVentaUf > 0 && calc.MargenRealPct < 0)
         {
             issues.Add(new FinalReviewIssue(
-                Key: "MARGIN|NEGATIVE",
+                Id: "MARGIN|NEGATIVE",
                 Severity: FinalReviewSeverity.Blocker,
                 Category: FinalReviewCategory.NegativeMargin,
                 ItemId: "",
                 Item: "",
-                Descripcion: "Presupuesto",
+                Partida: "Presupuesto",
                 Codigo: "",
-                Recurso: "Margen real",
-                Afectados: 1,
-                Problema: "El margen real es negativo.",
-                Solucion: "Revisar descuento, utilidad, GG, riesgo y costos directos."));
+                Descripcion: "Margen real",
+                Count: 1,
+                Problem: "El margen real es negativo.",
+                Recommendation: "Revisar descuento, utilidad, GG, riesgo y costos directos."));
         }
     }
 
@@ -791,17 +791,17 @@ public sealed class FinalReviewService : IFinalReviewService
                 .ToList();
             if (staleRows.Count == 0) continue;
             issues.Add(new FinalReviewIssue(
-                Key: "PRICE_STALE|" + S(apu.ItemId),
+                Id: "PRICE_STALE|" + S(apu.ItemId),
                 Severity: FinalReviewSeverity.Warning,
                 Category: FinalReviewCategory.PriceTraceability,
                 ItemId: S(apu.ItemId),
                 Item: "",
-                Descripcion: S(apu.Descripcion),
+                Partida: S(apu.Descripcion),
                 Codigo: "",
-                Recurso: "Precio vencido",
-                Afectados: staleRows.Count,
-                Problema: "El APU tiene precios con más de 6 meses de antigüedad.",
-                Solucion: "Actualizar fuente, fecha de precio y proveedor antes de ofertar."));
+                Descripcion: "Precio vencido",
+                Count: staleRows.Count,
+                Problem: "El APU tiene precios con más de 6 meses de antigüedad.",
+                Recommendation: "Actualizar fuente, fecha de precio y proveedor antes de ofertar."));
         }
     }
 
@@ -819,17 +819,17 @@ public sealed class FinalReviewService : IFinalReviewService
             if (antecedenteList.Count > 0)
             {
                 issues.Add(new FinalReviewIssue(
-                    Key: "ANTECEDENTES|FECHA_CORTE",
+                    Id: "ANTECEDENTES|FECHA_CORTE",
                     Severity: FinalReviewSeverity.Warning,
                     Category: FinalReviewCategory.FechaCorteAntecedentesNoDefinida,
                     ItemId: "",
                     Item: "",
-                    Descripcion: "",
+                    Partida: "",
                     Codigo: "",
-                    Recurso: "",
-                    Afectados: 1,
-                    Problema: "Hay antecedentes técnicos registrados pero no se definió fecha de corte.",
-                    Solucion: "Abrir Proyecto → Antecedentes técnicos y registrar la fecha de corte del mandante."));
+                    Descripcion: "",
+                    Count: 1,
+                    Problem: "Hay antecedentes técnicos registrados pero no se definió fecha de corte.",
+                    Recommendation: "Abrir Proyecto → Antecedentes técnicos y registrar la fecha de corte del mandante."));
             }
         }
 
@@ -839,34 +839,34 @@ public sealed class FinalReviewService : IFinalReviewService
             // The description shows the type, followed by the code when there is one.
             var tipoCod = string.IsNullOrWhiteSpace(ant.Codigo) ? ant.Tipo : $"{ant.Tipo} {ant.Codigo}";
             issues.Add(new FinalReviewIssue(
-                Key: $"ANTECEDENTES|PEND|{S(ant.Id)}",
+                Id: $"ANTECEDENTES|PEND|{S(ant.Id)}",
                 Severity: FinalReviewSeverity.Warning,
                 Category: FinalReviewCategory.AntecedentePendienteMandante,
                 ItemId: "",
                 Item: "",
-                Descripcion: tipoCod,
+                Partida: tipoCod,
                 Codigo: S(ant.Revision),
-                Recurso: S(ant.Descripcion),
-                Afectados: 1,
-                Problema: "Antecedente marcado como pendiente del mandante.",
-                Solucion: "Resolver consulta, addenda o aclaración antes de cerrar la oferta."));
+                Descripcion: S(ant.Descripcion),
+                Count: 1,
+                Problem: "Antecedente marcado como pendiente del mandante.",
+                Recommendation: "Resolver consulta, addenda o aclaración antes de cerrar la oferta."));
         }
 
         // 3. Mediciones con plano que no existe en antecedentes
         foreach (var (med, problem) in _antecedentes.FindMedicionesSinRegistro(mediciones, antecedenteList))
         {
             issues.Add(new FinalReviewIssue(
-                Key: $"ANTECEDENTES|MED|{S(med.Id)}",
+                Id: $"ANTECEDENTES|MED|{S(med.Id)}",
                 Severity: FinalReviewSeverity.Warning,
                 Category: FinalReviewCategory.MedicionSinRegistroPlano,
                 ItemId: S(med.ItemId),
                 Item: "",
-                Descripcion: S(med.Plano),
+                Partida: S(med.Plano),
                 Codigo: S(med.RevisionPlano),
-                Recurso: S(med.Nota),
-                Afectados: 1,
-                Problema: problem,
-                Solucion: "Registrar el plano en Antecedentes técnicos o corregir la revisión en mediciones."));
+                Descripcion: S(med.Nota),
+                Count: 1,
+                Problem: problem,
+                Recommendation: "Registrar el plano en Antecedentes técnicos o corregir la revisión en mediciones."));
         }
     }
 
@@ -887,17 +887,17 @@ public sealed class FinalReviewService : IFinalReviewService
                 {
                     itemById.TryGetValue(S(row.ItemId), out var item);
                     issues.Add(new FinalReviewIssue(
-                        Key: $"FORMULA|TOT|{S(row.ItemId)}|{S(row.Id)}",
+                        Id: $"FORMULA|TOT|{S(row.ItemId)}|{S(row.Id)}",
                         Severity: FinalReviewSeverity.Blocker,
                         Category: FinalReviewCategory.FormulaSyntaxError,
                         ItemId: S(row.ItemId),
                         Item: item?.Item ?? "",
-                        Descripcion: item?.Descripcion ?? "Partida no encontrada",
+                        Partida: item?.Descripcion ?? "Partida no encontrada",
                         Codigo: S(row.Codigo),
-                        Recurso: $"Fórmula total: {row.TotalExpression}",
-                        Afectados: 1,
-                        Problema: $"Error en fórmula de total '{row.TotalExpression}': {result.Error}",
-                        Solucion: "Corregir la expresión en la barra de fórmulas de la partida (ej. verificar paréntesis, división por cero o sintaxis)."));
+                        Descripcion: $"Fórmula total: {row.TotalExpression}",
+                        Count: 1,
+                        Problem: $"Error en fórmula de total '{row.TotalExpression}': {result.Error}",
+                        Recommendation: "Corregir la expresión en la barra de fórmulas de la partida (ej. verificar paréntesis, división por cero o sintaxis)."));
                 }
             }
 
@@ -916,17 +916,17 @@ public sealed class FinalReviewService : IFinalReviewService
                         {
                             itemById.TryGetValue(S(row.ItemId), out var item);
                             issues.Add(new FinalReviewIssue(
-                                Key: $"FORMULA|QTY|{S(row.ItemId)}|{S(row.Id)}|{i}",
+                                Id: $"FORMULA|QTY|{S(row.ItemId)}|{S(row.Id)}|{i}",
                                 Severity: FinalReviewSeverity.Blocker,
                                 Category: FinalReviewCategory.FormulaSyntaxError,
                                 ItemId: S(row.ItemId),
                                 Item: item?.Item ?? "",
-                                Descripcion: item?.Descripcion ?? "Partida no encontrada",
+                                Partida: item?.Descripcion ?? "Partida no encontrada",
                                 Codigo: S(row.Codigo),
-                                Recurso: $"Casilla #{i + 1}: {expr}",
-                                Afectados: 1,
-                                Problema: $"Error en casilla #{i + 1} '{expr}': {result.Error}",
-                                Solucion: "Corregir la expresión matemática en la casilla de cubicación."));
+                                Descripcion: $"Casilla #{i + 1}: {expr}",
+                                Count: 1,
+                                Problem: $"Error en casilla #{i + 1} '{expr}': {result.Error}",
+                                Recommendation: "Corregir la expresión matemática en la casilla de cubicación."));
                         }
                     }
                 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MileTo.Domain.Models;
 
 namespace MileTo;
 

@@ -8,7 +8,7 @@ namespace MileTo
     public sealed record ItemizadoPasteResolveResult(
         ItemizadoImportResolveAction Action,
         IReadOnlyList<ItemizadoRow> Rows,
-        string StatusMessage,
-        string ErrorTitle,
-        string ErrorMessage);
+        string? StatusMessage = null,
+        string? ErrorTitle = null,
+        string? ErrorMessage = null);
 }

@@ -1,5 +1,3 @@
-using MileTo.Domain.Entities;
-using MileTo.Domain.Import;
 using System.Linq;
 
 namespace MileTo;

@@ -1,4 +1,3 @@
-using MileTo.EstimadoPresupuestoRls.Offers.Rules;
 
 namespace MileTo;
 

@@ -1,4 +1,3 @@
-using MileTo.Domain;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using MileTo.Domain.Enums;
 
 namespace MileTo
 {

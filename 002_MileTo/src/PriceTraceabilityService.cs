@@ -88,7 +88,7 @@ public sealed class PriceTraceabilityService : IPriceTraceabilityService
         return result
             .GroupBy(x => $"{x.Origen}|{x.Codigo}|{x.UsadoEn}", StringComparer.OrdinalIgnoreCase)
             .Select(g => Merge(g.ToList()))
-            .OrderBy(x => x.Estado == PriceTraceStatus.Vigente ? 1 : 0)
+            .OrderBy(x => x.Estado == PriceTraceStatus.OK ? 1 : 0)
             .ThenBy(x => x.Codigo)
             .ToList();
     }
@@ -98,25 +98,25 @@ public sealed class PriceTraceabilityService : IPriceTraceabilityService
     /// </summary>
     private static PriceTraceStatus ResolveMaterialStatus(MaterialRow material, decimal precioUf, ProjectInfoRow proyecto)
     {
-        if (precioUf <= 0) return PriceTraceStatus.Sin_precio;
-        if (material == null) return PriceTraceStatus.Requiere_revision;
+        if (precioUf <= 0) return PriceTraceStatus.FaltaPrecio;
+        if (material == null) return PriceTraceStatus.RevisarProveedor;
         // An unset price date is never treated as expired.
-        if (material.FechaPrecio != default && proyecto.IsPrecioVencido(material.FechaPrecio)) return PriceTraceStatus.Vencido;
-        if (string.Equals(material.EstadoPrecio, "ManualSinRespaldo", StringComparison.OrdinalIgnoreCase)) return PriceTraceStatus.Manual_no_validado;
-        if (string.Equals(material.EstadoPrecio, "ImportadoSinValidar", StringComparison.OrdinalIgnoreCase)) return PriceTraceStatus.Requiere_revision;
-        return PriceTraceStatus.Vigente;
+        if (material.FechaPrecio != default && proyecto.IsPrecioVencido(material.FechaPrecio)) return PriceTraceStatus.PrecioVencido;
+        if (string.Equals(material.EstadoPrecio, "ManualSinRespaldo", StringComparison.OrdinalIgnoreCase)) return PriceTraceStatus.ManualSinRespaldo;
+        if (string.Equals(material.EstadoPrecio, "ImportadoSinValidar", StringComparison.OrdinalIgnoreCase)) return PriceTraceStatus.RevisarProveedor;
+        return PriceTraceStatus.OK;
     }
 
     private static PriceTraceStatus ResolveApuResourceStatus(ApuRecursoRow recurso, ProjectInfoRow proyecto)
     {
-        if (recurso.PrecioBaseUf <= 0) return PriceTraceStatus.Sin_precio;
+        if (recurso.PrecioBaseUf <= 0) return PriceTraceStatus.FaltaPrecio;
         // Labour and subcontract resources also need positive unit hours.
-        if (recurso.Tipo is ApuTipoRecurso.Mano_obra or ApuTipoRecurso.Subcontrato && recurso.HHUnitarias <= 0) return PriceTraceStatus.Requiere_revision;
-        if (recurso.Rendimiento <= 0) return PriceTraceStatus.Requiere_revision;
-        if (string.IsNullOrWhiteSpace(recurso.Proveedor) && string.Equals(recurso.FuentePrecio, "Manual", StringComparison.OrdinalIgnoreCase)) return PriceTraceStatus.Manual_no_validado;
+        if (recurso.Tipo is ApuTipoRecurso.ManoObra or ApuTipoRecurso.Subcontrato && recurso.HHUnitarias <= 0) return PriceTraceStatus.RevisarProveedor;
+        if (recurso.Rendimiento <= 0) return PriceTraceStatus.RevisarProveedor;
+        if (string.IsNullOrWhiteSpace(recurso.Proveedor) && string.Equals(recurso.FuentePrecio, "Manual", StringComparison.OrdinalIgnoreCase)) return PriceTraceStatus.ManualSinRespaldo;
         // Unlike materials, the resource date is checked even when unset.
-        if (proyecto.IsPrecioVencido(recurso.FechaPrecio)) return PriceTraceStatus.Vencido;
-        return PriceTraceStatus.Vigente;
+        if (proyecto.IsPrecioVencido(recurso.FechaPrecio)) return PriceTraceStatus.PrecioVencido;
+        return PriceTraceStatus.OK;
     }
 
     /// <summary>
@@ -127,9 +127,9 @@ public sealed class PriceTraceabilityService : IPriceTraceabilityService
     {
         var first = rows[0];
         first.UsadoEn = string.Join(", ", rows.Select(x => x.UsadoEn).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().Take(12));
-        if (rows.Any(x => x.Estado != PriceTraceStatus.Vigente))
+        if (rows.Any(x => x.Estado != PriceTraceStatus.OK))
         {
-            first.Estado = rows.First(x => x.Estado != PriceTraceStatus.Vigente).Estado;
+            first.Estado = rows.First(x => x.Estado != PriceTraceStatus.OK).Estado;
         }
         return first;
     }

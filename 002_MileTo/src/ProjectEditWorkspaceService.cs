@@ -1,5 +1,3 @@
-using MileTo.Application.Validation;
-using MileTo.Domain.Models;
 
 namespace MileTo;
 
@@ -186,7 +184,7 @@ public sealed class ProjectEditWorkspaceService : IProjectEditWorkspaceService
         workingCopy = null;
     }
 
-    private static void ValidateField(List<string> errors, Application.Validation.ProjectTextValidationResult result)
+    private static void ValidateField(List<string> errors, ProjectTextValidationResult result)
     {
         if (!result.IsValid)
             errors.AddRange(result.Errors);

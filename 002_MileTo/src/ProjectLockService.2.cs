@@ -21,7 +21,15 @@ public enum ProjectLockState
     /// <summary>
     /// The lock file could not be read.
     /// </summary>
-    Corrupt
+    Corrupt,
+    /// <summary>
+    /// The lock is from this machine but whether its process is alive could not be probed.
+    /// </summary>
+    LocalMachineUnknown,
+    /// <summary>
+    /// The lock's machine identity cannot be told apart from this machine's with certainty.
+    /// </summary>
+    MachineIdentityAmbiguous
 }
 
 /// <summary>

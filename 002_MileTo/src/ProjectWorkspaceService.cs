@@ -1,6 +1,3 @@
-using MileTo.Application.Cubicacion;
-using MileTo.Infrastructure;
-using MileTo.Domain.Models;
 
 namespace MileTo;
 
@@ -62,7 +59,7 @@ public sealed class ProjectWorkspaceService : IProjectWorkspaceService
             return;
         }
 
-        Session.ApplySnapshot(sourceData, path, markAsDirty: false);
+        Session.ApplySnapshot(sourceData, path, markDirty: false);
         Session.MarkSaved();
     }
 
@@ -121,7 +118,7 @@ public sealed class ProjectWorkspaceService : IProjectWorkspaceService
             // of being marked saved.
             if (requiresLease)
                 EnsureCollaborationLease(path);
-            Session.ApplySnapshot(snapshot, path, markAsDirty: false);
+            Session.ApplySnapshot(snapshot, path, markDirty: false);
             Session.MarkSaved();
         }
         finally
@@ -168,7 +165,7 @@ public sealed class ProjectWorkspaceService : IProjectWorkspaceService
             ? repository.LoadSQLiteSnapshot(path)
             : repository.LoadProjectFile(path, ProjectJsonSerializer.Options);
         RepairApuPrices(data);
-        Session.ApplySnapshot(data, path, markAsDirty: false);
+        Session.ApplySnapshot(data, path, markDirty: false);
         Session.MarkSaved();
     }
 
@@ -350,7 +347,7 @@ public sealed class ProjectWorkspaceService : IProjectWorkspaceService
             }
         }
 
-        Session.ApplySnapshot(migratedData, targetPath, markAsDirty: false);
+        Session.ApplySnapshot(migratedData, targetPath, markDirty: false);
         Session.MarkSaved();
     }
 

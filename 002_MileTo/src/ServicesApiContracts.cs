@@ -379,41 +379,36 @@ public interface IBudgetCalculationService
     );
 
     /// <summary>
-    /// The three values come back as an unnamed tuple, so callers read them by position. Reordering
-    /// the elements in an implementation changes every caller's meaning without any compile error.
+    /// Returns materials, labour and the total of the direct costs.
     /// </summary>
-    public (decimal, decimal, decimal) GetProjectTotals(IEnumerable<CubicacionRow> cubicacion);
+    public (decimal Materiales, decimal ManoObra, decimal Total) GetProjectTotals(IEnumerable<CubicacionRow> cubicacion);
     /// <summary>
-    /// Takes the same kind of row sequence as GetProjectTotals and also returns an unnamed triple
-    /// read by position.
+    /// Takes the same kind of row sequence as GetProjectTotals and returns the same triple.
     /// </summary>
-    public (decimal, decimal, decimal) GetDirectCostTotals(IEnumerable<CubicacionRow> rows);
+    public (decimal Materiales, decimal ManoObra, decimal Total) GetDirectCostTotals(IEnumerable<CubicacionRow> rows);
     /// <summary>
-    /// Each area entry is an unnamed tuple of a string and three decimals. Consumers depend on the
-    /// element order, not on names.
+    /// Each area entry holds the area name and its materials, labour and total.
     /// </summary>
-    public List<(string, decimal, decimal, decimal)> GetAreaCostBreakdown(IEnumerable<CubicacionRow> cubicacion);
+    public List<(string Area, decimal Materiales, decimal ManoObra, decimal Total)> GetAreaCostBreakdown(IEnumerable<CubicacionRow> cubicacion);
     /// <summary>
     /// Overhead percentage, profit percentage and square metres are passed in explicitly instead of
     /// being read from BudgetSettings. Two calls with the same rows but different arguments return
-    /// different breakdowns. The six unnamed results are read by position, so their order is part
-    /// of the contract.
+    /// different breakdowns.
     /// </summary>
-    public (decimal, decimal, decimal, decimal, decimal, decimal) GetCostBreakdown(
+    public (decimal Total, decimal GastosGenerales, decimal Subtotal, decimal Utilidad, decimal TotalVenta, decimal UfM2) GetCostBreakdown(
         IEnumerable<CubicacionRow> cubicacion,
         decimal gastosGeneralesPct,
         decimal utilidadPct,
         decimal metrosCuadrados
     );
     /// <summary>
-    /// Returns one string/decimal pair per area, read by position.
+    /// Returns one area name and total per area.
     /// </summary>
-    public List<(string, decimal)> GetAreaTotals(IEnumerable<CubicacionRow> cubicacion);
+    public List<(string Area, decimal Total)> GetAreaTotals(IEnumerable<CubicacionRow> cubicacion);
     /// <summary>
-    /// Each material entry is three strings followed by two decimals, all unnamed. Keep the order
-    /// stable for every consumer.
+    /// Each material entry holds code, description, unit, quantity and total.
     /// </summary>
-    public List<(string, string, string, decimal, decimal)> GetMaterialTotals(IEnumerable<CubicacionRow> cubicacion);
+    public List<(string Codigo, string Descripcion, string Unidad, decimal Cantidad, decimal TotalUf)> GetMaterialTotals(IEnumerable<CubicacionRow> cubicacion);
 } // fin de interfaz IBudgetCalculationService
 
 
@@ -1411,25 +1406,6 @@ public interface IItemizadoSpreadsheetReader
 
 
 /// <summary>
-/// Estado de licencia de la aplicación.
-/// </summary>
-public enum LicenseStatus
-{
-    /// <summary>Sin licencia cargada (modo freemium, 1 solo uso permitido).</summary>
-    None,
-    /// <summary>Licencia válida, funcionalidad completa.</summary>
-    Active,
-    /// <summary>Licencia expirada, modo solo lectura.</summary>
-    Expired,
-    /// <summary>Licencia corrupta o inválida (hash no coincide).</summary>
-    Corrupted,
-    /// <summary>Licencia sin permisos para el Product ID actual.</summary>
-    NoPermission,
-    /// <summary>Licencia en periodo de gracia por renovación próxima a vencer.</summary>
-    GracePeriod
-}
-
-/// <summary>
 /// Servicio de licencias para activar y verificar raldedor-lic-v1 con NIP de uso.
 /// </summary>
 public interface ILicenseService
@@ -1569,7 +1545,7 @@ public interface IMaterialSearchService
     /// Each index entry pairs a material with three strings. FindMatches expects this same tuple
     /// shape, so both must change together.
     /// </summary>
-    public List<(MaterialRow, string, string, string)> BuildIndex(IEnumerable<MaterialRow> materiales);
+    public List<(MaterialRow Source, string Codigo, string Nombre, string Full)> BuildIndex(IEnumerable<MaterialRow> materiales);
 
     /// <summary>
     /// Returns at most limit matches, 50 by default.
@@ -1577,7 +1553,7 @@ public interface IMaterialSearchService
     public List<MaterialRow> FindMatches(
         string search,
         IReadOnlyList<MaterialRow> materiales,
-        IReadOnlyList<(MaterialRow, string, string, string)> index,
+        IReadOnlyList<(MaterialRow Source, string Codigo, string Nombre, string Full)> index,
         int limit = 50
     );
 
@@ -1588,7 +1564,7 @@ public interface IMaterialSearchService
     public List<MaterialRow> FindMatches(
         string search,
         IReadOnlyList<MaterialRow> materiales,
-        IReadOnlyList<(MaterialRow, string, string, string)> index,
+        IReadOnlyList<(MaterialRow Source, string Codigo, string Nombre, string Full)> index,
         MaterialCatalogFilter filter,
         int limit = 50
     );

@@ -5,7 +5,7 @@ namespace MileTo;
 
 public sealed class UserRolePermissionService : IPermissionService
 {
-    private UserRole currentRole = UserRole.Presupuestista;
+    private UserRole currentRole = UserRole.Estimator;
 
     public UserRole CurrentRole => currentRole;
 
