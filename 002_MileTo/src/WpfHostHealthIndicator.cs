@@ -166,7 +166,8 @@ public sealed class ItemizadoImportPreviewRow
         Item = source.Item ?? "";
         Descripcion = source.Descripcion ?? "";
         Unidad = source.Unidad ?? "";
-        Cantidad = source.Cantidad;
+        // Imported rows carry the budget quantity in CantidadOriginal; Cantidad is the measured one.
+        Cantidad = source.CantidadOriginal;
         EsTitulo = source.EsTitulo;
         Revalidate();
     }
@@ -262,7 +263,8 @@ public sealed class ItemizadoImportPreviewRow
             WBSCode = ItemizadoHierarchyRules.NormalizeIdFromItem(Item),
             Descripcion = Descripcion,
             Unidad = Unidad,
-            Cantidad = Cantidad,
+            Cantidad = _source.Cantidad,
+            CantidadOriginal = Cantidad,
             EsTitulo = EsTitulo,
             ParentId = _source.ParentId,
             NivelJerarquico = _source.NivelJerarquico,
