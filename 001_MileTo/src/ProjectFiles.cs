@@ -404,6 +404,10 @@ public sealed class OfferPdfSettings
     public DateTime OfferDate { get; set; } = DateTime.Today;
     public string RecipientName { get; set; } = "Sr.";
     public string RecipientCompany { get; set; } = "";
+    public string ClientRut { get; set; } = "";
+    public string ClientAddress { get; set; } = "";
+    /// <summary>Kilómetro de la obra que cita la carta de oferta.</summary>
+    public decimal ClientKilometer { get; set; }
     public string Reference { get; set; } = "Presupuesto Instalaciones Eléctricas";
     public string MontajeText { get; set; } = "Instalaciones Eléctricas y Canalización de corrientes débiles.";
     public string ProjectDuration { get; set; } = "18 meses";
