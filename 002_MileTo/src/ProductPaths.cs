@@ -156,7 +156,7 @@ public static class ProductPaths
     /// <summary>
     /// Resuelve la ruta del banco de precios: override indicado o default canónico.
     /// </summary>
-    public static string ResolvePriceBankDatabaseFile(string? overridePath)
+    public static string ResolvePriceBankDatabaseFile(string? overridePath = null)
     {
         if (!string.IsNullOrWhiteSpace(overridePath))
             return overridePath.Trim();

@@ -37,7 +37,9 @@ public enum AuthError
     PinTooShort,
     UserNotFound,
     SessionExpired,
-    TokenInvalid
+    TokenInvalid,
+    /// <summary>The first-user setup runs only while the store holds no users.</summary>
+    UsersAlreadyExist
 } // fin de enum AuthError
 
 

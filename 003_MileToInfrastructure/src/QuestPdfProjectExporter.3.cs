@@ -183,13 +183,13 @@ namespace MileTo.Infrastructure
                     // valuation, so a new enum value still renders.
                     string explicacionNota = cost.ClosingPolicy switch
                     {
-                        ClosingPolicyType.CostPlusFee =>
+                        ClosingPolicyType.CostoMas =>
                             "Modalidad Costo + Fee: los costos directos se reembolsan 1:1 previa comprobación de facturas y planillas. El honorario retribuye la administración y dirección técnica.",
-                        ClosingPolicyType.LumpSumEpc =>
+                        ClosingPolicyType.SumaAlzada =>
                             "Modalidad Suma Alzada / EPC: el precio ofertado es cerrado e inamovible, e incluye toda contingencia e imprevisto dentro de las especificaciones técnicas licitadas.",
-                        ClosingPolicyType.UnitPricePure =>
+                        ClosingPolicyType.PrecioUnitario =>
                             "Modalidad Precios Unitarios: el pago se liquidará mensualmente según las cantidades efectivamente ejecutadas multiplicadas por los P.U. contractuales.",
-                        ClosingPolicyType.GainsharePainshare =>
+                        ClosingPolicyType.CostoObjetivo =>
                             "Modalidad Costo Objetivo Compartido: se pacta un Costo Objetivo con el mandante. Las desviaciones en la liquidación final se compartirán según el porcentaje acordado.",
                         _ => "Este resumen corresponde a la valorización comercial del alcance indicado. El detalle de cubicación y APU queda como respaldo interno.",
                     };

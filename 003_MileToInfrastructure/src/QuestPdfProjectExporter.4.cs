@@ -3,6 +3,7 @@ using QuestPDF;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using MileTo.Application.Costing;
 
 namespace MileTo.Infrastructure;
 
@@ -47,7 +48,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     AddSummaryRow(table, "TOTAL REEMBOLSABLE + FEE (NETO)", netClp, true, bold: true, highlight: true);
                     return;
                 }
-                case ClosingPolicyType.LumpSumEpc:
+                case ClosingPolicyType.LumpSum:
                 {
                     AddSummaryRow(table, "Gastos generales y utilidad", cost.GastosGeneralesUf + cost.UtilidadUf, false);
                     // Contingency is whatever the net price carries above the project cost, or
@@ -72,11 +73,11 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     AddSummaryRow(table, "PRECIO OBJETIVO OFERTADO (NETO)", netClp, true, bold: true, highlight: true);
                     return;
                 }
-                case ClosingPolicyType.UnitPricePure:
+                case ClosingPolicyType.UnitPriceSchedule:
                     AddSummaryRow(table, "Margen embebido en precios unitarios", cost.GastosGeneralesUf + cost.UtilidadUf, false);
                     AddSummaryRow(table, "TOTAL SERIE PRECIOS UNITARIOS (NETO)", netClp, true, bold: true, highlight: true);
                     return;
-                case ClosingPolicyType.GainsharePainshare:
+                case ClosingPolicyType.TargetCostContract:
                     AddSummaryRow(table, "Gastos generales y utilidad base", cost.GastosGeneralesUf + cost.UtilidadUf, false);
                     AddSummaryRow(table, "TOTAL OFERTA BASE (TARGET COST CONTRACT)", netClp, true, bold: true, highlight: true);
                     return;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
+using MileTo.Application.Entradas.DTOs;
 
 namespace MileTo.Infrastructure;
 

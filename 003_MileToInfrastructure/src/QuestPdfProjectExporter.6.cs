@@ -1,4 +1,5 @@
 using System.Globalization;
+using MileTo.Application.CommercialTerms;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 
@@ -20,9 +21,15 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
     private const string CNavyDark  = "#112047";
     private const string CBlue      = "#2563EB";
     private const string CBlueLight = "#EFF6FF";
+    private const string CText      = "#1E293B";
+    private const string CMuted     = "#64748B";
+    private const string CLine      = "#E2E8F0";
     private const string CSurface   = "#F8FAFC";
+    private const string CRowAlt    = "#F8FAFC";
     private const string CHead      = "#F1F5F9";
     private const string CAccent    = "#0EA5E9"; // franja turquesa
+    private const string CWhite     = "#FFFFFF";
+    private const string CLight     = "#FFFFFF";
 
     static QuestPdfProjectExporter()
     {
@@ -757,17 +764,17 @@ WHERE p.id = @pid AND p.is_deleted = 0;";
     /// </summary>
     private sealed class OfferRow
     {
-        public bool EsTitulo { get; init; }
-        public string Item { get; init; } = null!;
-        public string Descripcion { get; init; } = null!;
-        public string Unidad { get; init; } = null!;
-        public decimal Cantidad { get; init; }
-        public decimal Pu { get; init; }
-        public decimal TotalClp { get; init; }
-        public decimal TotalUf { get; init; }
-        public decimal Incidez { get; init; }
-        public bool ContableEnAnexo { get; init; }
-        public string Observaciones { get; init; } = null!;
+        public bool EsTitulo { get; private init; }
+        public string Item { get; private init; } = null!;
+        public string Descripcion { get; private init; } = null!;
+        public string Unidad { get; private init; } = null!;
+        public decimal Cantidad { get; private init; }
+        public decimal Pu { get; private init; }
+        public decimal TotalClp { get; private init; }
+        public decimal TotalUf { get; private init; }
+        public decimal Incidez { get; private init; }
+        public bool ContableEnAnexo { get; private init; }
+        public string Observaciones { get; private init; } = null!;
 
         /// <summary>
         /// Title rows leave Item, Unidad and Observaciones null. They are never passed to the cell

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MileTo.Application.Services;
+using MileTo.Domain;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -21,7 +23,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
         IReadOnlyList<ProjectExportImageOptions>? imageOptions = null,
         string? coverTitle = null,
         string? coverSubtitle = null,
-        ReportTemplateCoverLayout? coverLayout = null)
+        ReportTemplateCoverLayout coverLayout = ReportTemplateCoverLayout.Standard)
     {
         // The license is set on every call, before any document is built, so generation never
         // starts without it.
@@ -135,7 +137,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                     valid,
                     cultureES,
                     signatureBytes,
-                    coverLayout ?? ReportTemplateCoverLayout.Resolve(null),
+                    coverLayout,
                     CNavy,
                     CBlue,
                     currencyConversion);

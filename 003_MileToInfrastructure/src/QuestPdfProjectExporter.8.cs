@@ -2,6 +2,7 @@ using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using MileTo.Application;
 
 namespace MileTo.Infrastructure;
 

@@ -10,7 +10,7 @@ namespace MileTo.Infrastructure;
 /// total), an optional Annex B by area, Annex C with itemised lines, and a closing acceptance
 /// block. Corporate theme values override the fallback palette only when the theme is enabled.
 /// </summary>
-public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
+public sealed class QuestPdfProjectExporter : IPdfProjectExporter
 {
     /// <summary>Respaldo si no hay tema corporativo ni color en oferta (paleta azul profesional).</summary>
     private const string FallbackNavy = "#0B2442";
@@ -32,6 +32,18 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
     {
         this.budgetCalculation = budgetCalculation;
         this.currencyConversion = currencyConversion;
+    }
+
+    /// <summary>Tabla cerrada integrada en el dossier: una fila por ítem del itemizado (TituloSeccion o Partida).</summary>
+    private sealed class OfferRow
+    {
+        public string Item { get; set; } = "";
+        public string Descripcion { get; set; } = "";
+        public string Unidad { get; set; } = "";
+        public decimal Cantidad { get; set; }
+        public decimal TotalUf { get; set; }
+        public bool EsTitulo { get; set; }
+        public string Observaciones { get; set; } = "";
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────
@@ -194,7 +206,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                         row.ConstantItem(200).AlignRight().Column(c =>
                         {
                             c.Item().AlignRight().Text(t => t.Span("Monto Neto Ofertado:").FontSize(7.5f).FontColor(CMuted));
-                            c.Item().AlignRight().Text(t => t.Span($"UF {netUf:0,00}").FontSize(14).Bold().FontColor(CBlue));
+                            c.Item().AlignRight().Text(t => t.Span($"UF {netUf:N2}").FontSize(14).Bold().FontColor(CBlue));
                             c.Item().AlignRight().Text(t => t.Span("Valores netos · agregar 19% IVA").FontSize(7).Italic().FontColor(CMuted));
                         });
                     });
@@ -288,15 +300,15 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                 headerRow.Cell().Background(CNavy).Padding(5).AlignRight().Text(t => t.Span("Total UF").FontSize(8).Bold().FontColor(CWhite));
                             });
 
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).Text(t => t.Span($"Presupuesto {SafeText(ctx.ProjectTitle)} (Kilómetro {offer.ClientKilometer:0,00})").FontSize(8.5f).FontColor(CText));
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {netUf:0,00}").FontSize(8.5f).FontColor(CText));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).Text(t => t.Span($"Presupuesto {SafeText(ctx.ProjectTitle)} (Kilómetro {offer.ClientKilometer:N2})").FontSize(8.5f).FontColor(CText));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {netUf:N2}").FontSize(8.5f).FontColor(CText));
                             // VAT is rounded to 2 decimals, away from zero, before it is added.
                             // For example, net 100.05 gives 19.0095, which rounds to 19.01, for a
                             // total of 119.06.
                             var iva19 = Math.Round(netUf * 0.19m, 2, MidpointRounding.AwayFromZero);
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {iva19:0,00}").FontSize(8.5f).FontColor(CText));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {iva19:N2}").FontSize(8.5f).FontColor(CText));
                             var totalConIva = netUf + iva19;
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {totalConIva:0,00}").FontSize(8.5f).Bold().FontColor(CBlue));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(8).AlignRight().Text(t => t.Span($"UF {totalConIva:N2}").FontSize(8.5f).Bold().FontColor(CBlue));
                         });
 
                         letter.Item().PaddingTop(10).Text(t =>
@@ -326,7 +338,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                             row.ConstantItem(180).AlignBottom().Column(c =>
                             {
                                 c.Item().Text(t => t.Span("Monto Neto Ofertado Total").FontSize(7.5f).FontColor(CMuted));
-                                c.Item().Background(CBlue).Padding(8).AlignRight().Text(t => t.Span($"UF {netUf:0,00}").FontSize(11).Bold().FontColor(CWhite));
+                                c.Item().Background(CBlue).Padding(8).AlignRight().Text(t => t.Span($"UF {netUf:N2}").FontSize(11).Bold().FontColor(CWhite));
                                 c.Item().PaddingTop(4).AlignRight().Text(t => t.Span("Valores netos · agregar 19% IVA").FontSize(7).Italic().FontColor(CMuted));
                             });
                         });
@@ -349,10 +361,10 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                             // shows the same figures. Any change to the rate or rounding must be
                             // made in both places.
                             var iva19 = Math.Round(netUf * 0.19m, 2, MidpointRounding.AwayFromZero);
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(6).AlignCenter().Text(t => t.Span($"{netUf:0,00} UF").FontSize(8).FontColor(CText));
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(6).AlignCenter().Text(t => t.Span($"{iva19:0,00} UF").FontSize(8).FontColor(CText));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(6).AlignCenter().Text(t => t.Span($"{netUf:N2} UF").FontSize(8).FontColor(CText));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(6).AlignCenter().Text(t => t.Span($"{iva19:N2} UF").FontSize(8).FontColor(CText));
                             var total = netUf + iva19;
-                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(6).AlignCenter().Text(t => t.Span($"{total:0,00} UF").FontSize(8.5f).Bold().FontColor(CBlue));
+                            tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(6).AlignCenter().Text(t => t.Span($"{total:N2} UF").FontSize(8.5f).Bold().FontColor(CBlue));
                         });
                     });
 
@@ -379,7 +391,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                     // example, an area of 25 over a net of 200 prints 12.5%.
                                     var pct = netUf == 0m ? 0m : (totalArea / netUf) * 100m;
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).Text(t => t.Span(area).FontSize(7.5f).FontColor(CText));
-                                    tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).AlignRight().Text(t => t.Span($"{totalArea:0,00} UF").FontSize(7.5f).FontColor(CText));
+                                    tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).AlignRight().Text(t => t.Span($"{totalArea:N2} UF").FontSize(7.5f).FontColor(CText));
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).AlignRight().Text(t => t.Span($"{pct:0.#}%").FontSize(7.5f).FontColor(CText));
                                 }
                             });
@@ -428,7 +440,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).MinHeight(10).AlignLeft().AlignMiddle().PaddingLeft(4).PaddingVertical(3)
                                         .Text(t => t.Span(SafeText(r.Descripcion)).FontSize(7.5f).FontColor(CText));
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).MinHeight(10).AlignRight().AlignMiddle().PaddingRight(4).PaddingVertical(3)
-                                        .Text(t => t.Span($"{r.TotalUf:0,00}").FontSize(7.5f).FontColor(CText));
+                                        .Text(t => t.Span($"{r.TotalUf:N2}").FontSize(7.5f).FontColor(CText));
                                 }
 
                                 // The total row is a span of 3 plus one cell, which keeps the
@@ -436,7 +448,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                 tbl.Cell().ColumnSpan(3).Background(CBlue).MinHeight(14).AlignRight().AlignMiddle().PaddingVertical(2).PaddingRight(8)
                                     .Text(t => t.Span("TOTAL NETO OFERTADO").FontSize(8).Bold().FontColor(CWhite));
                                 tbl.Cell().Background(CBlue).MinHeight(14).AlignRight().AlignMiddle().PaddingVertical(2).PaddingRight(4)
-                                    .Text(t => t.Span($"{netUf:0,00}").FontSize(8.5f).Bold().FontColor(CWhite));
+                                    .Text(t => t.Span($"{netUf:N2}").FontSize(8.5f).Bold().FontColor(CWhite));
                             });
                             table.Item().PaddingTop(4).Text(t => t.Span("Valores netos · agregar IVA cuando corresponda.").FontSize(7.5f).FontColor(CMuted).Italic());
                         });
