@@ -1,4 +1,3 @@
-using MileTo.Domain.Licensing;
 using System.Windows.Threading;
 
 namespace MileTo.Wpf.Auth;

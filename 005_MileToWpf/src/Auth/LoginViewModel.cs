@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Linq;
 using System.Windows.Input;
-using MileTo.Domain.Documents;
-using MileTo.Domain.Licensing;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 
@@ -225,12 +224,12 @@ public class LoginViewModel : ViewModelBase
             {
                 // Determinar el rol del usuario remoto
                 var roleStr = licenseResult.Role?.Trim().ToLowerInvariant();
-                // Unknown or missing roles fall back to Usuario.
+                // Unknown or missing roles fall back to Estimator.
                 var targetRole = roleStr switch
                 {
-                    "administrador" => UserRole.Administrador,
-                    "visor"         => UserRole.Visor,
-                    _               => UserRole.Usuario
+                    "administrador" => UserRole.Admin,
+                    "visor"         => UserRole.Viewer,
+                    _               => UserRole.Estimator
                 };
 
                 if (_authService.IsFirstUser())
@@ -254,7 +253,7 @@ public class LoginViewModel : ViewModelBase
                         var createRes = await _authService.CreateUserAsync(email, password, effectiveName, targetRole, null, true);
                         // EmailExists is tolerated so a race or casing mismatch with an existing
                         // account still proceeds to the local login.
-                        if (!createRes.IsSuccess && createRes.Error != AuthAdminError.EmailExists)
+                        if (!createRes.IsSuccess && createRes.Error != AuthAdminError.EmailAlreadyExists)
                         {
                             ErrorMessage = "Error al sincronizar el perfil de usuario local.";
                             return;
@@ -359,8 +358,8 @@ public class LoginViewModel : ViewModelBase
             {
                 ErrorMessage = result.Error switch
                 {
-                    AuthError.TooManyFailedAttempts => "Cuenta bloqueada temporalmente por intentos fallidos.",
-                    AuthError.InactiveUser => "Cuenta inactiva en este equipo.",
+                    AuthError.AccountLocked => "Cuenta bloqueada temporalmente por intentos fallidos.",
+                    AuthError.AccountInactive => "Cuenta inactiva en este equipo.",
                     AuthError.InvalidCredentials when isOfflineGrace => "Contraseña local incorrecta (verificación sin conexión).",
                     _ => "Error al iniciar sesión local."
                 };

@@ -49,8 +49,8 @@ public static class SessionManager
     public static void SetSession(UserSession session)
     {
         Current = session;
-        // A null session or account falls back to Visor, the minimum role.
-        Permissions.SetRole(session?.Account?.Role ?? UserRole.Visor);
+        // A null session or account falls back to Viewer, the minimum role.
+        Permissions.SetRole(session?.Account?.Role ?? UserRole.Viewer);
     }
 
     public static void ClearSession()
@@ -58,6 +58,6 @@ public static class SessionManager
         // Current changes before the role, so CurrentChanged handlers still read the previous
         // role.
         Current = null;
-        Permissions.SetRole(UserRole.Visor); // reset al rol mínimo
+        Permissions.SetRole(UserRole.Viewer); // reset al rol mínimo
     }
 }

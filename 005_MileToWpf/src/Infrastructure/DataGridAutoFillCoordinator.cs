@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using MileTo.Application.Workspace.Services;
 
 namespace MileTo.Wpf.Infrastructure;
 
@@ -310,7 +309,7 @@ public sealed class DataGridAutoFillCoordinator
                     // shows the last generated value. The apply step generates separately for
                     // every row.
                     var rawSeedValues = _sourceCols.Select(c => DataGridCellAccessor.GetCellText(_sourceRows[0], c)).ToList();
-                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, backward: false);
+                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, isBackward: false);
                     tooltipText = generated.Count > 0 ? generated.Last() : null;
                 }
             }
@@ -324,7 +323,7 @@ public sealed class DataGridAutoFillCoordinator
                 {
                     ghostBounds = ComputeGridCellRangeBounds(_sourceRows, targetCols);
                     var rawSeedValues = _sourceCols.Select(c => DataGridCellAccessor.GetCellText(_sourceRows[0], c)).ToList();
-                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, backward: true);
+                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, isBackward: true);
                     tooltipText = generated.Count > 0 ? generated.Last() : null;
                 }
             }
@@ -344,7 +343,7 @@ public sealed class DataGridAutoFillCoordinator
                 {
                     ghostBounds = ComputeGridCellRangeBounds(targetRows, _sourceCols);
                     var rawSeedValues = _sourceRows.Select(r => DataGridCellAccessor.GetCellText(r, _sourceCols[0])).ToList();
-                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, vertical: false, backward: false);
+                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, isHorizontal: false, isBackward: false);
                     tooltipText = generated.Count > 0 ? generated.Last() : null;
                 }
             }
@@ -360,7 +359,7 @@ public sealed class DataGridAutoFillCoordinator
                 {
                     ghostBounds = ComputeGridCellRangeBounds(targetRows, _sourceCols);
                     var rawSeedValues = _sourceRows.Select(r => DataGridCellAccessor.GetCellText(r, _sourceCols[0])).ToList();
-                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, vertical: false, backward: true);
+                    var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, isHorizontal: false, isBackward: true);
                     tooltipText = generated.Count > 0 ? generated.Last() : null;
                 }
             }
@@ -389,7 +388,7 @@ public sealed class DataGridAutoFillCoordinator
                     foreach (var rowItem in _sourceRows)
                     {
                         var rawSeedValues = _sourceCols.Select(c => DataGridCellAccessor.GetCellText(rowItem, c)).ToList();
-                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, backward: false);
+                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, isBackward: false);
                         for (int i = 0; i < targetCols.Count; i++)
                         {
                             DataGridCellAccessor.SetCellText(rowItem, targetCols[i], generated[i]);
@@ -410,7 +409,7 @@ public sealed class DataGridAutoFillCoordinator
                     foreach (var rowItem in _sourceRows)
                     {
                         var rawSeedValues = _sourceCols.Select(c => DataGridCellAccessor.GetCellText(rowItem, c)).ToList();
-                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, backward: true);
+                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetCols.Count, true, isBackward: true);
                         for (int i = 0; i < targetCols.Count; i++)
                         {
                             DataGridCellAccessor.SetCellText(rowItem, targetCols[i], generated[i]);
@@ -436,7 +435,7 @@ public sealed class DataGridAutoFillCoordinator
                     foreach (var col in _sourceCols)
                     {
                         var rawSeedValues = _sourceRows.Select(r => DataGridCellAccessor.GetCellText(r, col)).ToList();
-                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, vertical: false, backward: false);
+                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, isHorizontal: false, isBackward: false);
                         for (int i = 0; i < targetRows.Count; i++)
                         {
                             DataGridCellAccessor.SetCellText(targetRows[i], col, generated[i]);
@@ -459,7 +458,7 @@ public sealed class DataGridAutoFillCoordinator
                     foreach (var col in _sourceCols)
                     {
                         var rawSeedValues = _sourceRows.Select(r => DataGridCellAccessor.GetCellText(r, col)).ToList();
-                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, vertical: false, backward: true);
+                        var generated = AutoFillSeriesGenerator.GenerateNextValues(rawSeedValues, targetRows.Count, isHorizontal: false, isBackward: true);
                         for (int i = 0; i < targetRows.Count; i++)
                         {
                             DataGridCellAccessor.SetCellText(targetRows[i], col, generated[i]);
@@ -549,7 +548,7 @@ public sealed class DataGridAutoFillCoordinator
                 int extraRowsCount = selectedRows.Count - seedValues.Count;
                 if (extraRowsCount > 0)
                 {
-                    var generated = AutoFillSeriesGenerator.GenerateNextValues(seedValues, extraRowsCount, vertical: false, backward: false);
+                    var generated = AutoFillSeriesGenerator.GenerateNextValues(seedValues, extraRowsCount, isHorizontal: false, isBackward: false);
                     for (int i = 0; i < extraRowsCount; i++)
                     {
                         DataGridCellAccessor.SetCellText(selectedRows[seedValues.Count + i], col, generated[i]);
@@ -576,7 +575,7 @@ public sealed class DataGridAutoFillCoordinator
                 int extraColsCount = selectedCols.Count - seedValues.Count;
                 if (extraColsCount > 0)
                 {
-                    var generated = AutoFillSeriesGenerator.GenerateNextValues(seedValues, extraColsCount, vertical: true, backward: false);
+                    var generated = AutoFillSeriesGenerator.GenerateNextValues(seedValues, extraColsCount, isHorizontal: true, isBackward: false);
                     for (int i = 0; i < extraColsCount; i++)
                     {
                         DataGridCellAccessor.SetCellText(row, selectedCols[seedValues.Count + i], generated[i]);

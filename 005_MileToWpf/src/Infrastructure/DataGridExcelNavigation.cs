@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MileTo.Wpf.Application.ViewModels;
 using MileTo.Wpf.Controls;
 
 namespace MileTo.Wpf.Infrastructure;

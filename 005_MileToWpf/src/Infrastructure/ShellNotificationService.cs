@@ -116,13 +116,13 @@ public sealed class ShellNotificationService
             title,
             message,
             level,
-            onDismiss: () =>
+            dismiss: () =>
             {
                 if (toast is not null)
                     Dismiss(toast);
             },
             actionLabel: actionLabel,
-            onAction: action,
+            action: action,
             customGlyph: customGlyph);
 
         Active.Add(toast);

@@ -1,7 +1,6 @@
 using Velopack;
 using Velopack.Sources;
 using NuGet.Versioning;
-using MileTo.Domain.Licensing;
 
 namespace MileTo.Wpf.Infrastructure;
 

@@ -218,17 +218,17 @@ public static class WpfDialogService
         string summary = inspection.HolderSummary;
         string body = inspection.State switch
         {
-            ProjectLockState.LockedByRemoteHost =>
+            ProjectLockState.RemoteRecent =>
                 summary + Environment.NewLine + Environment.NewLine +
                 "Este .qce está en uso (bloqueo SMB/UNC). Solo 1 editor a la vez; " +
                 "puede abrirlo en solo lectura como consultor sin quitar el control al editor activo.",
-            ProjectLockState.LockedBySameAppInstance =>
+            ProjectLockState.LocalMachineAlive =>
                 summary + Environment.NewLine + Environment.NewLine +
                 "Otro proceso de Tormetor Cost en este equipo tiene el control de edición.",
-            ProjectLockState.TakeOverAvailable =>
+            ProjectLockState.HeartbeatExpired or ProjectLockState.LocalMachineDead =>
                 summary + Environment.NewLine + Environment.NewLine +
                 "El bloqueo anterior dejó de responder. Puede tomar el control de edición o abrir en solo lectura.",
-            ProjectLockState.CorruptLockMetadata =>
+            ProjectLockState.Corrupt =>
                 summary + Environment.NewLine + Environment.NewLine +
                 "El archivo de bloqueo está dañado o ilegible (posible corte de energía o cierre abrupto previo). Puede tomar el control de edición para desbloquearlo o abrir en solo lectura.",
             _ =>
@@ -445,8 +445,8 @@ public static class WpfDialogService
         // an explicit choice.
         return result switch
         {
-            AppMessageDialogResult.Primary => ExportPriceFreezeDecision.FreezeAndContinue,
-            AppMessageDialogResult.Secondary => ExportPriceFreezeDecision.ContinueAtRisk,
+            AppMessageDialogResult.Primary => ExportPriceFreezeDecision.FreezeAndProceed,
+            AppMessageDialogResult.Secondary => ExportPriceFreezeDecision.ProceedWithRisk,
             _ => ExportPriceFreezeDecision.Cancel
         };
     }

@@ -34,5 +34,7 @@ public enum ShellRoute
     ContractVersions,
     EstadosPagos,
     MaterialControl,
-    Schedule
+    Schedule,
+    /// <summary>No route: lifecycle classification keeps the current phase for it.</summary>
+    None
 }

@@ -34,16 +34,16 @@ public sealed class AboutViewModel : ObservableObject
 
         ActivateLicenseFileCommand = new RelayCommand(ActivateLicenseFile);
 
-        // Newest version first; only the first entry carries IsLatest = true, and the view relies
+        // Newest version first; only the first entry carries IsCurrent = true, and the view relies
         // on this order for the latest badge.
         Changelog =
 [
             new ChangelogVersion(
                 Version: "v1.1.21",
                 Date: "Noviembre 2026",
-                Title: "Actualizaciones transparentes y control de sesión en la nube",
-                IsLatest: true,
-                Items:
+                Tagline: "Actualizaciones transparentes y control de sesión en la nube",
+                IsCurrent: true,
+                Highlights:
                 [
                     new ChangelogItem("Actualización no invasiva: descarga silenciosa en segundo plano y aplicación automática al salir sin interrumpir presupuestos en curso."),
                     new ChangelogItem("Control y revocación remota en tiempo real: sincronización instantánea de estado de suscripción y sesiones con la nube."),
@@ -53,9 +53,9 @@ public sealed class AboutViewModel : ObservableObject
             new ChangelogVersion(
                 Version: "v1.1.20",
                 Date: "Noviembre 2026",
-                Title: "Plantillas PDF personalizables y membrete corporativo",
-                IsLatest: false,
-                Items:
+                Tagline: "Plantillas PDF personalizables y membrete corporativo",
+                IsCurrent: false,
+                Highlights:
                 [
                     new ChangelogItem("Personalización de marca en ofertas: paleta de colores corporativos (Primario y Acento) con previsualización en vivo en Preferencias."),
                     new ChangelogItem("Condiciones comerciales estándar: edición centralizada de formas de pago, anticipos, multas, validez y plazos."),
@@ -64,9 +64,9 @@ public sealed class AboutViewModel : ObservableObject
             new ChangelogVersion(
                 Version: "v1.1.9",
                 Date: "Noviembre 2026",
-                Title: "Sustitución masiva, zonas y licenciamiento seguro",
-                IsLatest: false,
-                Items:
+                Tagline: "Sustitución masiva, zonas y licenciamiento seguro",
+                IsCurrent: false,
+                Highlights:
                 [
                     new ChangelogItem("Sustitución masiva de líneas de producto: panel lateral acoplado para cambio ágil de familias de canalizaciones y conductores con Ctrl+Z."),
                     new ChangelogItem("Gestión rápida de zonas y sectores: panel acoplado para estructurar recintos de cubicación."),
@@ -75,9 +75,9 @@ public sealed class AboutViewModel : ObservableObject
             new ChangelogVersion(
                 Version: "v1.1.1",
                 Date: "Octubre 2026",
-                Title: "Experiencia ejecutiva, microinteracciones y ergonomía",
-                IsLatest: false,
-                Items:
+                Tagline: "Experiencia ejecutiva, microinteracciones y ergonomía",
+                IsCurrent: false,
+                Highlights:
                 [
                     new ChangelogItem("Hero KPI Bar en Itemizado: métricas directas y oferta en CLP/UF, barra de distribución de costos (Materiales vs MO) y filtro rápido de salud de partidas."),
                     new ChangelogItem("Barra de Estado Enriquecida (Status Bar): selector interactivo CLP/UF, ticker de costo directo/oferta, indicador de red y atajos F1/Ctrl+K."),
@@ -87,9 +87,9 @@ public sealed class AboutViewModel : ObservableObject
             new ChangelogVersion(
                 Version: "v1.1.0",
                 Date: "Septiembre 2026",
-                Title: "Navegación por ciclo de vida, cotizaciones y colaboración",
-                IsLatest: false,
-                Items:
+                Tagline: "Navegación por ciclo de vida, cotizaciones y colaboración",
+                IsCurrent: false,
+                Highlights:
                 [
                     new ChangelogItem("Selector de ciclo de vida de proyecto: Presupuesto, Planificación y Ejecución."),
                     new ChangelogItem("Módulo de Solicitudes de Cotización a proveedores con vista previa interactiva y exportación Excel/PDF."),

@@ -44,8 +44,8 @@ public sealed class ShellCommandPaletteCoordinator : ObservableObject
         this.undo = undo ?? throw new ArgumentNullException(nameof(undo));
         this.onShellPropertyChanged = onShellPropertyChanged;
 
-        ClearSearchCommand = new RelayCommand(ClearSearch);
-        SetPaletteCategoryCommand = new RelayCommand<object?>(SetPaletteCategory);
+        ClearSearchCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearSearch);
+        SetPaletteCategoryCommand = new CommunityToolkit.Mvvm.Input.RelayCommand<object?>(SetPaletteCategory);
         ExecuteQuickSearchItemCommand = new AsyncRelayCommand<ShellViewModel.QuickSearchItemVm?>(ExecuteQuickSearchItemAsync, CanExecuteQuickSearchItem);
     }
 

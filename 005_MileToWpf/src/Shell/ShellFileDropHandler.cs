@@ -107,8 +107,7 @@ public sealed class ShellFileDropHandler
             // than into the project.
             var importAsItemizado = WpfDialogService.Confirm(
                 "Importar archivo",
-                $"Ha soltado el archivo: «{fileName}»\n\n¿Desea importarlo como partidas en el Itemizado del proyecto actual?\n\n(Haga clic en «Cancelar» si prefiere importarlo en el Banco de Precios).",
-                defaultYes: false);
+                $"Ha soltado el archivo: «{fileName}»\n\n¿Desea importarlo como partidas en el Itemizado del proyecto actual?\n\n(Haga clic en «Cancelar» si prefiere importarlo en el Banco de Precios).");
 
             if (importAsItemizado)
             {

@@ -1,6 +1,4 @@
 using System.Windows.Controls;
-using MileTo.Application.Services;
-using MileTo.Domain.Entities;
 using MileTo.Wpf.Features.Apu;
 using MileTo.Wpf.Features.Cubicacion;
 using MileTo.Wpf.Features.CubicacionSc;

@@ -1,8 +1,5 @@
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Services;
-using MileTo.Domain.Entities;
-using MileTo.Domain.Ids;
 using MileTo.Wpf.Features.Apu;
 using MileTo.Wpf.Features.ChangeOrders;
 using MileTo.Wpf.Features.Cubicacion;
@@ -194,7 +191,7 @@ internal static class ShellPageFactory
             {
                 // Each visit to this route starts from a new, unsaved contract in Borrador status
                 // with a freshly generated id. Nothing here loads an existing contract.
-                var contract = new MileTo.Domain.Entities.Contract { Id = MileTo.Domain.Ids.ContractId.New(), Status = MileTo.Domain.Entities.ContractStatus.Borrador };
+                var contract = new Contract { Id = ContractId.New(), Status = ContractStatus.Draft };
                 var model = vm<MileTo.Wpf.Features.Contracts.ContractEditorViewModel>(contract);
                 return (new ContractEditorView { DataContext = model }, model);
             }
@@ -202,7 +199,7 @@ internal static class ShellPageFactory
             {
                 // A new ContractId is generated on every call, so this route never points at a
                 // contract that was chosen earlier.
-                var model = vm<MileTo.Wpf.Features.Contracts.ContractVersionsViewModel>(MileTo.Domain.Ids.ContractId.New());
+                var model = vm<MileTo.Wpf.Features.Contracts.ContractVersionsViewModel>(ContractId.New());
                 return (new ContractVersionsView { DataContext = model }, model);
             }
             case ShellRoute.Schedule:

@@ -1,4 +1,3 @@
-using MileTo.Application.Services;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Features.Project;
 using MileTo.Wpf.Infrastructure;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
@@ -1824,7 +1825,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
             // The chosen path may already be an existing file; a lock held by another user or
             // client blocks replacing it before anything is written.
             var lockInspection = projectLock.InspectLock(path);
-            if (lockInspection.State is ProjectLockState.LockedByOtherUser or ProjectLockState.LockedByOtherClient)
+            if (lockInspection.State is ProjectLockState.RemoteRecent or ProjectLockState.LocalMachineAlive)
             {
                 Infrastructure.WpfDialogService.Warning(
                     "Nuevo proyecto",
@@ -1877,7 +1878,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
                     session.ValorUfClp = dialog.UfValueClp.Value;
                 }
 
-                Features.Project.ProjectFinancialDefaultsService.Apply(session, prefs, isCreation: true);
+                Features.Project.ProjectFinancialDefaultsService.Apply(session, prefs, recordAvailableRates: true);
                 // SaveAsAsync writes the file at once, so the project exists on disk before the
                 // lock and recent list are updated in AfterProjectMaterialized.
                 await projectWorkspace.SaveAsAsync(path).ConfigureAwait(true);
@@ -2244,7 +2245,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
 
         // A lock already owned by this client counts as writable even when TryAcquireLock returned
         // false, so no dialog is shown in that case.
-        if (!acquired && lockInspection.State != ProjectLockState.OwnedByCurrentClient)
+        if (!acquired && lockInspection.State != ProjectLockState.OwnLock)
         {
             var resolution = Infrastructure.WpfDialogService.ResolveProjectLock(lockInspection);
             if (resolution == Infrastructure.ProjectLockResolution.Cancel)
@@ -2284,7 +2285,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
             Features.Project.ProjectFinancialDefaultsService.Apply(
                 session,
                 host.UserPreferencesStore.Load(),
-                isCreation: false);
+                recordAvailableRates: false);
 
             // Migration runs after the financial defaults are applied, so recalibration sees the
             // same defaults a newly created project would get.
@@ -2380,7 +2381,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
 
         // The restored snapshot is loaded as dirty so it counts as unsaved until the user saves
         // it, even if the second prompt is declined.
-        session.ApplySnapshot(restored, path, isDirty: true);
+        session.ApplySnapshot(restored, path, markDirty: true);
         // Cached pages still hold the pre-restore data, so they are dropped before refreshing.
         ClearPageCache();
         RefreshCurrentPage();
@@ -2388,8 +2389,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
 
         var offerSave = Infrastructure.WpfDialogService.Confirm(
             "Guardar recuperación",
-            "Los cambios de la copia .bak están en memoria. ¿Desea guardarlos ahora en el archivo del proyecto?",
-            defaultAsYes: false);
+            "Los cambios de la copia .bak están en memoria. ¿Desea guardarlos ahora en el archivo del proyecto?");
         if (offerSave)
         {
             try
@@ -2489,7 +2489,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
         // Save As refuses targets locked by someone else or with an unreadable lock payload, since
         // writing there could overwrite a file being edited.
         var lockInspection = projectLock.InspectLock(path);
-        if (lockInspection.State is ProjectLockState.LockedByOtherUser or ProjectLockState.LockedByOtherClient or ProjectLockState.InvalidPayload)
+        if (lockInspection.State is ProjectLockState.RemoteRecent or ProjectLockState.LocalMachineAlive or ProjectLockState.Corrupt)
         {
             Infrastructure.WpfDialogService.Warning(
                 "Guardar como",

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MileTo.Domain.Models;
 using MileTo.Infrastructure.Excel;
 using MileTo.Wpf.Infrastructure;
 
