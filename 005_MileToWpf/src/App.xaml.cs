@@ -44,28 +44,34 @@ public partial class App : System.Windows.Application
         splash.Show();
     }
 
+    /// <summary>
+    /// Runs from the splash's completion callback; any failure ends the start with a message
+    /// instead of leaving the process running with no window.
+    /// </summary>
     private void OnSplashFinished(string[] args)
     {
         var splash = Windows.OfType<SplashWindow>().FirstOrDefault();
         try
         {
             services = CompositionRoot.Build(null);
+            var host = WpfAppHost.Initialize(services);
+            ThemeManager.SetDarkMode(host.UserPreferencesStore.Load().DarkMode);
+            splash?.Close();
+            ShowLoginThenShell(host, args);
         }
         catch (Exception ex)
         {
-            logger?.Critical("Startup", "No se pudieron iniciar los servicios.", ex);
+            logger?.Critical("Startup", "No se pudo iniciar la aplicación.", ex);
             splash?.Close();
             WpfDialogService.Error("MileTo", "No se pudo iniciar la aplicación:\n" + ex.Message);
             Shutdown(1);
-            return;
         }
+    }
 
-        var host = WpfAppHost.Initialize(services);
-        ThemeManager.SetDarkMode(host.UserPreferencesStore.Load().DarkMode);
-        splash?.Close();
-
-        // The shell opens only after a successful login checked against the licence server.
-        var login = new LoginWindow(host.Auth, services.GetRequiredService<IRemoteLicenseService>(), host.UserPreferencesStore);
+    /// <summary>The shell opens only after a successful login checked against the licence server.</summary>
+    private void ShowLoginThenShell(WpfAppHost host, string[] args)
+    {
+        var login = new LoginWindow(host.Auth, services!.GetRequiredService<IRemoteLicenseService>(), host.UserPreferencesStore);
         if (login.ShowDialog() != true)
         {
             Shutdown();

@@ -77,7 +77,8 @@ public partial class ShellWindow : Window
     private void BuildNavigation()
     {
         var groups = Enum.GetValues<ShellRoute>()
-            .Where(r => r != ShellRoute.None && NavVisibilityPolicy.IsListed(r))
+            // Currency has no screen of its own: it is shown inside the Project screen.
+            .Where(r => r is not (ShellRoute.None or ShellRoute.Currency) && NavVisibilityPolicy.IsListed(r))
             .Select(ShellRouteCatalog.Get)
             .GroupBy(info => info.Group);
 
@@ -107,41 +108,59 @@ public partial class ShellWindow : Window
         }
     }
 
-    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    /// <summary>Shell shortcuts that navigate, by action id of <see cref="ShellShortcutCatalog"/>.</summary>
+    private static readonly (string ActionId, ShellRoute Route)[] NavigationShortcuts =
+    {
+        (ShellShortcutCatalog.NavInicio, ShellRoute.Dashboard),
+        (ShellShortcutCatalog.NavDashboard, ShellRoute.Dashboard),
+        (ShellShortcutCatalog.NavProject, ShellRoute.Project),
+        (ShellShortcutCatalog.NavItemizado, ShellRoute.Itemized),
+        (ShellShortcutCatalog.NavCubicacion, ShellRoute.Takeoff),
+        (ShellShortcutCatalog.NavCubicacionSc, ShellRoute.CubicacionSc),
+        (ShellShortcutCatalog.NavApu, ShellRoute.Apu),
+        (ShellShortcutCatalog.NavPrecios, ShellRoute.Prices),
+        (ShellShortcutCatalog.NavCotizaciones, ShellRoute.Quotes),
+        (ShellShortcutCatalog.NavCompras, ShellRoute.Purchases),
+        (ShellShortcutCatalog.NavCosto, ShellRoute.Costo),
+        (ShellShortcutCatalog.NavOferta, ShellRoute.OfferDocuments),
+        (ShellShortcutCatalog.NavPreferencias, ShellRoute.Preferences),
+    };
+
+    /// <summary>
+    /// Shell shortcuts (the user's gestures from preferences, through <see cref="ShellShortcutRouting"/>).
+    /// Runs on KeyDown, so a focused editor that handles a key itself (Ctrl+Z in a text box) keeps it.
+    /// </summary>
+    private void OnShellKeyDown(object sender, KeyEventArgs e)
     {
         var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         var shift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
-        switch (e.Key)
-        {
-            case Key.F1 when !ctrl:
-                ShellHelpCoordinator.HandleF1Help(this);
-                e.Handled = true;
-                break;
-            case Key.P or Key.K when ctrl:
-                ViewModel.OpenQuickSearch();
-                e.Handled = true;
-                break;
-            case Key.S when ctrl && shift:
-                _ = ViewModel.SaveProjectAsAsync();
-                e.Handled = true;
-                break;
-            case Key.S when ctrl:
-                _ = ViewModel.SaveProjectAsync();
-                e.Handled = true;
-                break;
-            case Key.N when ctrl:
-                _ = ViewModel.NewProjectAsync();
-                e.Handled = true;
-                break;
-            case Key.O when ctrl:
-                _ = ViewModel.OpenProjectAsync();
-                e.Handled = true;
-                break;
-            case Key.Escape when ViewModel.IsSearchPaletteOpen:
-                ViewModel.CloseQuickSearch();
-                e.Handled = true;
-                break;
-        }
+
+        if (e.Key == Key.Escape && ViewModel.IsSearchPaletteOpen)
+            ViewModel.CloseQuickSearch();
+        else if (ShellShortcutRouting.Matches(e, ShellShortcutCatalog.Help))
+            ShellHelpCoordinator.HandleF1Help(this);
+        else if (ShellShortcutRouting.Matches(e, ShellShortcutCatalog.CommandPalette) || (ctrl && e.Key == Key.P))
+            ViewModel.OpenQuickSearch();
+        else if (ShellShortcutRouting.Matches(e, ShellShortcutCatalog.QuickJump))
+            ViewModel.OpenGlobalQuickJumpCommand.Execute(null);
+        else if (ctrl && shift && e.Key == Key.S)
+            _ = ViewModel.SaveProjectAsAsync();
+        else if (ShellShortcutRouting.Matches(e, ShellShortcutCatalog.Save))
+            _ = ViewModel.SaveProjectAsync();
+        else if (ShellShortcutRouting.Matches(e, ShellShortcutCatalog.Undo))
+            ViewModel.UndoCommand.Execute(null);
+        else if (ShellShortcutRouting.Matches(e, ShellShortcutCatalog.Redo))
+            ViewModel.RedoCommand.Execute(null);
+        else if (ctrl && e.Key == Key.N)
+            _ = ViewModel.NewProjectAsync();
+        else if (ctrl && e.Key == Key.O)
+            _ = ViewModel.OpenProjectAsync();
+        else if (NavigationShortcuts.FirstOrDefault(n => ShellShortcutRouting.Matches(e, n.ActionId)) is { ActionId: not null } nav)
+            ViewModel.Navigate(nav.Route);
+        else
+            return;
+
+        e.Handled = true;
     }
 
     private void OnQuickSearchOpened(object? sender, EventArgs e)
