@@ -30,7 +30,7 @@ public static class CompositionRoot
         var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true });
         // The backend is initialized before permissions are bound, so the permission service is
         // resolved from an already initialized backend.
-        BackendComposition.InitializeBackend(provider);
+        provider.InitializeBackend();
         SessionManager.BindPermissions(provider.GetRequiredService<IPermissionService>());
         return provider;
     }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using MileTo.Infrastructure.Excel;
 
 namespace MileTo.Wpf.Controls.ExcelPreview;
 
