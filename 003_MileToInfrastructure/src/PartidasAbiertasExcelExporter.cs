@@ -296,9 +296,9 @@ public sealed class PartidasAbiertasExcelExporter : IPartidasAbiertasExcelExport
                 // ignores case, which matches how rowDict is keyed.
                 rowDict.TryGetValue(it.Item, out var clientRow);
                 var totalUnitPrice = clientRow?.TotalUf ?? 0m;
-                // In peso mode the value is converted with ufValue. That can be the 39000 fallback
-                // when the project has no UF value set.
-                var unitValueInDisplay = showInUf ? totalUnitPrice : totalUnitPrice * ufValue;
+                // The client row holds pesos; in UF mode the value is converted with ufValue. That can
+                // be the 39000 fallback when the project has no UF value set.
+                var unitValueInDisplay = showInUf ? PriceConversion.ClpToUf(totalUnitPrice, ufValue) : totalUnitPrice;
 
                 // TotalUf is treated as the whole item's sale value. It is divided by the parent
                 // quantity to get a unit price, and a quantity of 0 or less gives 0.

@@ -389,9 +389,10 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
                                 {
                                     // A zero net amount yields 0% instead of a division error. For
                                     // example, an area of 25 over a net of 200 prints 12.5%.
-                                    var pct = netUf == 0m ? 0m : (totalArea / netUf) * 100m;
+                                    var areaUf = PriceConversion.ClpToUf(totalArea, valorUf);
+                                    var pct = netUf == 0m ? 0m : (areaUf / netUf) * 100m;
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).Text(t => t.Span(area).FontSize(7.5f).FontColor(CText));
-                                    tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).AlignRight().Text(t => t.Span($"{totalArea:N2} UF").FontSize(7.5f).FontColor(CText));
+                                    tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).AlignRight().Text(t => t.Span($"{areaUf:N2} UF").FontSize(7.5f).FontColor(CText));
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).Padding(5).AlignRight().Text(t => t.Span($"{pct:0.#}%").FontSize(7.5f).FontColor(CText));
                                 }
                             });
@@ -440,7 +441,7 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).MinHeight(10).AlignLeft().AlignMiddle().PaddingLeft(4).PaddingVertical(3)
                                         .Text(t => t.Span(SafeText(r.Descripcion)).FontSize(7.5f).FontColor(CText));
                                     tbl.Cell().BorderBottom(1).BorderColor(CLine).MinHeight(10).AlignRight().AlignMiddle().PaddingRight(4).PaddingVertical(3)
-                                        .Text(t => t.Span($"{r.TotalUf:N2}").FontSize(7.5f).FontColor(CText));
+                                        .Text(t => t.Span($"{PriceConversion.ClpToUf(r.TotalUf, valorUf):N2}").FontSize(7.5f).FontColor(CText));
                                 }
 
                                 // The total row is a span of 3 plus one cell, which keeps the
