@@ -30,6 +30,7 @@ internal sealed class ExportTestProject
         Session.Itemizado.Add(new ItemizadoRow { Id = "1.1", Item = "1.1", ParentId = "1", NivelJerarquico = 1, Descripcion = Partida, Unidad = "GL", Cantidad = 1m, CantidadOriginal = 1m });
         Session.Materiales.Add(new MaterialRow { Codigo = "CAB-25", Descripcion = Material, Unidad = "m", Categoria = "Conductores", MatClp = 850m, MoClp = 300m });
         Session.Cubicacion.Add(new CubicacionRow { ItemId = "1.1", Codigo = "CAB-25", Descripcion = Material, Unidad = "m", Categoria = "Conductores", Cantidad = 120m, MatClp = 850m, MoClp = 300m });
+        // APU resource prices hold pesos, as the APU sheet reads them.
         Session.Apus.Add(new ApuRow
         {
             ItemId = "1.1", Descripcion = Partida, Unidad = "GL",
