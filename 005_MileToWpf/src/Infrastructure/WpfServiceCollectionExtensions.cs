@@ -15,6 +15,9 @@ public static class WpfServiceCollectionExtensions
         services.AddSingleton<IFileOpenService, WpfFileOpenService>();
         services.AddSingleton<IUpdateService, VelopackUpdateService>();
         services.AddSingleton<WpfAppHost>();
+        // Coordinadores que la página de estados de pago recibe por constructor (ShellPageFactory).
+        services.AddTransient<Features.EstadosPago.EstadosPagoExportCoordinator>();
+        services.AddTransient<Features.EstadosPago.EstadosPagoWorkflowCoordinator>();
         return services;
     }
 }

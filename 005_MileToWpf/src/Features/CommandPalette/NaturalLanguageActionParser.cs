@@ -356,7 +356,7 @@ public static class NaturalLanguageActionParser
                 CommandPaletteCategory.Actions,
                 () =>
                 {
-                    shell.RequestNavigate(ShellRoute.Itemized, new ItemizadoNavigationContext(FilterMode: ItemizadoFilterMode.PendientesAnalisis));
+                    shell.RequestNavigate(ShellRoute.Itemized, new ItemizadoNavigationContext(FilterMode: ItemizadoFilterMode.Incompletos));
                     showToast?.Invoke("Mostrando partidas pendientes.");
                     return Task.CompletedTask;
                 },
@@ -375,7 +375,7 @@ public static class NaturalLanguageActionParser
                 CommandPaletteCategory.Actions,
                 () =>
                 {
-                    shell.RequestNavigate(ShellRoute.Itemized, new ItemizadoNavigationContext(FilterMode: ItemizadoFilterMode.SinAPU));
+                    shell.RequestNavigate(ShellRoute.Itemized, new ItemizadoNavigationContext(FilterMode: ItemizadoFilterMode.SinPrecio));
                     showToast?.Invoke("Mostrando partidas sin APU.");
                     return Task.CompletedTask;
                 },

@@ -1,10 +1,5 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using MileTo.Application.Defaults;
-using MileTo.Domain;
-using MileTo.Domain.Interfaces;
-using MileTo.Domain.Models;
-using MileTo.Domain.Results;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 

@@ -1,4 +1,4 @@
-using MileTo.Domain.Interfaces;
+using System.IO;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 

@@ -625,7 +625,7 @@ public sealed partial class OfferSettingsEditorVm : ObservableObject
     /// Same field mapping as ApplyToSession but into any settings object and without the
     /// edit-permission check or the preference write, for example to feed a preview.
     /// </summary>
-    public void CopyTo(global::MileTo.Infrastructure.OfferPdfSettings settings)
+    public void CopyTo(global::MileTo.OfferPdfSettings settings)
     {
         settings.CompanyName = CompanyName;
         settings.CompanyRut = CompanyRut;
@@ -881,15 +881,15 @@ public sealed partial class OfferSettingsEditorVm : ObservableObject
         if (SelectedPlano != null) Planos.Remove(SelectedPlano);
     }
 
-    private void LoadPlanos(IEnumerable<global::MileTo.Infrastructure.OfferPlanReferenceRow> source)
+    private void LoadPlanos(IEnumerable<global::MileTo.OfferPlanReferenceRow> source)
     {
         Planos.Clear();
         foreach (var p in source)
             Planos.Add(new OfferPlanRowVm { Codigo = p.Codigo, Revision = p.Revision, Descripcion = p.Descripcion, Disciplina = p.Disciplina });
     }
 
-    private List<global::MileTo.Infrastructure.OfferPlanReferenceRow> ExportPlanos() =>
-        Planos.Select(p => new global::MileTo.Infrastructure.OfferPlanReferenceRow
+    private List<global::MileTo.OfferPlanReferenceRow> ExportPlanos() =>
+        Planos.Select(p => new global::MileTo.OfferPlanReferenceRow
         {
             Codigo = p.Codigo,
             Revision = p.Revision,
@@ -914,15 +914,15 @@ public sealed partial class OfferSettingsEditorVm : ObservableObject
         if (SelectedMarca != null) Marcas.Remove(SelectedMarca);
     }
 
-    private void LoadMarcas(IEnumerable<global::MileTo.Infrastructure.OfferProductSpecificationRow> source)
+    private void LoadMarcas(IEnumerable<global::MileTo.OfferProductSpecificationRow> source)
     {
         Marcas.Clear();
         foreach (var m in source)
             Marcas.Add(new OfferBrandRowVm { Categoria = m.Categoria, Marca = m.Marca, Especificacion = m.Especificacion });
     }
 
-    private List<global::MileTo.Infrastructure.OfferProductSpecificationRow> ExportProductos() =>
-        Marcas.Select(m => new global::MileTo.Infrastructure.OfferProductSpecificationRow
+    private List<global::MileTo.OfferProductSpecificationRow> ExportProductos() =>
+        Marcas.Select(m => new global::MileTo.OfferProductSpecificationRow
         {
             Categoria = m.Categoria,
             Marca = m.Marca,

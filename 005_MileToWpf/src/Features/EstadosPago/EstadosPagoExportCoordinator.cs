@@ -1,4 +1,3 @@
-using MileTo.Application;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 
@@ -35,6 +34,14 @@ public sealed class EstadosPagoExportCoordinator
         this.fileDialog = fileDialog;
         this.fileOpener = fileOpener;
     }
+
+    /// <summary>Exporta a Excel el estado de pago del mes dado (1..12) del año configurado.</summary>
+    public void ExportarExcel(int mes) =>
+        Exportar(mes, "Exportar estado de pago a Excel", "Excel (*.xlsx)|*.xlsx", "xlsx", excelExporter.Export);
+
+    /// <summary>Exporta a PDF el estado de pago del mes dado (1..12) del año configurado.</summary>
+    public void ExportarPdf(int mes) =>
+        Exportar(mes, "Exportar estado de pago a PDF", "PDF (*.pdf)|*.pdf", "pdf", pdfExporter.Export);
 
     private void Exportar(int mes, string titulo, string filtro, string extension,
         Action<EstadoPagoExportRequest, string> exportar)

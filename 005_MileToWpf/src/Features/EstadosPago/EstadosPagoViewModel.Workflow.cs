@@ -1,5 +1,5 @@
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Infrastructure.Navigation;
+using MileTo.Wpf.Navigation;
 
 namespace MileTo.Wpf.Features.EstadosPago;
 
@@ -133,7 +133,7 @@ public sealed class EstadosPagoWorkflowCoordinator
         // progress never counts the new month twice.
         var (prevAnio, prevMes) = EstadoPagoCalculator.PreviousMonth(anio, mes);
         var acumuladoPrev = EstadoPagoCalculator.BuildAcumulado(
-            session.EstadoPagoMeses, prevAnio, prevMes, contextoAnio: cfg.Anio);
+            session.EstadoPagoMeses, prevAnio, prevMes, anioInicio: cfg.Anio);
 
         // Se duplica el avance del período de referencia acotado al acumulado
         // previo; si no hay referencia, las partidas arrancan en cero.
@@ -260,7 +260,7 @@ public sealed class EstadosPagoWorkflowCoordinator
         {
             var (prevAnio, prevMes) = EstadoPagoCalculator.PreviousMonth(row.Anio, row.Mes);
             var acumuladoPrev = EstadoPagoCalculator.BuildAcumulado(
-                session.EstadoPagoMeses, prevAnio, prevMes, contextoAnio: cfg.Anio);
+                session.EstadoPagoMeses, prevAnio, prevMes, anioInicio: cfg.Anio);
             var calc = EstadoPagoCalculator.CalcularMes(partidas, acumuladoPrev, row.AvancesPorItem, cfg);
             // The key is only the month number, so with several years a later year's month
             // overwrites the earlier one; chronological order makes the latest year win.

@@ -3,8 +3,6 @@ using System.Windows;
 using MileTo.Wpf.Shell;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Application.Interfaces;
-using MileTo.Infrastructure.BudgetProjectFile;
 
 namespace MileTo.Wpf.Features.EstadosPago;
 
@@ -130,7 +128,7 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
             HasProject = workspace.HasOpenProject;
             ShowEmptyState = !HasProject;
             CanEdit = HasProject && !session.IsReadOnly;
-            CanApprove = HasProject && permissions.CurrentRole == UserRole.Administrador;
+            CanApprove = HasProject && permissions.CurrentRole == UserRole.Admin;
 
             // With no open project, every cached list and the selection are cleared, so nothing
             // from a closed project is shown or exported.
@@ -170,8 +168,8 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
         var state = itemizadoWorkspace.BuildPageState(
             presenter,
             session,
-            matchedRowIds: null,
-            mode: ItemizadoPerspectiveMode.InternalAdvanced);
+            cachedTotalsByItem: null,
+            perspective: ItemizadoPerspectiveMode.Venta);
 
         // Agrupar partidas por capítulo (título). Se separan para construir el
         // estado de pago; el itemizado se usa solo como fuente de datos.
@@ -266,8 +264,8 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
         var pending = workflowCoordinator.FirstPendiente();
         if (pending != null)
         {
-            SelectedAnio = pending.Value.anio;
-            SelectedMes = pending.Value.mes;
+            SelectedAnio = pending.Value.Anio;
+            SelectedMes = pending.Value.Mes;
             currentRow = FindRow(SelectedAnio, SelectedMes);
             return;
         }
@@ -458,7 +456,7 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
         // The accumulated value is taken through the previous month, so the current month's own
         // avance is not counted twice.
         var previo = EstadoPagoCalculator.PreviousMonth(SelectedAnio, SelectedMes);
-        var acumulado = EstadoPagoCalculator.BuildAcumulado(session.EstadoPagoMeses, previo.anio, previo.mes, cfg.Anio);
+        var acumulado = EstadoPagoCalculator.BuildAcumulado(session.EstadoPagoMeses, previo.Anio, previo.Mes, cfg.Anio);
         var detalle = EstadoPagoCalculator.CalcularMes(partidas, acumulado, currentRow.AvancesPorItem, cfg);
 
         DetalleTitulo = $"Estado {currentRow.Folio} · {EstadoPagoFormat.MesesNombres[SelectedMes - 1]} {SelectedAnio}";
@@ -532,7 +530,7 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
 
         var rowEnPeriodo = FindRow(periodoAnio, periodoMes);
         var previo = EstadoPagoCalculator.PreviousMonth(periodoAnio, periodoMes);
-        var acumulado = EstadoPagoCalculator.BuildAcumulado(session.EstadoPagoMeses, previo.anio, previo.mes, cfg.Anio);
+        var acumulado = EstadoPagoCalculator.BuildAcumulado(session.EstadoPagoMeses, previo.Anio, previo.Mes, cfg.Anio);
         // If the base period has no row, zero avances are used, so the summary reflects the
         // accumulated value with no progress that month.
         var avancesPorItem = rowEnPeriodo?.AvancesPorItem ?? new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
@@ -731,7 +729,7 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
         var next = workflowCoordinator.FirstPendiente();
         if (next != null)
         {
-            GenerateMonth(next.Value.anio, next.Value.mes, duplicadoDe: null);
+            GenerateMonth(next.Value.Anio, next.Value.Mes, duplicadoDe: null);
         }
     }
 

@@ -92,7 +92,7 @@ public partial class ExportView : UserControl
         {
             // Preview is the next step only from Setup; from any other step Alt+Right tries
             // Export.
-            if (vm.GoToPreviewStepCommand.CanExecute(null) && vm.CurrentStep == OfferWizardStep.Setup)
+            if (vm.GoToPreviewStepCommand.CanExecute(null) && vm.CurrentStep == OfferWizardStep.Configure)
             {
                 vm.GoToPreviewStepCommand.Execute(null);
             }

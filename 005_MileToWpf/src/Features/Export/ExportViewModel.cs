@@ -4,10 +4,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using MileTo.Application.Configuration;
-using MileTo.Domain.Commercial;
 using MileTo.Infrastructure;
-using MileTo.Infrastructure.Configuration;
 using MileTo.Wpf.Controls.ExcelPreview;
 using MileTo.Wpf.Features.Delivery;
 using MileTo.Wpf.Features.Dashboard;
@@ -224,7 +221,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
     private readonly ObservableCollection<ExportActionVm> actions = new();
     private readonly ObservableCollection<string> scopeModes = new()
     {
-        ExportScopeMode.Completo.ToString(),
+        ExportScopeMode.Complete.ToString(),
         ExportScopeMode.Partida.ToString(),
         ScopeAreaLabel,
     };
@@ -245,7 +242,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
     private string exportScopeSummaryText = "Exportación completa del proyecto.";
     private string previewStatusText = "Vista previa de la Carta de Oferta lista para revisar antes de exportar.";
     private string previewFileText = "Sin vista previa generada.";
-    private string selectedScopeMode = ExportScopeMode.Completo.ToString();
+    private string selectedScopeMode = ExportScopeMode.Complete.ToString();
     private ExportPartidaOptionVm? selectedPartida;
     private string selectedArea = string.Empty;
     private string documentsSelectionText = "0 de 0";
@@ -826,10 +823,10 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
                 ResetPreviewState();
             }
 
-            // Only ProductCoverage issues are counted as incomplete commercial exceptions for the
+            // Only CommercialModelIncomplete issues are counted as incomplete commercial exceptions for the
             // status message; other blocking alerts are reflected only through Blockers.
             var incompleteExceptions = dashboardState.Alerts.Issues
-                .Count(x => x.Category == FinalReviewCategory.ProductCoverage);
+                .Count(x => x.Category == FinalReviewCategory.CommercialModelIncomplete);
             SummaryText = projectWorkspace.HasOpenProject
                 ? $"$ {dashboardState.Cost.TotalVentaUf:N0} CLP · {dashboardState.Alerts.TotalIssues:N0} alertas · Modelo: {CommercialCostingCatalog.DisplayName(session.ProjectInfo.CommercialModel)}"
                 : "Sin proyecto abierto.";
@@ -845,53 +842,53 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
                 "Informe completo con portada, gráficos, áreas e itemizado.",
                 "Exportar Dossier",
                 ExportOfferPdfCommand,
-                isPrimary: true,
-                kindLabel: "PDF"));
+                primary: true,
+                iconText: "PDF"));
             actions.Add(new ExportActionVm(
                 "Excel interno",
                 "Libro integral de control, costos, APU y trazabilidad.",
                 "Exportar Excel",
                 ExportExcelCommand,
-                kindLabel: "XLS"));
+                iconText: "XLS"));
             actions.Add(new ExportActionVm(
                 "Carta de presentación",
                 "Crea la carta DOCX formal para acompañar la oferta.",
                 "Exportar DOCX",
                 ExportLetterCommand,
-                kindLabel: "DOC"));
+                iconText: "DOC"));
             actions.Add(new ExportActionVm(
                 "Memoria cubicación",
                 "Exporta la memoria técnica de cubicación en Excel.",
                 "Exportar Excel",
                 ExportMemoriaExcelCommand,
-                isPrimary: false,
-                kindLabel: "XLS"));
+                primary: false,
+                iconText: "XLS"));
             actions.Add(new ExportActionVm(
                 "Memoria PDF",
                 "Memoria técnica completa de cubicación por partida y área.",
                 "Exportar PDF",
                 ExportMemoriaPdfCommand,
-                isPrimary: false,
-                kindLabel: "PDF"));
+                primary: false,
+                iconText: "PDF"));
             actions.Add(new ExportActionVm(
                 "Reporte técnico C.SEC",
                 "Detalle técnico de tableros, circuitos, parámetros y materiales.",
                 "Exportar C.SEC",
                 ExportScTechnicalReportCommand,
-                isPrimary: false,
-                kindLabel: "XLS"));
+                primary: false,
+                iconText: "XLS"));
             actions.Add(new ExportActionVm(
                 "Paquete JSON",
                 "Guarda el snapshot actual como archivo JSON de respaldo.",
                 "Exportar JSON",
                 ExportJsonCommand,
-                kindLabel: "JSON"));
+                iconText: "JSON"));
             actions.Add(new ExportActionVm(
                 "Paquete final",
                 "Agrupa la oferta y respaldos en un ZIP de exportación.",
                 "Crear ZIP",
                 ExportPackageCommand,
-                kindLabel: "ZIP"));
+                iconText: "ZIP"));
 
             // The theme and template are copied into export-specific settings objects at refresh
             // time, so later preference changes reach exports only after the next Refresh.
@@ -1054,7 +1051,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
 
         // Aplica membrete y contacto desde las preferencias (perfil global) antes de sobreescribir con campos de proyecto
         var preferences = UserPreferencesStore.Load();
-        MileTo.Wpf.Infrastructure.LetterheadApplicator.Apply(preferences, settings);
+        LetterheadApplicator.Apply(preferences, settings);
 
         OfferSettings?.CopyTo(settings);
 
@@ -1087,7 +1084,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
         {
             "Partida" => ExportScopeMode.Partida,
             ScopeAreaLabel => ExportScopeMode.Area,
-            _ => ExportScopeMode.Completo,
+            _ => ExportScopeMode.Complete,
         };
     }
 
@@ -1395,9 +1392,9 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
     {
         return ExportEligibilityEvaluator.Evaluate(
             hasOpenProject: HasOpenProject,
-            hasExportPermission: permissions.CanExportDocuments,
+            canExportDocuments: permissions.CanExportDocuments,
             isReadOnly: session.IsReadOnly,
-            blockers: Blockers,
+            blockingCount: Blockers,
             isBusy: IsBusy,
             hasSelectedDocuments: DocumentSelector.Documents.Any(d => d.IsSelected));
     }
@@ -1413,7 +1410,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
             // Flush editor fields into session; do not mark dirty until the user saves the project.
             OfferSettings.ApplyToSession();
         }
-        shell?.RequestNavigate(MileTo.Wpf.Navigation.ShellRoute.Documents, preferEmbedded: false);
+        shell?.RequestNavigate(MileTo.Wpf.Navigation.ShellRoute.Documents);
     }
 
     private void GoToProjectScope()
@@ -1424,8 +1421,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
         }
         shell?.RequestNavigate(
             MileTo.Wpf.Navigation.ShellRoute.Project,
-            new ProjectNavigationContext(workspaceTabKey: "alcance"),
-            preferEmbedded: false);
+            new ProjectNavigationContext(Section: "alcance"));
     }
 
     private void GoToPreviewStep()
@@ -1570,14 +1566,14 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
             // Freezing records the cost computed before the freeze along with the user name (an
             // empty string when none is set) and marks project info dirty; the project is not
             // saved here.
-            case ExportPriceFreezeDecision.FreezeThenExport:
+            case ExportPriceFreezeDecision.FreezeAndProceed:
                 var costBeforeFreeze = dashboard.BuildCost(session.Data);
                 priceFreezeService.Freeze(session.Data, session.ProjectInfo.UsuarioNombre ?? string.Empty, costBeforeFreeze);
                 session.MarkDirty(ProjectDirtyScope.ProjectInfo);
                 return true;
             // Exporting with live prices is allowed, but an audit lifecycle entry is recorded for
             // it.
-            case ExportPriceFreezeDecision.ExportWithoutFreeze:
+            case ExportPriceFreezeDecision.ProceedWithRisk:
                 audit.RecordLifecycle("ExportSinCongelar", "Exportación sin congelar precios del proyecto");
                 return true;
             default:
