@@ -13,7 +13,9 @@ internal static class TestEnvironment
     {
         var home = Directory.CreateTempSubdirectory("mileto-home-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        // The folders must exist: GetFolderPath answers "" for a missing one, and the program's paths
+        // would then fall relative to the working directory.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
     }
 }
