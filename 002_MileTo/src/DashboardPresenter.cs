@@ -124,7 +124,8 @@ public sealed class DashboardPresenter
             data.Cubicacion,
             settings,
             data.Apus,
-            data.Itemizado);
+            data.Itemizado,
+            data.OrdenesCambio);
     }
 
     public FinalReviewSummary BuildAlerts(ProjectFileData data)

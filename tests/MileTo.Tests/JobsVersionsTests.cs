@@ -34,9 +34,7 @@ public class JobsVersionsTests
         }
         Assert.True(ChangeOrderStateMachine.IsLocked(order.Estado));
         Assert.False(ChangeOrderStateMachine.IsTransitionAllowed(order.Estado, "Borrador"));
-        // Approved orders enter the budget the offer exports calculate.
-        var budget = backend.Get<IBudgetCalculationService>().CalculateBudget(session.Cubicacion, BudgetSettings.FromProject(session.ProjectInfo), session.Apus, session.Itemizado, session.OrdenesCambio);
-        Assert.Equal(1.752m, budget.OrdenesCambioUf);
+        Assert.Equal(1.752m, backend.Get<DashboardPresenter>().BuildCost(session.Data).OrdenesCambioUf);
         Assert.Equal("OC-002", ChangeOrderDiffGenerator.GenerateNextNumber(session.OrdenesCambio));
     }
 }
