@@ -19,6 +19,7 @@ public class JobsItemizadoTests
         Assert.Equal(ItemizadoImportResolveAction.AcceptDirectly, pasted.Action);
         presenter.CommitReplace(pasted.Rows);
         Assert.Equal(new[] { "1", "1.1" }, session.Itemizado.Select(r => r.Item));
+        var pastedId = session.Itemizado[1].Id;
 
         var sheet = JobsKit.TempPath("itemizado.xlsx");
         using (var wb = new XLWorkbook())
@@ -35,7 +36,8 @@ public class JobsItemizadoTests
         Assert.Equal((2, 1, true), (plan.Partidas, plan.Titulos, plan.RequiresReplaceConfirmation));
         presenter.CommitReplace(ItemizadoImportPasteResolver.ResolveImportPlan(plan).Rows);
         Assert.Equal(new[] { ("1", 0m), ("1.1", 100m), ("1.2", 2m) }, session.Itemizado.Select(r => (r.Item, r.CantidadOriginal)));
-        Assert.Equal("1.1", session.Itemizado.Single(r => r.Descripcion == "Cable 2,5 mm2").Item);
+        // A code already in the itemizado keeps its row identity.
+        Assert.Equal(pastedId, session.Itemizado.Single(r => r.Item == "1.1").Id);
 
         var takeoff = backend.Get<ICubicacionService>();
         foreach (var (item, material, qty) in new[] { ("1.1", new MaterialRow { Codigo = "CAB-25", Categoria = "Conductores", MatClp = 850m, MoClp = 150m }, 100m),
