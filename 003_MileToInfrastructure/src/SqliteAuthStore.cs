@@ -209,12 +209,12 @@ public sealed class SqliteAuthStore : IDisposable
         using var conn = CreateConnection();
         using var cmd = conn.CreateCommand();
         // The CASE reads failed_attempts before this update applies, hence the +1. The fifth
-        // failure sets a lock 15 minutes ahead in SQLite UTC text, and further failures push it
+        // failure sets a lock 15 minutes ahead in local time, as AuthService compares it, and further failures push it
         // forward again. Below five, any earlier lock is kept.
         cmd.CommandText = """
             UPDATE users
             SET failed_attempts = failed_attempts + 1,
-                locked_until = CASE WHEN failed_attempts + 1 >= 5 THEN datetime('now', '+15 minutes') ELSE locked_until END
+                locked_until = CASE WHEN failed_attempts + 1 >= 5 THEN datetime('now', 'localtime', '+15 minutes') ELSE locked_until END
             WHERE email = @email
             """;
         cmd.Parameters.AddWithValue("@email", email);
