@@ -8,12 +8,12 @@ public sealed class ClosingPolicyOptionVm
     /// </summary>
     public static readonly IReadOnlyList<ClosingPolicyOptionVm> All =
     [
-        new() { Value = ClosingPolicyType.CostoMasMarkup, DisplayName = "Costo + Markup (motor)" },
-        new() { Value = ClosingPolicyType.PrecioObjetivo, DisplayName = "Precio Objetivo" },
-        new() { Value = ClosingPolicyType.SumaAlzada, DisplayName = "Suma Alzada / EPC" },
-        new() { Value = ClosingPolicyType.CostoMasFee, DisplayName = "Costo + Fee" },
-        new() { Value = ClosingPolicyType.PrecioUnitarioPuro, DisplayName = "Precio Unitario Puro" },
-        new() { Value = ClosingPolicyType.GainshareEngineering, DisplayName = "Gainshare / Painshare" }
+        new() { Value = ClosingPolicyType.CostPlusMarkup, DisplayName = "Costo + Markup (motor)" },
+        new() { Value = ClosingPolicyType.TargetPrice, DisplayName = "Precio Objetivo" },
+        new() { Value = ClosingPolicyType.LumpSumEpc, DisplayName = "Suma Alzada / EPC" },
+        new() { Value = ClosingPolicyType.CostPlusFee, DisplayName = "Costo + Fee" },
+        new() { Value = ClosingPolicyType.UnitPricePure, DisplayName = "Precio Unitario Puro" },
+        new() { Value = ClosingPolicyType.GainsharePainshare, DisplayName = "Gainshare / Painshare" }
     ];
 
     public ClosingPolicyType Value { get; init; }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using MileTo.Wpf.Infrastructure;
+using static MileTo.Wpf.Features.Costo.CostoNumberText;
 
 namespace MileTo.Wpf.Features.Costo;
 
@@ -278,7 +279,7 @@ public sealed class ClosingPolicySectionVm : ViewModelBase
         {
             ClosingPolicyType.CostPlusFee => "Esta política ignora los factores por familia y el GG/utilidad configurados.",
             ClosingPolicyType.TargetPrice => "El precio objetivo reemplaza la venta por factores; GG y utilidad quedan como margen residual.",
-            ClosingPolicyType.LumpSumRisk => "La venta se cierra sobre el piso comercial más la contingencia mínima; los factores por familia no aplican.",
+            ClosingPolicyType.LumpSumEpc => "La venta se cierra sobre el piso comercial más la contingencia mínima; los factores por familia no aplican.",
             _ => ""
         };
         HasPolicyWarning = PolicyWarning.Length > 0;
@@ -356,7 +357,7 @@ public sealed class ClosingPolicySectionVm : ViewModelBase
         }
 
         // Gainshare simulation feedback
-        if (result.Policy == ClosingPolicyType.Gainshare && TryParseDecimal(targetCostClpText, out var tCost) && tCost > 0m)
+        if (result.Policy == ClosingPolicyType.GainsharePainshare && TryParseDecimal(targetCostClpText, out var tCost) && tCost > 0m)
         {
             TryParseDecimal(gainsharePctText, out var sharePctVal);
             // A missing, unparseable or non-positive share falls back to 50%. For example, a
@@ -412,8 +413,8 @@ public sealed class ClosingPolicySectionVm : ViewModelBase
     private void UpdateVisibility(ClosingPolicyType policy)
     {
         ShowTargetPrice = policy == ClosingPolicyType.TargetPrice;
-        ShowLumpSum = policy == ClosingPolicyType.LumpSumRisk;
+        ShowLumpSum = policy == ClosingPolicyType.LumpSumEpc;
         ShowCostPlusFee = policy == ClosingPolicyType.CostPlusFee;
-        ShowGainshare = policy == ClosingPolicyType.Gainshare;
+        ShowGainshare = policy == ClosingPolicyType.GainsharePainshare;
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using MileTo.Wpf.Infrastructure;
+using static MileTo.Wpf.Features.Costo.CostoNumberText;
 
 namespace MileTo.Wpf.Features.Costo;
 
@@ -44,12 +45,12 @@ public sealed class PrecioFamiliaChipVm
                 TieneAviso = false;
                 ToolTip = Nombre + ": factor propio, el motor aplica " + factorTxt + ".";
                 break;
-            case OrigenFactorPresentacion.Solapado:
+            case OrigenFactorPresentacion.Asignada:
                 AvisoTexto = "= " + info.NombreObjetivo;
                 TieneAviso = false;
                 ToolTip = $"{Nombre}: usa el factor de {info.NombreObjetivo} ({factorTxt}).";
                 break;
-            case OrigenFactorPresentacion.HeredadoDeSinonimo:
+            case OrigenFactorPresentacion.Natural:
                 AvisoTexto = "hereda " + info.NombreObjetivo;
                 TieneAviso = false;
                 ToolTip = $"{Nombre}: hereda por sinonimia el factor de {info.NombreObjetivo} ({factorTxt}).";

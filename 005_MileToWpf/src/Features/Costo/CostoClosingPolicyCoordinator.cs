@@ -1,8 +1,3 @@
-using MileTo.Application;
-using MileTo.Composition;
-using MileTo.Domain;
-using MileTo.Wpf.Features.Costo.Sections;
-using MileTo.Wpf.Features.Costo.State;
 using MileTo.Wpf.Infrastructure;
 using System.Windows;
 
@@ -176,7 +171,7 @@ internal sealed class CostoClosingPolicyCoordinator
         // New roles start at 100% dedication for one month, so they add their full monthly cost to
         // the total right away.
         _vm.StaffingPlan.Add(new StaffingRoleVm(
-            new StaffingRoleRow { DedicacionPct = 100m, Meses = 1m },
+            new StaffingRoleRow { DedicacionPct = 100m, Meses = 1 },
             OnStaffingPlanChanged,
             () => _vm.CanEdit));
         PersistStaffingPlan(markDirty: true);

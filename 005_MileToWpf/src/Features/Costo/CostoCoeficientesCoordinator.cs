@@ -1,8 +1,7 @@
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows;
-using MileTo.Application.Costings;
-using MileTo.Domain.Projects;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Costo;
@@ -184,7 +183,7 @@ internal sealed class CostoCoeficientesCoordinator
         _vm.SuppressCoefRefresh = true;
         try
         {
-            _vm.Session.SetFamilyMarkup(familyKey, value, pushUndo: false);
+            _vm.Session.SetFamilyMarkup(familyKey, value, syncTakeoff: false);
             RefreshCoefEstados();
             RefreshCoefEffectiveLabels();
             _vm.UpdateCoefChips();
@@ -206,7 +205,7 @@ internal sealed class CostoCoeficientesCoordinator
         _vm.SuppressCoefRefresh = true;
         try
         {
-            _vm.Session.SetFamilyDiscountPct(familyKey, pct, pushUndo: false);
+            _vm.Session.SetFamilyDiscountPct(familyKey, pct, syncTakeoff: false);
             RefreshCoefEstados();
             RefreshCoefEffectiveLabels();
             _vm.UpdateCoefChips();
@@ -291,9 +290,9 @@ internal sealed class CostoCoeficientesCoordinator
                 // Families added after the preset was saved have no entry. They get markup 1.00
                 // and discount 0.
                 var markup = stored.Factores.TryGetValue(row.FamilyKey, out var value) ? value : 1m;
-                _vm.Session.SetFamilyMarkup(row.FamilyKey, markup, pushUndo: true);
+                _vm.Session.SetFamilyMarkup(row.FamilyKey, markup, syncTakeoff: true);
                 var discount = stored.DescuentosFamiliaPct.TryGetValue(row.FamilyKey, out var pct) ? pct : 0m;
-                _vm.Session.SetFamilyDiscountPct(row.FamilyKey, discount, pushUndo: true);
+                _vm.Session.SetFamilyDiscountPct(row.FamilyKey, discount, syncTakeoff: true);
                 row.SetValueSilent(markup);
                 row.SetDiscountSilent(discount);
             }
@@ -384,7 +383,7 @@ internal sealed class CostoCoeficientesCoordinator
         try
         {
             foreach (var (familia, markup) in backfill)
-                _vm.Session.SetFamilyMarkup(familia, markup, pushUndo: true);
+                _vm.Session.SetFamilyMarkup(familia, markup, syncTakeoff: true);
             SyncCoefFactors();
             _vm.Session.SyncCubicacionGgUtFactorsFromVariables();
             _vm.RefreshCostOnly();
@@ -477,9 +476,9 @@ internal sealed class CostoCoeficientesCoordinator
         try
         {
             foreach (var item in factores)
-                _vm.Session.SetFamilyMarkup(item.Key[13..], item.Value, pushUndo: true);
+                _vm.Session.SetFamilyMarkup(item.Key[13..], item.Value, syncTakeoff: true);
             foreach (var item in descuentos)
-                _vm.Session.SetFamilyDiscountPct(item.Key[15..], item.Value, pushUndo: true);
+                _vm.Session.SetFamilyDiscountPct(item.Key[15..], item.Value, syncTakeoff: true);
 
             // Replaces the current assignments outright with a case-insensitive copy. When the
             // source has none, the result is empty.
@@ -622,8 +621,8 @@ internal sealed class CostoCoeficientesCoordinator
         {
             foreach (var row in _vm.CoefFactors)
             {
-                _vm.Session.SetFamilyMarkup(row.FamilyKey, 1.00m, pushUndo: true);
-                _vm.Session.SetFamilyDiscountPct(row.FamilyKey, 0m, pushUndo: true);
+                _vm.Session.SetFamilyMarkup(row.FamilyKey, 1.00m, syncTakeoff: true);
+                _vm.Session.SetFamilyDiscountPct(row.FamilyKey, 0m, syncTakeoff: true);
                 row.SetValueSilent(1.00m);
                 row.SetDiscountSilent(0m);
             }
@@ -666,7 +665,7 @@ internal sealed class CostoCoeficientesCoordinator
                 // Families missing from the preset get the fallback factor: 1.30 for the standard
                 // preset, 1.14 for the typical one.
                 var markup = preset.TryGetValue(row.FamilyKey, out var value) ? value : fallback;
-                _vm.Session.SetFamilyMarkup(row.FamilyKey, markup, pushUndo: true);
+                _vm.Session.SetFamilyMarkup(row.FamilyKey, markup, syncTakeoff: true);
                 row.SetValueSilent(markup);
             }
 

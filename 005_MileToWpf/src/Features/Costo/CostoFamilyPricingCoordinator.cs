@@ -1,7 +1,4 @@
 using System.Windows;
-using MileTo.Application.Abstractions;
-using MileTo.Application.Costos;
-using MileTo.Domain;
 
 namespace MileTo.Wpf.Features.Costo;
 

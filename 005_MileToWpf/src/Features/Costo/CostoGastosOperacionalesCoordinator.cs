@@ -166,8 +166,8 @@ internal sealed class CostoGastosOperacionalesCoordinator
             cat.Pct = total > 0 ? cat.MontoClp / total * 100m : 0m;
 
         _vm.TotalGoLabel = _vm.FormatMoneyPrimary(total);
-        _vm.TotalGoUfLabel = _vm.FormatMoneyPair(total).sub;
-        _vm.TotalGoUfSubLabel = _vm.FormatMoneyPair(total).sub;
+        _vm.TotalGoUfLabel = _vm.FormatMoneyPair(total).Secondary;
+        _vm.TotalGoUfSubLabel = _vm.FormatMoneyPair(total).Secondary;
         _vm.GoCategoriaCountLabel = $"{_vm.GastosOperacionales.Count} categorías";
         _vm.GoItemCountLabel = _vm.GastosOperacionales.Sum(c => c.Items.Count).ToString();
         _vm.GoComposeHint = total > 0 ? "por categoría" : "sin montos aún";
@@ -180,13 +180,13 @@ internal sealed class CostoGastosOperacionalesCoordinator
         if (viaticosClp > 0)
         {
             _vm.TotalViaticosLabel = _vm.FormatMoneyPrimary(viaticosClp);
-            _vm.TotalViaticosSubLabel = _vm.FormatMoneyPair(viaticosClp).sub;
+            _vm.TotalViaticosSubLabel = _vm.FormatMoneyPair(viaticosClp).Secondary;
             _vm.ViaticosStatusHint = $"{viaticosCat?.Items.Count ?? 0} ítems en planilla GO 3.3";
         }
         else
         {
             _vm.TotalViaticosLabel = _vm.FormatMoneyPrimary(0m);
-            _vm.TotalViaticosSubLabel = _vm.FormatMoneyPair(0m).sub;
+            _vm.TotalViaticosSubLabel = _vm.FormatMoneyPair(0m).Secondary;
             _vm.ViaticosStatusHint = "Sin viáticos asignados (0)";
         }
 

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MileTo.Application.Costo;
-using MileTo.Domain.Estimates;
 
 namespace MileTo.Wpf.Features.Costo;
 

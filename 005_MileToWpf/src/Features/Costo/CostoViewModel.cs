@@ -5,11 +5,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Ui;
 using MileTo.Wpf.Features.Dashboard;
 using System.Collections.Generic;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Shell;
+using static MileTo.Wpf.Features.Costo.CostoNumberText;
 
 namespace MileTo.Wpf.Features.Costo;
 
@@ -61,35 +61,35 @@ public sealed class CostoViewModel : SessionAwareViewModelBase, IRefreshablePage
     public CommercialNegotiationVm NegotiationSimulator { get; }
 
     // ── Gastos generales: contextual por política ──
-    public ClosingPolicyType CurrentPolicy => session.Data.ClosingPolicy?.Policy ?? ClosingPolicyType.Margin;
+    public ClosingPolicyType CurrentPolicy => session.Data.ClosingPolicy?.Policy ?? ClosingPolicyType.CostPlusMarkup;
     /// <summary>
     /// General overhead is editable in every closing policy except cost plus fee.
     /// </summary>
     public bool IsGastosGeneralesEditable =>
-        CanEdit && CurrentPolicy != ClosingPolicyType.CostoFee;
+        CanEdit && CurrentPolicy != ClosingPolicyType.CostPlusFee;
     /// <summary>
     /// Profit is editable only under the margin policy.
     /// </summary>
     public bool IsUtilidadEditable =>
-        CanEdit && CurrentPolicy == ClosingPolicyType.Margin;
+        CanEdit && CurrentPolicy == ClosingPolicyType.CostPlusMarkup;
     /// <summary>
     /// Family factors are editable only under the margin and family-markup policies.
     /// </summary>
     public bool IsFactoresFamiliaEditable =>
         CanEdit
-        && (CurrentPolicy == ClosingPolicyType.Margin
-            || CurrentPolicy == ClosingPolicyType.FamilyMarkup);
+        && (CurrentPolicy == ClosingPolicyType.CostPlusMarkup
+            || CurrentPolicy == ClosingPolicyType.UnitPricePure);
     public string GastosGeneralesPolicyHint => CurrentPolicy switch
     {
         ClosingPolicyType.TargetPrice => "Informativo: GG absorbido dentro del precio objetivo",
-        ClosingPolicyType.CostoFee => "Inactivo: en Costo + Fee no se aplica GG sobre compras directas",
+        ClosingPolicyType.CostPlusFee => "Inactivo: en Costo + Fee no se aplica GG sobre compras directas",
         _ => "",
     };
     public string UtilidadPolicyHint => CurrentPolicy switch
     {
-        ClosingPolicyType.CostoFee => "Sustituido por Fee de administración pactado",
+        ClosingPolicyType.CostPlusFee => "Sustituido por Fee de administración pactado",
         ClosingPolicyType.TargetPrice => "Margen residual calculado (Precio Objetivo − Costo Directo)",
-        ClosingPolicyType.FixedAdd => "Margen de piso comercial; riesgo cubierto por contingencia",
+        ClosingPolicyType.LumpSumEpc => "Margen de piso comercial; riesgo cubierto por contingencia",
         _ => "",
     };
 
@@ -996,13 +996,10 @@ public sealed class CostoViewModel : SessionAwareViewModelBase, IRefreshablePage
             _ = dispatcher.InvokeAsync(() =>
             {
                 var kind = e.Kind;
-                // For quantity, contractor-expense, contractor-surcharge and constant-table
-                // changes, the refresh is skipped while any coefficient row has SuspendPush set.
+                // For take-off (quantity) changes, the refresh is skipped while any coefficient row
+                // has SuspendPush set.
                 // Otherwise a rebuild could replace the rows the user is pushing from.
-                if (kind is ProjectSessionChangeKind.CubicacionPartida
-                    or ProjectSessionChangeKind.GastosDesdeContratista
-                    or ProjectSessionChangeKind.RecargasDesdeContratista
-                    or ProjectSessionChangeKind.TablaConstanteDato)
+                if (kind is ProjectSessionChangeKind.Cubicacion)
                 {
                     if (CoefFactors.Any(f => f.SuspendPush))
                         return;
@@ -1017,10 +1014,7 @@ public sealed class CostoViewModel : SessionAwareViewModelBase, IRefreshablePage
             var kind = e.Kind;
             // This repeats the dispatcher branch for the case where the event is already on the UI
             // thread or no dispatcher exists. Keep both copies in step.
-            if (kind is ProjectSessionChangeKind.CubicacionPartida
-                or ProjectSessionChangeKind.GastosDesdeContratista
-                or ProjectSessionChangeKind.RecargasDesdeContratista
-                or ProjectSessionChangeKind.TablaConstanteDato)
+            if (kind is ProjectSessionChangeKind.Cubicacion)
             {
                 if (CoefFactors.Any(f => f.SuspendPush))
                     return;

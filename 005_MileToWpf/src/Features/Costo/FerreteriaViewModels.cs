@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MileTo.Application.Costos;
 
 namespace MileTo.Wpf.Features.Costo;
 

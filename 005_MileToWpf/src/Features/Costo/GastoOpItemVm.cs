@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Application.Costo.Dtos;
 
 namespace MileTo.Wpf.Features.Costo;
 

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using MileTo.Application.Catalogs;
-using MileTo.Application.Formatting;
-using MileTo.Application.Materials;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Costo;

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using MileTo.Domain.Models;
-using MileTo.Application.Budget;
-using MileTo.Application.Workbook;
-using MileTo.Infrastructure.AppData;
-using MileTo.Domain.Workbook;
+using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
+using static MileTo.Wpf.Features.Costo.CostoNumberText;
 
 namespace MileTo.Wpf.Features.Costo;
 

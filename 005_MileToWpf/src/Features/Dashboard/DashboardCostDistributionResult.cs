@@ -1,5 +1,4 @@
 using System.Windows;
-using MileTo.Application.Spec;
 
 namespace MileTo.Wpf.Features.Dashboard;
 

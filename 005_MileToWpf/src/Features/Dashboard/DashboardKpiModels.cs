@@ -131,23 +131,23 @@ internal static class DashboardKpiBrushes
     public static Brush ForAccent(DashboardExecutiveKpiAccent accent) => accent switch
     {
         DashboardExecutiveKpiAccent.Primary     => Blue,
-        DashboardExecutiveKpiAccent.PrimarySoft => BlueDark,
-        DashboardExecutiveKpiAccent.Copper      => Amber,
-        DashboardExecutiveKpiAccent.Critical    => DangerDark,
-        DashboardExecutiveKpiAccent.Warning     => AmberRisk,
-        DashboardExecutiveKpiAccent.Success     => Green,
+        DashboardExecutiveKpiAccent.Blue        => BlueDark,
+        DashboardExecutiveKpiAccent.Orange      => Amber,
+        DashboardExecutiveKpiAccent.RiskHigh    => DangerDark,
+        DashboardExecutiveKpiAccent.RiskMedium  => AmberRisk,
+        DashboardExecutiveKpiAccent.RiskLow     => Green,
         _ => Blue
     };
 
     /// <summary>
-    /// Copper and Warning share AmberSoft, and every accent with no soft variant of its own uses
+    /// Orange and RiskMedium share AmberSoft, and every accent with no soft variant of its own uses
     /// BlueSoft.
     /// </summary>
     public static Brush ForAccentSoft(DashboardExecutiveKpiAccent accent) => accent switch
     {
-        DashboardExecutiveKpiAccent.Critical => RedSoft,
-        DashboardExecutiveKpiAccent.Warning or DashboardExecutiveKpiAccent.Copper => AmberSoft,
-        DashboardExecutiveKpiAccent.Success => GreenSoft,
+        DashboardExecutiveKpiAccent.RiskHigh => RedSoft,
+        DashboardExecutiveKpiAccent.RiskMedium or DashboardExecutiveKpiAccent.Orange => AmberSoft,
+        DashboardExecutiveKpiAccent.RiskLow => GreenSoft,
         _ => BlueSoft
     };
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using MileTo.Wpf.Infrastructure;
@@ -65,8 +66,8 @@ public static class DashboardLandingCoordinator
             NormaSec = "ERNC / Solar",
             Description = "Inversores, arreglos DC/AC, protecciones y malla de puesta a tierra profunda.",
             Icon = "☀️",
-            AccentBrush = DashboardKpiBrushes.ForAccent(DashboardExecutiveKpiAccent.Copper),
-            AccentSoftBrush = DashboardKpiBrushes.ForAccentSoft(DashboardExecutiveKpiAccent.Copper),
+            AccentBrush = DashboardKpiBrushes.ForAccent(DashboardExecutiveKpiAccent.Orange),
+            AccentSoftBrush = DashboardKpiBrushes.ForAccentSoft(DashboardExecutiveKpiAccent.Orange),
             UseTemplateCommand = new RelayCommand(() => _ = shell.NewProjectWithTemplateAsync("solar_pv_plant"))
         };
     }
@@ -275,7 +276,7 @@ public static class DashboardLandingCoordinator
             var stateText = (format switch
             {
                 ProjectFileFormat.Sqlite => projectRepo.PeekSQLiteEstadoPresupuesto(project.Path),
-                ProjectFileFormat.Json => projectRepo.LoadProjectFile(project.Path, ProjectJsonSerializer.Options).Proyecto?.EstadoPresupuesto,
+                ProjectFileFormat.LegacyJson => projectRepo.LoadProjectFile(project.Path, ProjectJsonSerializer.Options).Proyecto?.EstadoPresupuesto,
                 _ => null
             })?.Trim();
 

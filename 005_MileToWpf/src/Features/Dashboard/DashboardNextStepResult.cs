@@ -1,4 +1,3 @@
-using MileTo.Application.Projects;
 using MileTo.Wpf.Navigation;
 
 namespace MileTo.Wpf.Features.Dashboard;

@@ -1,5 +1,3 @@
-using MileTo.Application.Spec;
-using MileTo.Domain.Spec;
 
 namespace MileTo.Wpf.Features.Dashboard;
 

@@ -90,9 +90,9 @@ public sealed class DashboardReadinessCoordinator
                 Detail = issue.Recommendation,
                 SeverityLabel = issue.Severity switch
                 {
-                    FinalReviewSeverity.Blocking => "Bloqueante",
+                    FinalReviewSeverity.Blocker => "Bloqueante",
                     FinalReviewSeverity.Critical => "Crítico",
-                    FinalReviewSeverity.Major => "Mayor",
+                    FinalReviewSeverity.Warning => "Mayor",
                     _ => "Info",
                 },
                 Category = category,
@@ -194,7 +194,7 @@ public sealed class DashboardReadinessCoordinator
     public DashboardReadinessResult BuildReadiness(FinalReviewSummary review, bool showEmptyState)
     {
         var contract = DashboardReadinessContract.Build(
-            itemizadoPartidasCount: session.Itemizado.Count(x => !x.EsTitulo),
+            totalPartidas: session.Itemizado.Count(x => !x.EsTitulo),
             emptyPartidas: review.EmptyPartidas,
             materialsWithoutPrice: review.MaterialsWithoutPrice,
             blockingCount: review.BlockingCount,
@@ -218,10 +218,10 @@ public sealed class DashboardReadinessCoordinator
             checklist.Add(new DashboardOfferReadinessItemVm
             {
                 Label = row.Label,
-                Detail = row.Detail,
-                IsComplete = row.IsComplete,
-                IsWarning = row.IsWarning,
-                StatusBrush = row.IsComplete ? DashboardKpiBrushes.Green : DashboardKpiBrushes.AmberRisk,
+                Detail = row.Status,
+                IsComplete = row.Ok,
+                IsWarning = row.Pending,
+                StatusBrush = row.Ok ? DashboardKpiBrushes.Green : DashboardKpiBrushes.AmberRisk,
                 NavigateCommand = new RelayCommand(() => shell.RequestNavigate(route), () => !showEmptyState),
             });
         }
@@ -323,19 +323,19 @@ public sealed class DashboardReadinessCoordinator
             new()
             {
                 Label = "Mano de obra", AmountLabel = costLabor, PercentageLabel = $"{pctLabor:N1}%",
-                PercentageValue = (double)pctLabor, Accent = DashboardExecutiveKpiAccent.Cyan,
+                PercentageValue = (double)pctLabor, Accent = DashboardExecutiveKpiAccent.RiskLow,
                 AccentBrush = DashboardKpiBrushes.Cyan, AccentSoftBrush = DashboardKpiBrushes.GreenSoft
             },
             new()
             {
                 Label = "Gastos Op. y otros", AmountLabel = costGo, PercentageLabel = $"{pctGo:N1}%",
-                PercentageValue = (double)pctGo, Accent = DashboardExecutiveKpiAccent.Amber,
+                PercentageValue = (double)pctGo, Accent = DashboardExecutiveKpiAccent.RiskMedium,
                 AccentBrush = DashboardKpiBrushes.Amber, AccentSoftBrush = DashboardKpiBrushes.AmberSoft
             },
             new()
             {
                 Label = "Margen Bruto", AmountLabel = costMargin, PercentageLabel = $"{pctMargin:N1}%",
-                PercentageValue = (double)pctMargin, Accent = DashboardExecutiveKpiAccent.Cyan,
+                PercentageValue = (double)pctMargin, Accent = DashboardExecutiveKpiAccent.RiskLow,
                 AccentBrush = DashboardKpiBrushes.Green, AccentSoftBrush = DashboardKpiBrushes.GreenSoft
             }
         };
@@ -416,7 +416,7 @@ public sealed class DashboardReadinessCoordinator
             }
             else
             {
-                value = def.ValueKind == DashboardExecutiveKpiValueKind.MoneyUf
+                value = def.ValueKind == DashboardExecutiveKpiValueKind.Money
                     ? FormatMoney(def.MoneyValueUf ?? 0m)
                     : def.TextValue ?? "";
                 caption = def.Caption;
@@ -439,18 +439,17 @@ public sealed class DashboardReadinessCoordinator
             }
             else
             {
-                chipLabel = def.Accent == DashboardExecutiveKpiAccent.Cyan
+                chipLabel = def.Accent == DashboardExecutiveKpiAccent.RiskLow
                     ? "Riesgo bajo"
                     : def.TextValue ?? "";
             }
 
-            // Green maps to "warn", not "up".
+            // Medium risk maps to "warn", not "up".
             string chipKind = def.Accent switch
             {
-                DashboardExecutiveKpiAccent.Cyan => "up",
-                DashboardExecutiveKpiAccent.Amber => "warn",
-                DashboardExecutiveKpiAccent.Green => "warn",
-                DashboardExecutiveKpiAccent.Red => "danger",
+                DashboardExecutiveKpiAccent.RiskLow => "up",
+                DashboardExecutiveKpiAccent.RiskMedium => "warn",
+                DashboardExecutiveKpiAccent.RiskHigh => "danger",
                 _ => "mute",
             };
 
@@ -488,8 +487,8 @@ public sealed class DashboardReadinessCoordinator
         // shown as low.
         var margenPct = (double)state.Cost.MargenRealPct;
         var margenAccent = margenPct >= 10d
-            ? DashboardExecutiveKpiAccent.Cyan
-            : margenPct > 0d ? DashboardExecutiveKpiAccent.Green : DashboardExecutiveKpiAccent.Red;
+            ? DashboardExecutiveKpiAccent.RiskLow
+            : margenPct > 0d ? DashboardExecutiveKpiAccent.RiskMedium : DashboardExecutiveKpiAccent.RiskHigh;
 
         kpis.Add(new DashboardKpiCardVm
         {

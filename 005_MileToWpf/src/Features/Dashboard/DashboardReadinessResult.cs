@@ -1,5 +1,3 @@
-using MileTo.Application.Projects;
-using MileTo.Application.Spec;
 
 namespace MileTo.Wpf.Features.Dashboard;
 

@@ -10,22 +10,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Geografia;
-using MileTo.Application.Health;
 using System.Net.Http;
-using MileTo.Application.UF;
-using MileTo.Application.Estudio;
-using MileTo.Domain.Geografia;
-using MileTo.Domain.Itemizado;
-using MileTo.Domain.Licitaciones;
-using MileTo.Domain.Presupuestos;
-using MileTo.Domain.Precios;
-using MileTo.Wpf.Composition;
 using MileTo.Wpf.Features.Project;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Models;
 using MileTo.Wpf.Navigation;
-using MileTo.Wpf.Services;
 using MileTo.Wpf.Shell;
 using Velopack;
 
@@ -276,10 +264,10 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         // 1. Filter by tab status
         if (!string.Equals(_carteraStatusFilter, "ALL", StringComparison.OrdinalIgnoreCase))
         {
-            if (_carteraStatusFilter == "PENDIENTE" && item.Estado != LicitacionEstado.Pendiente) return false;
-            if (_carteraStatusFilter == "ESTUDIO" && item.Estado != LicitacionEstado.Estudio) return false;
-            if (_carteraStatusFilter == "ENVIADO" && item.Estado != LicitacionEstado.Enviado) return false;
-            if (_carteraStatusFilter == "ADJUDICADO" && item.Estado != LicitacionEstado.Adjudicado) return false;
+            if (_carteraStatusFilter == "PENDIENTE" && item.Estado != LicitacionEstado.Borrador) return false;
+            if (_carteraStatusFilter == "ESTUDIO" && item.Estado != LicitacionEstado.EnEstudio) return false;
+            if (_carteraStatusFilter == "ENVIADO" && item.Estado != LicitacionEstado.Postulada_Emitida) return false;
+            if (_carteraStatusFilter == "ADJUDICADO" && item.Estado != LicitacionEstado.Adjudicada) return false;
         }
 
         // 2. Filter by global search box
@@ -357,7 +345,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
 
             switch (item.Estado)
             {
-                case LicitacionEstado.Pendiente:
+                case LicitacionEstado.Borrador:
                     pendingCount++;
                     pendingUf += item.MontoUf;
                     // Both sides are dates at midnight, so this is always a whole multiple of 24.
@@ -365,15 +353,15 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
                     var h = (int)(item.FechaTope.Date - DateTime.Today).TotalHours;
                     if (h < minHoursToDeadline) minHoursToDeadline = h;
                     break;
-                case LicitacionEstado.Estudio:
+                case LicitacionEstado.EnEstudio:
                     studyCount++;
                     studyUf += item.MontoUf;
                     break;
-                case LicitacionEstado.Enviado:
+                case LicitacionEstado.Postulada_Emitida:
                     sentCount++;
                     sentUf += item.MontoUf;
                     break;
-                case LicitacionEstado.Adjudicado:
+                case LicitacionEstado.Adjudicada:
                     wonCount++;
                     wonUf += item.MontoUf;
                     break;
@@ -434,7 +422,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         {
             Correlativo = nextCorr,
             FechaTope = DateTime.Today.AddDays(7),
-            Estado = LicitacionEstado.Pendiente,
+            Estado = LicitacionEstado.Borrador,
             Estimador = "Joaquín"
         };
 
@@ -478,7 +466,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         // status counts are recalculated.
         if (!WpfDialogService.Confirm("Eliminar Licitación",
                 $"¿Estás seguro de que deseas eliminar la licitación \"{row.Correlativo} — {row.Nombre}\" de la cartera?",
-                destructive: true)) return;
+                isWarning: true)) return;
 
         _licitacionPipeline.Delete(row.Id);
         this.LoadCartera();
@@ -525,7 +513,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
             if (File.Exists(fullPath))
             {
                 row.Item.QceFilePath = fullPath;
-                row.Item.Estado = LicitacionEstado.Estudio;
+                row.Item.Estado = LicitacionEstado.EnEstudio;
                 _licitacionPipeline?.Save(row.Item);
                 this.LoadCartera();
                 await shell.OpenRecentProjectAsync(fullPath);
@@ -563,7 +551,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
                 await host.ProjectWorkspace.SaveAsAsync(fullPath);
 
                 row.Item.QceFilePath = fullPath;
-                row.Item.Estado = LicitacionEstado.Estudio;
+                row.Item.Estado = LicitacionEstado.EnEstudio;
                 _licitacionPipeline?.Save(row.Item);
                 this.LoadCartera();
 
@@ -1082,12 +1070,12 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
     }
 
     private readonly IShellNavigationHost shell;
-    private readonly MileTo.Application.Presupuestos.Session.BudgetProjectSession session;
-    private readonly MileTo.Domain.Projects.IProjectWorkspaceService projectWorkspace;
-    private readonly MileTo.Wpf.Features.Project.ProjectAuditRecorder audit;
-    private readonly MileTo.Application.Estudio.ICurrencyConversionService currency;
+    private readonly MileTo.BudgetProjectSession session;
+    private readonly MileTo.IProjectWorkspaceService projectWorkspace;
+    private readonly MileTo.ProjectAuditRecorder audit;
+    private readonly MileTo.ICurrencyConversionService currency;
     private readonly DashboardPresenter dashboard;
-    private readonly MileTo.Domain.Projects.IProjectRepository projectRepo;
+    private readonly MileTo.IProjectRepository projectRepo;
     private readonly RecentProjectsService recentProjectsService;
     private readonly DashboardReadinessCoordinator readinessCoordinator;
 
@@ -1118,12 +1106,12 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
     [Microsoft.Extensions.DependencyInjection.ActivatorUtilitiesConstructor]
     public DashboardViewModel(
         MileTo.Wpf.Shell.IShellNavigationHost shell,
-        MileTo.Application.Presupuestos.Session.BudgetProjectSession session,
-        MileTo.Domain.Projects.IProjectWorkspaceService projectWorkspace,
-        MileTo.Wpf.Features.Project.ProjectAuditRecorder audit,
-        MileTo.Application.Estudio.ICurrencyConversionService currency,
-        MileTo.Wpf.Features.Dashboard.DashboardPresenter dashboard,
-        MileTo.Domain.Projects.IProjectRepository projectRepo)
+        MileTo.BudgetProjectSession session,
+        MileTo.IProjectWorkspaceService projectWorkspace,
+        MileTo.ProjectAuditRecorder audit,
+        MileTo.ICurrencyConversionService currency,
+        MileTo.DashboardPresenter dashboard,
+        MileTo.IProjectRepository projectRepo)
     {
         this.shell = shell;
         this.session = session;
@@ -2072,15 +2060,15 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
                 ProjectTitle = string.IsNullOrWhiteSpace(project.Nombre) ? "Proyecto sin nombre" : project.Nombre;
                 
                 // A missing closing policy, or one not listed here, is shown as cost plus markup.
-                var policy = this.session.Data.ClosingPolicy?.Policy ?? ClosingPolicyType.CostoMarkup;
+                var policy = this.session.Data.ClosingPolicy?.Policy ?? ClosingPolicyType.CostPlusMarkup;
                 this.ClosingPolicyLabel = policy switch
                 {
-                    ClosingPolicyType.CostoMarkup => "Costo + Markup",
-                    ClosingPolicyType.PrecioObjetivo => "Precio Objetivo",
-                    ClosingPolicyType.SumaAlzada => "Suma Alzada / EPC",
-                    ClosingPolicyType.CostoFee => "Costo + Fee",
-                    ClosingPolicyType.PrecioUnitarioPuro => "Precio Unitario Puro",
-                    ClosingPolicyType.GainshareOPainshare => "Gainshare / Painshare",
+                    ClosingPolicyType.CostPlusMarkup => "Costo + Markup",
+                    ClosingPolicyType.TargetPrice => "Precio Objetivo",
+                    ClosingPolicyType.LumpSumEpc => "Suma Alzada / EPC",
+                    ClosingPolicyType.CostPlusFee => "Costo + Fee",
+                    ClosingPolicyType.UnitPricePure => "Precio Unitario Puro",
+                    ClosingPolicyType.GainsharePainshare => "Gainshare / Painshare",
                     _ => "Costo + Markup"
                 };
 
@@ -2301,7 +2289,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         var list = recents
             .Select(project => DashboardLandingCoordinator.BuildRecentProject(
                 project,
-                project.IsMissing ? DashboardProjectStateKind.Error : DashboardProjectStateKind.Ok,
+                DashboardProjectStateKind.Unknown,
                 shell,
                 recentProjectsService,
                 LoadLandingState))
@@ -2318,8 +2306,8 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
             }
         }
 
-        // Gives provisional states first: files marked missing are shown as Error and all others
-        // as Ok, until the background check replaces them.
+        // Gives provisional states first: every file is shown as Unknown (a missing one with its
+        // "not found" badge), until the background check replaces them.
         this.HasRecentProjects = this.RecentProjects.Count > 0;
         this.filteredRecentProjects?.Refresh();
         this.OnPropertyChanged(nameof(PinnedProjectsCount));
@@ -2336,7 +2324,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         var generation = ++this.landingLoadGeneration;
         var snapshot = recents;
 
-        // The list is already filled with provisional Ok/Error states above. This task refines
+        // The list is already filled with provisional Unknown states above. This task refines
         // each entry's state off the UI thread and is exposed so callers can await it.
         this.LastRefreshTask = this.RefreshRecentProjectStatesAsync(snapshot, generation);
     }

@@ -81,17 +81,3 @@ public static class DashboardWaterfallTones
         _ => DashboardKpiBrushes.Blue
     };
 }
-
-public sealed class DashboardWaterfallVm
-{
-    public IReadOnlyList<DashboardWaterfallRowVm> Rows { get; init; } = Array.Empty<DashboardWaterfallRowVm>();
-    public string Subtitle { get; init; } = "";
-
-    /// <summary>Lienzo lógico: columnas y barras siempre dentro.</summary>
-    public double CanvasWidth { get; init; } = 900d;
-    public double CanvasHeight { get; init; }
-    public double PlotBottom { get; init; }
-    public double AxisTop { get; init; }
-    public IReadOnlyList<DashboardWaterfallAxisVm> AxisLabels { get; init; } = Array.Empty<DashboardWaterfallAxisVm>();
-    public IReadOnlyList<DashboardWaterfallGridVm> GridLines { get; init; } = Array.Empty<DashboardWaterfallGridVm>();
-}

@@ -18,11 +18,11 @@ public sealed class LicitacionRowVm : ViewModelBase
 
     public static IReadOnlyList<EstadoOption> AvailableEstadoOptions { get; } =
     [
-        new(LicitacionEstado.PendientePresupuestar, "⏳ Por Presupuestar"),
-        new(LicitacionEstado.EnCubicacion, "🔍 En Cubicación"),
-        new(LicitacionEstado.Presentada, "📤 Presentada"),
+        new(LicitacionEstado.Borrador, "⏳ Por Presupuestar"),
+        new(LicitacionEstado.EnEstudio, "🔍 En Cubicación"),
+        new(LicitacionEstado.Postulada_Emitida, "📤 Presentada"),
         new(LicitacionEstado.Adjudicada, "🏆 Adjudicada"),
-        new(LicitacionEstado.Desestimada, "❌ Desestimada")
+        new(LicitacionEstado.Desierta_Perdida, "❌ Desestimada")
     ];
 
     public static IReadOnlyList<string> AvailableEstimadores { get; } =
@@ -252,7 +252,7 @@ public sealed class LicitacionRowVm : ViewModelBase
         // A cleared date picker saves a deadline one week ahead rather than DateTime.MinValue, so
         // after a save "Sin fecha" no longer shows.
         Item.FechaTope = EditFechaTope ?? DateTime.Today.AddDays(7);
-        Item.Estado = SelectedEstadoOption?.Estado ?? LicitacionEstado.PendientePresupuestar;
+        Item.Estado = SelectedEstadoOption?.Estado ?? LicitacionEstado.Borrador;
 
         // Dots are stripped as thousands separators and a comma becomes the decimal point, so
         // "1.234,5" parses as 1234.5; unparseable or empty text stores 0, which shows as "—".
@@ -299,13 +299,13 @@ public sealed class LicitacionRowVm : ViewModelBase
             IsUrgent = false;
             IsWarning = false;
         }
-        else if (Item.Estado == LicitacionEstado.Presentada)
+        else if (Item.Estado == LicitacionEstado.Postulada_Emitida)
         {
             CountdownText = "Presentada al mandante";
             IsUrgent = false;
             IsWarning = false;
         }
-        else if (Item.Estado == LicitacionEstado.Desestimada)
+        else if (Item.Estado == LicitacionEstado.Desierta_Perdida)
         {
             CountdownText = "Cerrada";
             IsUrgent = false;
@@ -361,19 +361,19 @@ public sealed class LicitacionRowVm : ViewModelBase
         // badge.
         switch (Item.Estado)
         {
-            case LicitacionEstado.PendientePresupuestar:
+            case LicitacionEstado.Borrador:
                 StatusBadgeText = "Falta Presupuestar";
                 badgeForeground = (SolidColorBrush)new BrushConverter().ConvertFrom("#EF4444")!;
                 badgeBackground = (SolidColorBrush)new BrushConverter().ConvertFrom("#2A1215")!;
                 badgeBorder = (SolidColorBrush)new BrushConverter().ConvertFrom("#7F1D1D")!;
                 break;
-            case LicitacionEstado.EnCubicacion:
+            case LicitacionEstado.EnEstudio:
                 StatusBadgeText = "En Cubicación";
                 badgeForeground = (SolidColorBrush)new BrushConverter().ConvertFrom("#F59E0B")!;
                 badgeBackground = (SolidColorBrush)new BrushConverter().ConvertFrom("#291D0E")!;
                 badgeBorder = (SolidColorBrush)new BrushConverter().ConvertFrom("#78350F")!;
                 break;
-            case LicitacionEstado.Presentada:
+            case LicitacionEstado.Postulada_Emitida:
                 StatusBadgeText = "Presentada";
                 badgeForeground = (SolidColorBrush)new BrushConverter().ConvertFrom("#60A5FA")!;
                 badgeBackground = (SolidColorBrush)new BrushConverter().ConvertFrom("#0E1E38")!;

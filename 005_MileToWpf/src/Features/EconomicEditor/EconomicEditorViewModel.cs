@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Services;
-using MileTo.Domain.Economics;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Shell;
 
@@ -99,7 +97,7 @@ public sealed class EconomicEditorViewModel : SessionAwareViewModelBase
         SyncWorkspaceGate();
 
         // Si la sesión fue cerrada a nivel global, limpiamos la colección física en la UI
-        if (e.Kind == ProjectSessionChangeKind.Closed)
+        if (e.Kind == ProjectSessionChangeKind.Reset)
         {
             // Clearing is posted to the UI dispatcher because the session event may come from
             // another thread and the collection is bound to the grid; skipped when no application
@@ -163,50 +161,50 @@ public sealed class EconomicEditorViewModel : SessionAwareViewModelBase
     private static readonly Dictionary<string, EconomicCategory> CategoryByLabel =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            ["Indirecto"]               = EconomicCategory.Indirecto,
-            ["GastosGenerales"]         = EconomicCategory.GastosGenerales,
-            ["Administracion"]          = EconomicCategory.Administracion,
+            ["Indirecto"]               = EconomicCategory.IndirectCost,
+            ["GastosGenerales"]         = EconomicCategory.Overhead,
+            ["Administracion"]          = EconomicCategory.Administration,
             ["Supervision"]             = EconomicCategory.Supervision,
-            ["Contingencia"]            = EconomicCategory.Contingencia,
-            ["Riesgo"]                  = EconomicCategory.Riesgo,
-            ["Utilidad"]                = EconomicCategory.Utilidad,
-            ["Impuesto"]                = EconomicCategory.Impuesto,
-            ["Recargo"]                 = EconomicCategory.Recargo,
-            ["Descuento"]               = EconomicCategory.Descuento,
-            ["RetencionInformativa"]    = EconomicCategory.RetencionInformativa,
-            ["Otro"]                    = EconomicCategory.Otro,
+            ["Contingencia"]            = EconomicCategory.Contingency,
+            ["Riesgo"]                  = EconomicCategory.Risk,
+            ["Utilidad"]                = EconomicCategory.Profit,
+            ["Impuesto"]                = EconomicCategory.Tax,
+            ["Recargo"]                 = EconomicCategory.Surcharge,
+            ["Descuento"]               = EconomicCategory.Discount,
+            ["RetencionInformativa"]    = EconomicCategory.InformativeWithholding,
+            ["Otro"]                    = EconomicCategory.Other,
         };
 
     private static readonly Dictionary<string, CalculationType> CalcTypeByLabel =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            ["Porcentaje"]                    = CalculationType.Porcentaje,
-            ["Fijo"]                          = CalculationType.Fijo,
-            ["PorUnidad"]                     = CalculationType.PorUnidad,
-            ["PorCantidad"]                   = CalculationType.PorCantidad,
-            ["PorcentajeAcumulado"]           = CalculationType.PorcentajeAcumulado,
-            ["PorcentajeSobreBaseSeleccionada"]= CalculationType.PorcentajeSobreBaseSeleccionada,
+            ["Porcentaje"]                    = CalculationType.Percentage,
+            ["Fijo"]                          = CalculationType.FixedAmount,
+            ["PorUnidad"]                     = CalculationType.AmountPerUnit,
+            ["PorCantidad"]                   = CalculationType.AmountPerQuantity,
+            ["PorcentajeAcumulado"]           = CalculationType.CumulativePercentage,
+            ["PorcentajeSobreBaseSeleccionada"]= CalculationType.PercentageOnSelectedBase,
         };
 
     private static readonly Dictionary<string, CalculationBase> BaseByLabel =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            ["CostoDirecto"]            = CalculationBase.CostoDirecto,
-            ["Materiales"]              = CalculationBase.Materiales,
-            ["ManoDeObra"]              = CalculationBase.ManoDeObra,
-            ["Equipos"]                 = CalculationBase.Equipos,
-            ["Herramientas"]            = CalculationBase.Herramientas,
-            ["Subcontrato"]             = CalculationBase.Subcontrato,
-            ["Transporte"]              = CalculationBase.Transporte,
-            ["Auxiliares"]              = CalculationBase.Auxiliares,
-            ["OtrosRecursos"]           = CalculationBase.OtrosRecursos,
-            ["CostoDirectoMasIndirecto"]= CalculationBase.CostoDirectoMasIndirecto,
-            ["SubtotalAnterior"]        = CalculationBase.SubtotalAnterior,
-            ["SubtotalAntesUtilidad"]   = CalculationBase.SubtotalAntesUtilidad,
-            ["SubtotalAntesImpuesto"]   = CalculationBase.SubtotalAntesImpuesto,
-            ["PrecioAntesDescuentos"]   = CalculationBase.PrecioAntesDescuentos,
-            ["PrecioFinalAnterior"]     = CalculationBase.PrecioFinalAnterior,
-            ["Personalizado"]           = CalculationBase.Personalizado,
+            ["CostoDirecto"]            = CalculationBase.DirectCost,
+            ["Materiales"]              = CalculationBase.Materials,
+            ["ManoDeObra"]              = CalculationBase.Labor,
+            ["Equipos"]                 = CalculationBase.Equipment,
+            ["Herramientas"]            = CalculationBase.Tools,
+            ["Subcontrato"]             = CalculationBase.Subcontract,
+            ["Transporte"]              = CalculationBase.Transport,
+            ["Auxiliares"]              = CalculationBase.Auxiliaries,
+            ["OtrosRecursos"]           = CalculationBase.OtherResources,
+            ["CostoDirectoMasIndirecto"]= CalculationBase.DirectCostPlusIndirect,
+            ["SubtotalAnterior"]        = CalculationBase.PreviousSubtotal,
+            ["SubtotalAntesUtilidad"]   = CalculationBase.SubtotalBeforeProfit,
+            ["SubtotalAntesImpuesto"]   = CalculationBase.SubtotalBeforeTax,
+            ["PrecioAntesDescuentos"]   = CalculationBase.PriceBeforeDiscounts,
+            ["PrecioFinalAnterior"]     = CalculationBase.FinalPreviousPrice,
+            ["Personalizado"]           = CalculationBase.Custom,
         };
 
     public async Task CalculateAsync()
@@ -263,6 +261,12 @@ public sealed class EconomicEditorViewModel : SessionAwareViewModelBase
                 }
             }
 
+            // The concept records raise no change notifications, so the grid's view is refreshed to
+            // show the computed columns; a row still being edited defers that to the next run.
+            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(Concepts);
+            if (view is not System.ComponentModel.IEditableCollectionView { IsEditingItem: true } and not System.ComponentModel.IEditableCollectionView { IsAddingNew: true })
+                view.Refresh();
+
             // The total is set even when the result reports errors; the status message carries the
             // errors.
             TotalCost = result.FinalUnitPrice;
@@ -310,13 +314,13 @@ public sealed class EconomicEditorViewModel : SessionAwareViewModelBase
     };
 
     private static EconomicCategory ParseCategory(string label)
-        => CategoryByLabel.TryGetValue(label, out var v) ? v : EconomicCategory.Otro;
+        => CategoryByLabel.TryGetValue(label, out var v) ? v : EconomicCategory.Other;
 
     private static CalculationType ParseCalculationType(string label)
-        => CalcTypeByLabel.TryGetValue(label, out var v) ? v : CalculationType.Porcentaje;
+        => CalcTypeByLabel.TryGetValue(label, out var v) ? v : CalculationType.Percentage;
 
     private static CalculationBase ParseCalculationBase(string label)
-        => BaseByLabel.TryGetValue(label, out var v) ? v : CalculationBase.SubtotalAnterior;
+        => BaseByLabel.TryGetValue(label, out var v) ? v : CalculationBase.PreviousSubtotal;
 
     /// <summary>
     /// Resets to the empty-project state; IsDirty is cleared because there is nothing left to save.

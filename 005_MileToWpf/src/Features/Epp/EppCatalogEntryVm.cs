@@ -1,7 +1,4 @@
-using MileTo.Application.Models;
-using MileTo.Domain.Enums;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Infrastructure.Navigation;
 
 namespace MileTo.Wpf.Features.Epp;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MileTo.Application;
-using MileTo.Domain;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.ManoDeObra;

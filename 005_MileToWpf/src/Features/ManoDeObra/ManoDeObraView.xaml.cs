@@ -652,7 +652,7 @@ public partial class ManoDeObraView : UserControl
             // An empty or whitespace paste is cancelled here, before any parsing.
             if (string.IsNullOrWhiteSpace(txt)) { e.CancelCommand(); return; }
             if (decimal.TryParse(txt.Trim().Replace(',', '.'),
-                NumberStyles.Number, CultureInfo.InvariantCulture, out _))
+                NumberStyles.Number, CultureInfo.InvariantCulture, out decimal _))
                 return;
             e.CancelCommand();
         });

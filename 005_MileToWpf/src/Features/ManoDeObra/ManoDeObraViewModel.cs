@@ -1033,7 +1033,7 @@ public sealed class ManoDeObraViewModel : ViewModelBase, IRefreshablePage, IPage
             isDirecta: true,
             suggestedTag: suggestedTag,
             defaultSueldo: 750_000m,
-            isTagDuplicate: tag => CargosDef.Any(c => string.Equals(c.Tag, tag, StringComparison.OrdinalIgnoreCase)))
+            tagExistsCheck: tag => CargosDef.Any(c => string.Equals(c.Tag, tag, StringComparison.OrdinalIgnoreCase)))
         {
             Owner = Application.Current?.MainWindow
         };
@@ -1084,7 +1084,7 @@ public sealed class ManoDeObraViewModel : ViewModelBase, IRefreshablePage, IPage
             isDirecta: false,
             suggestedTag: suggestedTag,
             defaultSueldo: 850_000m,
-            isTagDuplicate: tag => CargosDef.Any(c => string.Equals(c.Tag, tag, StringComparison.OrdinalIgnoreCase)))
+            tagExistsCheck: tag => CargosDef.Any(c => string.Equals(c.Tag, tag, StringComparison.OrdinalIgnoreCase)))
         {
             Owner = Application.Current?.MainWindow
         };
