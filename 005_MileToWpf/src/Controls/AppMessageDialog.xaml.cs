@@ -60,7 +60,8 @@ public sealed partial class AppMessageDialog : Window, INotifyPropertyChanged
         string? secondaryText = null,
         string? cancelText = null,
         bool isWarning = false,
-        bool isError = false)
+        bool isError = false,
+        bool focusSecondary = false)
     {
         if (DialogHandlerForTesting is not null)
             return DialogHandlerForTesting(title, message);
@@ -79,7 +80,7 @@ public sealed partial class AppMessageDialog : Window, INotifyPropertyChanged
         // own a dialog; without an owner, CenterOwner has nothing to center on.
         if (owner?.IsLoaded == true)
             dialog.Owner = owner;
-        dialog.Configure(title, message, primaryText, secondaryText, cancelText, isWarning, isError);
+        dialog.Configure(title, message, primaryText, secondaryText, cancelText, isWarning, isError, focusSecondary);
         try
         {
             dialog.ShowDialog();
@@ -106,7 +107,8 @@ public sealed partial class AppMessageDialog : Window, INotifyPropertyChanged
         string? secondaryText,
         string? cancelText,
         bool isWarning,
-        bool isError)
+        bool isError,
+        bool focusSecondary)
     {
         Title = title;
         DialogTitle = title;
@@ -138,9 +140,9 @@ public sealed partial class AppMessageDialog : Window, INotifyPropertyChanged
             WarningBanner.Visibility = Visibility.Visible;
             WarningBannerText.Text = message;
         }
-        // Focus goes to the primary button only after load, because Focus has no effect before the
-        // visual tree exists.
-        Loaded += (_, _) => PrimaryButton.Focus();
+        // Focus goes to the primary button (or to the secondary one when asked) only after load,
+        // because Focus has no effect before the visual tree exists.
+        Loaded += (_, _) => (focusSecondary && SecondaryButton.IsVisible ? SecondaryButton : PrimaryButton).Focus();
     }
 
     private void OnPrimaryClick(object sender, RoutedEventArgs e)

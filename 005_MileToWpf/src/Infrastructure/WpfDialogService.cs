@@ -207,9 +207,10 @@ public static class WpfDialogService
 
     /// <summary>
     /// Only the primary button counts as yes; No, closing or cancelling all return false.
+    /// A destructive action shows the warning banner; defaultNo puts the focus on No.
     /// </summary>
-    public static bool Confirm(string title, string message, bool isWarning = false) =>
-        AppMessageDialog.Show(title, message, primaryText: "Sí", secondaryText: "No", cancelText: null, isWarning: isWarning)
+    public static bool Confirm(string title, string message, bool isWarning = false, bool destructive = false, bool defaultNo = false) =>
+        AppMessageDialog.Show(title, message, primaryText: "Sí", secondaryText: "No", cancelText: null, isWarning: isWarning || destructive, focusSecondary: defaultNo)
         == AppMessageDialogResult.Primary;
 
     /// <summary>Diálogo con acciones del flujo de bloqueo .qce (tomar control / solo lectura).</summary>

@@ -59,20 +59,18 @@ public sealed class ApuAutocompleteEngine
                 var t = entry.Row;
                 // The direct pass skips materials without a positive UF price; the fallback pass
                 // does not filter by price.
-                if (t.PrecioUnitarioUf <= 0) continue;
+                if (t.MatUf <= 0) continue;
                 // The direct pass matches the raw trimmed query as a substring, before
                 // normalization.
                 if (!t.Descripcion.Contains(query, StringComparison.OrdinalIgnoreCase) &&
                     !t.Codigo.Contains(query, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                var prov = session.InfoMateriales.FirstOrDefault(i => i.IdMaterial == t.Idx);
-
                 sugerencias.Add(new ApuAutocompleteSuggestionVm(
                     t.Codigo, t.Descripcion, t.Unidad,
-                    matClp: t.PrecioUnitarioClp > 0 ? t.PrecioUnitarioClp : t.PrecioUnitarioUf * valorUf,
-                    matUf:  t.PrecioUnitarioUf,
-                    proveedor: prov?.ProveedorDefault ?? "",
+                    matClp: t.MatClp > 0 ? t.MatClp : t.MatUf * valorUf,
+                    matUf:  t.MatUf,
+                    proveedor: t.Proveedor ?? "",
                     matchReason: t.Categoria ?? "Partida",
                     sourceBadge: "PARTIDA",
                     muestraUf: muestraUf));
@@ -92,12 +90,11 @@ public sealed class ApuAutocompleteEngine
                         .Take(50)
                         .Select(t =>
                         {
-                            var prov = session.InfoMateriales.FirstOrDefault(i => i.IdMaterial == t.Idx);
                             return new ApuAutocompleteSuggestionVm(
                                 t.Codigo, t.Descripcion, t.Unidad,
-                                matClp: t.PrecioUnitarioClp > 0 ? t.PrecioUnitarioClp : t.PrecioUnitarioUf * valorUf,
-                                matUf:   t.PrecioUnitarioUf,
-                                proveedor: prov?.ProveedorDefault ?? "",
+                                matClp: t.MatClp > 0 ? t.MatClp : t.MatUf * valorUf,
+                                matUf:   t.MatUf,
+                                proveedor: t.Proveedor ?? "",
                                 matchReason: t.Categoria ?? "Partida",
                                 sourceBadge: "BÚSQUEDA",
                                 muestraUf: muestraUf);

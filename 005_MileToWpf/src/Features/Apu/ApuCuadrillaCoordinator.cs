@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using MileTo.Wpf.Features.Itemizado;
-using MileTo.Wpf.Features.Recursos;
 
 namespace MileTo.Wpf.Features.Apu;
 

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using MileTo.Application.Sessions;
-using MileTo.Wpf.Apu;
 
 namespace MileTo.Wpf.Features.Apu;
 

@@ -90,9 +90,9 @@ namespace MileTo.Wpf.Features.Apu
             var itemMo = new List<FichaRecursoItem>();
             decimal totalMoUf = 0m;
             decimal totalMoRend = 0m;
-            // Both ManoObra and Especialidad resources land in the labour section and in the
+            // Both ManoObra and HH resources land in the labour section and in the
             // performance KPI.
-            foreach (var r in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.ManoObra || x.Tipo == ApuTipoRecurso.Especialidad))
+            foreach (var r in apu.Recursos.Where(x => x.Tipo == ApuTipoRecurso.ManoObra || x.Tipo == ApuTipoRecurso.HH))
             {
                 // Labour cost is recomputed through the labour engine using the APU's labour
                 // conditions, rather than read from the resource row.
@@ -419,7 +419,7 @@ namespace MileTo.Wpf.Features.Apu
 
         private static string SanitizeFileName(string name)
         {
-            var invalid = Path.GetInvalidFileNameChars();
+            var invalid = System.IO.Path.GetInvalidFileNameChars();
             // Invalid characters are removed rather than replaced, and the result is trimmed. A
             // name made only of invalid characters becomes "Partida".
             var clean = new string(name.Where(ch => !invalid.Contains(ch)).ToArray()).Trim();

@@ -61,7 +61,7 @@ public sealed class ApuRecursoVm : ViewModelBase
     public string PrecioFormatted => $"$ {Source.PrecioBaseUf:N0}";
     public string CostoFormatted => $"$ {Source.CostoUnitUf:N0}";
 
-    public bool EsManodeObra => Source.Tipo is ApuTipoRecurso.ManoObra or ApuTipoRecurso.Cargo;
+    public bool EsManodeObra => Source.Tipo is ApuTipoRecurso.ManoObra or ApuTipoRecurso.HH;
     /// <summary>
     /// Matching is a case-insensitive substring search over the description, so any labour row
     /// whose text contains one of these words is flagged.

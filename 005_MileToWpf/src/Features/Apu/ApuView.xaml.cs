@@ -2,14 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MileTo.Application.Features.Apu;
-using MileTo.Data.Projects.Items;
 using MileTo.Wpf.Controls;
 using MileTo.Wpf.Controls.Tour;
-using MileTo.Wpf.Infrastructure.Navigation;
-using MileTo.Wpf.Features.Dialogs;
-using MileTo.Wpf.Features.Shell;
-using MileTo.Domain.ValueObjects;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Apu;

@@ -754,7 +754,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
                 {
                     var vm = CreateRecursoVm(r);
                     Recursos.Add(vm);
-                    // Both ManoDeObra and MO go to the labour grid. Any type not listed lands in
+                    // ManoObra goes to the labour grid. Any type not listed lands in
                     // RecursosOtros. The same mapping appears in AddRecurso, DuplicateRecurso and
                     // RebuildGroupedCollections and must stay in step with them.
                     switch (r.Tipo)
@@ -762,8 +762,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
                         case ApuTipoRecurso.Material:
                             RecursosMat.Add(vm);
                             break;
-                        case ApuTipoRecurso.ManoDeObra:
-                        case ApuTipoRecurso.MO:
+                        case ApuTipoRecurso.ManoObra:
                             RecursosMo.Add(vm);
                             break;
                         case ApuTipoRecurso.Equipo:
@@ -879,6 +878,44 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
         OnPropertyChanged(nameof(UtilidadPctVigente));
         OnPropertyChanged(nameof(CostoDirectoConGgDisplay));
         OnPropertyChanged(nameof(CostoOtrosTotalDisplay));
+    }
+
+    /// <summary>
+    /// Recalcula los KPIs de costo del APU activo (en pesos, como sus recursos) y la venta
+    /// unitaria: el precio de venta congelado de la partida cuando existe; si no, el costo directo
+    /// más gastos generales con la utilidad según el método de recargo del proyecto.
+    /// </summary>
+    private void RefreshTotals()
+    {
+        if (currentApu == null)
+        {
+            ClearApu();
+            return;
+        }
+
+        var info = session.ProjectInfo;
+        CostoMat = currentApu.CostoMaterialUf;
+        CostoMo = currentApu.CostoMoUf;
+        CostoEquipo = currentApu.CostoEquipoUf;
+        CostoSc = currentApu.CostoScUf;
+        CostoHerr = currentApu.HerramientasCalculadoUf;
+        CostoDirecto = currentApu.CostoDirectoUf;
+        Imprevistos = currentApu.ImprevistosUf;
+        PrecioUnit = currentApu.PrecioUnitUf;
+        TotalPartida = currentApu.TotalPartidaUf;
+
+        var item = session.Itemizado.FirstOrDefault(i => string.Equals(i.Id, currentApu.ItemId, StringComparison.OrdinalIgnoreCase));
+        decimal subtotal = CostoDirecto + GastosGeneralesMonto;
+        decimal utilPct = MarkupPolicy.ClampPct(info.UtilidadPct);
+        bool sobreVenta = string.Equals(info.MarkupMethod, "SobreVenta", StringComparison.OrdinalIgnoreCase);
+        VentaUnit = item?.PrecioVentaCongeladoClp is > 0m && item.Cantidad > 0m
+            ? Math.Round(item.PrecioVentaCongeladoClp.Value / item.Cantidad, 0)
+            : sobreVenta && utilPct < 100m
+                ? subtotal / (1m - utilPct / 100m)
+                : subtotal * (1m + utilPct / 100m);
+
+        CostDistribution.Recalculate(CostoMat, CostoMoTotal, CostoEquipo, CostoSc, CostoTransporteTotal + CostoHerr, CostoDirecto, info.MonedaPresupuesto, ValorUfVigente);
+        NotifyMoneyDisplays();
     }
 
     private void ClearApu()
@@ -1122,8 +1159,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
 
         switch (tipo)
         {
-            case ApuTipoRecurso.ManoDeObra:
-            case ApuTipoRecurso.MO:
+            case ApuTipoRecurso.ManoObra:
                 RecursosMo.Add(vm);
                 break;
             case ApuTipoRecurso.Equipo:
@@ -1321,8 +1357,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
             case ApuTipoRecurso.Material:
                 RecursosMat.Add(newVm);
                 break;
-            case ApuTipoRecurso.ManoDeObra:
-            case ApuTipoRecurso.MO:
+            case ApuTipoRecurso.ManoObra:
                 RecursosMo.Add(newVm);
                 break;
             case ApuTipoRecurso.Equipo:
@@ -1436,8 +1471,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
                 case ApuTipoRecurso.Material:
                     RecursosMat.Add(vm);
                     break;
-                case ApuTipoRecurso.ManoDeObra:
-                case ApuTipoRecurso.MO:
+                case ApuTipoRecurso.ManoObra:
                     RecursosMo.Add(vm);
                     break;
                 case ApuTipoRecurso.Equipo:

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MileTo.Application.Catalogs;
 
 namespace MileTo.Wpf.Features.ChangeOrders;
 
@@ -472,7 +471,7 @@ public sealed partial class ChangeOrderEditorViewModel : ObservableObject
 
         try
         {
-            var result = MileTo.Application.Catalogs.QuantityFormulaService.Evaluate(str, vars);
+            var result = QuantityFormulaService.Evaluate(str, vars);
             if (result.Success) return result.Value;
         }
         catch { }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using MileTo.Wpf.Services.Export;
 
 namespace MileTo.Wpf.Features.ChangeOrders;
 

@@ -76,7 +76,7 @@ public static class ChangeOrderPdfExporter
                 // ── CABECERA CORPORATIVA ──
                 page.Header().Column(header =>
                 {
-                    header.Row(row =>
+                    header.Item().Row(row =>
                     {
                         // Logo y Empresa (izquierda)
                         row.RelativeItem(1).Column(titleCol =>
@@ -484,7 +484,7 @@ public static class ChangeOrderPdfExporter
                 // ── CABECERA CORPORATIVA ──
                 page.Header().Column(header =>
                 {
-                    header.Row(row =>
+                    header.Item().Row(row =>
                     {
                         row.RelativeItem(1).Column(titleCol =>
                         {

@@ -68,6 +68,10 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
     public RelayCommand ReabrirSelectedCommand      { get; }
     public RelayCommand RefreshCommand              { get; }
     public RelayCommand ClearFiltersCommand         { get; }
+    public RelayCommand ExportPdfCommand            { get; }
+    public RelayCommand ExportExcelCommand          { get; }
+    public RelayCommand ExportListPdfCommand        { get; }
+    public RelayCommand ExportListExcelCommand      { get; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsFilterAll))]
@@ -100,15 +104,22 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
 
     /// <summary>Y.59 — override de testing para el editor de OC.</summary>
     internal Func<ChangeOrderRow, bool, bool> ShowEditor =
-        (oc, isNew) => ChangeOrderEditorDialog.Show(oc, isNew, mostrarUf: true, valorUfEnTiempoReal: 0, partidasContrato: null, cubicacion: null, priceBank: null, session: null);
+        (oc, isNew) => ChangeOrderEditorDialog.Show(oc, isNew, muestraUf: true, ufRate: 0, contractPartidas: null, baseProjectCubicacion: null, priceBankStore: null, session: null);
+
+    /// <summary>Ruta de destino de una exportación (nombre sugerido, filtro); null si se cancela.</summary>
+    internal Func<string, string, string?> PromptExportPath = (defaultName, filter) =>
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog { FileName = defaultName, Filter = filter, AddExtension = true };
+        return dialog.ShowDialog() == true ? dialog.FileName : null;
+    };
 
     /// <summary>Y.59 — override de testing para el confirmo de eliminación.</summary>
     internal Func<string, bool> ConfirmDelete = (msg) =>
-        WpfDialogService.Confirm("Eliminar orden de cambio", msg, isDanger: true);
+        WpfDialogService.Confirm("Eliminar orden de cambio", msg, destructive: true);
 
     /// <summary>Y.59 — override de testing para transiciones de estado.</summary>
     internal Func<string, string, bool> ConfirmTransition = (title, msg) =>
-        WpfDialogService.Confirm(title, msg, isDanger: false);
+        WpfDialogService.Confirm(title, msg, destructive: false);
 
     public ChangeOrdersViewModel(WpfAppHost host)
         : this(host.Session, host.UndoService, host.Itemizado, host.ItemizadoWorkspace, host.PriceBankStore)
@@ -138,6 +149,10 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
         ReabrirSelectedCommand      = new RelayCommand(ReabrirSelected,      () => CanReabrir);
         RefreshCommand              = new RelayCommand(Refresh);
         ClearFiltersCommand         = new RelayCommand(ClearFilters);
+        ExportPdfCommand            = new RelayCommand(() => ExportSelected(pdf: true),  () => HasSelection);
+        ExportExcelCommand          = new RelayCommand(() => ExportSelected(pdf: false), () => HasSelection);
+        ExportListPdfCommand        = new RelayCommand(() => ExportList(pdf: true),      () => HasProject && TotalOrdenes > 0);
+        ExportListExcelCommand      = new RelayCommand(() => ExportList(pdf: false),     () => HasProject && TotalOrdenes > 0);
         SetFilterAllCommand         = new RelayCommand(SetFilterAll);
         SetFilterBorradorCommand    = new RelayCommand(SetFilterBorrador);
         SetFilterEnRevisionCommand  = new RelayCommand(SetFilterEnRevision);
@@ -147,11 +162,11 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
         // Y.59 — wire ShowEditor para producción (reemplaza la implementación por defecto)
         ShowEditor = (oc, isNew) => ChangeOrderEditorDialog.Show(
             oc, isNew,
-            mostrarUf:             MuestraUf,
-            valorUfEnTiempoReal:   UfRate,
-            partidasContrato:      GetContractPartidas(),
-            cubicacion:            _session.Cubicacion,
-            priceBank:             _priceBankStore,
+            muestraUf:             MuestraUf,
+            ufRate:                UfRate,
+            contractPartidas:      GetContractPartidas(),
+            baseProjectCubicacion: _session.Cubicacion,
+            priceBankStore:        _priceBankStore,
             session:               _session);
 
         // Initial load runs after ShowEditor is rebound, so any use of the editor after
@@ -364,6 +379,46 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
     }
 
     // ── Transiciones de estado ─────────────────────────────────────
+
+    /// <summary>Exporta la orden seleccionada a PDF o Excel, en la moneda del presupuesto.</summary>
+    public void ExportSelected(bool pdf)
+    {
+        if (Selected is not { } sel || FindRow(sel.Id) is not { } oc) return;
+        var path = PromptExportPath($"OC_{oc.Numero}{(pdf ? ".pdf" : ".xlsx")}", pdf ? "PDF (*.pdf)|*.pdf" : "Excel (*.xlsx)|*.xlsx");
+        if (string.IsNullOrWhiteSpace(path)) return;
+        RunExport("Exportar orden de cambio", path, () =>
+        {
+            if (pdf) ChangeOrderPdfExporter.Export(oc, _session.ProjectInfo, MuestraUf, UfRate, path);
+            else ChangeOrderExcelExporter.Export(oc, _session.ProjectInfo, MuestraUf, UfRate, path);
+        });
+    }
+
+    /// <summary>Exporta la planilla de todas las órdenes del proyecto contra el contrato original.</summary>
+    public void ExportList(bool pdf)
+    {
+        if (!HasProject || _session.OrdenesCambio.Count == 0) return;
+        var path = PromptExportPath($"Ordenes_de_cambio{(pdf ? ".pdf" : ".xlsx")}", pdf ? "PDF (*.pdf)|*.pdf" : "Excel (*.xlsx)|*.xlsx");
+        if (string.IsNullOrWhiteSpace(path)) return;
+        var orders = _session.OrdenesCambio.ToList();
+        RunExport("Exportar órdenes de cambio", path, () =>
+        {
+            if (pdf) ChangeOrderPdfExporter.ExportList(orders, _session.ProjectInfo, MontoContratoOriginalUf, MuestraUf, UfRate, path);
+            else ChangeOrderExcelExporter.ExportList(orders, _session.ProjectInfo, MontoContratoOriginalUf, MuestraUf, UfRate, path);
+        });
+    }
+
+    private static void RunExport(string title, string path, Action export)
+    {
+        try
+        {
+            export();
+            WpfDialogService.Info(title, $"Archivo exportado: {System.IO.Path.GetFileName(path)}");
+        }
+        catch (Exception ex)
+        {
+            WpfDialogService.Error(title, MileTo.Infrastructure.OperationFailureMessages.ToUserMessage(ex));
+        }
+    }
 
     public void AvanzarASolicitado()
     {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Services;
 
 namespace MileTo.Wpf.Features.Project;
 

@@ -14,9 +14,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Path = System.IO.Path;
 using Microsoft.Win32;
-using MileTo.Application.Services;
-using MileTo.Domain.Closing;
-using MileTo.Domain.Projects;
 using MileTo.Infrastructure;
 
 namespace MileTo.Wpf.Features.Project;
@@ -39,7 +36,7 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
         @"^(?<pre>[A-Za-z]{2,5})(?<num>\d{1,4})A(?<yr>\d{4})(?:[ .].*)?$",
         RegexOptions.Compiled);
 
-    private ClosingPolicyType _selectedPolicy = ClosingPolicyType.CostPlusMarkupEngine;
+    private ClosingPolicyType _selectedPolicy = ClosingPolicyType.CostPlusMarkup;
 
     /// <summary>El usuario tocó el nombre a mano: no lo pisamos al cambiar de carpeta.</summary>
     private bool _projectNameUserEdited;
@@ -146,7 +143,7 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
         };
 
         DataContext = this;
-        TemplateBox.ItemsSource = MileTo.Application.Services.ProjectTemplateCatalog.All;
+        TemplateBox.ItemsSource = ProjectTemplateCatalog.All;
         TemplateBox.SelectedItem = ResolveInitialTemplate(initialTemplateId);
         if (!string.IsNullOrWhiteSpace(suggestedName))
         {
@@ -237,23 +234,23 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
         // The first radio button is checked in XAML, so Checked fires while the window is still
         // initializing. This guard skips that call.
         if (!IsInitialized) return;
-        _selectedPolicy = PolicyTargetPrice.IsChecked == true ? MileTo.Domain.Closing.ClosingPolicyType.FixedTargetPrice
-                         : PolicyLumpSumEpc.IsChecked == true ? MileTo.Domain.Closing.ClosingPolicyType.LumpSumEPC
-                         : PolicyCostPlusFee.IsChecked == true ? MileTo.Domain.Closing.ClosingPolicyType.CostPlusFee
-                         : PolicyUnitPricePure.IsChecked == true ? MileTo.Domain.Closing.ClosingPolicyType.UnitPricePure
-                         : PolicyGainsharePainshare.IsChecked == true ? MileTo.Domain.Closing.ClosingPolicyType.Gainshare
-                         : MileTo.Domain.Closing.ClosingPolicyType.CostPlusMarkupEngine;
+        _selectedPolicy = PolicyTargetPrice.IsChecked == true ? ClosingPolicyType.TargetPrice
+                         : PolicyLumpSumEpc.IsChecked == true ? ClosingPolicyType.LumpSumEpc
+                         : PolicyCostPlusFee.IsChecked == true ? ClosingPolicyType.CostPlusFee
+                         : PolicyUnitPricePure.IsChecked == true ? ClosingPolicyType.UnitPricePure
+                         : PolicyGainsharePainshare.IsChecked == true ? ClosingPolicyType.GainsharePainshare
+                         : ClosingPolicyType.CostPlusMarkup;
 
         switch (_selectedPolicy)
         {
             // Each policy switch resets the box to that policy's default, discarding any value
             // typed for the previous policy.
-            case ClosingPolicyType.FixedTargetPrice:
+            case ClosingPolicyType.TargetPrice:
                 PolicyParamLabel.Text = "Precio objetivo (CLP)";
                 PolicyParamBox.Text = "0";
                 PolicyParamPanel.Visibility = Visibility.Visible;
                 break;
-            case ClosingPolicyType.LumpSumEPC:
+            case ClosingPolicyType.LumpSumEpc:
                 PolicyParamLabel.Text = "Contingencia mínima (%)";
                 PolicyParamBox.Text = "15";
                 PolicyParamPanel.Visibility = Visibility.Visible;
@@ -263,7 +260,7 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
                 PolicyParamBox.Text = "8";
                 PolicyParamPanel.Visibility = Visibility.Visible;
                 break;
-            case ClosingPolicyType.Gainshare:
+            case ClosingPolicyType.GainsharePainshare:
                 PolicyParamLabel.Text = "Costo objetivo (CLP)";
                 PolicyParamBox.Text = "0";
                 PolicyParamPanel.Visibility = Visibility.Visible;
@@ -275,17 +272,17 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
 
         PolicyQuickLabel.Text = _selectedPolicy switch
         {
-            ClosingPolicyType.CostPlusMarkupEngine => "Costo + Markup (motor)",
-            ClosingPolicyType.FixedTargetPrice => "Precio Objetivo",
-            ClosingPolicyType.LumpSumEPC => "Suma Alzada / EPC",
+            ClosingPolicyType.CostPlusMarkup => "Costo + Markup (motor)",
+            ClosingPolicyType.TargetPrice => "Precio Objetivo",
+            ClosingPolicyType.LumpSumEpc => "Suma Alzada / EPC",
             ClosingPolicyType.CostPlusFee => "Costo + Fee",
             ClosingPolicyType.UnitPricePure => "Precio Unitario Puro",
-            ClosingPolicyType.Gainshare => "Gainshare / Painshare",
+            ClosingPolicyType.GainsharePainshare => "Gainshare / Painshare",
             _ => ""
         };
     }
 
-    public Domain.Closing.ClosingPolicySelection BuildClosingPolicy()
+    public ClosingPolicySelection BuildClosingPolicy()
     {
         decimal param = 0;
         // A hidden parameter panel means the chosen policy takes no parameter, so 0 is passed.
@@ -307,10 +304,10 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
         selection.Policy = policy;
         switch (policy)
         {
-            case ClosingPolicyType.FixedTargetPrice:
+            case ClosingPolicyType.TargetPrice:
                 selection.TargetPriceClp = param;
                 break;
-            case ClosingPolicyType.LumpSumEPC:
+            case ClosingPolicyType.LumpSumEpc:
                 selection.LumpSumMinRiskPct = Math.Clamp(param, 0m, 100m);
                 break;
             case ClosingPolicyType.CostPlusFee:
@@ -322,7 +319,7 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
                 else
                     selection.FeePct = param;
                 break;
-            case ClosingPolicyType.Gainshare:
+            case ClosingPolicyType.GainsharePainshare:
                 selection.TargetCostClp = param;
                 break;
         }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Infrastructure;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Controls;
 using MileTo.Wpf.Features.Delivery;

@@ -1,3 +1,4 @@
+using System.IO;
 using ClosedXML.Excel;
 using MileTo.Infrastructure;
 
@@ -48,7 +49,7 @@ public static class SolicitudesExcelExporter
         // at row 5; both sheets reuse this value.
         const int headerRow = 5;
         ClosedXmlExportStyler.SetHeaderRow(ws1, headerRow,
-                ["CÓDIGO", "DESCRIPCIÓN MATERIAL / INSUMO", "U.M.", "CANTIDAD", "ENLACE / LINK", "OBSERVACIONES"], fromExcelTableColumn: 1);
+                ["CÓDIGO", "DESCRIPCIÓN MATERIAL / INSUMO", "U.M.", "CANTIDAD", "ENLACE / LINK", "OBSERVACIONES"], startColumn: 1);
 
         var row = headerRow + 1;
         foreach (var item in materiales)
@@ -94,7 +95,7 @@ public static class SolicitudesExcelExporter
         ws2.Range(2, 1, 3, 5).Style.Font.Bold = true;
 
         ClosedXmlExportStyler.SetHeaderRow(ws2, headerRow,
-            ["CÓDIGO", "DESCRIPCIÓN ELEMENTO EPP", "U.M.", "CANTIDAD", "ENLACE / LINK", "OBSERVACIONES"], fromExcelTableColumn: 1);
+            ["CÓDIGO", "DESCRIPCIÓN ELEMENTO EPP", "U.M.", "CANTIDAD", "ENLACE / LINK", "OBSERVACIONES"], startColumn: 1);
 
         row = headerRow + 1;
         foreach (var item in epps)

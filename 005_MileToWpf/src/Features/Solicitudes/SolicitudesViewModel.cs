@@ -68,8 +68,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
     public bool ShowEmptyState { get => showEmptyState; private set => SetProperty(ref showEmptyState, value); }
     public string CodigoSolicitud => $"SM {session?.ProjectInfo?.SolicitudCorrelativo ?? 1}";
     public bool HasProject => workspace.HasOpenProject;
-    public bool CanApproveSolicitud => permissions.CurrentRole == UserRole.Administrador;
-    public bool CanImportSolicitud => permissions.CurrentRole is UserRole.Administrador or UserRole.Operador;
+    public bool CanApproveSolicitud => permissions.CurrentRole == UserRole.Admin;
+    public bool CanImportSolicitud => permissions.CurrentRole is UserRole.Admin or UserRole.Operador;
     public string RequestedBy { get => requestedBy; set { if (SetProperty(ref requestedBy, value)) { session.ProjectInfo.UsuarioNombre = value; session.MarkDirty(ProjectDirtyScope.ProjectInfo); } } }
     public string WorkName { get => workName; set { if (SetProperty(ref workName, value)) { session.ProjectInfo.Nombre = value; session.MarkDirty(ProjectDirtyScope.ProjectInfo); } } }
     public string RequestDate { get => requestDate; set => SetProperty(ref requestDate, value); }
@@ -151,11 +151,11 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
 
     protected override void OnSessionChanged(object? sender, ProjectSessionChangedEventArgs e)
     {
-        if (e.Kind is ProjectSessionChangeKind.ProjectClosed)
+        if (e.Kind is ProjectSessionChangeKind.Reset)
         {
             Application.Current?.Dispatcher.InvokeAsync(Reload);
         }
-        else if (e.Kind == ProjectSessionChangeKind.ProjectOpened && workspace.HasOpenProject)
+        else if (e.Kind == ProjectSessionChangeKind.Saved && workspace.HasOpenProject)
         {
             RequestedBy = session.ProjectInfo.UsuarioNombre;
             WorkName = session.ProjectInfo.Nombre;

@@ -1,4 +1,3 @@
-using MileTo.Domain.Documents;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MileTo.Wpf.Features.Versions;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MileTo.Application.UseCases;
 
 namespace MileTo.Wpf.Features.Versions
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MileTo.Application.UseCases;
 
 namespace MileTo.Wpf.Features.Versions
 {
@@ -81,26 +80,26 @@ namespace MileTo.Wpf.Features.Versions
         public bool HasResourceDiffs => ResourceDiffs != null && ResourceDiffs.Count > 0;
 
         // --- Campos Dual-Snapshot para FullColumns Split-View ---
-        public string ItemA => DiffKind == RevisionDiffKind.Added ? "—" : Item;
-        public string DescripcionA => DiffKind == RevisionDiffKind.Added ? "— (Partida nueva en Versión B)" : Descripcion;
+        public string ItemA => DiffKind == RevisionDiffKind.Adicional ? "—" : Item;
+        public string DescripcionA => DiffKind == RevisionDiffKind.Adicional ? "— (Partida nueva en Versión B)" : Descripcion;
         /// <summary>
         /// An empty or whitespace unit shows as "UN". The quantity columns below still append the
         /// raw Unidad, which may be empty.
         /// </summary>
-        public string UnidadA => DiffKind == RevisionDiffKind.Added ? "—" : (!string.IsNullOrWhiteSpace(Unidad) ? Unidad : "UN");
-        public string CantidadBaseDisplay => DiffKind == RevisionDiffKind.Added ? "—" : $"{CantidadBase:N0} {Unidad}";
-        public string CantidadBaseNumDisplay => DiffKind == RevisionDiffKind.Added ? "—" : $"{CantidadBase:N0}";
-        public string TotalBaseDisplay => DiffKind == RevisionDiffKind.Added ? "—" : TotalBaseText;
+        public string UnidadA => DiffKind == RevisionDiffKind.Adicional ? "—" : (!string.IsNullOrWhiteSpace(Unidad) ? Unidad : "UN");
+        public string CantidadBaseDisplay => DiffKind == RevisionDiffKind.Adicional ? "—" : $"{CantidadBase:N0} {Unidad}";
+        public string CantidadBaseNumDisplay => DiffKind == RevisionDiffKind.Adicional ? "—" : $"{CantidadBase:N0}";
+        public string TotalBaseDisplay => DiffKind == RevisionDiffKind.Adicional ? "—" : TotalBaseText;
 
         /// <summary>
         /// Side B mirrors side A: a removed item has no current data.
         /// </summary>
-        public string ItemB => DiffKind == RevisionDiffKind.Removed ? "—" : Item;
-        public string DescripcionB => DiffKind == RevisionDiffKind.Removed ? "— (Partida eliminada en Versión B)" : Descripcion;
-        public string UnidadB => DiffKind == RevisionDiffKind.Removed ? "—" : (!string.IsNullOrWhiteSpace(Unidad) ? Unidad : "UN");
-        public string CantidadActualDisplay => DiffKind == RevisionDiffKind.Removed ? "—" : $"{CantidadActual:N0} {Unidad}";
-        public string CantidadActualNumDisplay => DiffKind == RevisionDiffKind.Removed ? "—" : $"{CantidadActual:N0}";
-        public string TotalActualDisplay => DiffKind == RevisionDiffKind.Removed ? "—" : TotalActualText;
+        public string ItemB => DiffKind == RevisionDiffKind.Deductivo ? "—" : Item;
+        public string DescripcionB => DiffKind == RevisionDiffKind.Deductivo ? "— (Partida eliminada en Versión B)" : Descripcion;
+        public string UnidadB => DiffKind == RevisionDiffKind.Deductivo ? "—" : (!string.IsNullOrWhiteSpace(Unidad) ? Unidad : "UN");
+        public string CantidadActualDisplay => DiffKind == RevisionDiffKind.Deductivo ? "—" : $"{CantidadActual:N0} {Unidad}";
+        public string CantidadActualNumDisplay => DiffKind == RevisionDiffKind.Deductivo ? "—" : $"{CantidadActual:N0}";
+        public string TotalActualDisplay => DiffKind == RevisionDiffKind.Deductivo ? "—" : TotalActualText;
 
         /// <summary>
         /// Without a currency format the amount is shown in UF, matching the fallback of the other
@@ -115,9 +114,9 @@ namespace MileTo.Wpf.Features.Versions
 
         public string DiffStatusBadgeText => DiffKind switch
         {
-            RevisionDiffKind.Added => "+ AGREGADA",
-            RevisionDiffKind.Removed => "- ELIMINADA",
-            RevisionDiffKind.Changed => DeltaPuUf != 0m ? "Δ PRECIO" : "Δ CANTIDAD",
+            RevisionDiffKind.Adicional => "+ AGREGADA",
+            RevisionDiffKind.Deductivo => "- ELIMINADA",
+            RevisionDiffKind.Modificado => DeltaPuUf != 0m ? "Δ PRECIO" : "Δ CANTIDAD",
             _ => "SIN CAMBIO"
         };
 
@@ -139,9 +138,9 @@ namespace MileTo.Wpf.Features.Versions
             }
         }
 
-        public bool IsAdicional   => DiffKind == RevisionDiffKind.Added;
-        public bool IsDeductivo   => DiffKind == RevisionDiffKind.Removed;
-        public bool IsModificado  => DiffKind == RevisionDiffKind.Changed;
-        public bool IsSinCambio   => DiffKind == RevisionDiffKind.Unchanged;
+        public bool IsAdicional   => DiffKind == RevisionDiffKind.Adicional;
+        public bool IsDeductivo   => DiffKind == RevisionDiffKind.Deductivo;
+        public bool IsModificado  => DiffKind == RevisionDiffKind.Modificado;
+        public bool IsSinCambio   => DiffKind == RevisionDiffKind.SinCambio;
     }
 }

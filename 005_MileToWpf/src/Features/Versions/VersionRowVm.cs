@@ -1,5 +1,4 @@
 using System;
-using MileTo.Application.UseCases;
 
 namespace MileTo.Wpf.Features.Versions
 {

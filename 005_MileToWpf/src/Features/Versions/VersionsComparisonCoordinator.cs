@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using MileTo.Application.UseCases;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 
@@ -237,8 +236,8 @@ namespace MileTo.Wpf.Features.Versions
                 result.NetVariationText = neto;
                 // Quantity increases and reductions are counted only among Changed rows. Rows
                 // where only the price changed (delta 0) are in neither count.
-                int nAumentos = comparison.Rows.Count(r => r.DiffKind == RevisionDiffKind.Changed && r.DeltaCantidad > 0);
-                int nReducciones = comparison.Rows.Count(r => r.DiffKind == RevisionDiffKind.Changed && r.DeltaCantidad < 0);
+                int nAumentos = comparison.Rows.Count(r => r.DiffKind == RevisionDiffKind.Modificado && r.DeltaCantidad > 0);
+                int nReducciones = comparison.Rows.Count(r => r.DiffKind == RevisionDiffKind.Modificado && r.DeltaCantidad < 0);
                 string title = "Addenda Analizada con Éxito";
                 string msg =
                     $"Se ha cargado y contrastado «{fileName}» contra el presupuesto activo:\n\n" +

@@ -1,5 +1,4 @@
 using System;
-using MileTo.Domain.Pricing;
 
 namespace MileTo.Wpf.Features.Versions
 {

@@ -9,10 +9,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
-using MileTo.Application;
-using MileTo.Application.ProjectManagement;
-using MileTo.Domain.Electrical;
-using MileTo.Domain.Electrical.Changes;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Navigation;
@@ -427,9 +423,9 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
             comparisonRowsView.Refresh();
 
             // Calcular contadores de modificados para el mensaje final
-            int modIncrease = summary.Rows.Count(r => r.DiffKind == RevisionDiffKind.Changed && r.DeltaCantidad > 0m);
-            int modDecrease = summary.Rows.Count(r => r.DiffKind == RevisionDiffKind.Changed && r.DeltaCantidad < 0m);
-            int modPriceChange = summary.Rows.Count(r => r.DiffKind == RevisionDiffKind.Changed && r.DeltaPuUf != 0m);
+            int modIncrease = summary.Rows.Count(r => r.DiffKind == RevisionDiffKind.Modificado && r.DeltaCantidad > 0m);
+            int modDecrease = summary.Rows.Count(r => r.DiffKind == RevisionDiffKind.Modificado && r.DeltaCantidad < 0m);
+            int modPriceChange = summary.Rows.Count(r => r.DiffKind == RevisionDiffKind.Modificado && r.DeltaPuUf != 0m);
 
             string msgTitle = "Comparación de Versiones Exitosa";
             string msgBody = $"Se ha comparado «{externalName}» contra el proyecto actual:\n\n" +
@@ -1026,8 +1022,8 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
     /// Baseline rows are every row except Added. Current rows are every row except Removed. For
     /// example, 10 rows with 2 added and 1 removed give 8 base rows and 9 current rows.
     /// </summary>
-    public string ComparisonBaselineCountText => currentSummary is null ? "0 partidas" : $"{currentSummary.Rows.Count(r => r.DiffKind != RevisionDiffKind.Added):N0} partidas base";
-    public string ComparisonCurrentCountText => currentSummary is null ? "0 partidas" : $"{currentSummary.Rows.Count(r => r.DiffKind != RevisionDiffKind.Removed):N0} partidas actuales";
+    public string ComparisonBaselineCountText => currentSummary is null ? "0 partidas" : $"{currentSummary.Rows.Count(r => r.DiffKind != RevisionDiffKind.Adicional):N0} partidas base";
+    public string ComparisonCurrentCountText => currentSummary is null ? "0 partidas" : $"{currentSummary.Rows.Count(r => r.DiffKind != RevisionDiffKind.Deductivo):N0} partidas actuales";
     public int ComparisonAddedCount => currentSummary?.AddedCount ?? 0;
     public int ComparisonChangedCount => currentSummary?.ChangedCount ?? 0;
     public int ComparisonRemovedCount => currentSummary?.RemovedCount ?? 0;
@@ -1468,7 +1464,7 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
         if (selectedComparisonRow is null) return;
         shell.RequestNavigate(ShellRoute.Takeoff, new TakeoffNavigationContext(
             ItemId: selectedComparisonRow.ItemId,
-            Item: selectedComparisonRow.Item,
+            ItemCode: selectedComparisonRow.Item,
             Description: selectedComparisonRow.Descripcion), false);
     }
 
@@ -1505,10 +1501,10 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
         // before the text search.
         var matchesMode = activeFilterMode switch
         {
-            RevisionDiffFilterMode.SoloAdicionales => row.DiffKind == RevisionDiffKind.Added,
-            RevisionDiffFilterMode.SoloModificados => row.DiffKind == RevisionDiffKind.Changed,
-            RevisionDiffFilterMode.SoloDeductivos => row.DiffKind == RevisionDiffKind.Removed,
-            RevisionDiffFilterMode.SoloSinCambios => row.DiffKind == RevisionDiffKind.Unchanged,
+            RevisionDiffFilterMode.SoloAdicionales => row.DiffKind == RevisionDiffKind.Adicional,
+            RevisionDiffFilterMode.SoloModificados => row.DiffKind == RevisionDiffKind.Modificado,
+            RevisionDiffFilterMode.SoloDeductivos => row.DiffKind == RevisionDiffKind.Deductivo,
+            RevisionDiffFilterMode.SoloSinCambios => row.DiffKind == RevisionDiffKind.SinCambio,
             _ => true
         };
         if (!matchesMode) return false;
@@ -1638,7 +1634,7 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
 
         // Navigates only after the order is stored and marked dirty, so the change-orders page
         // loads it.
-        shell.RequestNavigate(ShellRoute.ChangeOrders, usePhysicalHistory: false);
+        shell.RequestNavigate(ShellRoute.ChangeOrders);
     }
 
     /// <summary>
