@@ -208,8 +208,8 @@ public static class WpfDialogService
     /// <summary>
     /// Only the primary button counts as yes; No, closing or cancelling all return false.
     /// </summary>
-    public static bool Confirm(string title, string message, bool isWarning = false) =>
-        AppMessageDialog.Show(title, message, primaryText: "Sí", secondaryText: "No", cancelText: null, isWarning: isWarning)
+    public static bool Confirm(string title, string message, bool destructive = false) =>
+        AppMessageDialog.Show(title, message, primaryText: "Sí", secondaryText: "No", cancelText: null, isWarning: destructive)
         == AppMessageDialogResult.Primary;
 
     /// <summary>Diálogo con acciones del flujo de bloqueo .qce (tomar control / solo lectura).</summary>

@@ -1,4 +1,3 @@
-using MileTo.Domain.Entities;
 using MileTo.Wpf.Navigation;
 
 namespace MileTo.Wpf.Features.Contracts;

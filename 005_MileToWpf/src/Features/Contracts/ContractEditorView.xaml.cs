@@ -1,4 +1,3 @@
-using MileTo.Domain.Entities;
 using MileTo.Wpf.Features.Contracts;
 
 namespace MileTo.Wpf.Features.Contracts;
@@ -12,6 +11,6 @@ public partial class ContractEditorView : System.Windows.Controls.UserControl {
     public void ApplyNavContext(ContractEditorNavContext ctx) {
         if (DataContext is ContractEditorViewModel vm)
             vm.Contract = ctx.Contract is { } c ? c
-                : new Contract { Id = ContractId.New(), Status = ContractStatus.Borrador };
+                : new Contract { Id = ContractId.New(), Status = ContractStatus.Draft };
     }
 }

@@ -4,11 +4,8 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Native;
 using MileTo.Wpf.Shell;
 using MileTo.Wpf.Navigation;
-using MileTo.Application.Interfaces;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Wpf.Features.Contracts;
 
@@ -100,7 +97,7 @@ public sealed class ContractEditorViewModel : WorkspacePageViewModelBase
     /// by hand.
     /// </summary>
     protected override void OnSessionChanged(object? sender,
-        MileTo.Wpf.Native.ProjectSessionChangedEventArgs e)
+        ProjectSessionChangedEventArgs e)
     {
         SyncWorkspaceGate();
         OnPropertyChanged(nameof(IsReadOnly));

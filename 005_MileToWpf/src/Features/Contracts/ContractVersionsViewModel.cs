@@ -1,5 +1,4 @@
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Native;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
@@ -7,8 +6,6 @@ using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using MileTo.Wpf.Shell;
 using MileTo.Wpf.Navigation;
-using MileTo.Application.Interfaces;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Wpf.Features.Contracts;
 
@@ -148,7 +145,7 @@ public sealed class ContractVersionsViewModel : WorkspacePageViewModelBase
         => (VerifyIntegrityCommand as RelayCommand)?.RaiseCanExecuteChanged();
 
     protected override void OnSessionChanged(object? sender,
-        MileTo.Wpf.Native.ProjectSessionChangedEventArgs e)
+        ProjectSessionChangedEventArgs e)
     {
         SyncWorkspaceGate();
         // Closing the project clears the list and both messages, so no data from the previous

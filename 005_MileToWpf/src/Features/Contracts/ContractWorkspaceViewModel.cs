@@ -5,11 +5,8 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Native;
 using MileTo.Wpf.Shell;
 using MileTo.Wpf.Navigation;
-using MileTo.Application.Interfaces;
-using MileTo.Domain.Entities;
 
 namespace MileTo.Wpf.Features.Contracts;
 
@@ -177,7 +174,7 @@ public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase
     protected override void OnWorkspaceGateChanged() => RaiseCmds();
 
     protected override void OnSessionChanged(object? sender,
-        MileTo.Wpf.Native.ProjectSessionChangedEventArgs e)
+        ProjectSessionChangedEventArgs e)
     {
         SyncWorkspaceGate();
         OnPropertyChanged(nameof(IsReadOnly));

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Services;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Shell;
 
@@ -278,7 +277,7 @@ public sealed class CurrencyViewModel : ViewModelBase, IPageWithPendingChanges, 
             if (!WpfDialogService.Confirm(
                     "Reemplazar tasa vigente",
                     $"Esto reemplazará la tasa activa:\n  UF: $ {_session.ProjectInfo.ValorUfClp:N0}\n  USD: $ {_session.ProjectInfo.TipoCambioUsdClp:N0}\n\n¿Continuar?",
-                    requireStrongConfirmation: true))
+                    destructive: true))
                 return false;
         }
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
-using MileTo.Application.Abstractions;
 using MileTo.Infrastructure;
 
 namespace MileTo.Wpf.Features.Installer;

@@ -2,7 +2,6 @@ using System.Windows;
 using MileTo.Wpf.Auth;
 using MileTo.Wpf.Controls;
 using MileTo.Wpf.Controls.Tour;
-using MileTo.Wpf.Features.PriceLists;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Navigation;
 

@@ -268,13 +268,13 @@ public partial class PreferencesView : UserControl
             return;
         }
 
-        // Roles cycle Viewer → User → Admin → Viewer; any role outside the first two, Admin
+        // Roles cycle Viewer → Estimator → Admin → Viewer; any role outside the first two, Admin
         // included, goes to Viewer. The same mapping is repeated in the context-menu and F2
         // handlers and must stay in sync.
         var nextRole = user.Role switch
         {
-            UserRole.Viewer => UserRole.User,
-            UserRole.User => UserRole.Admin,
+            UserRole.Viewer => UserRole.Estimator,
+            UserRole.Estimator => UserRole.Admin,
             _ => UserRole.Viewer
         };
 
@@ -393,8 +393,8 @@ public partial class PreferencesView : UserControl
 
         var nextRole = user.Role switch
         {
-            UserRole.Viewer => UserRole.User,
-            UserRole.User => UserRole.Admin,
+            UserRole.Viewer => UserRole.Estimator,
+            UserRole.Estimator => UserRole.Admin,
             _ => UserRole.Viewer
         };
 
@@ -471,8 +471,8 @@ public partial class PreferencesView : UserControl
             var user = vm.SelectedUser;
             var nextRole = user.Role switch
             {
-                UserRole.Viewer => UserRole.User,
-                UserRole.User => UserRole.Admin,
+                UserRole.Viewer => UserRole.Estimator,
+                UserRole.Estimator => UserRole.Admin,
                 _ => UserRole.Viewer
             };
             await vm.ChangeUserRoleAsync(user, nextRole);

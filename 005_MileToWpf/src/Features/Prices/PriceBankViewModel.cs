@@ -1,10 +1,9 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application;
-using MileTo.Domain;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
@@ -377,13 +376,13 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
         {
             // A change of project info can change the UF value and the budget currency, so every
             // row and the UF column visibility are refreshed.
-            if (e.Kind == ProjectSessionChangeKind.InfoChanged)
+            if (e.Kind == ProjectSessionChangeKind.ProjectInfo)
             {
                 RefreshValorUfEnTodasLasFilas();
                 NotifyMonedaChanged();
             }
 
-            if (e.Kind is ProjectSessionChangeKind.InfoChanged or ProjectSessionChangeKind.MaterialesReemplazados or ProjectSessionChangeKind.ProjectNew or ProjectSessionChangeKind.ProjectLoaded)
+            if (e.Kind is ProjectSessionChangeKind.ProjectInfo or ProjectSessionChangeKind.Materiales or ProjectSessionChangeKind.Reset or ProjectSessionChangeKind.Saved)
                 ReloadProjectPreview();
         });
     }
@@ -1009,7 +1008,7 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
 
             // The cubicación is synced and the project is marked dirty only when at least one
             // price was applied.
-            if (result.Status == PriceBankApplyStatus.Success && result.AppliedCount > 0)
+            if (result.Status == PriceBankApplyStatus.Applied && result.AppliedCount > 0)
             {
                 // Re-derivar el APU vivo (Cubicacion) desde los materiales ya actualizados.
                 _session.SyncCubicacionPricesFromMateriales();
@@ -1018,7 +1017,7 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
                 ReloadProjectPreview();
                 UpdateSummary();
             }
-            else if (result.Status == PriceBankApplyStatus.Blocked)
+            else if (result.Status == PriceBankApplyStatus.BlockedByFrozenPrices)
             {
                 WpfDialogService.Info("Aplicar precios", "El proyecto está congelado. No se aplicaron cambios.");
             }

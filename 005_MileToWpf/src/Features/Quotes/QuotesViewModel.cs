@@ -9,8 +9,6 @@ using Microsoft.Win32;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Shell;
-using MileTo.Wpf.Workspace;
-using MileTo.Wpf.Workspace.ViewModels;
 
 namespace MileTo.Wpf.Features.Quotes;
 

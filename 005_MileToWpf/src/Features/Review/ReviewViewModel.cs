@@ -466,18 +466,18 @@ public sealed class ReviewViewModel : SessionAwareViewModelBase, IRefreshablePag
         // Checklist entries built with a null category and a no-op action only display a status.
         // The entries tied to a category narrow the issue list through SetCategoryFilter when they
         // are activated.
-        checklist.Add(new ChecklistItemVm(summary.BlockingCount == 0 ? "Sin bloqueos" : $"{summary.BlockingCount:N0} bloqueantes", summary.BlockingCount == 0 ? ChecklistStatus.Ok : ChecklistStatus.Blocked, summary.BlockingCount, null, _ => { }, () => hasProject));
-        checklist.Add(new ChecklistItemVm(summary.FormulaErrors == 0 ? "Fórmulas íntegras" : $"{summary.FormulaErrors:N0} fórmula(s) inválida(s)", summary.FormulaErrors == 0 ? ChecklistStatus.Ok : ChecklistStatus.Blocked, summary.FormulaErrors, FinalReviewCategory.InvalidFormula, SetCategoryFilter, () => hasProject));
-        checklist.Add(new ChecklistItemVm(summary.EmptyPartidas == 0 ? "Partidas completas" : $"{summary.EmptyPartidas:N0} partidas aún sin cubicación", summary.EmptyPartidas == 0 ? ChecklistStatus.Ok : ChecklistStatus.Warning, summary.EmptyPartidas, FinalReviewCategory.EmptyPartida, SetCategoryFilter, () => hasProject));
-        var missingMetrejeCount = summary.Issues.Count(x => x.Category == FinalReviewCategory.MissingMetraje);
-        var hasBrokenMeasurements = summary.Issues.Any(x => x.Category == FinalReviewCategory.MissingMetraje && x.Severity == FinalReviewSeverity.Blocker);
+        checklist.Add(new ChecklistItemVm(summary.BlockingCount == 0 ? "Sin bloqueos" : $"{summary.BlockingCount:N0} bloqueantes", summary.BlockingCount == 0 ? ChecklistStatus.Pass : ChecklistStatus.Fail, summary.BlockingCount, null, _ => { }, () => hasProject));
+        checklist.Add(new ChecklistItemVm(summary.FormulaErrors == 0 ? "Fórmulas íntegras" : $"{summary.FormulaErrors:N0} fórmula(s) inválida(s)", summary.FormulaErrors == 0 ? ChecklistStatus.Pass : ChecklistStatus.Fail, summary.FormulaErrors, FinalReviewCategory.FormulaSyntaxError, SetCategoryFilter, () => hasProject));
+        checklist.Add(new ChecklistItemVm(summary.EmptyPartidas == 0 ? "Partidas completas" : $"{summary.EmptyPartidas:N0} partidas aún sin cubicación", summary.EmptyPartidas == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning, summary.EmptyPartidas, FinalReviewCategory.EmptyPartida, SetCategoryFilter, () => hasProject));
+        var missingMetrejeCount = summary.Issues.Count(x => x.Category == FinalReviewCategory.ZeroQuantity);
+        var hasBrokenMeasurements = summary.Issues.Any(x => x.Category == FinalReviewCategory.ZeroQuantity && x.Severity == FinalReviewSeverity.Blocker);
         // Zero-metraje entries show as Blocked only if at least one of those issues has Blocker
         // severity. Otherwise they show as Warning.
-        checklist.Add(new ChecklistItemVm(missingMetrejeCount == 0 ? "Cubicaciones con metraje válido" : $"{missingMetrejeCount:N0} partida(s) con metraje cero", missingMetrejeCount == 0 ? ChecklistStatus.Ok : hasBrokenMeasurements ? ChecklistStatus.Blocked : ChecklistStatus.Warning, missingMetrejeCount, FinalReviewCategory.MissingMetraje, SetCategoryFilter, () => hasProject));
-        var globalLinesWithoutUnit = summary.Issues.Count(x => x.Category == FinalReviewCategory.GlobalLineWithoutUnit);
-        checklist.Add(new ChecklistItemVm(globalLinesWithoutUnit == 0 ? "Partidas valorizadas globalmente" : $"{globalLinesWithoutUnit:N0} partida(s) sin unidad o cant. global", globalLinesWithoutUnit == 0 ? ChecklistStatus.Ok : ChecklistStatus.Blocked, globalLinesWithoutUnit, FinalReviewCategory.GlobalLineWithoutUnit, SetCategoryFilter, () => hasProject));
-        checklist.Add(new ChecklistItemVm(summary.MaterialsWithoutPrice == 0 ? "Precios completos" : $"{summary.MaterialsWithoutPrice:N0} materiales sin precio", summary.MaterialsWithoutPrice == 0 ? ChecklistStatus.Ok : ChecklistStatus.Blocked, summary.MaterialsWithoutPrice, FinalReviewCategory.MissingPrice, SetCategoryFilter, () => hasProject));
-        var presentationFactorIssue = summary.Issues.FirstOrDefault(x => x.Category == FinalReviewCategory.MissingPresentationFactor);
+        checklist.Add(new ChecklistItemVm(missingMetrejeCount == 0 ? "Cubicaciones con metraje válido" : $"{missingMetrejeCount:N0} partida(s) con metraje cero", missingMetrejeCount == 0 ? ChecklistStatus.Pass : hasBrokenMeasurements ? ChecklistStatus.Fail : ChecklistStatus.Warning, missingMetrejeCount, FinalReviewCategory.ZeroQuantity, SetCategoryFilter, () => hasProject));
+        var globalLinesWithoutUnit = summary.Issues.Count(x => x.Category == FinalReviewCategory.PartidaSinValorizacionGlobal);
+        checklist.Add(new ChecklistItemVm(globalLinesWithoutUnit == 0 ? "Partidas valorizadas globalmente" : $"{globalLinesWithoutUnit:N0} partida(s) sin unidad o cant. global", globalLinesWithoutUnit == 0 ? ChecklistStatus.Pass : ChecklistStatus.Fail, globalLinesWithoutUnit, FinalReviewCategory.PartidaSinValorizacionGlobal, SetCategoryFilter, () => hasProject));
+        checklist.Add(new ChecklistItemVm(summary.MaterialsWithoutPrice == 0 ? "Precios completos" : $"{summary.MaterialsWithoutPrice:N0} materiales sin precio", summary.MaterialsWithoutPrice == 0 ? ChecklistStatus.Pass : ChecklistStatus.Fail, summary.MaterialsWithoutPrice, FinalReviewCategory.MaterialWithoutPrice, SetCategoryFilter, () => hasProject));
+        var presentationFactorIssue = summary.Issues.FirstOrDefault(x => x.Category == FinalReviewCategory.FamiliaSinFactorPresentacion);
         // For these categories the figure comes from the Count of the first matching issue, not
         // from the number of issues. A single aggregated issue can report, for example, 12
         // families.
@@ -485,28 +485,28 @@ public sealed class ReviewViewModel : SessionAwareViewModelBase, IRefreshablePag
         checklist.Add(new ChecklistItemVm(presentationFactorIssues == 0
             ? "Factores de presentación definidos"
             : $"{presentationFactorIssues:N0} familia(s) sin factor de presentación",
-            presentationFactorIssues == 0 ? ChecklistStatus.Ok : ChecklistStatus.Warning,
+            presentationFactorIssues == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning,
             presentationFactorIssues,
-            FinalReviewCategory.MissingPresentationFactor, SetCategoryFilter, () => hasProject));
-        var equipmentIssue = summary.Issues.FirstOrDefault(x => x.Category == FinalReviewCategory.EquipmentClassification);
+            FinalReviewCategory.FamiliaSinFactorPresentacion, SetCategoryFilter, () => hasProject));
+        var equipmentIssue = summary.Issues.FirstOrDefault(x => x.Category == FinalReviewCategory.EquipoSinClasificar);
         var equipmentIssues = equipmentIssue?.Count ?? 0;
         checklist.Add(new ChecklistItemVm(equipmentIssues == 0
             ? "Equipos clasificados"
             : $"{equipmentIssues:N0} línea(s) de equipo como material",
-            equipmentIssues == 0 ? ChecklistStatus.Ok : ChecklistStatus.Warning,
+            equipmentIssues == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning,
             equipmentIssues,
-            FinalReviewCategory.EquipmentClassification, SetCategoryFilter, () => hasProject));
+            FinalReviewCategory.EquipoSinClasificar, SetCategoryFilter, () => hasProject));
         var commercialModelIncomplete = summary.Issues.Count(x => x.Category == FinalReviewCategory.CommercialModelIncomplete);
         checklist.Add(new ChecklistItemVm(commercialModelIncomplete == 0
             ? "Modelos comerciales completos"
             : $"{commercialModelIncomplete:N0} modelo(s) comercial(es) incompleto(s)",
-            commercialModelIncomplete == 0 ? ChecklistStatus.Ok : ChecklistStatus.Blocked,
+            commercialModelIncomplete == 0 ? ChecklistStatus.Pass : ChecklistStatus.Fail,
             commercialModelIncomplete,
             FinalReviewCategory.CommercialModelIncomplete, SetCategoryFilter, () => hasProject));
-        var apusMissing = summary.Issues.Count(x => x.Category == FinalReviewCategory.ApuMissing);
-        checklist.Add(new ChecklistItemVm(apusMissing == 0 ? "APU opcional (herramienta o lista de precios)" : $"{apusMissing:N0} APU con precio por revisar", apusMissing == 0 ? ChecklistStatus.Ok : ChecklistStatus.Warning, apusMissing, FinalReviewCategory.ApuMissing, SetCategoryFilter, () => hasProject));
-        checklist.Add(new ChecklistItemVm(summary.AreasNotAssigned == 0 ? "Áreas asignadas" : $"{summary.AreasNotAssigned:N0} líneas sin área", summary.AreasNotAssigned == 0 ? ChecklistStatus.Ok : ChecklistStatus.Warning, summary.AreasNotAssigned, FinalReviewCategory.ZoneNotAssigned, SetCategoryFilter, () => hasProject));
-        checklist.Add(new ChecklistItemVm(summary.ReadyToExport ? "Listo para exportar" : "Bloqueado para exportar", summary.ReadyToExport ? ChecklistStatus.Ok : ChecklistStatus.Blocked, summary.BlockingCount, null, _ => { }, () => hasProject));
+        var apusMissing = summary.Issues.Count(x => x.Category == FinalReviewCategory.MissingApu);
+        checklist.Add(new ChecklistItemVm(apusMissing == 0 ? "APU opcional (herramienta o lista de precios)" : $"{apusMissing:N0} APU con precio por revisar", apusMissing == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning, apusMissing, FinalReviewCategory.MissingApu, SetCategoryFilter, () => hasProject));
+        checklist.Add(new ChecklistItemVm(summary.AreasNotAssigned == 0 ? "Áreas asignadas" : $"{summary.AreasNotAssigned:N0} líneas sin área", summary.AreasNotAssigned == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning, summary.AreasNotAssigned, FinalReviewCategory.AreaNotAssigned, SetCategoryFilter, () => hasProject));
+        checklist.Add(new ChecklistItemVm(summary.ReadyToExport ? "Listo para exportar" : "Bloqueado para exportar", summary.ReadyToExport ? ChecklistStatus.Pass : ChecklistStatus.Fail, summary.BlockingCount, null, _ => { }, () => hasProject));
 
         blockers.Clear(); criticals.Clear(); warnings.Clear(); infos.Clear();
         // Each severity panel lists no more than 8 entries. These panels read the service summary

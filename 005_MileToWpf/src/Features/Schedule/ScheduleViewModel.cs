@@ -102,6 +102,8 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
 
     public void EnsureCapacityWeeks(int neededWeeks)
     {
+        // El plazo crece hasta cubrir la última semana usada (el setter acota a 144 semanas).
+        if (neededWeeks > TotalSemanas) TotalSemanas = neededWeeks;
     }
 
     public DateTime FechaInicio
@@ -168,7 +170,7 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
     {
         // Only whole-session snapshots trigger a reload. Work is queued on the dispatcher because
         // the event may be raised off the UI thread.
-        if (e.Kind == ProjectSessionChangeKind.Snapshot)
+        if (e.Kind is ProjectSessionChangeKind.Saved or ProjectSessionChangeKind.Reset)
         {
             System.Windows.Application.Current?.Dispatcher.InvokeAsync(Refresh);
         }
@@ -612,7 +614,7 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
             if (dialog.ShowDialog() == true)
             {
                 var rows = Chapters.Select(x => x.Row).ToList();
-                MileTo.Infrastructure.ScheduleExcelExporter.Export(_session.ProjectInfo, rows, TotalSemanas, FechaInicio, dialog.FileName);
+                ScheduleExcelExporter.Export(_session.ProjectInfo, rows, TotalSemanas, FechaInicio, dialog.FileName);
                 ShowToast($"Excel exportado correctamente: {Path.GetFileName(dialog.FileName)}");
             }
         }
@@ -637,7 +639,7 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
             if (dialog.ShowDialog() == true)
             {
                 var rows = Chapters.Select(x => x.Row).ToList();
-                MileTo.Infrastructure.ScheduleMsProjectExporter.Export(_session.ProjectInfo, rows, TotalSemanas, FechaInicio, dialog.FileName);
+                ScheduleMsProjectExporter.Export(_session.ProjectInfo, rows, TotalSemanas, FechaInicio, dialog.FileName);
                 ShowToast($"Archivo MS Project exportado: {Path.GetFileName(dialog.FileName)}");
             }
         }
