@@ -1,9 +1,7 @@
-using MileTo.Application.Abstractions;
 using System.Globalization;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
-using MileTo.Domain.Models;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion;
@@ -207,7 +205,7 @@ public partial class CrearPlantillaDesdeCubicacionDialog : Window
                 // maestroIdRef is set on the first pass, so every later slave links to the first
                 // row. The empty fallback is reached only when there are no rows.
                 vm.MaestroId = maestroIdRef ?? "";
-                if (r.Source.Esclavo.TipoCalculo == TipoCalculoParametrico.Espaciamiento)
+                if (r.Source.Esclavo.TipoCalculo == TipoCalculoParametrico.Conteo)
                 {
                     vm.TipoCalculoLabel = "Espaciamiento (Metros)";
                     vm.FactorText = r.Source.Esclavo.Espaciamiento.ToString("0.##", CultureInfo.InvariantCulture);
@@ -369,7 +367,7 @@ public partial class CrearPlantillaDesdeCubicacionDialog : Window
             {
                 if (r.TipoCalculoLabel.StartsWith("Espaciamiento", StringComparison.OrdinalIgnoreCase))
                 {
-                    conjuntoRecurso.TipoCalculo = TipoCalculoParametrico.Espaciamiento;
+                    conjuntoRecurso.TipoCalculo = TipoCalculoParametrico.Conteo;
                     // Text that cannot be parsed as invariant culture, or that is zero or
                     // negative, falls back to a spacing of 1.5 m. The factor is pinned to 1.
                     conjuntoRecurso.Espaciamiento = decimal.TryParse(r.FactorText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var val) && val > 0 ? val : 1.5m;

@@ -33,7 +33,7 @@ public static class CubicacionCellSession
         if (input.SuggestionsOpen)
         {
             var popup = DecideSuggestionPopup(input);
-            if (popup.Action != CubicacionCellAction.None) return popup;
+            if (popup.Action != CubicacionCellAction.PassThrough) return popup;
         }
 
         // Escape cancels in place; it is checked after the popup, which may already have used it
@@ -42,7 +42,7 @@ public static class CubicacionCellSession
             return CubicacionCellDecision.Of(CubicacionCellAction.CancelStay, CubicacionMoveTarget.None, 0);
 
         var nav = DecideUnidadNavigation(input);
-        if (nav.Action != CubicacionCellAction.None) return nav;
+        if (nav.Action != CubicacionCellAction.PassThrough) return nav;
 
         return DecideFieldChrome(input);
     }
@@ -50,7 +50,7 @@ public static class CubicacionCellSession
     private static CubicacionCellDecision DecideCant(CubicacionCellInput input)
     {
         var nav = DecideCantNavigation(input);
-        if (nav.Action != CubicacionCellAction.None) return nav;
+        if (nav.Action != CubicacionCellAction.PassThrough) return nav;
 
         return DecideFieldChrome(input);
     }
@@ -93,7 +93,7 @@ public static class CubicacionCellSession
             CubicacionKey.Tab when input.Modifiers.HasFlag(CubicacionModifiers.Shift) =>
                 Commit(CubicacionMoveTarget.UnidadHeader),
             CubicacionKey.Tab =>
-                Commit(input.HasSectorColumns ? CubicacionMoveTarget.SectorHeaderFirst : CubicacionMoveTarget.Observacion),
+                Commit(input.HasSectorColumns ? CubicacionMoveTarget.GridFirstSector : CubicacionMoveTarget.ObservacionHeader),
             CubicacionKey.Left when picking => CubicacionCellDecision.Swallow(),
             CubicacionKey.Left => CaretInsideBackward(input)
                 ? CubicacionCellDecision.Pass
@@ -101,7 +101,7 @@ public static class CubicacionCellSession
             CubicacionKey.Right when picking => CubicacionCellDecision.Swallow(),
             CubicacionKey.Right => CaretInside(input)
                 ? CubicacionCellDecision.Pass
-                : Commit(input.HasSectorColumns ? CubicacionMoveTarget.SectorHeaderFirst : CubicacionMoveTarget.ObservacionHeader),
+                : Commit(input.HasSectorColumns ? CubicacionMoveTarget.GridFirstSector : CubicacionMoveTarget.ObservacionHeader),
             CubicacionKey.Down when !input.FormulaMode && !picking =>
                 Commit(CubicacionMoveTarget.GridCant),
             CubicacionKey.Down => CubicacionCellDecision.Reference(NextIndex(input, 1)),
@@ -136,7 +136,7 @@ public static class CubicacionCellSession
             && input.Key is CubicacionKey.Left or CubicacionKey.Right)
         {
             var arrow = DecideFieldArrow(input);
-            if (arrow.Action != CubicacionCellAction.None) return arrow;
+            if (arrow.Action != CubicacionCellAction.PassThrough) return arrow;
         }
 
         // Any other key on a cell that is only being viewed (even while the box has keyboard focus,
@@ -165,7 +165,7 @@ public static class CubicacionCellSession
         if (input.Source == CubicacionInputSource.CantHeader && input.Key == CubicacionKey.Left)
             return CubicacionCellDecision.Go(CubicacionMoveTarget.UnidadHeader);
         if (input.Source == CubicacionInputSource.CantHeader && input.Key == CubicacionKey.Right)
-            return Commit(input.HasSectorColumns ? CubicacionMoveTarget.SectorHeaderFirst : CubicacionMoveTarget.ObservacionHeader);
+            return Commit(input.HasSectorColumns ? CubicacionMoveTarget.GridFirstSector : CubicacionMoveTarget.ObservacionHeader);
         if (input.Source == CubicacionInputSource.ObservacionHeader && input.Key == CubicacionKey.Left)
             return CubicacionCellDecision.Go(CubicacionMoveTarget.CantHeader);
         return CubicacionCellDecision.Pass;
@@ -178,7 +178,7 @@ public static class CubicacionCellSession
     private static CubicacionCellDecision DecidePartidaBox(CubicacionCellInput input, bool toDescription) =>
         input.Key switch
         {
-            CubicacionKey.Enter => Commit(toDescription ? CubicacionMoveTarget.PartidaDescripcion : CubicacionMoveTarget.PartidaStamp),
+            CubicacionKey.Enter => Commit(toDescription ? CubicacionMoveTarget.PartidaDescripcion : CubicacionMoveTarget.UnidadHeader),
             CubicacionKey.Escape => CubicacionCellDecision.Of(CubicacionCellAction.RevertAndFocusGrid, CubicacionMoveTarget.Grid, 0),
             _ => CubicacionCellDecision.Pass,
         };
@@ -220,7 +220,7 @@ public static class CubicacionCellSession
         var noneModifier = input.Modifiers == CubicacionModifiers.Control;
 
         // Besides the dedicated Plus key, Ctrl+Shift with OemPlus or Add also adds a partida.
-        if (ctrl && !alt && (input.Key == CubicacionKey.Plus || (shift && input.Key is CubicacionKey.OemPlus or CubicacionKey.Add)))
+        if (ctrl && !alt && (input.Key == CubicacionKey.Plus || (shift && input.Key is CubicacionKey.Plus)))
         {
             return input.CanAddPartida
                 ? CubicacionCellDecision.Of(CubicacionCellAction.AddPartida, CubicacionMoveTarget.None, 0)
@@ -303,16 +303,14 @@ public static class CubicacionCellSession
                 return CubicacionCellDecision.Of(CubicacionCellAction.SectorPickArrow, CubicacionMoveTarget.None, 0, ArrowDelta(input.Key));
 
             var ctrl = DecideSectorCtrl(input);
-            var result = ctrl.Action == CubicacionCellAction.None ? DecideGridCommands(input) : ctrl;
+            var result = ctrl.Action == CubicacionCellAction.PassThrough ? DecideGridCommands(input) : ctrl;
             // Whatever action is chosen while a sector pick is in progress, the pick is finished
             // first so it does not stay half open.
             if (input.SectorPicking)
             {
-                var finalized = result;
-                // The decision is copied into a local before the flag is set, so the value from
-                // the decide helpers is never changed in place.
-                finalized.FinalizeSectorPick = true;
-                return finalized;
+                // The decision is copied with the flag set, so the value from the decide helpers is
+                // never changed in place.
+                return result with { FinalizeSectorPick = true };
             }
             return result;
         }

@@ -4,8 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MileTo.Application;
-using MileTo.Domain.Projects;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion
@@ -387,8 +385,8 @@ namespace MileTo.Wpf.Features.Cubicacion
             // The status depends on the literal "Cubicación" origin that OnRowSearchTextChanged
             // sets on entries built from the take-off. Every other origin counts as a bank match.
             selectedMapping.Status = entry.OrigenPrecio == "Cubicación"
-                ? FamilyMappingStatus.MatchedCubicacion
-                : FamilyMappingStatus.MatchedBank;
+                ? FamilyMappingStatus.InCubicacion
+                : FamilyMappingStatus.InBank;
 
             RowSearchPopup.IsOpen = false;
             // Writing the chosen entry into the search box raises TextChanged. The flag makes
@@ -534,8 +532,8 @@ namespace MileTo.Wpf.Features.Cubicacion
                     Nombre = "Presupuesto Base Original",
                     Estado = "Base",
                     CreadoPor = session.ProjectInfo.UsuarioNombre,
-                    FechaCreacion = MileTo.Application.AppClock.Now,
-                    FechaModificacion = MileTo.Application.AppClock.Now,
+                    FechaCreacion = AppClock.Now,
+                    FechaModificacion = AppClock.Now,
                     Snapshot = baseData
                 };
                 session.Versiones.Add(baseVersion);
@@ -565,8 +563,8 @@ namespace MileTo.Wpf.Features.Cubicacion
                 Nombre = variantName.Trim(),
                 Estado = "Variante",
                 CreadoPor = session.ProjectInfo.UsuarioNombre,
-                FechaCreacion = MileTo.Application.AppClock.Now,
-                FechaModificacion = MileTo.Application.AppClock.Now,
+                FechaCreacion = AppClock.Now,
+                FechaModificacion = AppClock.Now,
                 Snapshot = versionData
             };
 

@@ -1,4 +1,3 @@
-using MileTo.Domain.Models;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;

@@ -15,4 +15,5 @@ public enum CubicacionMoveTarget
     GridCant,
     GridUnidad,
     GridFirstSector,
+    ObservacionHeader,
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using MileTo.Application.Templates;
-using MileTo.Domain.Materiales;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Shell;
 
@@ -184,7 +182,7 @@ internal sealed class CubicacionPersistenceService
 
         // Forced reevaluation because the partida quantity formula may depend on the row just
         // changed.
-        parent.TryReevaluatePartidaCantidadFormula(force: true);
+        parent.TryReevaluatePartidaCantidadFormula(markDirty: true);
 
         // Avisar al panel derecho solo si esta es la fila activa
         if (parent.SelectedRow == row)
@@ -298,8 +296,8 @@ internal sealed class CubicacionPersistenceService
                 dialog.SelectedConjunto,
                 targetItem,
                 materiales,
-                multiplicarPorCantidadPartida: multiplicar,
-                info: session.ProjectInfo);
+                cantidadesEnCero: multiplicar,
+                proyecto: session.ProjectInfo);
 
             // La plantilla se inserta al final de las líneas de esa partida
             foreach (var newRow in result.Rows)

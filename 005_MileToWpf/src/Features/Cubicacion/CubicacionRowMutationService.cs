@@ -1,13 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
-using MileTo.Application.Forms;
-using MileTo.Composition;
-using MileTo.Domain.Constants;
-using MileTo.Domain.Recursos;
-using MileTo.Domain.ProyectoItemizado;
-using MileTo.Domain.Services;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Services;
 
 namespace MileTo.Wpf.Features.Cubicacion;
 
@@ -234,8 +227,8 @@ internal sealed class CubicacionRowMutationService
         ShellNotificationService.Instance.ShowSuccess(
             "Precios actualizados",
             $"{actualizadas} recurso(s) actualizados desde el catálogo.",
-            actionText: "Deshacer",
-            onAction: () => ShellNotificationService.RequestUndo?.Invoke());
+            actionLabel: "Deshacer",
+            action: () => ShellNotificationService.RequestUndo?.Invoke());
     }
 
     /// <summary>
@@ -265,8 +258,8 @@ internal sealed class CubicacionRowMutationService
         ShellNotificationService.Instance.ShowSuccess(
             "Material en la cubicación",
             $"'{material.Codigo}' quedó asignado a {partida}.",
-            actionText: "Deshacer",
-            onAction: () => ShellNotificationService.RequestUndo?.Invoke());
+            actionLabel: "Deshacer",
+            action: () => ShellNotificationService.RequestUndo?.Invoke());
         // La vista vuelve a la zona de Cubicación con esa línea.
         parent.NotifyFocusCubicacionZone(selected);
     }
@@ -316,7 +309,7 @@ internal sealed class CubicacionRowMutationService
         parent.ValidateRow(parent.SelectedRow);
         parent.MarkDirty();
         parent.NotifyCubicacionSummaryChanged();
-        parent.TryReevaluatePartidaCantidadFormula(forceSave: true);
+        parent.TryReevaluatePartidaCantidadFormula(markDirty: true);
         // Synced last, after the quantity formula is reevaluated, so the composition reflects the
         // final values.
         session.SyncCubicacionRowComposition(parent.SelectedRow.Source);
@@ -474,7 +467,7 @@ internal sealed class CubicacionRowMutationService
         var partida = parent.SelectedPartida;
         if (partida is null || !partida.EsPartida) return;
         var selected = parent.SelectedRow;
-        var ordered = CubicacionItemIndex.FilterRows(session.Cubicacion, partida.Id, includeEmpty: false);
+        var ordered = CubicacionItemIndex.FilterRows(session.Cubicacion, partida.Id);
         var alreadyInSyncOrder = true;
         var verifyIdx = 0;
         foreach (var cRow in ordered)

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows.Threading;
-using MileTo.Application.CasoUso.Project;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion;
@@ -125,18 +124,18 @@ internal sealed class CubicacionSessionCoordinator : IDisposable, ISessionChange
 
         switch (e.Kind)
         {
-            case ProjectSessionChangeKind.BudgetStructureChanged:
-            case ProjectSessionChangeKind.PartidaResourceChanged:
+            case ProjectSessionChangeKind.Itemizado:
+            case ProjectSessionChangeKind.ProjectInfo:
                 ReloadPartidasFromSession();
                 parent.RefreshValorUfEnFilasCargadas();
                 parent.NotifyMonedaChanged();
                 break;
-            case ProjectSessionChangeKind.MaterialCatalogChanged:
+            case ProjectSessionChangeKind.Materiales:
                 parent.RefreshPricesFromMaterialesCatalog();
                 break;
-            case ProjectSessionChangeKind.ApuChanged:
-            case ProjectSessionChangeKind.CubicacionChanged:
-            case ProjectSessionChangeKind.PartidaPercentageChanged:
+            case ProjectSessionChangeKind.Apu:
+            case ProjectSessionChangeKind.Cubicacion:
+            case ProjectSessionChangeKind.QtyHeaders:
                 RefreshCubicacionFromSession();
                 break;
         }

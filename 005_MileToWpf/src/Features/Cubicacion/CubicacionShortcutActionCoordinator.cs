@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using QubiCost_v10.StreamB;
-using MileTo.Application.Queries;
 using MileTo.Wpf.Controls;
 using MileTo.Wpf.Features;
 using MileTo.Wpf.Features.Cubicacion;
@@ -764,11 +762,11 @@ internal sealed class CubicacionShortcutActionCoordinator
             return;
         }
 
-        // The confirmation defaults to No, because a single action changes many partidas at once.
+        // The confirmation is shown as a warning, because a single action changes many partidas at once.
         if (!WpfDialogService.Confirm(
             "Autocompletar todo el proyecto",
             $"Se encontraron {pending.Count} partida(s) con cubicación que no tienen unidad o cantidad global definida.\n\n¿Desea autocompletar la unidad y cantidad del primer material en todas estas partidas?",
-            defaultYes: false))
+            isWarning: true))
         {
             return;
         }

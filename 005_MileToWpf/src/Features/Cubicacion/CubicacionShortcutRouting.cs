@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows.Input;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Wpf.Preferences;
 
 namespace MileTo.Wpf.Features.Cubicacion;
 

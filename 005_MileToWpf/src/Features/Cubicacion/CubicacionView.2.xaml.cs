@@ -75,7 +75,7 @@ public partial class CubicacionView : IInGridSearchable
         }
 
         // Aqui no se elige otra celda de la fila: solo se confirma el texto escrito.
-        CubicacionFormulaPicker.CommitUnidadPick(box, Vm, ResourceGrid, moveToCant: true);
+        CubicacionFormulaPicker.CommitUnidadPick(box, Vm, ResourceGrid, force: true);
     }
 
     private bool TryCommitOpenCant()
@@ -96,7 +96,7 @@ public partial class CubicacionView : IInGridSearchable
         }
 
         // The check already passed here, so the Cant box is committed and persisted.
-        CommitCantHeaderBox(box, persist: true);
+        CommitCantHeaderBox(box, force: true);
         return true;
     }
 
@@ -469,7 +469,7 @@ public partial class CubicacionView : IInGridSearchable
         UnidadSuggestionsPopup.IsOpen = false;
         // The unit is committed without moving to Cant, because leaving by focus loss must not
         // steal focus from where the user went.
-        CubicacionFormulaPicker.CommitUnidadPick(sender as TextBox ?? ActiveUnidadBox, Vm, null, moveToCant: false);
+        CubicacionFormulaPicker.CommitUnidadPick(sender as TextBox ?? ActiveUnidadBox, Vm, null, force: false);
     }
 
     private void OnUnidadHeaderBoxTextChanged(object sender, TextChangedEventArgs e)
@@ -790,7 +790,7 @@ public partial class CubicacionView : IInGridSearchable
         if (commit)
         {
             CubicacionFormulaPicker.CommitUnidadPick(
-                box, Vm, ResourceGrid, moveToCant: true);
+                box, Vm, ResourceGrid, force: true);
             ActiveCantBox.Focus();
             ActiveCantBox.SelectAll();
         }
@@ -882,8 +882,7 @@ public partial class CubicacionView : IInGridSearchable
 
         ApplyCellDecision(
             decision,
-            caretAtEnd: null,
-            remember: null,
+            null,
             click: e);
         if (decision.Handled)
         {

@@ -225,7 +225,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
             FocusedIsTextBox = Keyboard.FocusedElement is TextBox,
         };
         var selectedForInput = Vm.SelectedPartida;
-        inputPartidas.SelectedIsPartida = selectedForInput is not null && selectedForInput.EsPartida;
+        inputPartidas = inputPartidas with { SelectedIsPartida = selectedForInput is not null && selectedForInput.EsPartida };
         DispatchCell(inputPartidas, e);
     }
 
@@ -234,8 +234,8 @@ public partial class CubicacionView : UserControl, IInGridSearchable
         if (sender is not TextBox box) return;
         // Any box other than the code box is treated as the description box.
         var source = ReferenceEquals(box, PartidaCodigoBox)
-            ? CubicacionInputSource.PartidaCode
-            : CubicacionInputSource.PartidaDescription;
+            ? CubicacionInputSource.PartidaCodigo
+            : CubicacionInputSource.PartidaDescripcion;
         DispatchCell(ReadField(source, e, box), e, box);
     }
 

@@ -6,11 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MileTo.Domain.Models;
 using MileTo.Wpf.Controls;
-using MileTo.Wpf.Features.Editores;
-using MileTo.Wpf.Features.Materiales;
-using MileTo.Wpf.Features.Shell;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion;
@@ -113,7 +109,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
             // are skipped so that text the user is typing is never overwritten.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                Vm.TryReevaluatePartidaCantidadFormula(userEdited: true);
+                Vm.TryReevaluatePartidaCantidadFormula(markDirty: true);
                 if (_templateCantBox != null && !_templateCantBox.IsKeyboardFocused)
                 {
                     _templateCantBox.Text = Vm.PartidaCantidadText;
@@ -426,7 +422,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
             {
                 handled = DataGridExcelNavigation.TryPasteIntoSelection(
                     ResourceGrid, text,
-                    isFixedColumn: col => CubicacionViewModel.IsFixedPasteColumn(col));
+                    isSpecialColumn: col => CubicacionViewModel.IsFixedPasteColumn(col));
 
                 if (handled)
                     foreach (var row in affectedRows)

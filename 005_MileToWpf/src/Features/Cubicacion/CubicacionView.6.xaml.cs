@@ -491,12 +491,12 @@ public partial class CubicacionView : UserControl, IInGridSearchable
             cellStyle.Triggers.Add(readOnlyTrigger);
 
             var conv = MileTo.Wpf.Converters.SectorPickOffsetEqualsConverter.Instance;
-            // The cell is highlighted while FormulaPickTargetOffsets contains this slot, as
+            // The cell is highlighted while the row's FormulaPickTargetOffsets contains this slot, as
             // decided by the converter with the slot as its parameter. This trigger is added last
             // so it takes precedence over the background triggers above.
             var pickTrigger = new DataTrigger
             {
-                Binding = new Binding(nameof(MileTo.Wpf.Features.Cubicacion.CubicacionViewModel.FormulaPickTargetOffsets))
+                Binding = new Binding(nameof(CubicacionRowVm.FormulaPickTargetOffsets))
                 {
                     Converter = conv,
                     ConverterParameter = slotIndex

@@ -565,6 +565,10 @@ public partial class CubicacionView : UserControl, MileTo.Wpf.Controls.IInGridSe
             case CubicacionMoveTarget.GridFirstSector:
                 CubicacionFormulaPicker.FocusFirstCubicacionCell(ResourceGrid, _sectorColumns, CantidadColumn);
                 break;
+            case CubicacionMoveTarget.ObservacionHeader:
+                ObservacionHeaderBox?.Focus();
+                ObservacionHeaderBox?.SelectAll();
+                break;
         }
     }
 

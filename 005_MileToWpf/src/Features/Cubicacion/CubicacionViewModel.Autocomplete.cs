@@ -16,6 +16,7 @@ internal sealed partial class CubicacionAutocompleteService
     private readonly IPriceBankStore priceBankStore;
 
     private CancellationTokenSource? autocompleteCts;
+    private string? lastRequestedQuery;
     private List<(MaterialRow Material, string Normalized, string NormalizedCode, string NormalizedDesc)> materialIndex = new();
 
     public CubicacionAutocompleteService(CubicacionViewModel parent, BudgetProjectSession session, IMaterialSearchService materialSearch, IPriceBankStore priceBankStore)
@@ -34,8 +35,9 @@ internal sealed partial class CubicacionAutocompleteService
     public void InvalidateMaterialIndex()
         => materialIndex.Clear();
 
-    public async Task SearchMaterialsAsync(string query)
+    public async Task SearchMaterialsAsync(string query, bool inline = false)
     {
+        lastRequestedQuery = query;
         // Each new keystroke cancels and replaces the previous search, so only the latest query
         // may write results to the parent; older searches see their token cancelled and skip the
         // UI update.
@@ -82,7 +84,8 @@ internal sealed partial class CubicacionAutocompleteService
 
             // The untrimmed query is passed on; matching relies on the search service's
             // normalization, while exact-code checks below use the trimmed text.
-            var materialResults = await Task.Run(() => BuildMaterialMatchesAsync(query), ct);
+            // Inline, the search runs on the calling thread and completes before returning.
+            var materialResults = inline ? BuildMaterialMatchesAsync(query) : await Task.Run(() => BuildMaterialMatchesAsync(query), ct);
             var results = new List<MaterialRow>(materialResults);
             var exact = results.Any(m => string.Equals(m.Codigo, trimmedQuery, StringComparison.OrdinalIgnoreCase));
 
@@ -93,7 +96,7 @@ internal sealed partial class CubicacionAutocompleteService
             {
                 try
                 {
-                    var bankMatches = await Task.Run(() => priceBankStore.Search(query), ct);
+                    var bankMatches = inline ? priceBankStore.Search(query) : await Task.Run(() => priceBankStore.Search(query), ct);
                     foreach (var entry in bankMatches)
                     {
                         if (results.Count >= 25)
@@ -171,6 +174,28 @@ internal sealed partial class CubicacionAutocompleteService
             }
         }
         catch (OperationCanceledException) { }
+    }
+
+    /// <summary>
+    /// Materiales del catalogo del proyecto que coinciden con la consulta, buscados sobre el indice
+    /// materialIndex (a lo mas 50).
+    /// </summary>
+    private List<MaterialRow> BuildMaterialMatchesAsync(string query)
+        => materialSearch.FindMatches(query, session.Materiales, materialIndex);
+
+    /// <summary>
+    /// Si la lista muestra resultados de una consulta anterior a la ultima escrita, la busqueda se
+    /// repite ahora, en linea, para que Enter o Tab acepten lo que esta escrito. Devuelve true
+    /// cuando la lista se actualizo.
+    /// </summary>
+    public bool RefreshNow()
+    {
+        var query = lastRequestedQuery;
+        if (string.IsNullOrWhiteSpace(query) || query.Trim().Length < 2
+            || string.Equals(query.Trim(), parent.AutocompleteQueryText, StringComparison.Ordinal))
+            return false;
+        _ = SearchMaterialsAsync(query, inline: true);
+        return true;
     }
 
     public void HideAutocomplete()

@@ -237,7 +237,7 @@ internal sealed class CubicacionClipboardCoordinator
                 // by the int.MaxValue slot.
                 var source = new CubicacionRow { Id = Guid.NewGuid().ToString("N"), ItemId = active.Id, Tipo = "MAT", Area = "General" };
                 CubicacionPartidaOrder.InsertAtSlot(session.Cubicacion, active.Id, source, int.MaxValue);
-                row = parent.CreateRowVm(source, syncToSession: true);
+                row = parent.CreateRowVm(source, isSessionBacked: true);
                 parent.InitializeSectorRow(row);
                 parent.Rows.Add(row);
             }
@@ -461,7 +461,7 @@ internal sealed class CubicacionClipboardCoordinator
 
         foreach (var clip in rows.Where(r => !r.IsRejected))
         {
-            var source = new MileTo.Domain.Models.CubicacionRow
+            var source = new CubicacionRow
             {
                 Id = Guid.NewGuid().ToString("N"),
                 ItemId = active.Id,
@@ -499,7 +499,7 @@ internal sealed class CubicacionClipboardCoordinator
             }
 
             CubicacionPartidaOrder.InsertAtSlot(session.Cubicacion, active.Id, source, int.MaxValue);
-            var vm = parent.CreateRowVm(source, syncToSession: true);
+            var vm = parent.CreateRowVm(source, isSessionBacked: true);
             parent.InitializeSectorRow(vm);
             if (clip.SectorValues.Count > 0)
             {

@@ -117,6 +117,9 @@ public sealed class CubicacionViewModel : ViewModelBase, IRefreshablePage, IPage
 
     public void HideAutocomplete() => autocompleteService.HideAutocomplete();
 
+    /// <summary>Pone al día la lista de sugerencias con la última consulta escrita; true si cambió.</summary>
+    public bool RefreshAutocompleteNow() => autocompleteService.RefreshNow();
+
     public Task NotifyCodigoChangedAsync(CubicacionRowVm row, string query) => autocompleteService.NotifyCodigoChangedAsync(row, query);
 
     internal void NotifyAutocompleteFirstItemChanged() => OnPropertyChanged(nameof(AutocompleteFirstItem));
@@ -1225,9 +1228,9 @@ public sealed class CubicacionViewModel : ViewModelBase, IRefreshablePage, IPage
             // La partida nueva fija como regla explícita el modelo comercial vigente del
             // proyecto; en Medición y precios no se agrega regla.
             var addedRow = session.Itemizado.ElementAtOrDefault(result.SelectedIndex);
-            if (addedRow is not null && session.ProjectInfo.CommercialModel != Domain.CommercialCostingModel.MedicionYPrecios)
+            if (addedRow is not null && session.ProjectInfo.CommercialModel != CommercialCostingModel.Apu)
             {
-                (session.ProjectInfo.CommercialPartidaRules ??= []).Add(new Domain.CommercialPartidaRule
+                (session.ProjectInfo.CommercialPartidaRules ??= []).Add(new CommercialPartidaRule
                 {
                     PartidaId = addedRow.PartidaId,
                     UseProjectModel = false,
@@ -1293,7 +1296,7 @@ public sealed class CubicacionViewModel : ViewModelBase, IRefreshablePage, IPage
 
         var title = itemRow.EsTitulo ? "Eliminar título / capítulo" : "Eliminar partida";
         if (ShellWindow.CanShowModalDialog &&
-            !WpfDialogService.Confirm(title, itemizadoPresenter.BuildDeleteConfirmationMessage(targetDesc, removalCount), destructive: true))
+            !WpfDialogService.Confirm(title, itemizadoPresenter.BuildDeleteConfirmationMessage(targetDesc, removalCount), isWarning: true))
             return;
 
         try

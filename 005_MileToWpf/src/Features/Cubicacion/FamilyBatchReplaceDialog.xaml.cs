@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MileTo.Application.Priced;
-using MileTo.Domain;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 
@@ -400,11 +398,11 @@ public partial class FamilyBatchReplaceDialog : Window
         // pick is marked as a manual override.
         if (entry.OrigenPrecio == "Cubicación")
         {
-            selectedMapping.Status = FamilyMappingStatus.MatchedFromCubicacion;
+            selectedMapping.Status = FamilyMappingStatus.InCubicacion;
         }
         else
         {
-            selectedMapping.Status = FamilyMappingStatus.ManualOverride;
+            selectedMapping.Status = FamilyMappingStatus.Manual;
         }
         
         // Ocultar el popup y actualizar la celda en la grilla
@@ -443,7 +441,7 @@ public partial class FamilyBatchReplaceDialog : Window
             mapping.TargetMoClp = cubRow.MoClp;
             mapping.TargetMoUf = cubRow.MoUf;
             mapping.TargetProveedor = "";
-            mapping.Status = FamilyMappingStatus.MatchedFromCubicacion;
+            mapping.Status = FamilyMappingStatus.InCubicacion;
             
             MappingGrid.Items.Refresh();
             UpdateCockpit();
@@ -461,7 +459,7 @@ public partial class FamilyBatchReplaceDialog : Window
         {
             // On a store failure the typed code stays in TargetCodigo with no price data, and the
             // row is marked SearchError.
-            mapping.Status = FamilyMappingStatus.SearchError;
+            mapping.Status = FamilyMappingStatus.NotFound;
             RowSearchStatus.Text = "No se pudo consultar el banco de precios. El código quedó escrito, sin precio del banco.";
             MappingGrid.Items.Refresh();
             UpdateCockpit();
@@ -478,7 +476,7 @@ public partial class FamilyBatchReplaceDialog : Window
             mapping.TargetMoClp = bankEntry.MoClp;
             mapping.TargetMoUf = bankEntry.MoUf;
             mapping.TargetProveedor = bankEntry.Proveedor ?? "";
-            mapping.Status = FamilyMappingStatus.MatchedFromBank;
+            mapping.Status = FamilyMappingStatus.InBank;
         }
         else
         {
@@ -487,7 +485,7 @@ public partial class FamilyBatchReplaceDialog : Window
             mapping.TargetDescripcion = code;
             mapping.TargetUnidad = mapping.SourceUnidad;
             mapping.NuevoPrecioClp = mapping.PrecioActualClp;
-            mapping.Status = FamilyMappingStatus.ManualOverride;
+            mapping.Status = FamilyMappingStatus.Manual;
         }
 
         MappingGrid.Items.Refresh();

@@ -1,5 +1,3 @@
-using MileTo.Application.Pricebank;
-using MileTo.Domain;
 
 namespace MileTo.Wpf.Features.Cubicacion;
 

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using MileTo.Domain;
-using MileTo.Wpf.Features.Sources;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion

@@ -1,5 +1,3 @@
-using MileTo.Application;
-using MileTo.Domain;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion

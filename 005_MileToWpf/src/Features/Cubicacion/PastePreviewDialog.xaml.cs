@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media;
-using MileTo.NativeInterop;
 
 namespace MileTo.Wpf.Features.Cubicacion;
 

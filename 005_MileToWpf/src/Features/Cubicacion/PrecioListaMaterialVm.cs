@@ -2,9 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using MileTo.Application.UseCases;
-using MileTo.Domain.Entities;
-using MileTo.Domain.Services;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Cubicacion;

@@ -301,7 +301,7 @@ public partial class PrecioListaResumenDialog : Window
         // current takeoff.
         if (!WpfDialogService.Confirm("Eliminar material",
                 $"¿Eliminar '{row.Codigo}' · {row.Descripcion} del catálogo de este proyecto?{warningExtra}",
-                esDestructiva: usosEnCubicacion > 0))
+                isWarning: usosEnCubicacion > 0))
             return;
 
         vm.EliminarMaterial(row);
@@ -344,8 +344,8 @@ public partial class PrecioListaResumenDialog : Window
                 var prices = vm.LookupPricesByDescripcion(raw);
                 if (prices.HasValue)
                 {
-                    item.MatClp = prices.Value.Mat;
-                    item.MoClp = prices.Value.Mo;
+                    item.MatClp = prices.Value.MatClp;
+                    item.MoClp = prices.Value.MoClp;
                 }
                 item.FechaPrecio = System.DateTime.Today;
                 vm.ActualizarPrecioEnSesion(item);

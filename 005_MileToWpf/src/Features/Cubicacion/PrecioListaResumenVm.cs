@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Data;
-using MileTo.Domain;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Features.CubicacionSc;
 

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using MileTo.Wpf.Features.DashboardResumen;
 using MileTo.Wpf.Infrastructure;
 using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 
@@ -225,8 +224,7 @@ namespace MileTo.Wpf.Features.Cubicacion
             {
                 var confirm = WpfDialogService.Confirm(
                     "Eliminar Preset Personalizado",
-                    $"¿Está seguro de eliminar el preset \"{selected.Name}\"? Esta acción no se puede deshacer.",
-                    cancelButtonFocused: false);
+                    $"¿Está seguro de eliminar el preset \"{selected.Name}\"? Esta acción no se puede deshacer.");
 
                 if (confirm)
                 {

@@ -1,4 +1,3 @@
-using MileTo.Wpf.Features.DashboardResumen;
 
 namespace MileTo.Wpf.Features.Cubicacion
 {

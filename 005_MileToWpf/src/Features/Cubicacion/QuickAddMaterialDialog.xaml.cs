@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MileTo.Wpf.Features.DashboardResumen;
 
 namespace MileTo.Wpf.Features.Cubicacion
 {

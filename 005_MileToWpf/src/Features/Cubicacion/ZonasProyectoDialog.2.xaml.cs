@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
-using MileTo.Domain.Models.Cubicacion;
 
 namespace MileTo.Wpf.Features.Cubicacion;
 

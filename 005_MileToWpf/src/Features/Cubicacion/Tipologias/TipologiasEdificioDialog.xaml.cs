@@ -1,5 +1,4 @@
 using System.Windows;
-using MileTo.Domain.Models.Cubicacion;
 
 namespace MileTo.Wpf.Features.Cubicacion.Tipologias
 {

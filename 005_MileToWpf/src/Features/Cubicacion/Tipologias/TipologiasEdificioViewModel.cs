@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using MileTo.Wpf.Infrastructure;
-using MileTo.Domain.Models.Cubicacion;
 
 namespace MileTo.Wpf.Features.Cubicacion.Tipologias
 {
