@@ -64,7 +64,7 @@ public sealed class CubicacionTakeoffInspectorCoordinator : ViewModelBase
         get => _targetSectorSlot;
         set
         {
-            if (SetProperty(ref _targetSectorSlot, value) && _selectedItem is not null)
+            if (SetProperty(ref _targetSectorSlot, value) && _isInspectorOpen && _selectedItem is not null)
                 SelectedItemChanged?.Invoke(_selectedItem);
         }
     }

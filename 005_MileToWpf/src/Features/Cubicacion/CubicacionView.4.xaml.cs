@@ -310,6 +310,11 @@ public partial class CubicacionView : UserControl, IInGridSearchable
             }
         }
 
+        // The takeoff sheet panel marks the sheet column of the current sector as its target.
+        Vm.TakeoffInspector.TargetSectorSlot = ResourceGrid.CurrentCell.Column is { } currentColumn
+            ? _sectorColumns.IndexOf(currentColumn)
+            : -1;
+
         // Auto-scroll to sector column in ZonaLibre mode
         if (Vm.IsZonaLibreMode && ResourceGrid.CurrentCell.Column != null)
         {

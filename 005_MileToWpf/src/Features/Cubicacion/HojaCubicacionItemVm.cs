@@ -193,19 +193,29 @@ public sealed class HojaCubicacionItemVm : ViewModelBase
             {
                 var expression = RangeRegex.Replace(raw, ExpandRange);
                 var variables = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+                HojaCubicacionCellResult? failedReference = null;
                 foreach (Match m in CellRefRegex.Matches(expression))
                 {
                     var col = HojaCubicacionColumns.DataColumnIndex(m.Groups[1].Value);
                     if (col < 0 || !int.TryParse(m.Groups[2].Value, out var rowNumber)) continue;
                     var row = rowNumber - 1;
-                    var value = row >= 0 && row < Filas.Count && col < columnCount ? Cell(row, col).Value : 0m;
-                    variables[m.Value] = value;
+                    var referenced = row >= 0 && row < Filas.Count && col < columnCount ? Cell(row, col) : null;
+                    // A reference to a formula that failed (#ERROR, #CIRC) fails too, as in a spreadsheet.
+                    if (referenced is { Success: false } && referenced.DisplayText.StartsWith('#'))
+                        failedReference ??= referenced;
+                    variables[m.Value] = referenced?.Value ?? 0m;
                 }
                 visiting.Remove((r, c));
                 var evaluated = QuantityFormulaService.Evaluate(expression, variables);
-                result = evaluated.Success
-                    ? new HojaCubicacionCellResult(evaluated.Value, true, "", FormatNumber(evaluated.Value))
-                    : new HojaCubicacionCellResult(0m, false, evaluated.Error ?? "", "#ERROR");
+                if (failedReference is not null)
+                    result = new HojaCubicacionCellResult(0m, false, failedReference.Error, failedReference.DisplayText);
+                else if (evaluated.Success)
+                    result = new HojaCubicacionCellResult(evaluated.Value, true, "", FormatNumber(evaluated.Value));
+                else if (!raw.StartsWith('='))
+                    // Text that only looks like a formula (a note such as "tramo A") is shown as typed.
+                    result = new HojaCubicacionCellResult(0m, false, evaluated.Error ?? "", raw);
+                else
+                    result = new HojaCubicacionCellResult(0m, false, evaluated.Error ?? "", "#ERROR");
             }
             cache[(r, c)] = result;
             return result;
