@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using MileTo.Wpf.Features.Cuadros;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.CubicacionSc;

@@ -227,7 +227,7 @@ public sealed class CubicacionScCambioLineaDrawerCoordinator : ViewModelBase
             target,
             bankStore,
             _session.ProjectInfo.ValorUfClp,
-            itemOverrides: overrides,
+            explicitOverrides: overrides,
             session: _session);
 
         foreach (var mapping in mappings)
@@ -295,9 +295,7 @@ public sealed class CubicacionScCambioLineaDrawerCoordinator : ViewModelBase
         var result = _batchService.ExecuteReplacement(
             _session,
             (s, desc) => _undo.PushUndoPoint(s, desc),
-            mappings,
-            preserveQuantity: true,
-            siblingPriceMatching: true);
+            mappings);
 
         Close();
         // Refresh comes after replacement so the grid shows the swapped materials.

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MileTo.Presentation.Features.CubicacionSc.Indoor;
 
 namespace MileTo.Wpf.Features.CubicacionSc;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
-using MileTo.Infrastructure.Persistence;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.CubicacionSc;

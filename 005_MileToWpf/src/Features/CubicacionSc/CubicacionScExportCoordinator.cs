@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Win32;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;

@@ -554,7 +554,7 @@ public partial class CubicacionScView : UserControl, IInGridSearchable
                 {
                     CircuitosGrid.CommitEdit(DataGridEditingUnit.Cell, true);
                     CircuitosGrid.CommitEdit(DataGridEditingUnit.Row, true);
-                    DataGridExcelNavigation.MoveToColumnOffset(CircuitosGrid, column, shift ? -1 : 1, wrapToAdjacentRow: true, rowItemForWrap: rowItem);
+                    DataGridExcelNavigation.MoveToColumnOffset(CircuitosGrid, column, shift ? -1 : 1, wrapRows: true, currentRowItem: rowItem);
                 }), System.Windows.Threading.DispatcherPriority.Input);
             }
         }
@@ -708,7 +708,7 @@ public partial class CubicacionScView : UserControl, IInGridSearchable
 
     private void OnStartTourClicked(object sender, RoutedEventArgs e)
     {
-        Controls.Tour.TourEngine.StartTour(this, Controls.Tour.TourCatalog.CubicacionScTour);
+        MileTo.Wpf.Controls.Tour.TourEngine.StartTour(this, MileTo.Wpf.Controls.Tour.TourCatalog.CubicacionScTour);
     }
 
     public void ApplyNavContext(CubicacionScNavigationContext ctx)
@@ -1192,7 +1192,7 @@ public partial class CubicacionScView : UserControl, IInGridSearchable
             bool shift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
             if (cell?.Column is not null)
             {
-                DataGridExcelNavigation.MoveToColumnOffset(CircuitosGrid, cell.Column, shift ? -1 : 1, wrapToAdjacentRow: true, rowItemForWrap: row);
+                DataGridExcelNavigation.MoveToColumnOffset(CircuitosGrid, cell.Column, shift ? -1 : 1, wrapRows: true, currentRowItem: row);
             }
             e.Handled = true;
             return;
@@ -1232,7 +1232,7 @@ public partial class CubicacionScView : UserControl, IInGridSearchable
                 int step = (e.Key == Key.Right) ? 1 : -1;
                 if (cell?.Column is not null)
                 {
-                    DataGridExcelNavigation.MoveToColumnOffset(CircuitosGrid, cell.Column, step, wrapToAdjacentRow: false, rowItemForWrap: row);
+                    DataGridExcelNavigation.MoveToColumnOffset(CircuitosGrid, cell.Column, step, wrapRows: false, currentRowItem: row);
                 }
                 e.Handled = true;
                 return;

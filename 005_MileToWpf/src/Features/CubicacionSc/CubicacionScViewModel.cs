@@ -4,9 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application.Interfaces;
-using MileTo.Domain;
-using MileTo.Wpf.Features.CubScWizardElectrico;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
@@ -359,7 +356,7 @@ public sealed class CubicacionScViewModel : SessionAwareViewModelBase, IRefresha
 
         // A revision change only resyncs the grid with the session; it does not rebuild the rows,
         // so selection and open drawers are kept.
-        if (e.Kind == ProjectSessionChangeKind.RevisionChange)
+        if (e.Kind == ProjectSessionChangeKind.Versiones)
         {
             if (SincronizarGrillaConSesion())
                 MarkDirty();

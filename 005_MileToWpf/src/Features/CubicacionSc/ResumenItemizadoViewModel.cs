@@ -204,9 +204,9 @@ public sealed class ResumenItemizadoViewModel : ViewModelBase
                 {
                     newRow.Item = newCode;
                     newRow.WBSCode = ItemizadoHierarchyRules.NormalizeIdFromItem(newCode);
-                    // Non-legacy projects get a per-partida rule pinning the current commercial
+                    // Projects not on the Apu model get a per-partida rule pinning the current commercial
                     // model instead of following the project model.
-                    if (session.ProjectInfo.CommercialModel != CommercialCostingModel.Legacy)
+                    if (session.ProjectInfo.CommercialModel != CommercialCostingModel.Apu)
                     {
                         session.ProjectInfo.CommercialPartidaRules ??= new List<CommercialPartidaRule>();
                         session.ProjectInfo.CommercialPartidaRules.Add(new CommercialPartidaRule

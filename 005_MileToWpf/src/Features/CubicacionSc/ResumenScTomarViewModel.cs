@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using CubicacionSCEngine;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.CubicacionSc;
@@ -134,7 +133,7 @@ public sealed class ResumenScTomarViewModel : ViewModelBase
     {
         // Materials come back already split by zone; the grouping below only arranges them for
         // display.
-        var allResults = CubicacionSCEngine.CubicacionSCEngine.AggregateConZonas(
+        var allResults = CubicacionSCEngine.AggregateConZonas(
             cuadros, config, zonas);
 
         // Grouping uses the exact category text, while the chip set and the filter ignore case, so

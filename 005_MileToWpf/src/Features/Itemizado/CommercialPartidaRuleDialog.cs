@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MileTo.Domain.Models;
 using MileTo.Wpf.Controls;
 using MileTo.Wpf.Infrastructure;
 
@@ -69,12 +68,12 @@ public sealed class CommercialPartidaRuleDialog : Window
         // A null (indeterminate) checkbox counts as unchecked, so the exception fields stay
         // editable.
         var direct = !(inherit.IsChecked ?? false); model.IsEnabled = direct;
-        // With nothing selected the fields are enabled as for Exento, which matches none of the
+        // With nothing selected the fields are enabled as for Apu, which matches none of the
         // three models, so all value boxes are disabled.
-        var selected = model.SelectedItem is CommercialCostingModel value ? value : CommercialCostingModel.Exento;
-        unitPrice.IsEnabled = direct && selected == CommercialCostingModel.PrecioUnitario;
-        lumpSum.IsEnabled = direct && selected == CommercialCostingModel.PrecioGlobal;
-        var labor = direct && selected == CommercialCostingModel.ManoObraMaterialGastos;
+        var selected = model.SelectedItem is CommercialCostingModel value ? value : CommercialCostingModel.Apu;
+        unitPrice.IsEnabled = direct && selected == CommercialCostingModel.UnitPrice;
+        lumpSum.IsEnabled = direct && selected == CommercialCostingModel.LumpSum;
+        var labor = direct && selected == CommercialCostingModel.TimeAndMaterials;
         hours.IsEnabled = labor; hourlyRate.IsEnabled = labor; materials.IsEnabled = labor; expenses.IsEnabled = labor;
     }
     private void Apply(object sender, RoutedEventArgs e)
@@ -82,7 +81,7 @@ public sealed class CommercialPartidaRuleDialog : Window
         // Values from disabled boxes are still parsed and stored; only Validate decides which ones
         // matter for the chosen model.
         rule.UseProjectModel = inherit.IsChecked == true;
-        rule.Model = model.SelectedItem is CommercialCostingModel value ? value : CommercialCostingModel.Exento;
+        rule.Model = model.SelectedItem is CommercialCostingModel value ? value : CommercialCostingModel.Apu;
         rule.UnitPriceClp = Parse(unitPrice); rule.LumpSumClp = Parse(lumpSum);
         rule.LaborHours = Parse(hours); rule.LaborHourlyRateClp = Parse(hourlyRate);
         rule.MaterialsClp = Parse(materials); rule.ReimbursableExpensesClp = Parse(expenses);

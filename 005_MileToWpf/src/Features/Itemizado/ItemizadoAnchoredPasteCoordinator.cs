@@ -78,7 +78,7 @@ internal static class ItemizadoAnchoredPasteCoordinator
 
         // New rows are added only when the view is unfiltered and unsearched, so the view order
         // matches the full row list and the appended rows land right after the visible end.
-        var canCreateRows = !session.IsReadOnly && filterMode == ItemizadoFilterMode.All
+        var canCreateRows = !session.IsReadOnly && filterMode == ItemizadoFilterMode.Todos
             && string.IsNullOrWhiteSpace(debouncedSearchText);
         var rowsNeeded = visibleStartIndex + lines.Length - ((System.Windows.Data.CollectionView)grid.Items).Count;
         var overflowRows = 0;

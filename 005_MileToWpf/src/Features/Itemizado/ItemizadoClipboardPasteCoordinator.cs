@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using MileTo.Application.Session;
 using MileTo.Infrastructure;
 using MileTo.Wpf.Infrastructure;
 

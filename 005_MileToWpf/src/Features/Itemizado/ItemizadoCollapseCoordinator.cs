@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MileTo.Domain.Calculations;
 
 namespace MileTo.Wpf.Features.Itemizado;
 

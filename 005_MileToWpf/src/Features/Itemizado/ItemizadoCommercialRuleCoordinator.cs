@@ -1,6 +1,3 @@
-using MileTo.Application.Session;
-using MileTo.Domain.Calculations;
-using MileTo.Domain.Entities;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Itemizado;

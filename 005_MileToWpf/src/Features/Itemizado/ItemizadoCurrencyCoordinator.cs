@@ -1,4 +1,3 @@
-using MileTo.Application.Session;
 using MileTo.Wpf.Infrastructure;
 using System.Globalization;
 
@@ -65,7 +64,7 @@ public static class ItemizadoCurrencyCoordinator
     /// </summary>
     public static string FormatUnitPrice(decimal unitPriceInCurrency, CurrencyPresentationContext ctx)
     {
-        return PriceConversion.FormatDeliveryPrice(unitPriceInCurrency, ctx.Currency, showDecimals: true);
+        return PriceConversion.FormatDeliveryPrice(unitPriceInCurrency, ctx.Currency, isUnitPrice: true);
     }
 
     /// <summary>
@@ -73,7 +72,7 @@ public static class ItemizadoCurrencyCoordinator
     /// </summary>
     public static string FormatTotal(decimal totalInCurrency, CurrencyPresentationContext ctx)
     {
-        return PriceConversion.FormatDeliveryPrice(totalInCurrency, ctx.Currency, showDecimals: false);
+        return PriceConversion.FormatDeliveryPrice(totalInCurrency, ctx.Currency, isUnitPrice: false);
     }
 
     /// <summary>Construye el texto de caption bajo el selector de moneda.</summary>

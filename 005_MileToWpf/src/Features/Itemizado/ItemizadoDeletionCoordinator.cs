@@ -1,4 +1,3 @@
-using MileTo.Application.Session;
 using MileTo.Wpf.Infrastructure;
 using System.Collections.Generic;
 
@@ -89,7 +88,7 @@ public sealed class ItemizadoDeletionCoordinator
         }
 
         var deleteDestructive = true;
-        if (!WpfDialogService.Confirm(title, message, destructive: deleteDestructive))
+        if (!WpfDialogService.Confirm(title, message, isWarning: deleteDestructive))
     return;
 
         var undoDetail = rows.Count > 1

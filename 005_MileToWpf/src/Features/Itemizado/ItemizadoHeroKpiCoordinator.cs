@@ -12,12 +12,12 @@ public static class ItemizadoHeroKpiCoordinator
     /// labour so it never renders empty, while every percentage text reads 0.0%.
     /// </summary>
     public static ItemizadoHeroKpiSnapshot Empty => new(
-        CostoDirectoText: "$ 0",
-        TotalVentaText: "$ 0",
-        UtilidadText: "0.0%",
-        Materiales: 0m,
-        ManoObra: 0m,
-        Otros: 0m,
+        DirectCostText: "$ 0",
+        TotalOfferText: "$ 0",
+        MarginText: "0.0%",
+        MaterialesClp: 0m,
+        ManoObraClp: 0m,
+        OtrosClp: 0m,
         MaterialesPct: 50.0,
         ManoObraPct: 50.0,
         OtrosPct: 0.0,
@@ -27,18 +27,18 @@ public static class ItemizadoHeroKpiCoordinator
         MaterialesPctText: "0.0%",
         ManoObraPctText: "0.0%",
         OtrosPctText: "0.0%",
-        MaterialesWidth: new GridLength(50, GridUnitType.Star),
-        ManoObraWidth: new GridLength(50, GridUnitType.Star),
-        OtrosWidth: new GridLength(0),
-        PartidasTotal: 0,
-        PartidasCompletas: 0,
-        PartidasIncompletas: 0,
-        PartidasSinPrecio: 0,
-        CapitulosTotal: 0,
-        CompletedPct: 0,
-        CubicacionPctText: "Sin partidas",
-        CubicacionKind: "info",
-        CubicacionSubtext: "Abra o cree un presupuesto.");
+        MaterialesGridLength: new GridLength(50, GridUnitType.Star),
+        ManoObraGridLength: new GridLength(50, GridUnitType.Star),
+        OtrosGridLength: new GridLength(0),
+        TotalPartidas: 0,
+        Completas: 0,
+        Incompletas: 0,
+        SinPrecio: 0,
+        Capitulos: 0,
+        CompletionPct: 0,
+        HealthBadgeText: "Sin partidas",
+        HealthBadgeKind: "info",
+        HealthDescriptionText: "Abra o cree un presupuesto.");
 
     /// <summary>
     /// Computa todos los valores del hero KPI.
@@ -131,12 +131,12 @@ public static class ItemizadoHeroKpiCoordinator
         }
 
         return new ItemizadoHeroKpiSnapshot(
-            CostoDirectoText: fmtTot,
-            TotalVentaText: ventaText,
-            UtilidadText: utilidadText,
-            Materiales: materiales,
-            ManoObra: manoObra,
-            Otros: otros,
+            DirectCostText: fmtTot,
+            TotalOfferText: ventaText,
+            MarginText: utilidadText,
+            MaterialesClp: materiales,
+            ManoObraClp: manoObra,
+            OtrosClp: otros,
             MaterialesPct: pctMat,
             ManoObraPct: pctCap,
             OtrosPct: pctOtr,
@@ -146,18 +146,18 @@ public static class ItemizadoHeroKpiCoordinator
             MaterialesPctText: $"{pctMat:F1}%",
             ManoObraPctText: $"{pctCap:F1}%",
             OtrosPctText: $"{pctOtr:F1}%",
-            MaterialesWidth: wMat,
-            ManoObraWidth: wCap,
-            OtrosWidth: wOtr,
-            PartidasTotal: total_p,
-            PartidasCompletas: comp,
-            PartidasIncompletas: incomp,
-            PartidasSinPrecio: sinPrecio,
-            CapitulosTotal: capitulosCount,
-            CompletedPct: completePct,
-            CubicacionPctText: cubPctText,
-            CubicacionKind: cubKind,
-            CubicacionSubtext: cubSub);
+            MaterialesGridLength: wMat,
+            ManoObraGridLength: wCap,
+            OtrosGridLength: wOtr,
+            TotalPartidas: total_p,
+            Completas: comp,
+            Incompletas: incomp,
+            SinPrecio: sinPrecio,
+            Capitulos: capitulosCount,
+            CompletionPct: completePct,
+            HealthBadgeText: cubPctText,
+            HealthBadgeKind: cubKind,
+            HealthDescriptionText: cubSub);
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ public sealed class ItemizadoImportCoordinator
 
         // When preview is required, the rows the user accepts in the dialog replace the resolver's
         // rows; every other action is mapped without user interaction.
-        if (resolved.Action == ItemizadoImportResolveAction.RequiresPreview)
+        if (resolved.Action == ItemizadoImportResolveAction.NeedsUiPreview)
         {
             var previewResult = ItemizadoImportDialog.ShowPreview(plan);
             // Cancelling is reported with Cancelled set and Success clear, carrying no rows and no
@@ -80,7 +80,7 @@ public sealed class ItemizadoImportCoordinator
     {
         var resolved = ItemizadoImportPasteResolver.Resolve(result, plan, showPreview);
 
-        if (resolved.Action == ItemizadoImportResolveAction.RequiresPreview)
+        if (resolved.Action == ItemizadoImportResolveAction.NeedsUiPreview)
         {
             var previewResult = ItemizadoPasteDialog.ShowPreview(result, plan);
             if (!previewResult.Confirmed)
@@ -95,7 +95,7 @@ public sealed class ItemizadoImportCoordinator
 
     private static ItemizadoImportOutcome MapPasteResult(ItemizadoPasteResolveResult resolved, ItemizadoImportPlan? plan)
     {
-        // Only Success carries rows. RequiresPreview reaching here, or an unknown action, yields
+        // Only AcceptDirectly carries rows. NeedsUiPreview reaching here, or an unknown action, yields
         // an outcome that is neither successful, cancelled nor an error, with no message.
         return resolved.Action switch
         {
@@ -107,7 +107,7 @@ public sealed class ItemizadoImportCoordinator
                 resolved.StatusMessage,
                 null,
                 null),
-            ItemizadoImportResolveAction.RequiresPreview => new ItemizadoImportOutcome(
+            ItemizadoImportResolveAction.NeedsUiPreview => new ItemizadoImportOutcome(
                 false,
                 false,
                 Array.Empty<ItemizadoRow>(),
@@ -115,7 +115,7 @@ public sealed class ItemizadoImportCoordinator
                 null,
                 null,
                 null),
-            ItemizadoImportResolveAction.Error => new ItemizadoImportOutcome(
+            ItemizadoImportResolveAction.Failed => new ItemizadoImportOutcome(
                 false,
                 false,
                 Array.Empty<ItemizadoRow>(),
@@ -123,7 +123,7 @@ public sealed class ItemizadoImportCoordinator
                 resolved.StatusMessage,
                 resolved.ErrorTitle,
                 resolved.ErrorMessage),
-            ItemizadoImportResolveAction.Success => new ItemizadoImportOutcome(
+            ItemizadoImportResolveAction.AcceptDirectly => new ItemizadoImportOutcome(
                 true,
                 false,
                 resolved.Rows,

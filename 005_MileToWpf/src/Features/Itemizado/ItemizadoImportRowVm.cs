@@ -23,7 +23,8 @@ public sealed partial class ItemizadoImportRowVm : ObservableObject
         Item = source.Item ?? "";
         Descripcion = source.Descripcion ?? "";
         Unidad = source.Unidad ?? "";
-        Cantidad = source.Cantidad;
+        // Imported rows carry the budget quantity in CantidadOriginal; Cantidad is the measured one.
+        Cantidad = source.CantidadOriginal;
         EsTitulo = source.EsTitulo;
         // Legacy rows validate immediately; preview rows take their initial state from the preview
         // row.
@@ -227,7 +228,8 @@ public sealed partial class ItemizadoImportRowVm : ObservableObject
             WBSCode = ItemizadoHierarchyRules.NormalizeIdFromItem(Item),
             Descripcion = Descripcion,
             Unidad = Unidad,
-            Cantidad = Cantidad,
+            Cantidad = Source.Cantidad,
+            CantidadOriginal = Cantidad,
             EsTitulo = EsTitulo,
             ParentId = Source.ParentId,
             NivelJerarquico = Source.NivelJerarquico,

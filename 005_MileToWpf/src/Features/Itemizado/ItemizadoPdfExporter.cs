@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using MileTo.Application.DTOs;
 
 namespace MileTo.Wpf.Features.Itemizado
 {

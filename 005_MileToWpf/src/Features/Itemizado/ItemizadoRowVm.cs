@@ -449,7 +449,7 @@ public sealed class ItemizadoRowVm : ViewModelBase, IGridCellValidationSource
     /// </summary>
     public string CommercialModelLabel => isTitleRow ? "" : CommercialModel switch
     {
-        CommercialCostingModel.FixedUnitPrice => "P.U. Fijo",
+        CommercialCostingModel.UnitPrice => "P.U. Fijo",
         CommercialCostingModel.LumpSum => "Suma Alzada",
         CommercialCostingModel.TimeAndMaterials => "T & M",
         _ => "APU"
@@ -457,7 +457,7 @@ public sealed class ItemizadoRowVm : ViewModelBase, IGridCellValidationSource
 
     public string CommercialModelShortLabel => isTitleRow ? "" : CommercialModel switch
     {
-        CommercialCostingModel.FixedUnitPrice => "P.U.",
+        CommercialCostingModel.UnitPrice => "P.U.",
         CommercialCostingModel.LumpSum => "S.A.",
         CommercialCostingModel.TimeAndMaterials => "T&M",
         _ => "APU"

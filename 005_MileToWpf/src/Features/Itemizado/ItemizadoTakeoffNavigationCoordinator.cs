@@ -119,7 +119,7 @@ public static class ItemizadoTakeoffNavigationCoordinator
                     "Cubicar",
                     $"¿Abrir cubicación de {navs.Count:N0} partidas en secuencia?\n\n" +
                     "Se abrirá la primera; el resto quedará en cola con aviso «Siguiente».",
-                    isDestructive: false))
+                    isWarning: false))
                 return;
         }
 

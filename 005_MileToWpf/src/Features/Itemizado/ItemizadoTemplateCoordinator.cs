@@ -1,7 +1,5 @@
 using System.Linq;
-using MileTo.Application.Project;
 using MileTo.Infrastructure;
-using MileTo.Wpf.Features.Project;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Itemizado;

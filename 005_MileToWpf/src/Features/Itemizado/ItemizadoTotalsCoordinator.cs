@@ -1,5 +1,4 @@
 using System.Linq;
-using MileTo.Application.Project;
 
 namespace MileTo.Wpf.Features.Itemizado;
 

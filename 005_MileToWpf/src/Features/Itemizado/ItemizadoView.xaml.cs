@@ -457,7 +457,7 @@ public partial class ItemizadoView : UserControl, IInGridSearchable
         // pending.
         if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control)
         {
-            await Vm.HandlePasteKeyAsync(ItemGrid, isCtrlV: true);
+            await Vm.HandlePasteKeyAsync(ItemGrid, showPreview: true);
             e.Handled = true;
             return;
         }

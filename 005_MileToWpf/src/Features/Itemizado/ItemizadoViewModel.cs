@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application;
 using MileTo.Wpf.Features.Apu;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
@@ -62,7 +61,7 @@ namespace MileTo.Wpf.Features.Itemizado
         /// The default asks for confirmation with "No" preselected. The property can be replaced to
         /// answer without a dialog.
         /// </summary>
-        public Func<string, string, bool>? ConfirmReplace { get; set; } = (title, msg) => WpfDialogService.Confirm(title, msg, defaultNo: true);
+        public Func<string, string, bool>? ConfirmReplace { get; set; } = (title, msg) => WpfDialogService.Confirm(title, msg, isWarning: true);
 
         public event Action<string>? RowAdded;
         private readonly HashSet<ItemizadoRowVm> wiredRows = new();
@@ -822,10 +821,10 @@ namespace MileTo.Wpf.Features.Itemizado
 
                 var itemModel = session.Itemizado.ElementAtOrDefault(result.SelectedIndex);
 
-                // When the project does not use the MileTo model, the new partida gets its own
+                // When the project does not use the Apu model, the new partida gets its own
                 // rule pinned to the current project model with UseProjectModel false, so it shows
                 // as an override.
-                if (itemModel != null && session.ProjectInfo.CommercialModel != CommercialCostingModel.MileTo)
+                if (itemModel != null && session.ProjectInfo.CommercialModel != CommercialCostingModel.Apu)
                 {
                     session.ProjectInfo.CommercialPartidaRules ??= new();
                     session.ProjectInfo.CommercialPartidaRules.Add(new CommercialPartidaRule
@@ -982,7 +981,7 @@ namespace MileTo.Wpf.Features.Itemizado
             bool confirm = WpfDialogService.Confirm(
                 "Vaciar itemizado",
                 presenter.BuildClearConfirmationMessage(existing),
-                defaultNo: true);
+                isWarning: true);
 
             if (!confirm)
             {
@@ -1226,9 +1225,9 @@ namespace MileTo.Wpf.Features.Itemizado
                 RaiseCommandStates();
             }
 
-            // A change to observations needs only the presentation and the per-row notifications.
-            // It returns before the structure rebuild below.
-            if (e.Kind == ProjectSessionChangeKind.ItemizadoObservationChanged)
+            // A change from Cubicación (where partida observations are written) needs only the
+            // presentation and the per-row notifications. It returns before the structure rebuild below.
+            if (e.Kind == ProjectSessionChangeKind.Cubicacion)
             {
                 RefreshPresentation(includeCosts: true);
                 foreach (ItemizadoRowVm vm in allRows)
@@ -1238,11 +1237,11 @@ namespace MileTo.Wpf.Features.Itemizado
                 return;
             }
 
-            if (e.Kind is ProjectSessionChangeKind.ReplaceAll or ProjectSessionChangeKind.ItemizadoChanged)
+            if (e.Kind is ProjectSessionChangeKind.Reset or ProjectSessionChangeKind.Itemizado)
             {
-                if (e.Kind == ProjectSessionChangeKind.ReplaceAll)
+                if (e.Kind == ProjectSessionChangeKind.Reset)
                 {
-                    // ReplaceAll can load a different project, so the delivery currency is read
+                    // Reset can load a different project, so the delivery currency is read
                     // again before the rebuild.
                     SyncCurrencyFromProject();
                 }
@@ -1280,7 +1279,7 @@ namespace MileTo.Wpf.Features.Itemizado
                 ItemizadoPageState state = workspace.BuildPageState(
                     presenter,
                     session,
-                    PricingItemCostMap: null,
+                    cachedTotalsByItem: null,
                     isViewVenta ? ItemizadoPerspectiveMode.Venta : ItemizadoPerspectiveMode.CostoDirecto);
 
                 ApplyPresentation(state, includeCosts: true, refreshView: true);
@@ -1502,7 +1501,7 @@ namespace MileTo.Wpf.Features.Itemizado
             ItemizadoPageState state = workspace.BuildPageState(
                 presenter,
                 session,
-                PricingItemCostMap: includeCosts ? null : costTotalsByItem,
+                cachedTotalsByItem: includeCosts ? null : costTotalsByItem,
                 isViewVenta ? ItemizadoPerspectiveMode.Venta : ItemizadoPerspectiveMode.CostoDirecto);
 
             ApplyPresentation(state, includeCosts);
@@ -1557,7 +1556,7 @@ namespace MileTo.Wpf.Features.Itemizado
                 ? (int)Math.Round(state.Summary.CompletedPct)
                 : 0;
             SummaryStripText = $"{state.Summary.TotalPartidas:N0} partidas · {state.Summary.Completas:N0} completas · {avancePctSummary}% listo";
-            UpdateHudState(state.Summary.CompletedPct);
+            UpdateHudState((double)state.Summary.CompletedPct);
 
             ItemizadoCollapseCoordinator.UpdateHierarchy(allRows);
             // The cache is invalidated after the presentations are applied and before the view is
@@ -1693,7 +1692,7 @@ namespace MileTo.Wpf.Features.Itemizado
             int total = allRows.Count(r => !r.EsTitulo);
             // Partidas excluded from takeoff count as "Listas" even when incomplete. For example,
             // 10 partidas with 6 complete and 2 more excluded give Listas 8 and Pendientes 2.
-            int completedLike = allRows.Count(r => !r.EsTitulo && (r.FilterPresentation?.CompletionState == PartidaCompletionState.Complete || (r.FilterPresentation?.ExcluidoCubicacion == true)));
+            int completedLike = allRows.Count(r => !r.EsTitulo && (r.FilterPresentation?.CompletionState == PartidaCompletionState.Completed || (r.FilterPresentation?.ExcluidoCubicacion == true)));
             // Math.Max keeps the pending count at zero or above.
             int pendientes = Math.Max(0, total - completedLike);
 
@@ -1746,7 +1745,7 @@ namespace MileTo.Wpf.Features.Itemizado
                 allRows,
                 viewRows,
                 currContext,
-                hasActiveFilter: hasFilter,
+                isFilterActive: hasFilter,
                 debouncedSearchText);
 
             heroKpiSnapshot = ItemizadoHeroKpiCoordinator.Compute(

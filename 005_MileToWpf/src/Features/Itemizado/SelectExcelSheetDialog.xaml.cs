@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using MileTo.Application.Services;
 
 namespace MileTo.Wpf.Features.Itemizado;
 

@@ -217,12 +217,12 @@ public sealed class ConjuntoRecursoVm : ViewModelBase
     {
         // One column shows the spacing for PasoMetro rows and the factor for every other
         // calculation type.
-        get => source.TipoCalculo == TipoCalculoParametrico.PasoMetro ? source.Espaciamiento : source.Factor;
+        get => source.TipoCalculo == TipoCalculoParametrico.Conteo ? source.Espaciamiento : source.Factor;
         set
         {
             // The Espaciamiento setter applies its own clamp, so a value of 0 or less entered here
             // is stored as 1.
-            if (source.TipoCalculo == TipoCalculoParametrico.PasoMetro)
+            if (source.TipoCalculo == TipoCalculoParametrico.Conteo)
                 Espaciamiento = value;
             else if (source.Factor != value)
             {
@@ -366,7 +366,7 @@ public sealed class ConjuntoRecursoVm : ViewModelBase
             OnPropertyChanged(nameof(TipoCalculo));
             // Switching to PasoMetro with a spacing of 0 or less stores 1, so the spacing shown in
             // PasoFactor is never zero.
-            if (value == TipoCalculoParametrico.PasoMetro && source.Espaciamiento <= 0m)
+            if (value == TipoCalculoParametrico.Conteo && source.Espaciamiento <= 0m)
                 source.Espaciamiento = 1m;
             OnPropertyChanged(nameof(Espaciamiento));
             OnPropertyChanged(nameof(PasoFactor));

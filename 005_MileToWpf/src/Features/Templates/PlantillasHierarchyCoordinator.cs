@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MileTo.Application.Services;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Templates;
@@ -508,7 +507,7 @@ public sealed class PlantillasHierarchyCoordinator : ObservableObject
         if (vm.EsEsclavo)
         {
             // Example: spacing 2.5 shows "÷ 2.5 m", factor 1.2 shows "× 1.2".
-            return vm.TipoCalculo == TipoCalculoParametrico.PorEspaciamiento
+            return vm.TipoCalculo == TipoCalculoParametrico.Conteo
                 ? $"÷ {vm.Espaciamiento:0.##} m"
                 : $"× {vm.Factor:0.##}";
         }

@@ -4,8 +4,6 @@ using System.Windows.Input;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using MileTo.Application;
-using MileTo.Domain;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Shell;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using MileTo.Application.Services;
 using MileTo.Wpf.Infrastructure;
 
 namespace MileTo.Wpf.Features.Templates;
