@@ -2145,7 +2145,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
                 try
                 {
                     var solicitudJson = File.ReadAllText(path);
-                    var packetObj = System.Text.Json.JsonSerializer.Deserialize<Features.Solicitudes.SolicitudPacket>(solicitudJson);
+                    var packetObj = System.Text.Json.JsonSerializer.Deserialize<SolicitudPacket>(solicitudJson);
                     if (packetObj != null && !string.IsNullOrWhiteSpace(packetObj.Obra))
                     {
                         obraName = packetObj.Obra;
