@@ -5,9 +5,9 @@ namespace MileTo;
 /// </summary>
 public sealed record RemoteLicenseVerificationResult(
     bool IsValid,
-    string? DisplayName,
-    string? ExpiresAt,
-    string? ErrorMessage,
+    string DisplayName,
+    string ExpiresAt,
+    string ErrorMessage,
     string Reason,
     string? UpdateToken = null,
     string? SessionId = null,
@@ -24,8 +24,7 @@ public sealed record RemoteLicenseVerificationResult(
     string? OrgWebsite  = null,
     string? OrgLogoUrl  = null,
     string? OrgConditions = null,
-    string? OrgFooter   = null,
-    string? AccessToken = null);
+    string? OrgFooter   = null);
 
 /// <summary>Resultado del heartbeat de la sesión remota.</summary>
 public sealed record RemoteHeartbeatResult(bool IsActive, string? DisplacedBy = null, string? ErrorMessage = null);
