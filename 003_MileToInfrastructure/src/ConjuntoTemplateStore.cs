@@ -140,19 +140,20 @@ ON CONFLICT(id) DO UPDATE SET
     }
 
     /// <summary>
-    /// API estática de conveniencia para services y tests: Load/Save envolviendo el store.
+    /// API estática de conveniencia para services y tests: Load/Save envolviendo el store
+    /// indicado (sin él, el de la ruta predeterminada).
     /// </summary>
-    public static IReadOnlyList<ConjuntoElectricoRow> TryGetAll()
+    public static IReadOnlyList<ConjuntoElectricoRow> TryGetAll(IConjuntoTemplateStore? store = null)
     {
         // Any failure, including an unreachable database, is swallowed and shows up as an empty
         // library.
-        try { return new ConjuntoTemplateStore().GetAll(); }
+        try { return (store ?? new ConjuntoTemplateStore()).GetAll(); }
         catch { return Array.Empty<ConjuntoElectricoRow>(); }
     }
 
-    public static bool TrySave(ConjuntoElectricoRow conjunto)
+    public static bool TrySave(ConjuntoElectricoRow conjunto, IConjuntoTemplateStore? store = null)
     {
-        try { new ConjuntoTemplateStore().Save(conjunto); return true; }
+        try { (store ?? new ConjuntoTemplateStore()).Save(conjunto); return true; }
         catch { return false; }
     }
 

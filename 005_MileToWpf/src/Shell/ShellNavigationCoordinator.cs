@@ -5,6 +5,7 @@ using MileTo.Wpf.Features.CubicacionSc;
 using MileTo.Wpf.Features.Itemizado;
 using MileTo.Wpf.Features.Prices;
 using MileTo.Wpf.Features.Project;
+using MileTo.Wpf.Features.Solicitudes;
 using MileTo.Wpf.Features.Contracts;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
@@ -212,5 +213,8 @@ internal sealed class ShellNavigationCoordinator(
         else if (context is ProjectNavigationContext projectContext
                  && view is ProjectView projectView)
             projectView.ApplyNavContext(projectContext);
+        else if (context is SolicitudNavigationContext solicitudContext
+                 && view is SolicitudesView solicitudesView)
+            solicitudesView.ApplyNavContext(solicitudContext);
     }
 }

@@ -174,7 +174,7 @@ public sealed class ApuTemplateCoordinator
         // even when that save fails.
         session.ConjuntosElectricos.Add(conjunto);
         session.MarkDirty(ProjectDirtyScope.ConjuntosElectricos);
-        var savedToGlobalLibrary = MileTo.Infrastructure.ConjuntoTemplateStore.TrySave(conjunto);
+        var savedToGlobalLibrary = MileTo.Infrastructure.ConjuntoTemplateStore.TrySave(conjunto, WpfAppHost.Current?.Services.ConjuntoTemplateStore);
         WpfDialogService.Info("Conjunto creado", $"Conjunto '{conjunto.Nombre}' creado con {conjunto.Recursos.Count} recursos." +
             (savedToGlobalLibrary
                 ? "\nGuardado en la biblioteca global: visible en todos los proyectos."

@@ -65,7 +65,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
     public ApuWorkspaceVm(
         IShellNavigationHost shell,
         WpfAppHost host)
-        : this(shell, host.Session, host.ProjectWorkspace, host.UndoService, host.Apu, host.PriceBankStore, host.MaterialSearch)
+        : this(shell, host.Session, host.ProjectWorkspace, host.UndoService, host.Apu, host.PriceBankStore, host.MaterialSearch, host.Services.ApuTemplateStore)
     {
     }
 
@@ -83,7 +83,8 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
         WpfUndoService undo,
         IApuService apuSvc,
         IPriceBankStore? priceBankStore = null,
-        IMaterialSearchService? materialSearch = null)
+        IMaterialSearchService? materialSearch = null,
+        IApuTemplateStore? apuTemplateStore = null)
     {
         this.shell = shell;
         this.session = session;
@@ -108,7 +109,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
         // commands stay disabled through the null check in their CanExecute.
         try
         {
-            templateStore = new ApuTemplateStore(null);
+            templateStore = apuTemplateStore ?? new ApuTemplateStore(null);
         }
         catch (Exception ex)
         {

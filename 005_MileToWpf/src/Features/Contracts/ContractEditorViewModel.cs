@@ -44,9 +44,8 @@ public sealed class ContractEditorViewModel : WorkspacePageViewModelBase
     }
 
     /// <summary>
-    /// An id with a value is saved as an update to the draft, checked against the loaded
-    /// RowVersion. Only a contract without an id is created. The editor view always supplies an id,
-    /// so new drafts from it also take the update path.
+    /// A contract already stored is saved as an update to the draft, checked against the loaded
+    /// RowVersion. A new draft (its id not yet stored) is created in the open project.
     /// </summary>
     public async Task SaveAsync()
     {
@@ -63,12 +62,15 @@ public sealed class ContractEditorViewModel : WorkspacePageViewModelBase
             var contracts = projectDb.Contracts
                 ?? throw new InvalidOperationException("Servicio de contratos no disponible.");
 
-            if (!string.IsNullOrEmpty(_contract.Id?.Value))
+            if (await contracts.GetAsync(_contract.Id) is not null)
                 await contracts.UpdateDraftAsync(_contract, _contract.RowVersion,
                     Session.CurrentUserName ?? "Admin");
             else
+            {
+                _contract.ProjectPath = Session.CurrentProjectPath;
                 await contracts.CreateAsync(_contract,
                     Session.CurrentUserName ?? "Admin");
+            }
 
             // Navigation happens only after a save succeeds. On failure the user stays on the form
             // and sees the exception message.

@@ -231,7 +231,7 @@ internal sealed class CubicacionPersistenceService
 
         // Plantillas: el banco global (app) + los conjuntos del proyecto abierto
         var conjuntos = MileTo.Infrastructure.ConjuntoTemplateStore.Combinar(
-                MileTo.Infrastructure.ConjuntoTemplateStore.TryGetAll(), session.ConjuntosElectricos)
+                MileTo.Infrastructure.ConjuntoTemplateStore.TryGetAll(WpfAppHost.Current?.Services.ConjuntoTemplateStore), session.ConjuntosElectricos)
             .Where(c => c is not null && !string.IsNullOrWhiteSpace(c.Nombre))
             .OrderBy(c => c.Codigo, StringComparer.OrdinalIgnoreCase)
             .ThenBy(c => c.Nombre, StringComparer.OrdinalIgnoreCase)
@@ -434,7 +434,7 @@ internal sealed class CubicacionPersistenceService
         // Banco de plantillas de la app (null si no se pudo abrir).
         IConjuntoTemplateStore? bank = null;
         // A failure opening the app template bank leaves bank null and the dialog still opens.
-        try { bank = new MileTo.Infrastructure.ConjuntoTemplateStore(null); } catch { }
+        try { bank = WpfAppHost.Current?.Services.ConjuntoTemplateStore ?? new MileTo.Infrastructure.ConjuntoTemplateStore(null); } catch { }
 
         var dialog = new CrearPlantillaDesdeCubicacionDialog(selectedRows, item, session, bank);
         if (System.Windows.Application.Current?.MainWindow is { IsLoaded: true } owner)

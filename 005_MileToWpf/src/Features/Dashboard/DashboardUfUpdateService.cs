@@ -35,10 +35,6 @@ public sealed class DashboardUfUpdateService
     public DashboardUfUpdateService(BudgetProjectSession session, WpfUndoService undo)
         : this(session, undo, new UfRateService()) { }
 
-    /// <summary>Sin servicio de deshacer: la actualización no deja punto de undo.</summary>
-    public DashboardUfUpdateService(BudgetProjectSession session)
-        : this(session, null!, new UfRateService()) { }
-
     public DashboardUfUpdateService(BudgetProjectSession session, WpfUndoService undo, UfRateService ufService)
     {
         _session = session;

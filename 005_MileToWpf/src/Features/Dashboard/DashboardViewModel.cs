@@ -1089,11 +1089,9 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
             host.Audit,
             host.Currency,
             host.Dashboard,
-            host.ProjectRepository)
+            host.ProjectRepository,
+            host.UndoService)
     {
-        // This host-based constructor replaces the updater built by the main constructor with one
-        // that also takes the host's undo service.
-        this.ufUpdater = new DashboardUfUpdateService(this.session, host.UndoService);
     }
 
     /// <summary>Gets or sets recentSearchText value.</summary>
@@ -1111,7 +1109,8 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         MileTo.ProjectAuditRecorder audit,
         MileTo.ICurrencyConversionService currency,
         MileTo.DashboardPresenter dashboard,
-        MileTo.IProjectRepository projectRepo)
+        MileTo.IProjectRepository projectRepo,
+        WpfUndoService undo)
     {
         this.shell = shell;
         this.session = session;
@@ -1122,7 +1121,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         this.projectRepo = projectRepo;
         this.recentProjectsService = new RecentProjectsService();
         this.readinessCoordinator = new DashboardReadinessCoordinator(session, shell, currency);
-        this.ufUpdater = new DashboardUfUpdateService(session);
+        this.ufUpdater = new DashboardUfUpdateService(session, undo);
         KpiCards = [];
         KeyFigures = [];
         CostShares = [];

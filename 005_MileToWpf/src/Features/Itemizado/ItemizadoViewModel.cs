@@ -1237,7 +1237,11 @@ namespace MileTo.Wpf.Features.Itemizado
                 return;
             }
 
-            if (e.Kind is ProjectSessionChangeKind.Reset or ProjectSessionChangeKind.Itemizado)
+            // Reset (new project), Saved (every open and save applies a fresh copy of the data)
+            // and ProjectInfo (also raised when undo applies a snapshot) replace the row models,
+            // so the row view models are rebound to them.
+            if (e.Kind is ProjectSessionChangeKind.Reset or ProjectSessionChangeKind.Saved
+                or ProjectSessionChangeKind.ProjectInfo or ProjectSessionChangeKind.Itemizado)
             {
                 if (e.Kind == ProjectSessionChangeKind.Reset)
                 {

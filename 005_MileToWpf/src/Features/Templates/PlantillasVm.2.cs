@@ -26,7 +26,7 @@ public sealed class PlantillasVm : ViewModelBase, IRefreshablePage, IPageWithPen
     /// Punto de entrada del shell: resuelve dependencias desde <see cref="WpfAppHost"/>.
     /// </summary>
     public PlantillasVm(IShellNavigationHost shell, WpfAppHost host)
-        : this(shell, host.Session, host.Permissions, host.PriceBankStore)
+        : this(shell, host.Session, host.Permissions, host.PriceBankStore, host.Services.ApuTemplateStore, host.Services.ConjuntoTemplateStore)
     {
     }
 
@@ -35,14 +35,15 @@ public sealed class PlantillasVm : ViewModelBase, IRefreshablePage, IPageWithPen
     /// las provee).
     /// </summary>
     [ActivatorUtilitiesConstructor]
-    public PlantillasVm(IShellNavigationHost shell, BudgetProjectSession session, IPermissionService permissions, IPriceBankStore priceBankStore)
+    public PlantillasVm(IShellNavigationHost shell, BudgetProjectSession session, IPermissionService permissions, IPriceBankStore priceBankStore,
+        IApuTemplateStore? apuTemplateStore = null, IConjuntoTemplateStore? conjuntoTemplateStore = null)
     {
         this.shell = shell;
         this.session = session;
         this.permissions = permissions;
         this.priceBankStore = priceBankStore;
-        templateStore = TryGetTemplateStore();
-        conjuntoStore = TryGetConjuntoStore();
+        templateStore = apuTemplateStore ?? TryGetTemplateStore();
+        conjuntoStore = conjuntoTemplateStore ?? TryGetConjuntoStore();
         Templates = [];
         Conjuntos = [];
         TemplateRecursos = [];
