@@ -82,7 +82,10 @@ public partial class App : System.Windows.Application
         MainWindow = shell;
         shell.Show();
 
-        SingleInstanceHandoffService.Start(path => shell.ViewModel.OpenExternalFileAsync(path));
+        // Handed to the current main window: a logout replaces the shell with a new one.
+        SingleInstanceHandoffService.Start(path => MainWindow is ShellWindow current
+            ? current.ViewModel.OpenExternalFileAsync(path)
+            : Task.CompletedTask);
         AutoUpdateCoordinator.StartBackgroundCheck(host);
         if (SingleInstanceHandoffService.TryExtractOpenProjectPath(args, out var path))
             _ = shell.ViewModel.OpenExternalFileAsync(path);

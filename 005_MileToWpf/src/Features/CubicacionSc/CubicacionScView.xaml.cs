@@ -936,8 +936,8 @@ public partial class CubicacionScView : UserControl, IInGridSearchable
         if (itemsControl is null)
             return;
 
-        // The boxes come in pairs (name Tag "0", floors Tag "1") in visual order, so ±1 moves
-        // within a zone and ±2 moves to the same field of the next zone.
+        // The boxes come in pairs (tray metres Tag "0", conduit metres Tag "1") in visual order,
+        // so ±1 moves within a zone and ±2 moves to the same field of the next zone.
         var pisosInRowBig = new List<TextBox>();
         CollectDescendants(itemsControl, pisosInRowBig);
         var indexBig = pisosInRowBig.IndexOf(tb);
