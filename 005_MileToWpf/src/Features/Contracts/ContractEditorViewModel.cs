@@ -73,8 +73,9 @@ public sealed class ContractEditorViewModel : WorkspacePageViewModelBase
             }
 
             // Navigation happens only after a save succeeds. On failure the user stays on the form
-            // and sees the exception message.
+            // and sees the exception message. The list is reloaded to show the saved contract.
             GoBack();
+            _shell.RefreshCurrentPage();
         }
         catch (Exception ex) { ErrorMessage = ex.Message; }
         finally

@@ -14,7 +14,7 @@ namespace MileTo.Wpf.Features.Contracts;
 /// Searchable list of the open project's contracts. It is the starting point for creating, editing
 /// and viewing versions.
 /// </summary>
-public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase
+public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase, Dashboard.IRefreshablePage
 {
     private readonly IShellNavigationHost _shell;
     private readonly AsyncDebounceRunner _searchDebounce;
@@ -132,6 +132,9 @@ public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase
         catch (Exception ex) { ErrorMessage = ex.Message; }
         finally { IsLoading = false; RaiseCmds(); OnPropertyChanged(nameof(IsReadOnly)); }
     }
+
+    /// <summary>Contracts change outside the session (the editor saves them), so a revisit reloads the list.</summary>
+    public void Refresh() => _ = LoadAsync();
 
     // ---------------------------------------------------------------------
     // Navigation / commands
