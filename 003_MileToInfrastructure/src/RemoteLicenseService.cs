@@ -159,6 +159,8 @@ public sealed class RemoteLicenseService : IRemoteLicenseService
             return new RemoteLicenseVerificationResult(true, nombre, fechaExpiracion, null, "ok")
             {
                 UpdateToken = accessToken,
+                // Identifica esta sesión para el latido, como en ResumeSessionAsync.
+                SessionId = Guid.NewGuid().ToString("N"),
                 Role = rol,
                 OrgId = orgId,
                 OrgName = orgName,

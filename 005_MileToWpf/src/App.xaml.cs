@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using MileTo.Wpf.Auth;
 using MileTo.Wpf.DesignSystem;
+using MileTo.Wpf.Features.Installer;
 using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Infrastructure.Diagnostics;
 using MileTo.Wpf.Shell;
@@ -71,6 +72,14 @@ public partial class App : System.Windows.Application
     /// <summary>The shell opens only after a successful login checked against the licence server.</summary>
     private void ShowLoginThenShell(WpfAppHost host, string[] args)
     {
+        // On the first run after installing, the wizard sets up folders and options first; only
+        // "finish and launch" goes on to the login.
+        if (Program.IsFirstRun && new InstallerWizardWindow(host.UserPreferencesStore).ShowDialog() != true)
+        {
+            Shutdown();
+            return;
+        }
+
         var login = new LoginWindow(host.Auth, services!.GetRequiredService<IRemoteLicenseService>(), host.UserPreferencesStore);
         if (login.ShowDialog() != true)
         {

@@ -22,8 +22,15 @@ public static class WpfKeyboardShortcutExtensions
         if (gesture.Alt != alt || gesture.Ctrl != ctrl || gesture.Shift != shift)
             return false;
 
-        // Compares against the WPF Key enum name, such as "F5" or "S", ignoring case.
-        return string.Equals(gesture.Key, key.ToString(), StringComparison.OrdinalIgnoreCase);
+        // Compares against the WPF Key enum name, such as "F5" or "S", ignoring case. Digit keys
+        // (D0-D9 and NumPad0-NumPad9) compare as their digit, the form gestures store ("Alt+1").
+        string keyName = key switch
+        {
+            >= Key.D0 and <= Key.D9 => (key - Key.D0).ToString(),
+            >= Key.NumPad0 and <= Key.NumPad9 => (key - Key.NumPad0).ToString(),
+            _ => key.ToString()
+        };
+        return string.Equals(gesture.Key, keyName, StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool TryCapture(KeyEventArgs e, out string? gestureText)

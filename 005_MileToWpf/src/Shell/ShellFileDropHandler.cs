@@ -107,7 +107,8 @@ public sealed class ShellFileDropHandler
             // than into the project.
             var importAsItemizado = WpfDialogService.Confirm(
                 "Importar archivo",
-                $"Ha soltado el archivo: «{fileName}»\n\n¿Desea importarlo como partidas en el Itemizado del proyecto actual?\n\n(Haga clic en «Cancelar» si prefiere importarlo en el Banco de Precios).");
+                $"Ha soltado el archivo: «{fileName}»\n\n¿Desea importarlo como partidas en el Itemizado del proyecto actual?\n\n(Haga clic en «Cancelar» si prefiere importarlo en el Banco de Precios).",
+                defaultNo: true);
 
             if (importAsItemizado)
             {

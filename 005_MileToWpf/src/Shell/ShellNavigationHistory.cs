@@ -40,19 +40,14 @@ public sealed class ShellNavigationHistory
             return false;
         }
 
+        // The flag stays set until EndNavigation, so the navigation the caller makes to the target
+        // is not recorded again.
         isNavigating = true;
-        try
-        {
-            // The current route moves to the opposite stack, so one back followed by one forward
-            // returns to the start.
-            targetRoute = backStack.Pop();
-            forwardStack.Push(currentRoute);
-            return true;
-        }
-        finally
-        {
-            isNavigating = false;
-        }
+        // The current route moves to the opposite stack, so one back followed by one forward
+        // returns to the start.
+        targetRoute = backStack.Pop();
+        forwardStack.Push(currentRoute);
+        return true;
     }
 
     public bool TryNavigateForward(ShellRoute currentRoute, out ShellRoute targetRoute)
@@ -64,17 +59,16 @@ public sealed class ShellNavigationHistory
         }
 
         isNavigating = true;
-        try
-        {
-            targetRoute = forwardStack.Pop();
-            backStack.Push(currentRoute);
-            return true;
-        }
-        finally
-        {
-            isNavigating = false;
-        }
+        targetRoute = forwardStack.Pop();
+        backStack.Push(currentRoute);
+        return true;
     }
+
+    /// <summary>
+    /// Ends a back or forward move started by TryNavigateBack or TryNavigateForward, once the
+    /// caller has navigated (or failed to).
+    /// </summary>
+    public void EndNavigation() => isNavigating = false;
 
     public void Clear()
     {

@@ -1592,7 +1592,15 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
     {
         if (navigationHistory.TryNavigateBack(CurrentRoute, out var target))
         {
-            RequestNavigate(target);
+            try
+            {
+                RequestNavigate(target);
+            }
+            finally
+            {
+                navigationHistory.EndNavigation();
+            }
+
             UpdateNavigationHistoryCommands();
         }
     }
@@ -1602,7 +1610,15 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
     {
         if (navigationHistory.TryNavigateForward(CurrentRoute, out var target))
         {
-            RequestNavigate(target);
+            try
+            {
+                RequestNavigate(target);
+            }
+            finally
+            {
+                navigationHistory.EndNavigation();
+            }
+
             UpdateNavigationHistoryCommands();
         }
     }
@@ -2389,7 +2405,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
 
         var offerSave = Infrastructure.WpfDialogService.Confirm(
             "Guardar recuperación",
-            "Los cambios de la copia .bak están en memoria. ¿Desea guardarlos ahora en el archivo del proyecto?");
+            "Los cambios de la copia .bak están en memoria. ¿Desea guardarlos ahora en el archivo del proyecto?",
+            defaultNo: true);
         if (offerSave)
         {
             try

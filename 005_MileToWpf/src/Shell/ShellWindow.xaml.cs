@@ -32,7 +32,13 @@ public partial class ShellWindow : Window
         dropHandler = new ShellFileDropHandler(ViewModel);
         HelpCenter.CloseRequested += (_, _) => HelpCenter.Visibility = Visibility.Collapsed;
         BuildNavigation();
-        Loaded += (_, _) => ViewModel.RequestNavigate(ShellRoute.Dashboard, true);
+        // A file handed over at start may already have shown its page (a .qcreq opens Solicitudes):
+        // the dashboard is shown only when no page is.
+        Loaded += (_, _) =>
+        {
+            if (ViewModel.CurrentView is null)
+                ViewModel.RequestNavigate(ShellRoute.Dashboard, true);
+        };
     }
 
     public ShellViewModel ViewModel { get; }

@@ -762,11 +762,11 @@ internal sealed class CubicacionShortcutActionCoordinator
             return;
         }
 
-        // The confirmation is shown as a warning, because a single action changes many partidas at once.
+        // The confirmation defaults to No, because a single action changes many partidas at once.
         if (!WpfDialogService.Confirm(
             "Autocompletar todo el proyecto",
             $"Se encontraron {pending.Count} partida(s) con cubicación que no tienen unidad o cantidad global definida.\n\n¿Desea autocompletar la unidad y cantidad del primer material en todas estas partidas?",
-            isWarning: true))
+            defaultNo: true))
         {
             return;
         }

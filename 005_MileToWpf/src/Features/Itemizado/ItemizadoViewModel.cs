@@ -61,7 +61,7 @@ namespace MileTo.Wpf.Features.Itemizado
         /// The default asks for confirmation with "No" preselected. The property can be replaced to
         /// answer without a dialog.
         /// </summary>
-        public Func<string, string, bool>? ConfirmReplace { get; set; } = (title, msg) => WpfDialogService.Confirm(title, msg, isWarning: true);
+        public Func<string, string, bool>? ConfirmReplace { get; set; } = (title, msg) => WpfDialogService.Confirm(title, msg, defaultNo: true);
 
         public event Action<string>? RowAdded;
         private readonly HashSet<ItemizadoRowVm> wiredRows = new();
@@ -981,7 +981,7 @@ namespace MileTo.Wpf.Features.Itemizado
             bool confirm = WpfDialogService.Confirm(
                 "Vaciar itemizado",
                 presenter.BuildClearConfirmationMessage(existing),
-                isWarning: true);
+                defaultNo: true);
 
             if (!confirm)
             {
