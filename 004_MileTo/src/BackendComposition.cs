@@ -41,6 +41,9 @@ public static class BackendComposition
         // Seeding must precede first use of the price bank; the caller has to invoke this once
         // after building the provider, since AddBackendServices does not seed.
         StartupSeeder.SeedPriceBank(provider.GetRequiredService<IPriceBankStore>());
+        // The default APU templates go into the registered library (same folder as the price bank)
+        // once; the seeder's marker row keeps later starts from saving them again.
+        ApuTemplateSeeder.SeedIfNeeded(provider.GetRequiredService<IApuTemplateStore>());
         // The instance is discarded; resolving it only creates the singleton ahead of time.
         _ = provider.GetRequiredService<IProjectDbContext>();
     }

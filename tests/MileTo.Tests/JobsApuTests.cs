@@ -35,4 +35,13 @@ public class JobsApuTests
         Assert.Equal(new[] { ("Cable THHN 2,5 mm2", 1.05m, 0.02m), ("Maestro eléctrico", 0.1m, 0m) }, recursos.Select(r => (r.Descripcion, r.Rendimiento, r.PrecioUf)));
         Assert.Equal(0.2m, recursos[1].ValorHHUf);
     }
+
+    [Fact]
+    public void DefaultApuTemplates_AreSeededWhenTheBackendStarts()
+    {
+        using var backend = JobsKit.Backend();
+
+        var seeded = backend.Get<IApuTemplateStore>().Search("THHN");
+        Assert.Contains(seeded, t => t.Id == "apu-cond-2-5" && t.Unidad == "ml" && t.JsonRecursos.Contains("COND-2.5"));
+    }
 }
