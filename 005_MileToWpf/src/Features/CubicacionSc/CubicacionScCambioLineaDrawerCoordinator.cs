@@ -218,7 +218,9 @@ public sealed class CubicacionScCambioLineaDrawerCoordinator : ViewModelBase
         }
 
         // 2. Map with price bank resolution and overrides
-        var bankStore = new MileTo.Infrastructure.PriceBankStore();
+        // The registered bank follows the configured path; the default store is only the fallback
+        // when no host is running.
+        IPriceBankStore bankStore = WpfAppHost.Current?.Services.PriceBankStore ?? new MileTo.Infrastructure.PriceBankStore();
         // Fills target codes, descriptions and prices into the same mapping objects in place;
         // overrides stay null for the custom case.
         _batchService.AutoMapWithPriceBank(

@@ -1060,7 +1060,7 @@ namespace MileTo.Wpf.Features.Itemizado
                 templateId,
                 undo,
                 audit,
-                () => RefreshPresentation(includeCosts: false),
+                RefreshAfterStructureChange,
                 msg => StatusMessage = msg);
         }
 
