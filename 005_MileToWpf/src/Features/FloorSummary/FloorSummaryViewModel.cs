@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
 using MileTo.Wpf.Features.Dashboard;
 using MileTo.Wpf.Infrastructure;
@@ -76,6 +77,8 @@ namespace MileTo.Wpf.Features.FloorSummary
         private readonly BudgetProjectSession session;
         private readonly IProjectWorkspaceService workspace;
         private readonly FloorSummaryService summarySvc;
+        private readonly IFileDialogService fileDialog;
+        private readonly IFileOpenService fileOpener;
 
         public List<string> ConsolidacionModeOptions { get; } = new()
         {
@@ -165,15 +168,18 @@ namespace MileTo.Wpf.Features.FloorSummary
         public ICommand FilterSourceCommand { get; }
 
         public FloorSummaryViewModel(IShellNavigationHost shell, WpfAppHost host)
-            : this(shell, host.Session, host.ProjectWorkspace) { }
+            : this(shell, host.Session, host.ProjectWorkspace, host.FileDialog, host.FileOpener) { }
 
         [ActivatorUtilitiesConstructor]
-        public FloorSummaryViewModel(IShellNavigationHost shell, BudgetProjectSession session, IProjectWorkspaceService workspace)
+        public FloorSummaryViewModel(IShellNavigationHost shell, BudgetProjectSession session, IProjectWorkspaceService workspace,
+            IFileDialogService fileDialog, IFileOpenService fileOpener)
             : base(session)
         {
             this.shell = shell;
             this.session = session;
             this.workspace = workspace;
+            this.fileDialog = fileDialog;
+            this.fileOpener = fileOpener;
             this.summarySvc = new FloorSummaryService();
 
             RefreshCommand = new RelayCommand(Refresh);
@@ -293,9 +299,77 @@ namespace MileTo.Wpf.Features.FloorSummary
             }
         }
 
+        /// <summary>
+        /// Writes what the screen shows: the header figures, then each visible floor with its
+        /// filtered materials and the floor total.
+        /// </summary>
         private void ExportExcel()
         {
-            WpfDialogService.Info("Exportar Resumen", "Funcionalidad de exportación a Excel en desarrollo para el próximo release.");
+            var ruta = fileDialog.PromptSaveFile("Exportar resumen por piso",
+                $"Resumen_Pisos_{session.ProjectInfo.Nombre ?? "Proyecto"}.xlsx", "Excel (*.xlsx)|*.xlsx");
+            if (string.IsNullOrWhiteSpace(ruta)) return;
+
+            try
+            {
+                using var wb = new XLWorkbook();
+                var ws = wb.Worksheets.Add("Resumen por piso");
+                ws.Cell(1, 1).Value = "RESUMEN POR PISO";
+                ws.Cell(1, 1).Style.Font.Bold = true;
+                ws.Cell(2, 1).Value = "Proyecto: " + session.ProjectInfo.Nombre;
+                ws.Cell(3, 1).Value = "Pisos";
+                ws.Cell(3, 2).Value = TotalFloors;
+                ws.Cell(4, 1).Value = "Materiales únicos";
+                ws.Cell(4, 2).Value = UniqueMaterialsCount;
+                ws.Cell(5, 1).Value = "Líneas cubicadas";
+                ws.Cell(5, 2).Value = TakeoffLinesCount;
+                ws.Cell(6, 1).Value = "Costo total";
+                ws.Cell(6, 2).Value = GrandTotalCost;
+                ws.Cell(6, 2).Style.NumberFormat.Format = "#,##0";
+
+                var headers = new[] { "Piso", "Código", "Descripción", "Categoría", "Unidad", "Cantidad", "P. unit. CLP", "Subtotal CLP", "Fuente" };
+                for (int c = 0; c < headers.Length; c++)
+                    ws.Cell(8, c + 1).Value = headers[c];
+                ws.Range(8, 1, 8, headers.Length).Style.Font.Bold = true;
+
+                int row = 9;
+                foreach (var card in FloorCards)
+                {
+                    foreach (var m in card.Materiales)
+                    {
+                        ws.Cell(row, 1).Value = card.ZonaNombre;
+                        ws.Cell(row, 2).Value = m.Codigo;
+                        ws.Cell(row, 3).Value = m.Descripcion;
+                        ws.Cell(row, 4).Value = m.Categoria;
+                        ws.Cell(row, 5).Value = m.Unidad;
+                        ws.Cell(row, 6).Value = m.Cantidad;
+                        ws.Cell(row, 7).Value = m.PrecioUnitClp;
+                        ws.Cell(row, 8).Value = m.SubtotalClp;
+                        ws.Cell(row, 9).Value = m.Fuente;
+                        row++;
+                    }
+
+                    ws.Cell(row, 1).Value = "Total " + card.ZonaNombre;
+                    ws.Cell(row, 8).Value = card.CostoTotalClp;
+                    ws.Range(row, 1, row, headers.Length).Style.Font.Bold = true;
+                    row += 2;
+                }
+
+                ws.Range(9, 6, Math.Max(9, row), 6).Style.NumberFormat.Format = "#,##0.00";
+                ws.Range(9, 7, Math.Max(9, row), 8).Style.NumberFormat.Format = "#,##0";
+                ws.Columns().AdjustToContents();
+                wb.SaveAs(ruta);
+            }
+            catch (Exception ex)
+            {
+                WpfDialogService.ErrorModal("Error al exportar", MileTo.Infrastructure.OperationFailureMessages.ToUserMessage(ex));
+                return;
+            }
+
+            if (WpfDialogService.Confirm("Exportación generada",
+                    $"El archivo fue generado exitosamente:\n{ruta}\n\n¿Desea abrirlo ahora?"))
+            {
+                fileOpener.OpenFile(ruta);
+            }
         }
     }
 }
