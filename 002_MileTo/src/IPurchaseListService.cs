@@ -15,13 +15,15 @@ public interface IPurchaseListService
                                                   decimal toleranciaPct);
 
     /// <summary>
-    /// Custom per-material tolerances can be given, or defaults per category used instead.
+    /// Custom per-material tolerances can be given, or defaults per category used instead;
+    /// without category defaults, materials with no custom tolerance take toleranciaPct.
     /// </summary>
     IReadOnlyList<CompraMaterialViewModel> Build(IEnumerable<CubicacionRow> cubicacion,
                                                   IEnumerable<MaterialRow> materiales,
                                                   IReadOnlyDictionary<string, decimal>? customTolerances,
                                                   bool useCategoryDefaults,
-                                                  CategoryToleranceConfig? categoryConfig = null);
+                                                  CategoryToleranceConfig? categoryConfig = null,
+                                                  decimal toleranciaPct = 5m);
 
     /// <summary>
     /// Shows which budget items use the given material code.

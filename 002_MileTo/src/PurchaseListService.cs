@@ -13,8 +13,9 @@ public sealed class PurchaseListService : IPurchaseListService
         IEnumerable<MaterialRow> materiales,
         IReadOnlyDictionary<string, decimal>? customTolerances,
         bool useCategoryDefaults,
-        CategoryToleranceConfig? categoryConfig = null)
-        => Build(cubicacion, materiales, customTolerances, useCategoryDefaults, 5m, categoryConfig);
+        CategoryToleranceConfig? categoryConfig = null,
+        decimal toleranciaPct = 5m)
+        => Build(cubicacion, materiales, customTolerances, useCategoryDefaults, toleranciaPct, categoryConfig);
 
     private IReadOnlyList<CompraMaterialViewModel> Build(
         IEnumerable<CubicacionRow> cubicacion,

@@ -19,6 +19,18 @@ public class JobsMaterialsTests
     }
 
     [Fact]
+    public void PurchaseList_WithAFlatTolerance_AddsItAndKeepsTheRowOverrides()
+    {
+        using var backend = JobsKit.Backend();
+        var session = backend.SmallProject();
+        var overrides = new Dictionary<string, decimal> { ["TAB-12"] = 0m };
+
+        var list = backend.Get<IPurchaseListService>().Build(session.Cubicacion, session.Materiales, overrides, useCategoryDefaults: false, toleranciaPct: 10m);
+
+        Assert.Equal(new[] { ("CAB-25", 110m), ("TAB-12", 1m) }, list.Select(r => (r.Codigo, r.CantidadCompra)));
+    }
+
+    [Fact]
     public void MaterialsRequest_IsControlledAgainstTheBudgetedQuantities()
     {
         using var backend = JobsKit.Backend();

@@ -330,7 +330,7 @@ public sealed class PurchaseListViewModel : SessionAwareViewModelBase, IRefresha
             // the flat toleranciaPct path is taken and CategoryConfig is ignored.
             var built = useCategoryDefaults
                 ? purchaseList.Build(session.Cubicacion, session.Materiales, customTolerances, useCategoryDefaults: true, CategoryConfig)
-                : purchaseList.Build(session.Cubicacion, session.Materiales, customTolerances, useCategoryDefaults: false);
+                : purchaseList.Build(session.Cubicacion, session.Materiales, customTolerances, useCategoryDefaults: false, toleranciaPct: ToleranciaPct);
             // Each new row is subscribed so a tolerance edit on a row is remembered by code in
             // customTolerances and survives the next rebuild.
             foreach (var row in built) { row.ToleranceChanged += OnRowToleranceChanged; rows.Add(row); }
