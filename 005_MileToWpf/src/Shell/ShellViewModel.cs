@@ -2142,6 +2142,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
 
                 // Si no hay proyectos recientes, crear un proyecto temporal
                 string obraName = "Solicitud";
+                string solicitadoPor = "";
                 try
                 {
                     var solicitudJson = File.ReadAllText(path);
@@ -2150,13 +2151,17 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
                     {
                         obraName = packetObj.Obra;
                     }
+                    solicitadoPor = packetObj?.SolicitadoPor ?? "";
                 }
                 catch { }
 
+                // The request's signature covers the sending project's name and user, so the
+                // temporary project takes the work's name and the requester as its user.
                 session.NewProject(
-                    obraName,
+                    solicitadoPor,
                     permissions.CurrentRole.ToString(),
                     null, null, null, null, null, null, null, null);
+                session.ProjectInfo.Nombre = obraName;
                 // The temporary project's path points at the request file itself, not at a project
                 // file.
                 session.CurrentProjectPath = path;

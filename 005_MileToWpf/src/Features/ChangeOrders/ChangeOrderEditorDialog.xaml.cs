@@ -1407,12 +1407,16 @@ public partial class ChangeOrderEditorDialog : System.Windows.Window
 
     private void OnSave(object sender, RoutedEventArgs e)
     {
-        // A failed save shows nothing here and leaves the window open. On success the flag is set
-        // first so OnClosing does not prompt.
+        // A failed save shows the view model's message and leaves the window open. On success the
+        // flag is set first so OnClosing does not prompt.
         if (_vm.TrySave(_draft))
         {
             _allowClose = true;
             DialogResult = true;
+        }
+        else if (!string.IsNullOrWhiteSpace(_vm.ValidationErrorMessage))
+        {
+            WpfDialogService.Warning("Validación", _vm.ValidationErrorMessage);
         }
     }
 

@@ -1075,9 +1075,11 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
                 return;
             }
 
-            // The reported count is the value returned by UpsertMany, not the number of parsed
-            // entries.
-            var count = _store.UpsertMany(entries);
+            // Only codes the bank does not hold are loaded, so own materials keep their prices and
+            // origin. The reported count is the value returned by UpsertMany, not the number of
+            // parsed entries.
+            var held = _store.GetAll().Select(x => x.Codigo.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var count = _store.UpsertMany(entries.Where(x => !held.Contains(x.Codigo.Trim())));
             Refresh();
             AppendImportLog($"Catálogo Base Chile 2026 cargado: {count} insumos");
             StatusMessage = $"Catálogo Base Chile cargado con {count} insumos.";

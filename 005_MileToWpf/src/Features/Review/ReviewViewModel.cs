@@ -503,8 +503,8 @@ public sealed class ReviewViewModel : SessionAwareViewModelBase, IRefreshablePag
             commercialModelIncomplete == 0 ? ChecklistStatus.Pass : ChecklistStatus.Fail,
             commercialModelIncomplete,
             FinalReviewCategory.CommercialModelIncomplete, SetCategoryFilter, () => hasProject));
-        var apusMissing = summary.Issues.Count(x => x.Category == FinalReviewCategory.MissingApu);
-        checklist.Add(new ChecklistItemVm(apusMissing == 0 ? "APU opcional (herramienta o lista de precios)" : $"{apusMissing:N0} APU con precio por revisar", apusMissing == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning, apusMissing, FinalReviewCategory.MissingApu, SetCategoryFilter, () => hasProject));
+        var apusMissing = summary.Issues.Count(x => x.Category == FinalReviewCategory.ApuIncomplete);
+        checklist.Add(new ChecklistItemVm(apusMissing == 0 ? "APU opcional (herramienta o lista de precios)" : $"{apusMissing:N0} APU con precio por revisar", apusMissing == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning, apusMissing, FinalReviewCategory.ApuIncomplete, SetCategoryFilter, () => hasProject));
         checklist.Add(new ChecklistItemVm(summary.AreasNotAssigned == 0 ? "Áreas asignadas" : $"{summary.AreasNotAssigned:N0} líneas sin área", summary.AreasNotAssigned == 0 ? ChecklistStatus.Pass : ChecklistStatus.Warning, summary.AreasNotAssigned, FinalReviewCategory.AreaNotAssigned, SetCategoryFilter, () => hasProject));
         checklist.Add(new ChecklistItemVm(summary.ReadyToExport ? "Listo para exportar" : "Bloqueado para exportar", summary.ReadyToExport ? ChecklistStatus.Pass : ChecklistStatus.Fail, summary.BlockingCount, null, _ => { }, () => hasProject));
 

@@ -44,6 +44,8 @@ public partial class SolicitudPdfPreviewDialog : Window
                 UseShellExecute = true
             };
             process.Start();
+            // Sending to print uses up the request number, as the Excel preview does on export.
+            DialogResult = true;
         }
         catch (Exception ex)
         {
@@ -69,6 +71,7 @@ public partial class SolicitudPdfPreviewDialog : Window
                 // replacing the file.
                 File.Copy(pdfPath, dialog.FileName, true);
                 ShellNotificationService.Instance.ShowSuccess("Guardado exitoso", "El archivo se ha guardado exitosamente.");
+                DialogResult = true;
             }
             catch (Exception ex)
             {

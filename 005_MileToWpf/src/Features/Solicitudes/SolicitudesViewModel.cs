@@ -157,8 +157,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
         }
         else if (e.Kind == ProjectSessionChangeKind.Saved && workspace.HasOpenProject)
         {
-            RequestedBy = session.ProjectInfo.UsuarioNombre;
-            WorkName = session.ProjectInfo.Nombre;
+            SetProperty(ref requestedBy, session.ProjectInfo.UsuarioNombre, nameof(RequestedBy));
+            SetProperty(ref workName, session.ProjectInfo.Nombre, nameof(WorkName));
         }
     }
 
@@ -172,8 +172,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
         ShowEmptyState = !hasProject;
         if (hasProject)
         {
-            RequestedBy = session.ProjectInfo.UsuarioNombre;
-            WorkName = session.ProjectInfo.Nombre;
+            SetProperty(ref requestedBy, session.ProjectInfo.UsuarioNombre, nameof(RequestedBy));
+            SetProperty(ref workName, session.ProjectInfo.Nombre, nameof(WorkName));
             RequestDate = AppClock.Now.ToString("dd/MM/yyyy");
 
             // Load items of current draft (code "SM X")
@@ -764,7 +764,7 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 var materialsList = new List<SolicitudItemRow>();
                 if (wsMaterials is not null)
                 {
-                    var projNombre = wsMaterials.Cell(2, 2).Value.ToString();
+                    var projNombre = wsMaterials.Cell(2, 5).Value.ToString();
                     var solNombre = wsMaterials.Cell(3, 2).Value.ToString();
                     if (!string.IsNullOrWhiteSpace(projNombre)) WorkName = projNombre;
                     if (!string.IsNullOrWhiteSpace(solNombre)) RequestedBy = solNombre;
