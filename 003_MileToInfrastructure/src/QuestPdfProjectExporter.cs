@@ -52,6 +52,21 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
         string.IsNullOrWhiteSpace(value) ? "—" : value.Trim();
 
     /// <summary>
+    /// The name the program gives each closing policy (as the new project dialog lists them), printed
+    /// as the contract mode.
+    /// </summary>
+    private static string ClosingPolicyName(ClosingPolicyType policy) => policy switch
+    {
+        ClosingPolicyType.CostPlusMarkup => "Costo + Markup (motor)",
+        ClosingPolicyType.TargetPrice => "Precio Objetivo",
+        ClosingPolicyType.LumpSumEpc => "Suma Alzada / EPC",
+        ClosingPolicyType.CostPlusFee => "Costo + Fee",
+        ClosingPolicyType.UnitPricePure => "Precio Unitario Puro",
+        ClosingPolicyType.GainsharePainshare => "Gainshare / Painshare",
+        _ => ""
+    };
+
+    /// <summary>
     /// The fixed 108-point label column keeps the values aligned across consecutive summary fields.
     /// </summary>
     private static void SummaryField(QuestPDF.Fluent.ColumnDescriptor col, string label, string value)
@@ -218,7 +233,7 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
                         row.ConstantItem(80)
                             .AlignCenter()
                             .Text(t => t.Span(SafeText(offer.ProjectDuration)).FontSize(8).Bold().FontColor(CBlue));
-                        row.RelativeItem().AlignRight().Text(t => t.Span(SafeText(cost.ClosingPolicy.ToString())).FontSize(8).Bold().FontColor(CBlue));
+                        row.RelativeItem().AlignRight().Text(t => t.Span(SafeText(ClosingPolicyName(cost.ClosingPolicy))).FontSize(8).Bold().FontColor(CBlue));
                         row.RelativeItem().AlignRight().Text(t => t.Span("Modalidad de Contrato:").FontSize(7.5f).FontColor(CMuted));
                     });
                 });

@@ -25,6 +25,7 @@ public class ExportOfferTests
         Assert.Contains($"para el proyecto '{ExportTestProject.Name}'", text);
         Assert.Contains($"1.1 GL {ExportTestProject.Partida} 3.54 TOTAL NETO OFERTADO 3.54", text);
         Assert.Contains("3.54 UF 100%", text); // Annex B: the area's share of the net offer
+        Assert.Contains("Costo + Markup (motor)", text); // Modalidad de Contrato: the closing policy by its Spanish name
         Assert.Contains("Página 1 de 2", text);
         Assert.Contains("Página 2 de 2", text);
     }
