@@ -22,6 +22,8 @@ public sealed class PdfPreviewViewModel : ViewModelBase
     private readonly RelayCommand zoom100Command;
     private readonly RelayCommand fitPageCommand;
     private readonly RelayCommand toggleTwoPageCommand;
+    private readonly RelayCommand rotateLeftCommand;
+    private readonly RelayCommand rotateRightCommand;
 
     /// <summary>
     /// Zoom in and zoom out move between these fixed steps. SetZoom can still hold values outside
@@ -37,6 +39,8 @@ public sealed class PdfPreviewViewModel : ViewModelBase
     private ImageSource? secondPageImage;
     private double zoom = DefaultZoom;
     private bool isTwoPageMode;
+    private double rotationAngle;
+    private bool isCompactMode = true;
     private string statusText = "Genera una vista previa para revisar el PDF aquí.";
 
     private bool isLoading;
@@ -72,6 +76,8 @@ public sealed class PdfPreviewViewModel : ViewModelBase
         zoom100Command = new RelayCommand(() => SetZoom(1.0));
         fitPageCommand = new RelayCommand(() => RequestFitPage?.Invoke(this, EventArgs.Empty));
         toggleTwoPageCommand = new RelayCommand(ToggleTwoPage);
+        rotateLeftCommand = new RelayCommand(() => Rotate(-90));
+        rotateRightCommand = new RelayCommand(() => Rotate(90));
     }
 
     public ICommand PreviousPageCommand => previousPageCommand;
@@ -82,6 +88,27 @@ public sealed class PdfPreviewViewModel : ViewModelBase
     public ICommand Zoom100Command => zoom100Command;
     public ICommand FitPageCommand => fitPageCommand;
     public ICommand ToggleTwoPageCommand => toggleTwoPageCommand;
+    public ICommand RotateLeftCommand => rotateLeftCommand;
+    public ICommand RotateRightCommand => rotateRightCommand;
+
+    /// <summary>
+    /// Angle every page image is turned by, in degrees within 0 to 359.
+    /// </summary>
+    public double RotationAngle
+    {
+        get => rotationAngle;
+        private set => SetProperty(ref rotationAngle, value);
+    }
+
+    /// <summary>
+    /// Compact mode shows the floating HUD bar (rotate, zoom and page controls) over the pages; it
+    /// is on by default, since the panel has no other toolbar.
+    /// </summary>
+    public bool IsCompactMode
+    {
+        get => isCompactMode;
+        set => SetProperty(ref isCompactMode, value);
+    }
 
     public int CurrentPage
     {
@@ -231,6 +258,11 @@ public sealed class PdfPreviewViewModel : ViewModelBase
     /// Toggling raises RequestFitPage through the IsTwoPageMode setter.
     /// </summary>
     private void ToggleTwoPage() => IsTwoPageMode = !IsTwoPageMode;
+
+    /// <summary>
+    /// Turns the pages by a quarter: left from 0 gives 270, right from 270 gives 0.
+    /// </summary>
+    private void Rotate(int degrees) => RotationAngle = (RotationAngle + degrees + 360) % 360;
 
     private void OnPreviousPage()
     {

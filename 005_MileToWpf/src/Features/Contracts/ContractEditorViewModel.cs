@@ -14,7 +14,17 @@ public sealed class ContractEditorViewModel : WorkspacePageViewModelBase
     private readonly IShellNavigationHost _shell;
     private readonly IProjectDbContext projectDb;
     private Contract _contract;
-    public Contract Contract { get => _contract; set => SetProperty(ref _contract, value); }
+    public Contract Contract
+    {
+        get => _contract;
+        set { if (SetProperty(ref _contract, value)) OnPropertyChanged(nameof(IsSaved)); }
+    }
+
+    /// <summary>
+    /// A stored contract carries its creation time. Its visible number is then fixed: the draft
+    /// update does not store a new one.
+    /// </summary>
+    public bool IsSaved => _contract.CreatedUtc != default;
     private string _errorMessage = string.Empty;
     public string ErrorMessage { get => _errorMessage; private set => SetProperty(ref _errorMessage, value); }
     public bool IsReadOnly => Session.IsReadOnly;

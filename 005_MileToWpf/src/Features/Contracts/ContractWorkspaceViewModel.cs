@@ -11,8 +11,8 @@ using MileTo.Wpf.Navigation;
 namespace MileTo.Wpf.Features.Contracts;
 
 /// <summary>
-/// Searchable list of the open project's contracts. It is the starting point for creating, editing
-/// and viewing versions.
+/// Searchable list of the open project's contracts. It is the starting point for creating, editing,
+/// sending to review, approving and viewing versions.
 /// </summary>
 public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase, Dashboard.IRefreshablePage
 {
@@ -49,6 +49,8 @@ public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase, Das
     public ICommand CreateCommand { get; }
     public ICommand EditCommand { get; }
     public ICommand VersionsCommand { get; }
+    public ICommand SubmitCommand { get; }
+    public ICommand ApproveCommand { get; }
 
     // Compatibilidad retrocompatible inicial (desacoplada incrementalmente)
     public ContractWorkspaceViewModel(IShellNavigationHost shell, WpfAppHost host)
@@ -83,6 +85,14 @@ public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase, Das
         VersionsCommand = new RelayCommand(
             ViewVersions,
             () => Selected is not null && !IsLoading && !ShowEmptyState);
+        // Sending to review and approving act on the selected contract as the signed-in user; the
+        // service checks the status and the separation of duties.
+        SubmitCommand = new RelayCommand(
+            async () => await TransitionAsync((c, s, actor) => c.SubmitForReviewAsync(s.Id, s.RowVersion, actor)),
+            () => Selected is not null && !IsLoading && CanEdit && permissions.CanContractSubmit);
+        ApproveCommand = new RelayCommand(
+            async () => await TransitionAsync((c, s, actor) => c.ApproveAsync(s.Id, s.RowVersion, actor, string.Empty)),
+            () => Selected is not null && !IsLoading && CanEdit && permissions.CanContractApprove);
 
         SyncWorkspaceGate();
         if (!ShowEmptyState)
@@ -163,7 +173,25 @@ public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase, Das
     }
 
     /// <summary>
-    /// Every CanExecute depends on IsLoading or the gate, so all four commands are refreshed
+    /// Runs a lifecycle step on the selected contract with the row version it was listed with, then
+    /// reloads the list so the new status and row version show. A refusal stays in ErrorMessage.
+    /// </summary>
+    private async Task TransitionAsync(Func<IContractService, Contract, string, Task<Contract>> step)
+    {
+        if (Selected is not { } selected || IsLoading || !CanEdit) return;
+        if (projectDb.Contracts is not { } contracts)
+        {
+            ErrorMessage = "Servicio de contratos no disponible.";
+            return;
+        }
+
+        try { await step(contracts, selected, Session.CurrentUserName ?? "Admin"); }
+        catch (Exception ex) { ErrorMessage = ex.Message; return; }
+        await LoadAsync();
+    }
+
+    /// <summary>
+    /// Every CanExecute depends on IsLoading or the gate, so all the commands are refreshed
     /// together.
     /// </summary>
     private void RaiseCmds()
@@ -172,6 +200,8 @@ public sealed class ContractWorkspaceViewModel : WorkspacePageViewModelBase, Das
         (CreateCommand   as RelayCommand)?.RaiseCanExecuteChanged();
         (EditCommand     as RelayCommand)?.RaiseCanExecuteChanged();
         (VersionsCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (SubmitCommand   as RelayCommand)?.RaiseCanExecuteChanged();
+        (ApproveCommand  as RelayCommand)?.RaiseCanExecuteChanged();
     }
 
     protected override void OnWorkspaceGateChanged() => RaiseCmds();

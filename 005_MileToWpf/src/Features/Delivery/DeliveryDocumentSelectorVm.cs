@@ -9,7 +9,7 @@ namespace MileTo.Wpf.Features.Delivery;
 /// Represents a selectable document output in the delivery panel.
 /// Each item wraps a document type with descriptive text and format hint.
 /// </summary>
-public sealed class DeliveryDocumentItemVm
+public sealed class DeliveryDocumentItemVm : INotifyPropertyChanged
 {
     /// <summary>
     /// Ids are the keys that ExportSingleAsync and GeneratePreviewAsync switch on, so renaming one
@@ -43,11 +43,14 @@ public sealed class DeliveryDocumentItemVm
             // SelectionChanged.
             if (_isSelected == value) return;
             _isSelected = value;
+            // The checkbox follows a selection set in code (presets, select all/none).
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
             SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
     public event EventHandler? SelectionChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 }
 
 /// <summary>

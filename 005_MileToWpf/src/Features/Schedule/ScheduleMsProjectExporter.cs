@@ -6,7 +6,7 @@ namespace MileTo.Wpf.Features.Schedule;
 /// <summary>
 /// Exporta el cronograma al formato XML de Microsoft Project (MSPDI): una tarea por fila, con su
 /// nivel de esquema, inicio y fin por semanas desde la fecha de inicio (semanas de 5 días de
-/// 8 horas) y la predecesora enlazada por código de ítem (fin a comienzo).
+/// 8 horas) y las predecesoras enlazadas por código de ítem o número de fila (fin a comienzo).
 /// </summary>
 public static class ScheduleMsProjectExporter
 {
@@ -15,13 +15,15 @@ public static class ScheduleMsProjectExporter
     public static void Export(ProjectInfoRow project, IReadOnlyList<ScheduleChapterRow> rows, int totalSemanas, DateTime fechaInicio, string path)
     {
         var start = fechaInicio.Date.AddHours(8);
-        // UID por código de ítem para resolver las predecesoras ("3.1" o "3,1" son el mismo).
+        // UID por código de ítem y por número de fila (1, 2, …), como resuelve la pantalla las
+        // predecesoras; ante claves repetidas gana la primera.
         var uidByCode = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < rows.Count; i++)
         {
             var code = NormalizeCode(rows[i].ItemCode);
             if (code.Length > 0 && !uidByCode.ContainsKey(code))
                 uidByCode[code] = i + 1;
+            uidByCode.TryAdd((i + 1).ToString(), i + 1);
         }
 
         var tasks = new XElement(Ns + "Tasks");
@@ -44,11 +46,20 @@ public static class ScheduleMsProjectExporter
                 new XElement(Ns + "Summary", r.EsTitulo ? 1 : 0),
                 new XElement(Ns + "Notes", r.Observaciones));
 
-            if (uidByCode.TryGetValue(NormalizeCode(r.Predecesora), out var predUid) && predUid != i + 1)
+            // Una predecesora por cada código separado por "," o ";"; como en la pantalla, se
+            // omite la propia fila y el título padre de una partida.
+            var predUids = new HashSet<int>();
+            foreach (var p in (r.Predecesora ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                task.Add(new XElement(Ns + "PredecessorLink",
-                    new XElement(Ns + "PredecessorUID", predUid),
-                    new XElement(Ns + "Type", 1)));
+                var predCode = NormalizeCode(p);
+                if (!uidByCode.TryGetValue(predCode, out var predUid) || predUid == i + 1) continue;
+                if (!r.EsTitulo && rows[predUid - 1].EsTitulo && string.Equals(NormalizeCode(r.ParentItemCode), predCode, StringComparison.OrdinalIgnoreCase)) continue;
+                if (predUids.Add(predUid))
+                {
+                    task.Add(new XElement(Ns + "PredecessorLink",
+                        new XElement(Ns + "PredecessorUID", predUid),
+                        new XElement(Ns + "Type", 1)));
+                }
             }
 
             tasks.Add(task);

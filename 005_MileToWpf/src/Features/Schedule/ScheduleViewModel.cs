@@ -268,6 +268,7 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
         }
 
         RecalculateSummaryTasks();
+        RecalculatePredecessors();
         RebuildWeeksHeader();
         UpdateKpis();
     }
@@ -322,6 +323,8 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
         {
             RecalculateSummaryTasks();
         }
+        // Any edit (dates, duration or the Predecesora text) can move its dependents.
+        RecalculatePredecessors();
 
         // The session list is rebuilt from the current rows so it keeps the on-screen order.
         _session.ProjectInfo.CronogramaCapitulos = Chapters.Select(x => x.Row).ToList();
@@ -551,6 +554,7 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
                 EnsureCapacityWeeks));
         }
         RecalculateSummaryTasks();
+        RecalculatePredecessors();
         _session.ProjectInfo.CronogramaCapitulos = Chapters.Select(x => x.Row).ToList();
         _session.MarkDirty();
         RefreshTimelineBars();
