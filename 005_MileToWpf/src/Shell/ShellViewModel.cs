@@ -1592,16 +1592,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
     {
         if (navigationHistory.TryNavigateBack(CurrentRoute, out var target))
         {
-            try
-            {
-                RequestNavigate(target);
-            }
-            finally
-            {
-                navigationHistory.EndNavigation();
-            }
-
-            UpdateNavigationHistoryCommands();
+            NavigateFromHistory(target);
         }
     }
 
@@ -1610,17 +1601,26 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
     {
         if (navigationHistory.TryNavigateForward(CurrentRoute, out var target))
         {
-            try
-            {
-                RequestNavigate(target);
-            }
-            finally
-            {
-                navigationHistory.EndNavigation();
-            }
-
-            UpdateNavigationHistoryCommands();
+            NavigateFromHistory(target);
         }
+    }
+
+    /// <summary>
+    /// The history keeps its move open while the page changes, so this navigation is not recorded
+    /// again; it is closed even when the current page refuses to be left.
+    /// </summary>
+    private void NavigateFromHistory(ShellRoute target)
+    {
+        try
+        {
+            RequestNavigate(target);
+        }
+        finally
+        {
+            navigationHistory.EndNavigation();
+        }
+
+        UpdateNavigationHistoryCommands();
     }
 
     private void UpdateNavigationHistoryCommands()
