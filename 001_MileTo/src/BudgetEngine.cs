@@ -125,6 +125,8 @@ public sealed class BudgetEngine
         foreach (var row in cubList.Where(x => string.IsNullOrWhiteSpace(x.ItemId) || !dirty.Contains(x.ItemId)))
         {
             if (string.IsNullOrWhiteSpace(row.Codigo) && string.IsNullOrWhiteSpace(row.Descripcion)) continue;
+            if (settings.ApuMode == BudgetApuMode.ApuManda &&
+                !string.IsNullOrWhiteSpace(row.ItemId) && apuByItem.ContainsKey(row.ItemId)) continue;
             AddMaterialTotalFromCubicacionRow(result, row, settings);
         }
 
@@ -136,7 +138,8 @@ public sealed class BudgetEngine
             var hasValuedCub = cubByItem.TryGetValue(apu.ItemId, out var cubRows) &&
                                cubRows.Any(HasValuedCubicacionRow);
             var apuWins = settings.ApuMode == BudgetApuMode.ApuManda ||
-                          (settings.ApuMode == BudgetApuMode.CubicacionManda && !hasValuedCub);
+                          ((settings.ApuMode == BudgetApuMode.CubicacionManda ||
+                            settings.ApuMode == BudgetApuMode.CubicacionMasApuComplementarios) && !hasValuedCub);
             if (!apuWins) continue;
             if (apu.CostoMaterialUf <= 0m) continue;
             // This quantity lookup can add a CantidadCero inconsistency for a clean item on every
@@ -223,6 +226,7 @@ public sealed class BudgetEngine
         }
 
         AddGlobalPercentages(result, settings);
+        ApplyFrozenSales(result, settings);
         ClearDirtyItems();
 
         return BuildCostBreakdown(result, settings);
@@ -390,13 +394,13 @@ public sealed class BudgetEngine
             case BudgetApuMode.CubicacionManda:
                 // When take-off has the priority, an APU is priced only for items whose take-off
                 // carries no quantity or price.
-                foreach (var apu in apuList.Where(a => !commercialRulesByItemId.ContainsKey(a.ItemId) && !itemsWithValuedCubicacion.Contains(a.ItemId)))
+                foreach (var apu in apuList.Where(a => (string.IsNullOrWhiteSpace(a.ItemId) || !commercialRulesByItemId.ContainsKey(a.ItemId)) && !itemsWithValuedCubicacion.Contains(a.ItemId)))
                     AddApuRow(result, apu, GetItemQuantity(itemById, apu.ItemId, result), fullApu: true,
                         InferArea(areaByItem, apu.ItemId), settings);
                 break;
 
             case BudgetApuMode.ApuManda:
-                foreach (var apu in apuList.Where(a => !commercialRulesByItemId.ContainsKey(a.ItemId)))
+                foreach (var apu in apuList.Where(a => string.IsNullOrWhiteSpace(a.ItemId) || !commercialRulesByItemId.ContainsKey(a.ItemId)))
                     AddApuRow(result, apu, GetItemQuantity(itemById, apu.ItemId, result), fullApu: true,
                         InferArea(areaByItem, apu.ItemId), settings);
                 foreach (var row in cub.Where(x => (string.IsNullOrWhiteSpace(x.ItemId) || !itemsWithApu.Contains(x.ItemId)) &&
@@ -408,7 +412,7 @@ public sealed class BudgetEngine
                 break;
 
             case BudgetApuMode.CubicacionMasApuComplementarios:
-                foreach (var apu in apuList.Where(a => !commercialRulesByItemId.ContainsKey(a.ItemId)))
+                foreach (var apu in apuList.Where(a => string.IsNullOrWhiteSpace(a.ItemId) || !commercialRulesByItemId.ContainsKey(a.ItemId)))
                 {
                     var hasValuedCub = !string.IsNullOrWhiteSpace(apu.ItemId) && itemsWithValuedCubicacion.Contains(apu.ItemId);
                     // With valued take-off the APU adds only its complementary resources
