@@ -121,7 +121,7 @@ public static class EconomicEngine
 
             // The subtotal moves forward only for concepts that affect the price; informative
             // results are still added to their category totals.
-            if (!concept.IsInformative) subtotal = postSubtotal;
+            if (!concept.IsInformative && concept.AffectsFinalPrice) subtotal = postSubtotal;
             AccumulateCategory(concept.Category, roundedValue,
                 ref totalIndirect, ref totalOverhead, ref totalAdmin, ref totalSupervision,
                 ref totalContingency, ref totalRisk, ref totalProfit, ref totalSurcharges,
