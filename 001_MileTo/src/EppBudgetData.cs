@@ -74,7 +74,7 @@ public sealed class EppBudgetData
             ("Mascarilla Desechable", 0m, 720m)));
 
         epp.MoIndirecta.Add(Seccion("I — Vestimenta", "6 meses",
-            ("Zapatos de seguridad", 0m, 30000m),
+            ("Zapatos de seguridad", 0m, 6900m),
             ("Pantalones Jeans", 0m, 5050m),
             ("Polera", 0m, 2800m),
             ("Chaquetilla o Geólogo", 0m, 4490m),

@@ -46,7 +46,7 @@ public class JobsCostTests
 
         // One direct kit per worker each 3 months; half an indirect kit (6-month cycle).
         Assert.Equal(4m * (6_900 + 5_050 + 2_800 + 4_490 + 1_180 + 180 + 1_980 + 170 + 990 + 720), epp.TotalDirecta);
-        Assert.Equal(0.5m * (30_000 + 5_050 + 2_800 + 4_490 + 9_200 + 180 + 1_980 + 170 + 990 + 720), epp.TotalIndirecta);
+        Assert.Equal(0.5m * (6_900 + 5_050 + 2_800 + 4_490 + 9_200 + 180 + 1_980 + 170 + 990 + 720), epp.TotalIndirecta);
         var go = data.GastosOperacionales.Single(c => c.Codigo == "3.5");
         Assert.Equal(epp.GranTotal, go.MontoClp);
         Assert.Equal(ExcelCostosBridge.SumGastosOperacionalesClp(data.GastosOperacionales), backend.Get<DashboardPresenter>().BuildCost(data).GastosOperacionalesUf);
