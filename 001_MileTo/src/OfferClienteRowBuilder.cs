@@ -65,14 +65,14 @@ public static class OfferClienteRowBuilder
 
         // Weight of a budget item. With no positive cost data at all, spread evenly so the
         // sum of rows still equals the total target.
-        var baseTotal = costeables.Sum(x => ventaByItem.TryGetValue(x.Id!, out var v) ? v : 0m);
+        var baseTotal = costeables.Sum(x => x.Id != null && ventaByItem.TryGetValue(x.Id, out var v) ? v : 0m);
 
         // Shares sum to 1 over the costeable items whenever baseTotal is positive or there is at
         // least one costeable item. Example: weights 30 and 10 give 0.75 and 0.25 of the target.
         decimal ShareOf(ItemizadoRow it)
         {
             if (baseTotal > 0m)
-                return ventaByItem.TryGetValue(it.Id!, out var v) ? v / baseTotal : 0m;
+                return it.Id != null && ventaByItem.TryGetValue(it.Id, out var v) ? v / baseTotal : 0m;
             return costeables.Count > 0 ? 1m / costeables.Count : 0m;
         }
 
