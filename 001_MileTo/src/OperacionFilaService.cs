@@ -152,7 +152,7 @@ public static class OperacionFilaService
 
         // Variables come from all rows, not only formula rows, so plain quantities feed the
         // formulas.
-        var vars = BuildVariables(rows.Select(r => (r.Codigo, r.Cantidad)));
+        var vars = BuildVariables(rows.Where(r => r != null).Select(r => (r!.Codigo, r!.Cantidad)));
 
         // Índice de dependencias: a partir del identificador usado en la
         // operación se busca la fila cuyo código normalizado coincide.
