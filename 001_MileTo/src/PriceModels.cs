@@ -120,7 +120,7 @@ public static class PriceConversion
 
         // Integer values in [1, 1000] for materials are legacy CLP rows
         // (e.g. 850 = $850). Decimal values ≤1000 are true UF.
-        if (isMo) return ufField;
+        if (isMo) return valorUfClp > 0m ? Math.Round(ufField * valorUfClp, 0, MidpointRounding.AwayFromZero) : 0m;
         // Whole numbers are treated as pesos (850 stays 850), while 2.5 UF at 39,000 gives 97,500
         // CLP.
         if (ufField == decimal.Truncate(ufField)) return ufField;
