@@ -637,11 +637,11 @@ namespace MileTo
             curRes  ??= Array.Empty<CubicacionRow>();
 
             var baseDict = baseRes
-                .GroupBy(r => !string.IsNullOrWhiteSpace(r.Codigo) ? r.Codigo : r.Descripcion, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(r => (!string.IsNullOrWhiteSpace(r.Codigo) ? r.Codigo : r.Descripcion) ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
             var curDict = curRes
-                .GroupBy(r => !string.IsNullOrWhiteSpace(r.Codigo) ? r.Codigo : r.Descripcion, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(r => (!string.IsNullOrWhiteSpace(r.Codigo) ? r.Codigo : r.Descripcion) ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
             var allKeys = new HashSet<string>(baseDict.Keys, StringComparer.OrdinalIgnoreCase);
