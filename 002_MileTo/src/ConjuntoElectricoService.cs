@@ -210,7 +210,8 @@ public sealed class ConjuntoElectricoService
             }
             else
             {
-                // Plain resources need no total: Rendimiento times scale is already per unit.
+                // Plain resources: Rendimiento times scale is per unit, with the minimum applied to
+                // the line total.
                 rendimiento = ComputeRendimiento(baseQty, recurso, conjunto.Parametros);
             }
             // Resources whose yield comes out zero or negative are left out of the breakdown
@@ -632,7 +633,8 @@ public sealed class ConjuntoElectricoService
     }
 
     private static decimal ComputeRendimiento(decimal baseQty, ConjuntoRecursoRow recurso, Dictionary<string, decimal> parametros) =>
-        ApplyMin(recurso.Rendimiento * Scale(recurso, parametros), recurso.Minimo);
+        ApplyMin((baseQty > 0m ? baseQty : 1m) * recurso.Rendimiento * Scale(recurso, parametros), recurso.Minimo)
+            / (baseQty > 0m ? baseQty : 1m);
 
     private static decimal Scale(ConjuntoRecursoRow recurso, Dictionary<string, decimal> parametros)
     {
