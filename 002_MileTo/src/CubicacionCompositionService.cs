@@ -806,7 +806,7 @@ public sealed class CubicacionCompositionService
     {
         return new CubicacionRecursoRow
         {
-            Id = string.IsNullOrWhiteSpace(row.Id) ? Guid.NewGuid().ToString("N") : row.Id,
+            Id = string.IsNullOrWhiteSpace(row.Id) ? (row.Id = Guid.NewGuid().ToString("N")) : row.Id,
             ItemId = row.ItemId ?? "",
             Tipo = string.IsNullOrWhiteSpace(row.Tipo) ? "MAT" : row.Tipo,
             Codigo = row.Codigo ?? "",
