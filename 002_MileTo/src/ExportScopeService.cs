@@ -193,10 +193,10 @@ public static class ExportScopeService
             return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
-        // Blank item ids are skipped. Unlike BuildAreaOptions, a row with a blank area never
-        // matches "General" here, so choosing that option gives an empty set and a full export.
+        // Blank item ids are skipped. As in BuildAreaOptions, a row with a blank area
+        // matches "General" here.
         HashSet<string> directIds = source.Cubicacion
-            .Where(row => string.Equals(NormalizeArea(row.Area), NormalizeArea(normalizedArea), StringComparison.OrdinalIgnoreCase))
+            .Where(row => string.Equals(NormalizeArea(string.IsNullOrWhiteSpace(row.Area) ? "General" : row.Area), NormalizeArea(normalizedArea), StringComparison.OrdinalIgnoreCase))
             .Select(row => row.ItemId)
             .Where(id => !string.IsNullOrWhiteSpace(id))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
