@@ -478,6 +478,10 @@ namespace MileTo
                 .GroupBy(m => m.RowId!, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
+            var deselectedRowIds = new HashSet<string>(mappings
+                .Where(m => !m.IsSelected && !string.IsNullOrEmpty(m.RowId))
+                .Select(m => m.RowId!), StringComparer.OrdinalIgnoreCase);
+
             var mappingDict = selected
                 .Where(m => !string.IsNullOrWhiteSpace(m.TargetCodigo) || !string.IsNullOrWhiteSpace(m.TargetDescripcion))
                 .GroupBy(m => !string.IsNullOrWhiteSpace(m.SourceCodigo) ? m.SourceCodigo.Trim() : m.SourceDescripcion.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -496,7 +500,7 @@ namespace MileTo
                         rowIdMap.TryGetValue(cub.Id, out mapping);
                     }
 
-                    if (mapping == null)
+                    if (mapping == null && !deselectedRowIds.Contains(cub.Id ?? ""))
                     {
                         mappingDict.TryGetValue(normalizedKey, out mapping);
                     }
@@ -547,7 +551,7 @@ namespace MileTo
                             rowIdMap.TryGetValue(res.Id, out mapping);
                         }
 
-                        if (mapping == null)
+                        if (mapping == null && !deselectedRowIds.Contains(res.Id ?? ""))
                         {
                             mappingDict.TryGetValue(normalizedKey, out mapping);
                         }
@@ -617,6 +621,10 @@ namespace MileTo
                 .GroupBy(m => m.RowId!, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
+            var deselectedRowIds = new HashSet<string>(mappings
+                .Where(m => !m.IsSelected && !string.IsNullOrEmpty(m.RowId))
+                .Select(m => m.RowId!), StringComparer.OrdinalIgnoreCase);
+
             // Grouping keeps the first mapping per code, compared case-insensitively. Later
             // duplicates with the same source code are silently ignored in the keyed lookups,
             // though they still take part in the substring passes and the Materiales pass.
@@ -647,7 +655,7 @@ namespace MileTo
                         rowIdMap.TryGetValue(cub.Id, out mapping);
                     }
 
-                    if (mapping == null)
+                    if (mapping == null && !deselectedRowIds.Contains(cub.Id ?? ""))
                     {
                         mappingDict.TryGetValue(normalizedKey, out mapping);
                     }
@@ -714,7 +722,7 @@ namespace MileTo
                             rowIdMap.TryGetValue(res.Id, out mapping);
                         }
 
-                        if (mapping == null)
+                        if (mapping == null && !deselectedRowIds.Contains(res.Id ?? ""))
                         {
                             mappingDict.TryGetValue(normalizedKey, out mapping);
                         }
@@ -767,11 +775,18 @@ namespace MileTo
                         // Tuberia 1
                         if (!string.IsNullOrWhiteSpace(circuito.TipoTuberia))
                         {
-                            // A direct key lookup only hits when the pipe type equals a selected
-                            // mapping's trimmed source code or description; the code is written
-                            // only when the mapping has a target code, otherwise the substring
-                            // pass below runs.
-                            if (mappingDict.TryGetValue(circuito.TipoTuberia, out var mapping) && !string.IsNullOrWhiteSpace(mapping.TargetCodigo))
+                            // The scan key "TUBERIA <type> <section>" is looked up first. A direct
+                            // key lookup then hits when the pipe type equals a selected mapping's
+                            // trimmed source code or description; the code is written only when
+                            // the mapping has a target code, otherwise the substring pass below
+                            // runs.
+                            string scKey = ("TUBERIA " + circuito.TipoTuberia + " " + circuito.SeccionTuberia).Trim();
+                            if (mappingDict.TryGetValue(scKey, out var scMapping) && !string.IsNullOrWhiteSpace(scMapping.TargetCodigo))
+                            {
+                                circuito.TipoTuberia = ToTipoTuberia(scMapping.TargetCodigo, scKey, circuito.TipoTuberia);
+                                affectedItems.Add(cuadro.Id);
+                            }
+                            else if (mappingDict.TryGetValue(circuito.TipoTuberia, out var mapping) && !string.IsNullOrWhiteSpace(mapping.TargetCodigo))
                             {
                                 circuito.TipoTuberia = mapping.TargetCodigo;
                                 // Circuit changes record the board's Id in affectedItems, so the
@@ -805,7 +820,13 @@ namespace MileTo
                         // Tuberia 2
                         if (!string.IsNullOrWhiteSpace(circuito.TipoTuberia2))
                         {
-                            if (mappingDict.TryGetValue(circuito.TipoTuberia2, out var mapping2) && !string.IsNullOrWhiteSpace(mapping2.TargetCodigo))
+                            string scKey2 = ("TUBERIA " + circuito.TipoTuberia2 + " " + circuito.SeccionTuberia2).Trim();
+                            if (mappingDict.TryGetValue(scKey2, out var scMapping2) && !string.IsNullOrWhiteSpace(scMapping2.TargetCodigo))
+                            {
+                                circuito.TipoTuberia2 = ToTipoTuberia(scMapping2.TargetCodigo, scKey2, circuito.TipoTuberia2);
+                                affectedItems.Add(cuadro.Id);
+                            }
+                            else if (mappingDict.TryGetValue(circuito.TipoTuberia2, out var mapping2) && !string.IsNullOrWhiteSpace(mapping2.TargetCodigo))
                             {
                                 circuito.TipoTuberia2 = mapping2.TargetCodigo;
                                 affectedItems.Add(cuadro.Id);
@@ -922,6 +943,21 @@ namespace MileTo
                 newTotal,
                 netChange,
                 selected.Count);
+        }
+
+        /// <summary>
+        /// Strips the "TUBERIA " prefix and the section suffix of a scan key from a target code.
+        /// </summary>
+        private static string ToTipoTuberia(string targetCodigo, string scanKey, string tipo)
+        {
+            const string prefix = "TUBERIA ";
+            string suffix = scanKey.Substring(Math.Min(scanKey.Length, (prefix + tipo).Length));
+            string result = targetCodigo.Trim();
+            if (result.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                result = result.Substring(prefix.Length);
+            if (suffix.Length > 0 && result.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                result = result.Substring(0, result.Length - suffix.Length);
+            return result.Trim();
         }
 
         /// <summary>
