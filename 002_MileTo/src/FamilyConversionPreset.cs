@@ -19,10 +19,15 @@ public sealed class FamilyConversionPreset
     public string SourcePrefix { get; set; } = "";
     public string TargetPrefix { get; set; } = "";
     /// <summary>
-    /// Case-insensitive keys, but a deserialized preset gets a default comparer dictionary, so
-    /// lookups after loading are case-sensitive.
+    /// Case-insensitive keys; an assigned dictionary (e.g. from deserialization) is copied into a
+    /// case-insensitive one, so lookups after loading stay case-insensitive.
     /// </summary>
-    public Dictionary<string, string> ItemOverrides { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string> ItemOverrides
+    {
+        get => _itemOverrides;
+        set => _itemOverrides = value is null ? null! : new(value, StringComparer.OrdinalIgnoreCase);
+    }
+    private Dictionary<string, string> _itemOverrides = new(StringComparer.OrdinalIgnoreCase);
     public bool IsFactory { get; set; }
 
     public override string ToString() => Name;
