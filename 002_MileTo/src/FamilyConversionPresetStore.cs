@@ -12,6 +12,7 @@ namespace MileTo;
 public sealed class FamilyConversionPresetStore : IFamilyConversionPresetStore
 {
     private readonly string presetsFilePath;
+    private bool lastLoadFailed;
 
     /// <summary>
     /// A blank or whitespace path falls back to the per-user local application data folder.
@@ -30,8 +31,8 @@ public sealed class FamilyConversionPresetStore : IFamilyConversionPresetStore
     }
 
     /// <summary>
-    /// Reading can write: an empty or unreadable file is replaced by the factory set, and missing
-    /// factory ids are appended and saved.
+    /// Reading can write: a missing or empty file is replaced by the factory set, and missing
+    /// factory ids are appended and saved. An unreadable file is left untouched.
     /// </summary>
     public IReadOnlyList<FamilyConversionPreset> GetAllPresets()
     {
@@ -117,10 +118,12 @@ public sealed class FamilyConversionPresetStore : IFamilyConversionPresetStore
 
     /// <summary>
     /// Missing file, bad JSON, read errors, "null" or an empty array all yield a new empty list,
-    /// which callers treat as "no saved presets".
+    /// which callers treat as "no saved presets"; bad JSON and read errors also block saving
+    /// until the next successful load.
     /// </summary>
     private List<FamilyConversionPreset> LoadFromDisk()
     {
+        lastLoadFailed = false;
         try
         {
             if (File.Exists(presetsFilePath))
@@ -135,6 +138,7 @@ public sealed class FamilyConversionPresetStore : IFamilyConversionPresetStore
         }
         catch
         {
+            lastLoadFailed = true;
         }
 
         return new List<FamilyConversionPreset>();
@@ -146,6 +150,8 @@ public sealed class FamilyConversionPresetStore : IFamilyConversionPresetStore
     /// </summary>
     private void SaveToDisk(List<FamilyConversionPreset> presets)
     {
+        if (lastLoadFailed) return;
+
         try
         {
             var dir = Path.GetDirectoryName(presetsFilePath);
