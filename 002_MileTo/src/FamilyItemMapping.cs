@@ -93,6 +93,7 @@ public sealed class FamilyItemMapping : INotifyPropertyChanged
                 OnPropertyChanged(nameof(SubtotalActualClp));
                 OnPropertyChanged(nameof(NuevoSubtotalClp));
                 OnPropertyChanged(nameof(DeltaClp));
+                OnPropertyChanged(nameof(DeltaFormatted));
             }
         }
     }
@@ -110,6 +111,7 @@ public sealed class FamilyItemMapping : INotifyPropertyChanged
                 OnPropertyChanged(nameof(PrecioActualClp));
                 OnPropertyChanged(nameof(SubtotalActualClp));
                 OnPropertyChanged(nameof(DeltaClp));
+                OnPropertyChanged(nameof(DeltaFormatted));
                 OnPropertyChanged(nameof(DeltaUnitarioClp));
             }
         }
@@ -156,6 +158,7 @@ public sealed class FamilyItemMapping : INotifyPropertyChanged
                 OnPropertyChanged(nameof(NuevoPrecioClp));
                 OnPropertyChanged(nameof(NuevoSubtotalClp));
                 OnPropertyChanged(nameof(DeltaClp));
+                OnPropertyChanged(nameof(DeltaFormatted));
                 OnPropertyChanged(nameof(DeltaUnitarioClp));
             }
         }
