@@ -177,7 +177,7 @@ public static class ItemizadoImportParser
             // With cDesc = 3, unit is guessed at column 4. With no unit found, quantity is guessed
             // at column 5.
             var guess = cDesc + 1;
-            if (guess != cItem && ColumnHasData(table, dataStartRow, guess))
+            if (guess != cItem && guess != cCant && ColumnHasData(table, dataStartRow, guess))
                 cUnidad = guess;
         }
         if (cCant < 0)
