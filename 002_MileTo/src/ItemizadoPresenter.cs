@@ -228,6 +228,7 @@ public sealed class ItemizadoPresenter
         if (HasChildPartidas(item.Id))
             return false;
 
+        _session.EnsureWritable("convertir un título en partida");
         item.EsTitulo = false;
         if (item.Cantidad <= 0)
             item.Cantidad = 1m;
