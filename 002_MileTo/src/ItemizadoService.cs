@@ -1,6 +1,7 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace MileTo;
@@ -97,7 +98,7 @@ public sealed class ItemizadoService : IItemizadoService
         // are ignored.
         foreach (var x in itemizado.Where(x => x.EsTitulo)) {
             var itemText = (x.Item ?? "").Replace(",", ".").Trim();
-            if (decimal.TryParse(itemText, out var numericItem)) {
+            if (decimal.TryParse(itemText, NumberStyles.Number, CultureInfo.InvariantCulture, out var numericItem)) {
                 var chapter = (int)Math.Truncate(numericItem);
                 if (chapter >= nextChapter)
                     nextChapter = chapter + 1;
@@ -271,7 +272,8 @@ public sealed class ItemizadoService : IItemizadoService
                 string.IsNullOrWhiteSpace(cell.Item))
                 continue;
 
-            if (i >= itemizado.Count) {
+            var rowIndex = i;
+            if (rowIndex >= itemizado.Count) {
                 // A grid row past the list end becomes a new row; a code with no dot is treated as
                 // a title. Without an id a partida gets "0.0." plus a five-digit position, e.g.
                 // row 7 gives "0.0.00007".
@@ -280,14 +282,15 @@ public sealed class ItemizadoService : IItemizadoService
                     ? (isTitle ? cell.Item.Replace(",", ".") : "0.0." + (i + 1).ToString("00000"))
                     : cell.Id;
                 itemizado.Add(new ItemizadoRow { Id = fallbackId, EsTitulo = isTitle });
+                rowIndex = itemizado.Count - 1;
             }
 
-            itemizado[i].Id = string.IsNullOrWhiteSpace(cell.Id) ? itemizado[i].Id : cell.Id;
-            itemizado[i].Item = (cell.Item ?? "").Trim();
-            itemizado[i].Descripcion = (cell.Descripcion ?? "").Trim();
+            itemizado[rowIndex].Id = string.IsNullOrWhiteSpace(cell.Id) ? itemizado[rowIndex].Id : cell.Id;
+            itemizado[rowIndex].Item = (cell.Item ?? "").Trim();
+            itemizado[rowIndex].Descripcion = (cell.Descripcion ?? "").Trim();
             // A blank unit falls back to "GL".
-            itemizado[i].Unidad = string.IsNullOrWhiteSpace(cell.Unidad) ? "GL" : cell.Unidad.Trim();
-            itemizado[i].Cantidad = cell.Cantidad;
+            itemizado[rowIndex].Unidad = string.IsNullOrWhiteSpace(cell.Unidad) ? "GL" : cell.Unidad.Trim();
+            itemizado[rowIndex].Cantidad = cell.Cantidad;
         }
     }
 
