@@ -42,7 +42,7 @@ public sealed class ItemizadoWorkspaceService : IItemizadoWorkspaceService
             var row = gridState.Rows[index];
             var itemState = row.EsTitulo ? PartidaCompletionState.Empty : gridState.Completion.GetState(row.Id);
             var itemDetail = row.EsTitulo ? gridState.Completion.GetDetail(row.Id) : gridState.Completion.GetDetail(row.Id);
-            var total = totalsByItem.TryGetValue(row.Id, out var totalUf) ? totalUf : 0m;
+            var total = totalsByItem.TryGetValue(row.Id ?? "", out var totalUf) ? totalUf : 0m;
             var hasPrice = !row.EsTitulo && total > 0m;
             // The unit price is derived from the total, not stored. For example, a total of 12 UF
             // over a quantity of 4 gives 3 UF per unit. It stays 0 when either value is 0, so
@@ -299,7 +299,7 @@ public sealed class ItemizadoWorkspaceService : IItemizadoWorkspaceService
             // still be keyed by Id. If Items repeat, only the first Id is kept.
             var itemIdByItem = (session.Itemizado ?? new List<ItemizadoRow>())
                 .Where(x => !x.EsTitulo)
-                .GroupBy(x => x.Item, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(x => x.Item ?? "", StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().Id, StringComparer.OrdinalIgnoreCase);
             var offerRows = OfferClienteRowBuilder.Build(
                 session.Itemizado,
