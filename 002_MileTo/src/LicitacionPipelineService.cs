@@ -49,7 +49,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
         lock (_syncRoot) {
             // Every write rereads the file inside the lock, so each change applies to the latest
             // saved list.
-            var list = GetAll().ToList();
+            var list = LoadForWrite();
             // An existing entry is replaced when either its Id or its correlativo matches;
             // otherwise the new item goes first.
             var idx = list.FindIndex(x => string.Equals(x.Id, item.Id, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Correlativo, item.Correlativo, StringComparison.OrdinalIgnoreCase));
@@ -62,7 +62,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
     public void Delete(string id) {
         if (string.IsNullOrWhiteSpace(id)) return;
         lock (_syncRoot) {
-            var list = GetAll().ToList();
+            var list = LoadForWrite();
             list.RemoveAll(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase));
             Persist(list);
         }
@@ -107,7 +107,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
     public void LinkQce(string correlativo, string qcePath) {
         if (string.IsNullOrWhiteSpace(correlativo)) return;
         lock (_syncRoot) {
-            var list = GetAll().ToList();
+            var list = LoadForWrite();
             var item = list.FirstOrDefault(x => string.Equals(x.Correlativo, correlativo, StringComparison.OrdinalIgnoreCase));
             if (item != null) {
                 item.QceFilePath = qcePath;
@@ -122,5 +122,11 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
         var options = new JsonSerializerOptions { WriteIndented = true };
         var json = JsonSerializer.Serialize(items, options);
         File.WriteAllText(_storagePath, json);
+    }
+
+    private List<LicitacionItem> LoadForWrite() {
+        if (!File.Exists(_storagePath)) return new List<LicitacionItem>();
+        var json = File.ReadAllText(_storagePath);
+        return JsonSerializer.Deserialize<List<LicitacionItem>>(json) ?? new List<LicitacionItem>();
     }
 }
