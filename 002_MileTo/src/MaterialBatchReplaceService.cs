@@ -191,8 +191,7 @@ namespace MileTo
 
         /// <summary>
         /// Overwrites every match in place, then marks the session dirty. The returned totals
-        /// always come from the preview, which covers both take-off rows and analyses whatever the
-        /// two flags say.
+        /// come from the preview rows of the places that the two flags select.
         /// </summary>
         public MaterialBatchReplaceResult ExecuteReplacement(
             BudgetProjectSession session,
@@ -220,6 +219,10 @@ namespace MileTo
             int apusReemplazados = 0;
             // Counts line items, not rows: three matching rows under one item count once.
             var affectedPartidaIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+            // Take-off rows come first in the preview, so the first cubCount rows are take-off rows.
+            int cubCount = session.Cubicacion.Count(c => Matches(c.Codigo, c.Descripcion, cleanSource));
+            previews = previews.Where((p, i) => i < cubCount ? replaceInCubicacion : replaceInApu).ToList();
 
             decimal totalActualClp = previews.Sum(p => p.SubtotalActualClp);
             decimal totalNuevoClp = previews.Sum(p => p.NuevoSubtotalClp);
