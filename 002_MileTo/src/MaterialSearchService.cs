@@ -595,7 +595,7 @@ public sealed class MaterialSearchService : IMaterialSearchService
         // Evita duplicar sugerencias con la misma pista y etiqueta.
         return suggestions
             .Where(x => !string.IsNullOrWhiteSpace(x.Label))
-            .GroupBy(x => Normalize(x.Hint + "|" + x.Label), StringComparer.OrdinalIgnoreCase)
+            .GroupBy(x => Normalize(x.Hint) + "|" + Normalize(x.Label), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .Take(max)
             .ToList();
