@@ -63,6 +63,10 @@ public sealed class PriceTraceabilityService : IPriceTraceabilityService
             {
                 // Resources without a material code use their own Id as the trace code.
                 var code = string.IsNullOrWhiteSpace(recurso.CodigoMaterial) ? recurso.Id : recurso.CodigoMaterial.Trim();
+                var estado = ResolveApuResourceStatus(recurso, proyecto);
+                // A resource without its own price date is judged by the APU price date.
+                if (recurso.FechaPrecio == default && estado is PriceTraceStatus.PrecioVencido or PriceTraceStatus.OK)
+                    estado = proyecto.IsPrecioVencido(apu.FechaPrecio) ? PriceTraceStatus.PrecioVencido : PriceTraceStatus.OK;
                 result.Add(new PriceTraceabilityRow
                 {
                     Codigo = code,
@@ -76,7 +80,7 @@ public sealed class PriceTraceabilityService : IPriceTraceabilityService
                     Usuario = usuario ?? "",
                     FechaPrecio = recurso.FechaPrecio == default ? apu.FechaPrecio : recurso.FechaPrecio,
                     UltimaActualizacion = proyecto.FechaModificacion == default ? AppClock.Now : proyecto.FechaModificacion,
-                    Estado = ResolveApuResourceStatus(recurso, proyecto),
+                    Estado = estado,
                     UsadoEn = apu.ItemId,
                     Observacion = recurso.Nota ?? "Recurso de APU profesional."
                 });
