@@ -13,9 +13,12 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 	public ProjectCollaborationLockService(){
 		heartbeatTimer = new Timer(
 			_ => {
-				// Work is moved off the timer callback; heartbeats can overlap if one run takes
-				// longer than the interval.
-				_ = Task.Run(UpdateHeartbeat);
+				// Work is moved off the timer callback; runs are serialised with the callers through
+				// syncRoot.
+				_ = Task.Run(() => {
+					lock(syncRoot)
+						UpdateHeartbeat();
+				});
 			},
 			null,
 			HeartbeatInterval,
@@ -43,26 +46,28 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 	}
 
 	public bool OwnsActiveLock(string projectPath){
-		if(disposed || string.IsNullOrWhiteSpace(projectPath))
-			return false;
+		lock(syncRoot){
+			if(disposed || string.IsNullOrWhiteSpace(projectPath))
+				return false;
 
-		if(lockStream is null || string.IsNullOrWhiteSpace(currentLockPath))
-			return false;
+			if(lockStream is null || string.IsNullOrWhiteSpace(currentLockPath))
+				return false;
 
-		var expectedPath = GetLockPath(projectPath);
-		if(!string.Equals(currentLockPath, expectedPath, StringComparison.OrdinalIgnoreCase))
-			return false;
+			var expectedPath = GetLockPath(projectPath);
+			if(!string.Equals(currentLockPath, expectedPath, StringComparison.OrdinalIgnoreCase))
+				return false;
 
-		try {
-			// Do not cache OwnLock while a write lease is active: if heartbeat failed to read/write
-			// under load, the next block save must still succeed if the lock file is ours.
-			var data = ReadLockDataFromDisk(expectedPath);
-			// Ownership is decided only by the instance id on disk, not by machine or process, so
-			// a second instance in the same process is not the owner.
-			return data != null &&
-				string.Equals(data.InstanceId, instanceId, StringComparison.OrdinalIgnoreCase);
-		} catch(Exception) {
-			return false;
+			try {
+				// Do not cache OwnLock while a write lease is active: if heartbeat failed to read/write
+				// under load, the next block save must still succeed if the lock file is ours.
+				var data = ReadLockDataFromDisk(expectedPath);
+				// Ownership is decided only by the instance id on disk, not by machine or process, so
+				// a second instance in the same process is not the owner.
+				return data != null &&
+					string.Equals(data.InstanceId, instanceId, StringComparison.OrdinalIgnoreCase);
+			} catch(Exception) {
+				return false;
+			}
 		}
 	}
 
@@ -80,20 +85,22 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 	/// Revalida propiedad del lock fuera de un write lease para reapretar el heartbeat (p. ej. tras reattach).
 	/// </summary>
 	public bool TryRefreshLease(string projectPath){
-		if(!OwnsActiveLock(projectPath))
-			return false;
-
-		try {
-			if(lockStream is null || currentUser is null)
+		lock(syncRoot){
+			if(!OwnsActiveLock(projectPath))
 				return false;
 
-			// Rewrites the lock with new creation and heartbeat times rather than only bumping the
-			// heartbeat.
-			var fresh = BuildLockData(projectPath, currentUser);
-			WriteLockDataToStream(fresh);
-			return true;
-		} catch(Exception) {
-			return false;
+			try {
+				if(lockStream is null || currentUser is null)
+					return false;
+
+				// Rewrites the lock with new creation and heartbeat times rather than only bumping the
+				// heartbeat.
+				var fresh = BuildLockData(projectPath, currentUser);
+				WriteLockDataToStream(fresh);
+				return true;
+			} catch(Exception) {
+				return false;
+			}
 		}
 	}
 
@@ -137,6 +144,7 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 				null,
 				"No existe bloqueo");
 
+		lock(syncRoot)
 		try {
 			var data = ReadLockData(lockPath);
 			if(data is null){
@@ -223,101 +231,109 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 	}
 
 	public bool TryAcquireLock(string projectPath, CollaborationUserContext user){
-		var lockPath = GetLockPath(projectPath);
+		lock(syncRoot){
+			var lockPath = GetLockPath(projectPath);
 
-		// Si ya tenemos un lock en otro archivo, liberarlo
-		if(currentLockPath != null &&
-			!string.Equals(currentLockPath, lockPath, StringComparison.OrdinalIgnoreCase)){
-			ReleaseLock();
-		}
+			// Si ya tenemos un lock en otro archivo, liberarlo
+			if(currentLockPath != null &&
+				!string.Equals(currentLockPath, lockPath, StringComparison.OrdinalIgnoreCase)){
+				ReleaseLock();
+			}
 
-		currentUser = user;
-		// Reset so a fresh lock can raise LockLost again after an earlier loss.
-		lockLostNotified = false;
+			currentUser = user;
+			// Reset so a fresh lock can raise LockLost again after an earlier loss.
+			lockLostNotified = false;
 
-		var inspection = InspectLock(projectPath);
+			var inspection = InspectLock(projectPath);
 
-		// Bloqueado por otro proceso vigente o archivo corrupto
-		if(inspection.State is
-			ProjectLockState.LocalMachineAlive or
-			ProjectLockState.RemoteRecent or
-			ProjectLockState.Corrupt){
-			return false;
-		}
-
-		// Si ya tenemos el stream abierto y el archivo es nuestro, solo actualiza heartbeat
-		if(inspection.State == ProjectLockState.OwnLock){
-			currentLockPath = lockPath;
-			exclusiveEditProjectPath = Path.GetFullPath(projectPath);
-			UpdateHeartbeat();
-			return true;
-		}
-
-		// Lock huérfano o expirado: intenta remover o lo reemplaza
-		if(inspection.State is
-			ProjectLockState.LocalMachineDead or
-			ProjectLockState.HeartbeatExpired){
-			// Deleting the stale file and then creating anew leaves a gap; CreateNew in the next
-			// step makes only one racer succeed.
-			if(!TryRemoveForeignLock(lockPath, inspection.Data))
+			// Bloqueado por otro proceso vigente o archivo corrupto
+			if(inspection.State is
+				ProjectLockState.LocalMachineAlive or
+				ProjectLockState.RemoteRecent or
+				ProjectLockState.Corrupt){
 				return false;
-		}
+			}
 
-		return TryCreateExclusiveLock(lockPath, projectPath, user);
+			// Si ya tenemos el stream abierto y el archivo es nuestro, solo actualiza heartbeat
+			if(inspection.State == ProjectLockState.OwnLock){
+				currentLockPath = lockPath;
+				exclusiveEditProjectPath = Path.GetFullPath(projectPath);
+				UpdateHeartbeat();
+				return true;
+			}
+
+			// Lock huérfano o expirado: intenta remover o lo reemplaza
+			if(inspection.State is
+				ProjectLockState.LocalMachineDead or
+				ProjectLockState.HeartbeatExpired){
+				// Deleting the stale file and then creating anew leaves a gap; CreateNew in the next
+				// step makes only one racer succeed.
+				if(!TryRemoveForeignLock(lockPath, inspection.Data))
+					return false;
+			}
+
+			return TryCreateExclusiveLock(lockPath, projectPath, user);
+		}
 	}
 
 	public bool ForceAcquireExpiredLock(string projectPath, CollaborationUserContext user){
-		currentUser = user;
-		lockLostNotified = false;
-		var lockPath = GetLockPath(projectPath);
-		var inspection = InspectLock(projectPath);
+		lock(syncRoot){
+			currentUser = user;
+			lockLostNotified = false;
+			var lockPath = GetLockPath(projectPath);
+			var inspection = InspectLock(projectPath);
 
-		if(!inspection.CanTakeOver)
-			return false;
+			if(!inspection.CanTakeOver)
+				return false;
 
-		if(!TryRemoveForeignLock(lockPath, inspection.Data))
-			return false;
+			if(!TryRemoveForeignLock(lockPath, inspection.Data))
+				return false;
 
-		return TryCreateExclusiveLock(lockPath, projectPath, user);
+			return TryCreateExclusiveLock(lockPath, projectPath, user);
+		}
 	}
 
 	public void ReleaseLock(){
-		// Releasing discards any open leases; their later Dispose calls decrement from zero.
-		writeLeaseCount = 0;
-		lockLostDeferred = false;
-		// Cerrar stream ANTES de borrar
-		CloseLockStream();
-		exclusiveEditProjectPath = null;
+		lock(syncRoot){
+			// Releasing discards any open leases; their later Dispose calls decrement from zero.
+			writeLeaseCount = 0;
+			lockLostDeferred = false;
+			// Cerrar stream ANTES de borrar
+			CloseLockStream();
+			exclusiveEditProjectPath = null;
 
-		if(currentLockPath == null)
-			return;
+			if(currentLockPath == null)
+				return;
 
-		try {
-			if(File.Exists(currentLockPath)){
-				var data = ReadLockData(currentLockPath);
+			try {
+				if(File.Exists(currentLockPath)){
+					var data = ReadLockData(currentLockPath);
 
-				// Deletes only a file still stamped with this instance, so a lock taken over by
-				// someone else survives.
-				if(data is not null &&
-					string.Equals(data.InstanceId, instanceId, StringComparison.OrdinalIgnoreCase))
-					File.Delete(currentLockPath);
-			}
-		} catch(Exception) { }
+					// Deletes only a file still stamped with this instance, so a lock taken over by
+					// someone else survives.
+					if(data is not null &&
+						string.Equals(data.InstanceId, instanceId, StringComparison.OrdinalIgnoreCase))
+						File.Delete(currentLockPath);
+				}
+			} catch(Exception) { }
 
-		currentLockPath = null;
+			currentLockPath = null;
+		}
 	}
 
 	public void Dispose(){
-		if(disposed)
-			return;
+		lock(syncRoot){
+			if(disposed)
+				return;
 
-		disposed = true;
+			disposed = true;
 
-		// The timer goes first so no heartbeat runs against a lock being released.
-		heartbeatTimer?.Dispose();
-		heartbeatTimer = null;
+			// The timer goes first so no heartbeat runs against a lock being released.
+			heartbeatTimer?.Dispose();
+			heartbeatTimer = null;
 
-		ReleaseLock();
+			ReleaseLock();
+		}
 	}
 
 	private bool TryCreateExclusiveLock(
@@ -436,14 +452,16 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 	}
 
 	private void EndWriteLease(){
-		if(Interlocked.Decrement(ref writeLeaseCount) > 0)
-			return;
+		lock(syncRoot){
+			if(Interlocked.Decrement(ref writeLeaseCount) > 0)
+				return;
 
-		if(!lockLostDeferred)
-			return;
+			if(!lockLostDeferred)
+				return;
 
-		lockLostDeferred = false;
-		NotifyLockLostOnce();
+			lockLostDeferred = false;
+			NotifyLockLostOnce();
+		}
 	}
 
 	private void NotifyLockLostOnce(){
@@ -556,6 +574,7 @@ public sealed class ProjectCollaborationLockService : IDisposable {
 		Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
 	};
 
+	private readonly object syncRoot = new();
 	private Timer? heartbeatTimer;
 	private string? currentLockPath;
 	private string? exclusiveEditProjectPath;
