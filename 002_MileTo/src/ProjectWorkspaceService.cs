@@ -251,8 +251,9 @@ public sealed class ProjectWorkspaceService : IProjectWorkspaceService
             }
             catch (Exception ex)
             {
-                // A broken sidecar does not fail the open; the project loads from JSON alone.
-                AppLog.Warning("ProjectWorkspace", $"Se detectó base de datos sidecar '{sidecarPath}' pero falló su carga. Se continuará solo con los datos del JSON.", ex);
+                // A broken sidecar fails the open, so migration never runs without its data and never deletes it.
+                AppLog.Warning("ProjectWorkspace", $"Se detectó base de datos sidecar '{sidecarPath}' pero falló su carga. Se cancela la apertura para conservar sus datos.", ex);
+                throw;
             }
         }
 
