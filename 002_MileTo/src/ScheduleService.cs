@@ -166,7 +166,7 @@ public sealed class ScheduleService
                     SemanaInicio = subStart,
                     DuracionSemanas = subDur,
                     Predecesora = subPred,
-                    PorcentajeIncidencia = Math.Round(100m / items.Count, 2),
+                    PorcentajeIncidencia = Math.Round(100m / (items.Count - chapterIndices.Count), 2),
                     EsTitulo = false,
                     NivelJerarquico = 2,
                     ParentItemCode = chapterCode

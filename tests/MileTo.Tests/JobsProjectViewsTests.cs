@@ -18,7 +18,7 @@ public class JobsProjectViewsTests
         var rows = session.CreateSnapshot().Proyecto.CronogramaCapitulos;
         Assert.Equal(new[] { ("1", 1, 10, ""), ("1.1", 1, 6, ""), ("1.2", 9, 2, "1.1"), ("2", 17, 5, "1"), ("2.1", 17, 5, "") },
             rows.Select(r => (r.ItemCode, r.SemanaInicio, r.DuracionSemanas, r.Predecesora)));
-        Assert.All(rows.Where(r => !r.EsTitulo), r => Assert.Equal(20m, r.PorcentajeIncidencia));
+        Assert.All(rows.Where(r => !r.EsTitulo), r => Assert.Equal(33.33m, r.PorcentajeIncidencia));
     }
 
     [Fact]
