@@ -20,6 +20,8 @@ public sealed class ZonaStructurePresetStore : IZonaStructurePresetStore
 
     private readonly string presetsFilePath;
 
+    private bool loadFailed;
+
     public ZonaStructurePresetStore(string? customFilePath = null)
     {
         // A non-blank custom path replaces the default location under local AppData completely; a
@@ -38,8 +40,12 @@ public sealed class ZonaStructurePresetStore : IZonaStructurePresetStore
     public IReadOnlyList<ZonaStructurePreset> GetAllPresets()
     {
         var all = this.LoadFromDisk();
-        // An empty list covers a missing file, an unreadable file and a file holding no presets,
-        // so in every one of those cases the whole file is rewritten with only the factory set.
+        if (this.loadFailed)
+        {
+            return GetFactoryPresets().ToList();
+        }
+        // An empty list covers a missing file and a file holding no presets, so in either of
+        // those cases the whole file is rewritten with only the factory set.
         if (all.Count == 0)
         {
             all = GetFactoryPresets().ToList();
@@ -91,6 +97,7 @@ public sealed class ZonaStructurePresetStore : IZonaStructurePresetStore
         // a file that holds just this preset; the next GetAllPresets call adds the factory set
         // back.
         var all = this.LoadFromDisk();
+        if (this.loadFailed) return;
         // Matching on Id replaces any entry, factory presets included; matching on Name only
         // replaces user presets, so saving a preset named like a factory one appends a new entry
         // instead.
@@ -129,11 +136,12 @@ public sealed class ZonaStructurePresetStore : IZonaStructurePresetStore
     }
 
     /// <summary>
-    /// Any read or parse error is swallowed and yields an empty list, which GetAllPresets treats as
-    /// a first run.
+    /// Any read or parse error is swallowed, yields an empty list and sets loadFailed so that
+    /// callers leave the existing file untouched.
     /// </summary>
     private List<ZonaStructurePreset> LoadFromDisk()
     {
+        this.loadFailed = false;
         try
         {
             if (File.Exists(this.presetsFilePath))
@@ -148,6 +156,7 @@ public sealed class ZonaStructurePresetStore : IZonaStructurePresetStore
         }
         catch
         {
+            this.loadFailed = true;
         }
 
         return new List<ZonaStructurePreset>();
