@@ -26,9 +26,9 @@ public static class ApuFichaExcelExporter
         if (string.IsNullOrWhiteSpace(filePath)) throw new System.ArgumentException("Ruta de archivo inválida.", nameof(filePath));
 
         // GetDirectoryName returns null for a root path and an empty string for a bare file name;
-        // the "." fallback covers only null, so a bare name passes an empty string to
-        // CreateDirectory, which throws.
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filePath) ?? ".");
+        // the "." fallback covers both, so CreateDirectory always gets a usable path.
+        var targetDir = System.IO.Path.GetDirectoryName(filePath);
+        System.IO.Directory.CreateDirectory(string.IsNullOrEmpty(targetDir) ? "." : targetDir);
 
         using var wb = new XLWorkbook();
         var ws = wb.Worksheets.Add("Ficha APU");
