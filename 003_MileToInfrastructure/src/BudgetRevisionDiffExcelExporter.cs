@@ -24,8 +24,9 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
             throw new ArgumentException("Ruta de exportación requerida.", nameof(outputPath));
         }
 
-        // When GetDirectoryName returns null, the current directory is used instead.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+        // When GetDirectoryName returns null or empty, the current directory is used instead.
+        var outputDir = Path.GetDirectoryName(outputPath);
+        Directory.CreateDirectory(string.IsNullOrEmpty(outputDir) ? "." : outputDir);
 
         // Any existing file is removed first, so SaveAs always writes a fresh workbook.
         if (File.Exists(outputPath))
@@ -379,10 +380,11 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
             // current quantity, as for a new item, and finally 1, so the division below never
             // divides by zero.
             decimal deltaCantidad = rAdic.DeltaCantidad > 0 ? rAdic.DeltaCantidad : (rAdic.CantidadActual > 0 ? rAdic.CantidadActual : 1m);
-            // When the current unit price is not positive, the price is derived from the delta
-            // instead. deltaCantidad is never zero because of the fallback to 1 above. For
-            // example, DeltaUf 12 over a quantity of 4 gives 3 per unit.
-            decimal puUfBase = rAdic.PuUfActual > 0 ? rAdic.PuUfActual : (rAdic.DeltaUf / deltaCantidad);
+            // When the current unit price is not positive, or a modified item's quantity did not
+            // rise, the price is derived from the delta instead. deltaCantidad is never zero
+            // because of the fallback to 1 above. For example, DeltaUf 12 over a quantity of 4
+            // gives 3 per unit.
+            decimal puUfBase = rAdic.PuUfActual > 0 && !(rAdic.DiffKind == RevisionDiffKind.Modificado && rAdic.DeltaCantidad <= 0) ? rAdic.PuUfActual : (rAdic.DeltaUf / deltaCantidad);
 
             wsOC.Cell(oc, 4).SetValue(ClosedXmlExportStyler.ToDouble(deltaCantidad));
             wsOC.Cell(oc, 4).Style.NumberFormat.Format = "#,##0.##";
