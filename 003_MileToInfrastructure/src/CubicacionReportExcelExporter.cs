@@ -59,7 +59,7 @@ public sealed class CubicacionReportExcelExporter : ICubicacionReportExcelExport
         // grouped by item id, ignoring case, to match the item-list ids.
         var lineasPorPartida = ctx.Cubicacion
             .Where(x => !string.IsNullOrWhiteSpace(x.ItemId) && (!string.IsNullOrWhiteSpace(x.Codigo) || x.Cantidad != 0))
-            .GroupBy(x => x.ItemId)
+            .GroupBy(x => x.ItemId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
         // Title rows and items with no kept lines are skipped. Each item that remains writes a
