@@ -20,9 +20,10 @@ public sealed class EstadoPagoPdfExporter : IEstadoPagoPdfExporter
     {
         if (request is null) throw new ArgumentNullException(nameof(request));
         if (string.IsNullOrWhiteSpace(outputPath)) throw new ArgumentException("Ruta de exportación requerida.", nameof(outputPath));
-        // A bare file name gives an empty directory, which the ?? does not catch; a null
-        // directory, such as a root path, falls back to the current folder.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+        // A bare file name gives an empty directory and a root path gives a null one; both
+        // fall back to the current folder.
+        var outputDir = Path.GetDirectoryName(outputPath);
+        Directory.CreateDirectory(string.IsNullOrEmpty(outputDir) ? "." : outputDir);
 
         // Called before any document is built, since QuestPDF requires a license setting before
         // generating.
@@ -34,11 +35,11 @@ public sealed class EstadoPagoPdfExporter : IEstadoPagoPdfExporter
 
         // Three decimals in Chilean format, so 1234.5 shows as "1.234,500".
         string FmtPlain(decimal v) => v.ToString("#,##0.000", esCL);
-        // FmtCLP formats with the current thread culture rather than es-CL, so its thousands
-        // separator can differ from FmtPlain's; the UF amount is multiplied by ufRate and rounded
+        // FmtCLP formats with es-CL, so its thousands separator matches FmtPlain's; the UF
+        // amount is multiplied by ufRate and rounded
         // to whole pesos, halves away from zero, so 2.5 UF at 10,001 gives 25,002.5, shown as
         // 25,003.
-        string FmtCLP(decimal uf) => $"$ {Math.Round(uf * ufRate, 0, MidpointRounding.AwayFromZero):N0}";
+        string FmtCLP(decimal uf) => "$ " + Math.Round(uf * ufRate, 0, MidpointRounding.AwayFromZero).ToString("N0", esCL);
         // Columnas: monto según el modo activo.
         string Val(decimal uf) => muestraUf ? FmtPlain(uf) + " UF" : FmtCLP(uf);
         // Totales/hitos: principal + equivalente paralelo (sólo en modo UF).

@@ -142,8 +142,8 @@ public class ExportPaymentStatementTests
         var text = ExportTestProject.PdfText(path);
 
         Assert.Contains(request.Mes.Folio, text);
-        Assert.Contains($"1.1 {ExportTestProject.Partida} $ 138,002 0,0 % 40,0 % $ 55,201", text);
-        Assert.Contains("TOTAL A PAGAR $ 55,835", text);
+        Assert.Contains($"1.1 {ExportTestProject.Partida} $ 138.002 0,0 % 40,0 % $ 55.201", text);
+        Assert.Contains("TOTAL A PAGAR $ 55.835", text);
     }
 
     [Fact]
