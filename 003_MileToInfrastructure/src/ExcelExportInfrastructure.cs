@@ -284,8 +284,9 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         StyleTable(s, 3, 4, 11, 7, "tbl_control_kpis");
         // Equivalencia UF no aplica en vista CLP: oculta esa columna.
         HideIfClp(s, 5);
-        int r = 14;
+        int r = y + 2;
         s.Cell(r++, 1).Value = "ÍNDICE DE HOJAS";
+        int indexHeaderRow = r;
         Header(s, r++, ["HOJA", "TIPO", "USO", "DESTINO"], 1);
         string[,] index =
         {
@@ -311,9 +312,9 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
             r++;
         }
 
-        // Row 15 is the header of the sheet index, written two rows below the "ÍNDICE DE HOJAS"
-        // caption at row 14.
-        StyleTable(s, 15, 1, r - 1, 4, "tbl_control_hojas");
+        // indexHeaderRow is the header of the sheet index, written right below the "ÍNDICE DE HOJAS"
+        // caption.
+        StyleTable(s, indexHeaderRow, 1, r - 1, 4, "tbl_control_hojas");
     }
 
     private void ExportDatosProyecto(XLWorkbook wb)
@@ -667,16 +668,19 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         }
 
         string[] cols = { "L", "M", "N" };
+        var rest = f;
         for (int i = 0; i < 3; i++)
         {
             var target = cols[i] + row.ToString(CultureInfo.InvariantCulture);
             f = QRegexes[i].Replace(f, target);
             f = ZonaRegexes[i].Replace(f, target);
+            rest = QRegexes[i].Replace(rest, "0");
+            rest = ZonaRegexes[i].Replace(rest, "0");
         }
 
         // Letters from the whitelist that did not form q/zona tokens (a stray "a", "n" or "o",
         // say) would reach Excel as a name reference. Returning "" keeps them as plain text.
-        if (LetterRegex.IsMatch(f) || string.IsNullOrWhiteSpace(f))
+        if (LetterRegex.IsMatch(rest) || string.IsNullOrWhiteSpace(f))
         {
             return "";
         }
