@@ -28,8 +28,9 @@ public sealed class PartidasAbiertasExcelExporter : IPartidasAbiertasExcelExport
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
 
         // GetDirectoryName returns null for a root path, and "." covers that case. An empty
-        // result, for a bare file name, would make CreateDirectory throw.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        // result, for a bare file name, is treated the same way.
+        var directory = Path.GetDirectoryName(path);
+        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
         // The existing file is removed before saving. If the delete fails because the file is
         // locked, the export stops before any workbook is built.
         if (File.Exists(path))
@@ -243,12 +244,11 @@ public sealed class PartidasAbiertasExcelExporter : IPartidasAbiertasExcelExport
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // A measurement row is kept only if it has an ItemId and either a code or a non-zero
-        // quantity. GroupBy compares keys case-sensitively, but ToDictionary then uses a
-        // case-insensitive comparer. Two ItemIds that differ only in case would therefore throw
-        // here on a duplicate key.
+        // quantity. GroupBy and ToDictionary both compare keys case-insensitively, so ItemIds
+        // that differ only in case share one group.
         var partidasByItemId = ctx.Cubicacion
             .Where(x => !string.IsNullOrWhiteSpace(x.ItemId) && (!string.IsNullOrWhiteSpace(x.Codigo) || x.Cantidad != 0))
-            .GroupBy(x => x.ItemId)
+            .GroupBy(x => x.ItemId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
         int currentRow = headerRow + 1;
