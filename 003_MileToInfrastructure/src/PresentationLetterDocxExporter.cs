@@ -28,8 +28,9 @@ public sealed class PresentationLetterDocxExporter : IPresentationLetterDocxExpo
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta DOCX vacía.", nameof(path));
 
         // A bare file name has an empty directory part, and CreateDirectory rejects an empty
-        // string. Only a null result falls back to the application folder.
-        string directory = Path.GetDirectoryName(path) ?? AppContext.BaseDirectory;
+        // string. A null or empty result falls back to the application folder.
+        string directory = Path.GetDirectoryName(path);
+        if (string.IsNullOrEmpty(directory)) directory = AppContext.BaseDirectory;
         Directory.CreateDirectory(directory);
 
         // The file is removed first because WordprocessingDocument.Create is given a path that may
@@ -426,7 +427,7 @@ public sealed class PresentationLetterDocxExporter : IPresentationLetterDocxExpo
         var runProperties = new RunProperties(
             new RunFonts { Ascii = "Segoe UI", HighAnsi = "Segoe UI" },
             new FontSize { Val = fontHalfPoints.ToString() },
-            bold ? new Bold() : (OpenXmlElement)new DocumentFormat.OpenXml.Wordprocessing.Color { Val = textHex },
+            bold ? new Bold() : new Bold { Val = false },
             new DocumentFormat.OpenXml.Wordprocessing.Color { Val = textHex }
         );
         run.Append(runProperties);
