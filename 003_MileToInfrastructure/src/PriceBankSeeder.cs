@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 
 namespace MileTo.Infrastructure;
@@ -62,7 +63,8 @@ public static class PriceBankSeeder
         ws.Cell(3, 9).Value = 40m;
         ws.Row(1).Style.Font.Bold = true;
         ws.Columns().AdjustToContents();
-        wb.SaveAs(path);
+        using var fs = File.Create(path);
+        wb.SaveAs(fs);
     }
 
     private static void WriteImportTemplateCsv(string path)
@@ -340,21 +342,26 @@ public static class PriceBankSeeder
 
     /// <summary>
     /// Empty, blank or unparseable input gives 0, so a bad price is read as free rather than
-    /// rejected. A comma with no dot is taken as the decimal mark, so "2,5" gives 2.5. When a dot
-    /// is present, commas are dropped as thousands marks, so "1,250.50" gives 1250.50.
+    /// rejected. A comma after the last dot is taken as the decimal mark and dots are dropped as
+    /// thousands marks, so "2,5" gives 2.5 and "1.250,50" gives 1250.50. Dot-grouped whole
+    /// numbers such as "1.250" give 1250. When a dot comes last, commas are dropped as thousands
+    /// marks, so "1,250.50" gives 1250.50.
     /// </summary>
     private static decimal ParseDecimal(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return 0m;
         string cleaned = value.Replace("$", "").Replace(" ", "").Trim();
-        if (cleaned.Contains(',') && !cleaned.Contains('.'))
+        if (cleaned.LastIndexOf(',') > cleaned.LastIndexOf('.'))
         {
-            cleaned = cleaned.Replace(',', '.');
+            cleaned = cleaned.Replace(".", "").Replace(',', '.');
+        }
+        else if (!cleaned.Contains(',') && Regex.IsMatch(cleaned, @"^[1-9]\d{0,2}(\.\d{3})+$"))
+        {
+            cleaned = cleaned.Replace(".", "");
         }
         else
         {
-            // This branch also runs when there is no comma at all. A dot-grouped value like
-            // "1.250" therefore parses as 1.25, not 1250.
+            // This branch also runs when there is no comma at all.
             cleaned = cleaned.Replace(",", "");
         }
         return decimal.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal result) ? result : 0m;
