@@ -749,7 +749,7 @@ UPDATE price_bank SET mo_formula_tipo = 'Factor' WHERE (mo_formula_tipo IS NULL 
 
  /// <summary>
  /// Dates are written in round-trip "o" format. They are read back with RoundtripKind and converted
- /// to local time, and any text that cannot be parsed, including an empty string, becomes
+ /// to local time when they carry a zone, and any text that cannot be parsed, including an empty string, becomes
  /// DateTime.MinValue.
  /// </summary>
  private static DateTime ReadDate(SqliteDataReader reader, int index)
@@ -758,6 +758,6 @@ UPDATE price_bank SET mo_formula_tipo = 'Factor' WHERE (mo_formula_tipo IS NULL 
  CultureInfo.InvariantCulture,
  DateTimeStyles.RoundtripKind,
  out DateTime parsed)
- ? parsed.ToLocalTime()
+ ? (parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime())
  : DateTime.MinValue;
 }
