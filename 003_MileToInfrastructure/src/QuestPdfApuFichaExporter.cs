@@ -20,10 +20,11 @@ public static class QuestPdfApuFichaExporter
         if (data == null) throw new ArgumentNullException(nameof(data));
         if (string.IsNullOrWhiteSpace(filePath)) throw new ArgumentException("Ruta de archivo inválida.", nameof(filePath));
 
-        // GetDirectoryName returns null or empty for a bare file name. The null case falls back to
+        // GetDirectoryName returns null or empty for a bare file name. Both cases fall back to
         // the current directory so CreateDirectory gets a usable path. CreateDirectory does
         // nothing when the folder already exists.
-        Directory.CreateDirectory(Path.GetDirectoryName(filePath) ?? ".");
+        var directory = Path.GetDirectoryName(filePath);
+        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
         // Runs before Document.Create so the QuestPDF license is set before any document is
         // generated.
         QuestPdfBootstrap.EnsureCommunityLicense();
