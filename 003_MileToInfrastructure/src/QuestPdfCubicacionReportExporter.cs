@@ -35,8 +35,8 @@ public sealed class QuestPdfCubicacionReportExporter : ICubicacionReportPdfExpor
         }
 
         // GetDirectoryName returns null for a root path, so this falls back to the current
-        // directory. An empty result for a bare file name is not caught by that fallback.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        // directory. An empty result for a bare file name falls back the same way.
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
         QuestPdfBootstrap.EnsureCommunityLicense();
 
         // All numbers and the issue date use Chilean formatting. For example, 1234.5m gives
@@ -73,7 +73,7 @@ public sealed class QuestPdfCubicacionReportExporter : ICubicacionReportPdfExpor
         // quantity. Grouping is case-insensitive, so items "a1" and "A1" land in one partida. The
         // same dictionary feeds the cover KPIs and the detail pages, so their line counts and
         // totals agree.
-        var rowsByItem = ctx.Cubicacion .Where(x => !string.IsNullOrWhiteSpace(x.ItemId) && (!string.IsNullOrWhiteSpace(x.Codigo) || x.Cantidad != 0)) .GroupBy(x => x.ItemId!) .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
+        var rowsByItem = ctx.Cubicacion .Where(x => !string.IsNullOrWhiteSpace(x.ItemId) && (!string.IsNullOrWhiteSpace(x.Codigo) || x.Cantidad != 0)) .GroupBy(x => x.ItemId!, StringComparer.OrdinalIgnoreCase) .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
         // Only non-title budget items that own at least one cubicación row get a detail section.
         // The lookup uses the dictionary's ordinal ignore-case comparer, so item Ids need not
         // match the rows' case.
