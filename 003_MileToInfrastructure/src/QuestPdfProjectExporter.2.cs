@@ -650,7 +650,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                 {
                                     descCol.Item().Text(t => t.Span(chap.name).FontSize(8.5f).Bold().FontColor(CNavy));
                                     descCol.Item().Text(t => t.Span($"Ítems técnicos del capítulo: {chap.count} posiciones contratadas").FontSize(7.5f).FontColor("#003399"));
-                                    descCol.Item().Text(t => t.Span(muestraUf ? $"Inversión en Referencia UF: {Num(chap.uf)}" : EquivClp(chap.uf)).FontSize(7.5f).FontColor("#0284C7"));
+                                    descCol.Item().Text(t => t.Span(muestraUf ? $"Inversión en Referencia UF: {Num(chap.uf)}" : EquivClp(chap.clp)).FontSize(7.5f).FontColor("#0284C7"));
                                     descCol.Item().Text(t => t.Span($"Inversión Neta: {FmtClp(chap.clp)}").FontSize(8f).Bold().FontColor(CAccent));
                                 });
                             }
