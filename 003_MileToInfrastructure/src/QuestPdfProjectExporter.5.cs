@@ -203,11 +203,10 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
     private static void ComposeAreaReference(TextDescriptor t, bool muestraUf, CultureInfo cultureES, decimal ufM2, decimal clpM2)
     {
         // The UF value keeps three decimals and uses the Spanish culture's separators. The CLP
-        // value uses N0 with the current thread culture, not cultureES, so its thousands separator
-        // depends on the server's culture.
+        // value uses N0 with cultureES as well, so both amounts share the same separators.
         t.Span(muestraUf
-                ? $"UF/m² referencial: {ufM2.ToString("#,##0.000", cultureES)}  ·  $ {clpM2:N0} CLP/m²"
-                : $"$ {clpM2:N0} CLP/m²")
+                ? $"UF/m² referencial: {ufM2.ToString("#,##0.000", cultureES)}  ·  $ {clpM2.ToString("N0", cultureES)} CLP/m²"
+                : $"$ {clpM2.ToString("N0", cultureES)} CLP/m²")
             .FontSize(7.5f).FontColor(CMuted).Italic(true);
     }
 
