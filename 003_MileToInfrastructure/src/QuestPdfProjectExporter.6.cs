@@ -463,7 +463,7 @@ WHERE p.id = @pid AND p.is_deleted = 0;";
                             {
                                 foreach (var cmp in components)
                                 {
-                                    decimal cmpPct = Math.Round(cmp.Value / totalVenta * 100m, 1);
+                                    decimal cmpPct = totalVenta > decimal.Zero ? Math.Round(cmp.Value / totalVenta * 100m, 1) : decimal.Zero;
                                     decimal cmpUf = PriceConversion.ClpToUf(cmp.Value, valorUf);
                                     detCol.Item().PaddingBottom(3).Row(r =>
                                     {
@@ -546,7 +546,7 @@ WHERE p.id = @pid AND p.is_deleted = 0;";
                         arc.cantidad,
                         preview,
                         arc.cantidad > decimal.Zero ? preview / arc.cantidad : decimal.Zero,
-                        preview,
+                        previewClp,
                         arc.incidez,
                         true));
                 }
