@@ -90,7 +90,8 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
         decimal netClp = offer.Partidas.Sum(p => p.SubTotal);
         // An explicit conversion argument takes precedence over the value stored in the offer.
         decimal? uf = currencyConversion ?? offer.Meta.CurrencyValue;
-        decimal netUf = evaluateP(netClp);
+        decimal ToUf(decimal clp) => uf is > 0m ? clp / uf.Value : 0m;
+        decimal netUf = ToUf(netClp);
         netUf = Math.Round(netUf, 2);
         // UF columns and amounts appear only for a positive rate; null or zero gives a CLP-only
         // document.
@@ -103,7 +104,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
             .Select(g =>
             {
                 decimal tClp = g.Sum(p => p.SubTotal);
-                decimal tUf = evaluateP(tClp);
+                decimal tUf = ToUf(tClp);
                 // Incidence is rounded to one decimal: 250,000 of 1,000,000 gives 25.0. A zero net
                 // total gives 0 instead of dividing by zero.
                 return (Name: g.Key, ClpTotal: tClp, UfPartida: tUf, Pct: netClp > 0 ? Math.Round(tClp / netClp * 100m, 1) : 0m, Count: g.Count());
@@ -352,7 +353,7 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                                     // partidas with no area appear in no row and the area rows can
                                     // add up to less than the net total.
                                     decimal areaClp = offer.Partidas.Where(p => p.AreaId == area.Id).Sum(p => p.SubTotal);
-                                    decimal areaUf = evaluateP(areaClp);
+                                    decimal areaUf = ToUf(areaClp);
                                     BodyCell(t.Cell(), area.Nombre, false, false);
                                     BodyCell(t.Cell(), area.NombrePiso ?? "-", false, false);
                                     BodyCell(t.Cell(), area.Referencia?.Nombre ?? "-", false, false);
