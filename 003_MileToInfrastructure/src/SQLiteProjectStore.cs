@@ -18,7 +18,8 @@ public static class SQLiteProjectStore
         // A bare file name has an empty directory, not a null one. The fallback only applies when
         // GetDirectoryName returns null, for example on a root path.
         var directory = Path.GetDirectoryName(databasePath) ?? AppContext.BaseDirectory;
-        Directory.CreateDirectory(directory);
+        if (!string.IsNullOrEmpty(directory))
+            Directory.CreateDirectory(directory);
 
         if (File.Exists(databasePath))
         {
