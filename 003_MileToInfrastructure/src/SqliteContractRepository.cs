@@ -92,17 +92,39 @@ public sealed class SqliteContractRepository : IContractRepository
     }
 
     /// <summary>
-    /// The next number is the row count plus one: a project with 3 contracts gets 4. Deleting a
-    /// contract lowers the count, so a later number can repeat an existing one, and two concurrent
-    /// callers can get the same value.
+    /// The next number is one past the larger of the row count and the highest trailing number in
+    /// the project's visible numbers: a project with 3 contracts numbered up to 3 gets 4. Two
+    /// concurrent callers can get the same value.
     /// </summary>
     public async Task<int> GetNextNumberAsync(string projectPath, CancellationToken ct = default)
     {
         await using var c = ProfessionalDbHelpers.Open(_db);
         await using var cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT COUNT(*) FROM contracts WHERE project_path=$proj;";
+        cmd.CommandText = "SELECT visible_number FROM contracts WHERE project_path=$proj;";
         cmd.Parameters.AddWithValue("$proj", projectPath);
-        var n = await cmd.ExecuteScalarAsync(ct);
-        return Convert.ToInt32(n ?? 0) + 1;
+        var count = 0;
+        var max = 0;
+        await using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct))
+        {
+            count++;
+            if (!r.IsDBNull(0))
+            {
+                max = Math.Max(max, TrailingNumber(r.GetValue(0).ToString() ?? string.Empty));
+            }
+        }
+
+        return Math.Max(count, max) + 1;
+    }
+
+    private static int TrailingNumber(string s)
+    {
+        var i = s.Length;
+        while (i > 0 && s[i - 1] >= '0' && s[i - 1] <= '9')
+        {
+            i--;
+        }
+
+        return int.TryParse(s.AsSpan(i), out var v) ? v : 0;
     }
 }
