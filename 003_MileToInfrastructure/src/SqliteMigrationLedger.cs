@@ -170,7 +170,7 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value;
                 backupDirectory,
                 $"{Path.GetFileName(sourcePath)}.before_schema_v{fromVersion}_to_v{latestVersion}_{AppClock.Now:yyyyMMdd_HHmmss}.bak");
             File.Copy(sourcePath, backupPath, false);
-            // Rotation counts every .bak file in this directory, not only upgrade backups.
+            // Rotation counts only the upgrade backups in this directory.
             RotateMigrationBackups(backupDirectory, 10);
             return backupPath;
         }
@@ -228,7 +228,7 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value;
     /// </summary>
     private static void RotateMigrationBackups(string directory, int maxBackups)
     {
-        var oldBackups = Directory.GetFiles(directory, "*.bak")
+        var oldBackups = Directory.GetFiles(directory, "*.before_schema_v*.bak")
             .Select(path => new FileInfo(path))
             .OrderByDescending(file => file.LastWriteTimeUtc)
             .Skip(maxBackups)
