@@ -40,8 +40,8 @@ public static class UserConfigBackupService
 
                 // 2. Respaldar banco de precios, plantillas de conjuntos y APU
                 var bpPath = ProductPaths.PriceBankDatabaseFile();
-                // An empty database file is skipped for the same reason.
-                if (File.Exists(bpPath) && new FileInfo(bpPath).Length > 0)
+                // An empty database file, or one without material rows, is skipped for the same reason.
+                if (File.Exists(bpPath) && new FileInfo(bpPath).Length > 0 && PriceBankHasMaterials(bpPath))
                 {
                     var bpBackupPath = ProductPaths.PriceBankBackupFile();
                     var bpDir = Path.GetDirectoryName(bpBackupPath)!;
@@ -235,6 +235,25 @@ public static class UserConfigBackupService
     /// Doubles embedded quotes so the name stays one identifier. Example: a"b becomes "a""b".
     /// </summary>
     private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+
+    /// <summary>
+    /// True when the price_bank table has rows, or when the file or the table cannot be read.
+    /// </summary>
+    private static bool PriceBankHasMaterials(string dbPath)
+    {
+        try
+        {
+            using var conn = new SqliteConnection($"Data Source={dbPath}");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT EXISTS(SELECT 1 FROM price_bank);";
+            return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+        }
+        catch
+        {
+            return true;
+        }
+    }
 
     /// <summary>
     /// Returns 0 for a missing table, an unopenable file or any error, so callers cannot tell
