@@ -189,9 +189,10 @@ public sealed class ExcelSheetCanvas : FrameworkElement
             {
                 if (pic.ImageData.Length == 0) continue;
                 
-                // The cache key uses only the length and the first and last bytes, so different
-                // images sharing these values get the same cached bitmap.
-                int key = pic.ImageData.Length ^ pic.ImageData[0] ^ (pic.ImageData[^1] << 8);
+                // The cache key is a hash of the full image content.
+                var hash = new HashCode();
+                hash.AddBytes(pic.ImageData);
+                int key = hash.ToHashCode();
                 if (!ImageCache.TryGetValue(key, out var bitmap))
                 {
                     try
