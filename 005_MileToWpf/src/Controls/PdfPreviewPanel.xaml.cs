@@ -195,10 +195,10 @@ public partial class PdfPreviewPanel : UserControl
             var fitWidthZoom = availW / bitmap.PixelWidth;
             var fitHeightZoom = availH / bitmap.PixelHeight;
             // The smaller ratio is used so the whole page fits; 800×1100px into 600×800 gives
-            // min(0.75, 0.727) = 0.727, rounded to 0.73.
+            // min(0.75, 0.727) = 0.727, then stored relative to the fit-width scale used by the layout.
             var fitZoom = Math.Min(fitWidthZoom, fitHeightZoom);
             // Updating Zoom will trigger OnViewModelPropertyChanged(Zoom) -> Relayout(keepCenter: true)
-            trackedViewModel.SetZoomDirect(Math.Round(fitZoom, 2));
+            trackedViewModel.SetZoomDirect(Math.Round(fitZoom * bitmap.PixelWidth / Math.Max(1.0, vpW - 2 * PageMargin), 2));
             return;
         }
 
