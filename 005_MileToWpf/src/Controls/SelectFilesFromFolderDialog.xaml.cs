@@ -298,8 +298,11 @@ public partial class SelectFilesFromFolderDialog : Window
         {
             currentPreviewPage--;
             UpdatePageIndicator();
-            // Renders without a token, so it is not cancelled when another file is selected.
+            // The current load's token is checked after rendering, so a result that arrives after
+            // another file is selected is discarded.
+            var ct = previewCts?.Token ?? CancellationToken.None;
             var result = await PdfPageRenderer.RenderPageAsync(currentPreviewPath, currentPreviewPage, 110);
+            if (ct.IsCancellationRequested) return;
             if (result.Image != null)
             {
                 PreviewImageCtrl.Source = result.Image;
@@ -313,7 +316,9 @@ public partial class SelectFilesFromFolderDialog : Window
         {
             currentPreviewPage++;
             UpdatePageIndicator();
+            var ct = previewCts?.Token ?? CancellationToken.None;
             var result = await PdfPageRenderer.RenderPageAsync(currentPreviewPath, currentPreviewPage, 110);
+            if (ct.IsCancellationRequested) return;
             if (result.Image != null)
             {
                 PreviewImageCtrl.Source = result.Image;
