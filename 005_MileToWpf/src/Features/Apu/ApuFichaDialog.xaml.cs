@@ -346,12 +346,11 @@ namespace MileTo.Wpf.Features.Apu
         {
             try
             {
-                // The export and copy paths pass the partida quantity before the APU quantity,
-                // which is the reverse of the on-screen header. The exported quantity can
-                // therefore differ from the displayed one.
+                // The export paths take the description, unit and quantity in the same order as
+                // the on-screen header.
                 var data = ApuFichaDocumentData.Create(
-                    session, apu, partida?.CodigoItem ?? "—", partida?.Descripcion ?? apu.Descripcion,
-                    partida?.Unidad ?? apu.Unidad, partida?.Cantidad ?? (apu.CantidadPartida > 0 ? apu.CantidadPartida : 1m),
+                    session, apu, partida?.CodigoItem ?? "—", apu.Descripcion,
+                    !string.IsNullOrWhiteSpace(apu.Unidad) ? apu.Unidad : partida?.Unidad ?? "UD", apu.CantidadPartida > 0m ? apu.CantidadPartida : (partida?.Cantidad ?? 1m),
                     ventaUnit, totalVentaPartida);
 
                 // Both parts of the name are cleaned and cut to 30 characters each, so the default
@@ -383,8 +382,8 @@ namespace MileTo.Wpf.Features.Apu
             try
             {
                 var data = ApuFichaDocumentData.Create(
-                    session, apu, partida?.CodigoItem ?? "—", partida?.Descripcion ?? apu.Descripcion,
-                    partida?.Unidad ?? apu.Unidad, partida?.Cantidad ?? (apu.CantidadPartida > 0 ? apu.CantidadPartida : 1m),
+                    session, apu, partida?.CodigoItem ?? "—", apu.Descripcion,
+                    !string.IsNullOrWhiteSpace(apu.Unidad) ? apu.Unidad : partida?.Unidad ?? "UD", apu.CantidadPartida > 0m ? apu.CantidadPartida : (partida?.Cantidad ?? 1m),
                     ventaUnit, totalVentaPartida);
 
                 string defaultFileName = $"APU_{SanitizeFileName(data.ItemCodigo)}_{SanitizeFileName(data.ItemDescripcion)}.xlsx";
