@@ -40,7 +40,7 @@ public partial class ApuView : UserControl, IInGridSearchable
         // The snapshot is taken before the grid changes any bound value, so undo can restore the
         // state from before the edit. Cancelling here for read-only projects stops edits in all
         // four grids, which share this handler.
-        _cellPreEditSnapshot = Vm.CaptureSnapshot();
+        _cellPreEditSnapshot ??= Vm.CaptureSnapshot();
     }
 
     public void OpenGridSearch()
