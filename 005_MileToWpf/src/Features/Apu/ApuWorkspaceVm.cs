@@ -40,6 +40,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
     private DispatcherTimer? filterDebounceTimer;
     private bool pendingUndoForEdit;
     private List<ApuRow>? baselineApus;
+    private Dictionary<string, decimal>? baselineMarkups;
 
     // Precios unitarios calculados
     private decimal costoMat;
@@ -1548,8 +1549,11 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
 
     private void CaptureBaseline()
     {
-        // Only persist the canonical APU collection for discard support.
+        // Persist the canonical APU collection and the family markups for discard support.
         baselineApus = CloneJson(session.Apus.ToList());
+        baselineMarkups = session.ProjectInfo.Variables
+            .Where(kv => kv.Key.StartsWith("MarkupFactor_", StringComparison.OrdinalIgnoreCase))
+            .ToDictionary(kv => kv.Key, kv => kv.Value);
     }
 
     /// <summary>
@@ -1588,6 +1592,25 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
         // reference to session.Apus sees the restored rows.
         session.Apus.Clear();
         foreach (var apu in restored) session.Apus.Add(apu);
+
+        if (baselineMarkups != null)
+        {
+            // The markup variables are restored as they were, so a family that had none gets none.
+            var variables = session.ProjectInfo.Variables;
+            foreach (var key in variables.Keys.Where(k => k.StartsWith("MarkupFactor_", StringComparison.OrdinalIgnoreCase)).ToList())
+                variables.Remove(key);
+            foreach (var kv in baselineMarkups) variables[kv.Key] = kv.Value;
+            session.SyncCubicacionGgUtFactorsFromVariables();
+            OnPropertyChanged(nameof(MarkupConductoresText));
+            OnPropertyChanged(nameof(MarkupCanalizacionText));
+            OnPropertyChanged(nameof(MarkupTablerosText));
+            OnPropertyChanged(nameof(MarkupProteccionesText));
+            OnPropertyChanged(nameof(MarkupIluminacionText));
+            OnPropertyChanged(nameof(MarkupEquiposText));
+            OnPropertyChanged(nameof(MarkupEnchufesText));
+            OnPropertyChanged(nameof(MarkupPuestaTierraText));
+            OnPropertyChanged(nameof(MarkupAccesoriosText));
+        }
     }
 
     /// <summary>
