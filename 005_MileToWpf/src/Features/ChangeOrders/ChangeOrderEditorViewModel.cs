@@ -677,9 +677,8 @@ public sealed partial class ChangeOrderEditorViewModel : ObservableObject
                 SelectedLine = null;
                 ActiveMateriales.Clear();
             }
-            
-            RecalculateTotals();
         }
+        RecalculateTotals();
     }
 
     // ── Recálculo global ───────────────────────────────────────
@@ -761,6 +760,9 @@ public sealed partial class ChangeOrderEditorViewModel : ObservableObject
             Titulo = Titulo.Trim(),
             CreadoPor = CreadoPor.Trim(),
             Nota = Nota.Trim(),
+            CostoBaseText = CostoBaseText.Trim(),
+            DeltaVentaText = DeltaVentaText.Trim(),
+            DeltaCostoText = DeltaCostoText.Trim(),
             Lineas = Lineas.Select(l => new
             {
                 l.ItemId,
