@@ -11,7 +11,7 @@ public sealed partial class ChangeOrderLineVm : ObservableObject
 {
     private readonly System.Action _onChanged;
 
-    public string Id { get; } = System.Guid.NewGuid().ToString("N");
+    public string Id { get; private set; } = System.Guid.NewGuid().ToString("N");
 
     [ObservableProperty] private string _itemId = "";
     [ObservableProperty] private string _item = "";
@@ -293,6 +293,8 @@ public sealed partial class ChangeOrderLineVm : ObservableObject
             Nota = model.Nota,
             Materiales = model.Materiales != null ? new List<CubicacionRow>(model.Materiales) : new List<CubicacionRow>()
         };
+        if (!string.IsNullOrEmpty(model.Id))
+            vm.Id = model.Id;
         // Prices stored in the model are re-derived from the materials, because the take-off is
         // the source for extraordinary lines.
         if (!vm.EsContractual && !vm.EsTitulo && vm.Materiales.Count > 0)
@@ -320,6 +322,8 @@ public sealed partial class ChangeOrderLineVm : ObservableObject
     {
         OnPropertyChanged(nameof(IsPriceReadOnly));
         OnPropertyChanged(nameof(TipoEtiqueta));
+        UpdateExtraordinariaPriceFromMateriales();
+        Recalculate();
     }
 
     /// <summary>
