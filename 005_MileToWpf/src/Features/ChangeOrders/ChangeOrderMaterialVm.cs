@@ -406,7 +406,7 @@ public sealed partial class ChangeOrderMaterialVm : ObservableObject
             for (int i = 0; i < row.QtyExpressions.Length; i++)
                 vm.SetSector(i, row.QtyExpressions[i] ?? "");
         }
-        else if (row.Cantidad > 0m)
+        else if (row.Cantidad > 0m && string.IsNullOrWhiteSpace(row.TotalExpression))
         {
             vm.SetSector(0, row.Cantidad.ToString("G29", CultureInfo.InvariantCulture));
         }
