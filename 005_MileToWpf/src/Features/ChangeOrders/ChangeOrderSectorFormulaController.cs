@@ -257,7 +257,7 @@ internal sealed class ChangeOrderSectorFormulaController
     /// </summary>
     public bool HandlePreviewKeyDown(KeyEventArgs e, int matCount, int colCount)
     {
-        if (_currentSectorEditor == null || !IsFormulaArmed(_currentSectorEditor))
+        if (_currentSectorEditor == null || (!IsFormulaArmed(_currentSectorEditor) && _sectorPickTokenStart < 0))
             return false;
 
         var sectorBox = _currentSectorEditor;
@@ -314,7 +314,7 @@ internal sealed class ChangeOrderSectorFormulaController
         IList<DataGridColumn> sectorColumns,
         ChangeOrderEditorViewModel vm)
     {
-        if (_currentSectorEditor is null || !IsFormulaArmed(_currentSectorEditor))
+        if (_currentSectorEditor is null || (!IsFormulaArmed(_currentSectorEditor) && _sectorPickTokenStart < 0))
             return false;
 
         var cell = DataGridExcelNavigation.FindParent<DataGridCell>(dep);
