@@ -422,8 +422,9 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
 
     public void AvanzarASolicitado()
     {
-        // Unlike the other transitions, this one checks neither CanX, read-only mode nor the state
-        // machine; an empty Id simply finds no row and returns.
+        // Read-only mode and the state machine are checked; an empty Id simply finds no row and returns.
+        if (_session.IsReadOnly || Selected == null
+            || !ChangeOrderStateMachine.IsTransitionAllowed(Selected.Estado, "Solicitado")) return;
         var oc = FindRow(Selected?.Id ?? "");
         if (oc == null) return;
         _undo.PushUndoPoint(_session, "Presentar orden " + oc.Numero + " a Solicitado");
@@ -432,6 +433,8 @@ public sealed partial class ChangeOrdersViewModel : ObservableObject, IDisposabl
 
     public void AvanzarAEnAprobacion()
     {
+        if (_session.IsReadOnly || Selected == null
+            || !ChangeOrderStateMachine.IsTransitionAllowed(Selected.Estado, "En Aprobación")) return;
         var oc = FindRow(Selected?.Id ?? "");
         if (oc == null) return;
         _undo.PushUndoPoint(_session, "Pasar orden " + oc.Numero + " a En Aprobación");
