@@ -67,6 +67,7 @@ public sealed class CommandPaletteEngine
             // leaks into a later search.
             foreach (var item in GetStaticNavigationItems())
             {
+                if (categoryFilter != CommandPaletteCategory.All && item.Category != categoryFilter) continue;
                 var score = FuzzyMatcher.Score(item.Title, query, item.Subtitle);
                 if (score > 0)
                 {
