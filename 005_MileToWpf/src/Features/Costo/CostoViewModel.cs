@@ -637,6 +637,11 @@ public sealed class CostoViewModel : SessionAwareViewModelBase, IRefreshablePage
                 SaveCostosPresetCommand.RaiseCanExecuteChanged();
                 RestoreCostosPresetCommand.RaiseCanExecuteChanged();
                 ApplyCoeficientesCommand.RaiseCanExecuteChanged();
+                LoadConfigFromOtherProjectCommand.RaiseCanExecuteChanged();
+                FreezeCurrentFactorsCommand.RaiseCanExecuteChanged();
+                OnPropertyChanged(nameof(IsGastosGeneralesEditable));
+                OnPropertyChanged(nameof(IsUtilidadEditable));
+                OnPropertyChanged(nameof(IsFactoresFamiliaEditable));
                 AddNegotiatedDiscountCommand.RaiseCanExecuteChanged();
                 RemoveNegotiatedDiscountCommand.RaiseCanExecuteChanged();
                 AddStaffingRoleCommand.RaiseCanExecuteChanged();
