@@ -184,8 +184,10 @@ public sealed class GastoOpItemVm : ViewModelBase
 
     /// <summary>
     /// Empty input parses as zero. With more than one dot, dots are treated as thousands separators
-    /// and the comma as the decimal mark, so "1.234.567,5" becomes 1234567.5. A single dot stays a
-    /// decimal point, so "1.5" is 1.5 and "1,5" is also 1.5.
+    /// and the comma as the decimal mark, so "1.234.567,5" becomes 1234567.5. A lone dot or comma that
+    /// is the current culture's group separator and is followed by exactly three digits is dropped, as
+    /// the N0 display writes it. Otherwise a single dot stays a decimal point, so "1.5" is 1.5 and
+    /// "1,5" is also 1.5.
     /// </summary>
     private static bool TryParseCantidad(string? text, out decimal value)
     {
@@ -205,9 +207,19 @@ public sealed class GastoOpItemVm : ViewModelBase
             }
         }
 
+        var group = CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator;
+        var sep = compact.IndexOfAny(new[] { '.', ',' });
         if (dotCount > 1)
         {
             compact = compact.Replace(".", "");
+        }
+        else if (group.Length == 1
+            && sep >= 0
+            && sep == compact.LastIndexOfAny(new[] { '.', ',' })
+            && compact[sep] == group[0]
+            && compact.Length - sep == 4)
+        {
+            compact = compact.Remove(sep, 1);
         }
 
         compact = compact.Replace(',', '.');
