@@ -504,13 +504,11 @@ public sealed class ViaticosProfesionalViewModel : ViewModelBase
         var f = FactorPct / 100m;
         var ufE = Math.Max(1m, ValorUf);
         var diasObra = Meses * DiasMes;
-        // dTras applies the attendance factor to the relocated direct crew. When PersTrasladadaDir
-        // is 0, the whole DotDir is treated as relocated. Example: 8 relocated at FactorPct 70
-        // gives 5.6 people.
-        var dTras = (PersTrasladadaDir > 0 ? PersTrasladadaDir : DotDir) * f;
-        // iTras gets no factor. As with the direct crew, 0 relocated supervisors falls back to the
-        // whole DotInd.
-        var iTras = PersTrasladadaInd > 0 ? PersTrasladadaInd : DotInd;
+        // dTras applies the attendance factor to the relocated direct crew. Example: 8 relocated
+        // at FactorPct 70 gives 5.6 people.
+        var dTras = PersTrasladadaDir * f;
+        // iTras gets no factor.
+        var iTras = PersTrasladadaInd;
         // fd scales every per-day quantity by ReglaDiaPct. At 100 each working day counts once.
         var fd = ReglaDiaPct / 100m;
 
@@ -621,12 +619,12 @@ public sealed class ViaticosProfesionalViewModel : ViewModelBase
 
         if (InclArriendo)
         {
-            // An explicit CuposArr wins. Otherwise houses are estimated as 15% of the factored
-            // relocated crew, rounded up. Example: ceil(5.6 × 0.15) = ceil(0.84) = 1 house. If
-            // UseDir is off, the estimate is 0.
+            // An explicit CuposArr wins. Otherwise houses are estimated as the factored relocated
+            // crew divided by PersonasPorCasa, rounded up. Example: ceil(5.6 / 4) = ceil(1.4) = 2
+            // houses. If UseDir is off, the estimate is 0.
             var casasCuad = CuposArr > 0
                 ? CuposArr
-                : (UseDir ? Math.Ceiling(dTras * 0.15m) : 0);
+                : (UseDir ? Math.Ceiling(dTras / PersonasPorCasa) : 0);
             // A MesesArr of 0 falls back to the project months.
             var mArr = MesesArr > 0 ? MesesArr : Meses;
 
@@ -726,8 +724,7 @@ public sealed class ViaticosProfesionalViewModel : ViewModelBase
         KpiArriendo = Fmt(tArr);
         KpiOtros = Fmt(otros);
         KpiTotal = Fmt(total);
-        // This headcount uses the unfactored PersTrasladadaDir but iTras for indirect staff. The
-        // indirect figure therefore falls back to DotInd when the relocated count is 0.
+        // This headcount uses the unfactored PersTrasladadaDir and iTras for indirect staff.
         KpiPersonalTrasladado = $"{PersTrasladadaDir + iTras:N0} pers.";
         KpiPersonalLocal = $"{PersLocalDir + PersLocalInd:N0} pers.";
         FootTotalLabel = Fmt(total);
