@@ -370,7 +370,7 @@ public partial class CrearPlantillaDesdeCubicacionDialog : Window
                     conjuntoRecurso.TipoCalculo = TipoCalculoParametrico.Conteo;
                     // Text that cannot be parsed as invariant culture, or that is zero or
                     // negative, falls back to a spacing of 1.5 m. The factor is pinned to 1.
-                    conjuntoRecurso.Espaciamiento = decimal.TryParse(r.FactorText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var val) && val > 0 ? val : 1.5m;
+                    conjuntoRecurso.Espaciamiento = decimal.TryParse(r.FactorText.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var val) && val > 0 ? val : 1.5m;
                     conjuntoRecurso.Factor = 1m;
                 }
                 else
@@ -378,7 +378,7 @@ public partial class CrearPlantillaDesdeCubicacionDialog : Window
                     conjuntoRecurso.TipoCalculo = TipoCalculoParametrico.Factor;
                     // Text that cannot be parsed, or that is not positive, falls back to a factor
                     // of 1. The unused spacing is set to 1.
-                    conjuntoRecurso.Factor = decimal.TryParse(r.FactorText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var fac) && fac > 0 ? fac : 1m;
+                    conjuntoRecurso.Factor = decimal.TryParse(r.FactorText.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var fac) && fac > 0 ? fac : 1m;
                     conjuntoRecurso.Espaciamiento = 1m;
                 }
             }
