@@ -567,7 +567,7 @@ internal static class CubicacionFormulaPicker
                 _cantPickIndex = rowIndex;
                 box.CaretIndex = at + token.Length;
             }
-            else if (_cantPickIndex >= 0 && _cantPickTokenStart >= 0)
+            else if (_cantPickIndex >= 0 && _cantPickTokenStart >= 0 && _cantPickTokenStart <= text.Length)
             {
                 // 2) Consecutive click on a different row (no operator typed in between): REPLACE.
                 var len = Math.Min(_cantPickTokenLength, text.Length - _cantPickTokenStart);
