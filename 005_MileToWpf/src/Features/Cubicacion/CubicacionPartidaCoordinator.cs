@@ -371,20 +371,6 @@ internal sealed class CubicacionPartidaCoordinator
                 return;
             }
 
-            // A successful formula is stored on both the list item and its source so that it can
-            // be re-evaluated later.
-            if (!string.IsNullOrEmpty(formula))
-            {
-                parent.SelectedPartida.CantidadFormula = formula;
-                parent.SelectedPartida.Source.CantidadFormula = formula;
-            }
-            else if (parent.SelectedPartida.Cantidad != parsed
-                     || string.IsNullOrEmpty(parent.SelectedPartida.CantidadFormula))
-            {
-                parent.SelectedPartida.CantidadFormula = "";
-                parent.SelectedPartida.Source.CantidadFormula = "";
-            }
-
             using (parent.SuppressSessionReload())
             {
                 var oldCantidad = parent.SelectedPartida.Cantidad;
@@ -393,6 +379,24 @@ internal sealed class CubicacionPartidaCoordinator
                 if (oldCantidad != parsed)
                 {
                     undo.PushUndoPoint(session, $"Modificar cantidad en Partida {parent.SelectedPartida.Codigo} ({oldCantidad:G29} → {parsed:G29})");
+                }
+
+                // A successful formula is stored on both the list item and its source so that it can
+                // be re-evaluated later.
+                if (!string.IsNullOrEmpty(formula))
+                {
+                    parent.SelectedPartida.CantidadFormula = formula;
+                    parent.SelectedPartida.Source.CantidadFormula = formula;
+                }
+                else if (oldCantidad != parsed
+                         || string.IsNullOrEmpty(parent.SelectedPartida.CantidadFormula))
+                {
+                    parent.SelectedPartida.CantidadFormula = "";
+                    parent.SelectedPartida.Source.CantidadFormula = "";
+                }
+
+                if (oldCantidad != parsed)
+                {
                     parent.SelectedPartida.Cantidad = parsed;
                 }
 
