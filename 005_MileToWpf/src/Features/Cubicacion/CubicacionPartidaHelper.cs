@@ -71,7 +71,7 @@ internal static class CubicacionPartidaHelper
 
                 // Invariant culture is tried first, so "1.5" reads as 1.5 even where the current
                 // culture uses a decimal comma.
-                if (decimal.TryParse(rawExpr, NumberStyles.Number, CultureInfo.InvariantCulture, out var valInv)
+                if (decimal.TryParse(rawExpr, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var valInv)
                     || decimal.TryParse(rawExpr, NumberStyles.Number, CultureInfo.CurrentCulture, out valInv))
                 {
                     variables[$"F{r + 1}C{c + 1}"] = valInv;
