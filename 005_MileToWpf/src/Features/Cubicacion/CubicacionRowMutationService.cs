@@ -208,7 +208,7 @@ internal sealed class CubicacionRowMutationService
             var mat = session.Materiales.FirstOrDefault(m => CodeHelper.Match(m.Codigo, row.Codigo))
                 ?? ResolveFromPriceBank(row.Codigo);
             if (mat is null) continue;
-            row.SetPricesSilently(mat.MatClp, mat.MoClp);
+            row.SetPricesSilently(mat.MatClp, MaterialMoResolver.MoClpEfectiva(mat, session.ProjectInfo));
             session.SyncCubicacionRowComposition(row.Source);
             actualizadas++;
         }
