@@ -282,6 +282,8 @@ public sealed class CubicacionRowVm : ViewModelBase, IGridCellValidationSource
             if (!SuppressCantidadPropagation)
                 CantidadChanged?.Invoke(this);
             OnPropertyChanged(nameof(UfTotal));
+            OnPropertyChanged(nameof(UfTotalDisplay));
+            OnPropertyChanged(nameof(HasContent));
             OnPropertyChanged(nameof(CantidadDisplay));
             OnPropertyChanged(nameof(SubtotalClp));
             OnPropertyChanged(nameof(SubtotalClpDisplay));
@@ -425,6 +427,10 @@ public sealed class CubicacionRowVm : ViewModelBase, IGridCellValidationSource
         OnPropertyChanged(nameof(UfUnitCalculadoDisplay));
         OnPropertyChanged(nameof(UfSubtotalCalculado));
         OnPropertyChanged(nameof(UfSubtotalCalculadoDisplay));
+        OnPropertyChanged(nameof(UfUnitDisplay));
+        OnPropertyChanged(nameof(UfTotalDisplay));
+        OnPropertyChanged(nameof(MatUfDisplay));
+        OnPropertyChanged(nameof(MoUfDisplay));
     }
 
     public string Area
