@@ -175,6 +175,7 @@ internal sealed class CubicacionSectorFormulaController
         string text = textBox.Text;
         // Keeps the removal inside the text if it was edited meanwhile, e.g. start 5, length 4 on
         // text of length 7 removes only 2 characters.
+        _sectorPickTokenStart = Math.Min(_sectorPickTokenStart, text.Length);
         int safeLength = Math.Min(_sectorPickTokenLength, Math.Max(0, text.Length - _sectorPickTokenStart));
         text = text.Remove(_sectorPickTokenStart, safeLength).Insert(_sectorPickTokenStart, expression);
 
