@@ -584,7 +584,7 @@ internal sealed class CubicacionSectorService
 
         // Only user edits propagate further and close the undo batch; direct writes are already
         // part of a master's propagation, which avoids recursion.
-        if (!syncSectorValuesSlot)
+        if (pushUndo)
         {
             PropagarEsclavos(row, offset, zoneEditValue);
             if (ReferenceEquals(_parent.SelectedRow, row))
