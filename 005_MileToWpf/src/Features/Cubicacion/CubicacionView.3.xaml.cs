@@ -176,7 +176,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
         if (Vm is null) return;
 
         // Apps key / ⇧F10: open the row's context menu.
-        if (e.Key == Key.Apps || e.Key == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
+        if (e.Key == Key.Apps || (e.Key == Key.System ? e.SystemKey : e.Key) == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
         {
             if (PartidasList.ContextMenu is not null)
             {
