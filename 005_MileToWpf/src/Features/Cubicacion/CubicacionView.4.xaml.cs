@@ -334,12 +334,13 @@ public partial class CubicacionView : UserControl, IInGridSearchable
         _isSyncingFromGrid = true;
         try
         {
-            // Collect selected rows. For large cell selections read SelectedItems instead of
+            // Collect selected rows. For large full-row selections read SelectedItems instead of
             // walking every selected cell.
             List<CubicacionRowVm> selectedRows;
-            // Above 100 selected cells, the row list is read from SelectedItems instead of mapping
-            // each cell, which is cheaper for wide selections.
-            if (ResourceGrid.SelectedCells.Count > 100)
+            // Above 100 selected cells in full-row selection mode, the row list is read from
+            // SelectedItems instead of mapping each cell, which is cheaper for wide selections.
+            if (ResourceGrid.SelectedCells.Count > 100
+                && ResourceGrid.SelectionUnit == DataGridSelectionUnit.FullRow)
             {
                 selectedRows = ResourceGrid.SelectedItems.OfType<CubicacionRowVm>().Distinct().ToList();
             }
