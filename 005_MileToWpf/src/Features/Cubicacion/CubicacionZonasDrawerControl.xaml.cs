@@ -189,7 +189,7 @@ public partial class CubicacionZonasDrawerControl : UserControl
 
         // The first Escape clears the search filter. Escape closes the drawer only when the search
         // is already empty.
-        if (e.Key == Key.Escape)
+        if (e.Key == Key.Escape && !IsEditingCell())
         {
             if (!string.IsNullOrEmpty(ViewModel.SearchText))
             {
