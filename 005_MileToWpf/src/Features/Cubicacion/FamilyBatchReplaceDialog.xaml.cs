@@ -53,7 +53,11 @@ public partial class FamilyBatchReplaceDialog : Window
         isInitialized = true;
 
         LoadPresets();
-        ScanAndDisplayItems();
+        if (currentPreset is null)
+        {
+            ScanAndDisplayItems();
+        }
+
         UpdateCockpit();
     }
 
