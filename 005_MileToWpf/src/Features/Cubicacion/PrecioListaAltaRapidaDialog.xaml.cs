@@ -180,7 +180,7 @@ public partial class PrecioListaAltaRapidaDialog : Window
         var descripcion = DescripcionBox.Text.Trim();
         CodigoText.Text = vm.SugerirCodigo(familia, descripcion);
 
-        var mat = LeerDecimal(MatClpBox.Text, 0m);
+        var mat = LeerDecimal(MatClpBox.Text, 0m, NumberStyles.Any);
         var porcentaje = LeerDecimal(PorcentajeBox.Text, PorcentajeMoPorDefecto);
         // An empty or unreadable FA falls back to the view model's current index.
         var fa = LeerDecimal(FaBox.Text, vm.IndiceMoFa);
@@ -219,7 +219,7 @@ public partial class PrecioListaAltaRapidaDialog : Window
         }
 
         var familia = FamiliaTexto();
-        var matClp = LeerDecimal(MatClpBox.Text, 0m);
+        var matClp = LeerDecimal(MatClpBox.Text, 0m, NumberStyles.Any);
         var unidad = UnidadCombo.SelectedItem is ComboBoxItem item ? item.Content as string ?? "un" : "un";
         CodigoCreado = vm.SugerirCodigo(familia, descripcion);
 
@@ -246,19 +246,22 @@ public partial class PrecioListaAltaRapidaDialog : Window
         return (FamiliaCombo.Text ?? "").Trim();
     }
 
-    private static decimal LeerDecimal(string? texto, decimal respaldo)
+    private static decimal LeerDecimal(string? texto, decimal respaldo, NumberStyles estilo = NumberStyles.Any & ~NumberStyles.AllowThousands)
     {
         if (string.IsNullOrWhiteSpace(texto))
             return respaldo;
         var normalizado = texto.Trim();
-        // Tries the current culture, then the current culture with '.' swapped for ',', then
-        // invariant with ',' swapped for '.'; "2.5" and "2,5" both give 2.5. Unreadable text gives
-        // the fallback.
-        if (decimal.TryParse(normalizado, NumberStyles.Any, CultureInfo.CurrentCulture, out var valor))
+        // Tries the current culture, then the current culture with '.' swapped for ',' (both without
+        // group separators unless the caller allows them, as the CLP price does: in es-CL "12.500"
+        // gives 12500 there), then invariant with ',' swapped for '.', and last the current culture
+        // with group separators; "2.5" and "2,5" both give 2.5. Unreadable text gives the fallback.
+        if (decimal.TryParse(normalizado, estilo, CultureInfo.CurrentCulture, out var valor))
             return valor;
-        if (decimal.TryParse(normalizado.Replace('.', ','), NumberStyles.Any, CultureInfo.CurrentCulture, out valor))
+        if (decimal.TryParse(normalizado.Replace('.', ','), estilo, CultureInfo.CurrentCulture, out valor))
             return valor;
         if (decimal.TryParse(normalizado.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out valor))
+            return valor;
+        if (decimal.TryParse(normalizado, NumberStyles.Any, CultureInfo.CurrentCulture, out valor))
             return valor;
         return respaldo;
     }
