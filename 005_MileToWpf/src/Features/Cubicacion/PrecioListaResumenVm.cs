@@ -353,7 +353,7 @@ public sealed class PrecioListaResumenVm : ViewModelBase
         var limpio = texto.Trim().Replace(" ", "");
         // The first attempt uses the current culture, which matches the N2 text this view writes.
         // If it fails, commas become dots and the text is parsed with the invariant culture.
-        return decimal.TryParse(limpio, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out fa)
+        return decimal.TryParse(limpio, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out fa)
                || decimal.TryParse(limpio.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out fa);
     }
 
