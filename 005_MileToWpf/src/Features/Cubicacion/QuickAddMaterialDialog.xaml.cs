@@ -66,12 +66,13 @@ namespace MileTo.Wpf.Features.Cubicacion
                 return;
             }
 
-            // Commas become dots and parsing uses the invariant culture, so "1,5" and "1.5" both
-            // give 1.5. A value that does not parse becomes 0 without any warning.
-            decimal mat = decimal.TryParse(MatClpBox.Text.Replace(',', '.'),
-                NumberStyles.Any, CultureInfo.InvariantCulture, out var m) ? m : 0m;
-            decimal mo = decimal.TryParse(MoClpBox.Text.Replace(',', '.'),
-                NumberStyles.Any, CultureInfo.InvariantCulture, out var w) ? w : 0m;
+            // Parsing uses the Chilean culture, so the dot groups thousands and the comma is the
+            // decimal separator ("1.500" gives 1500, "1,5" gives 1.5). A value that does not
+            // parse becomes 0 without any warning.
+            decimal mat = decimal.TryParse(MatClpBox.Text,
+                NumberStyles.Any, CultureInfo.GetCultureInfo("es-CL"), out var m) ? m : 0m;
+            decimal mo = decimal.TryParse(MoClpBox.Text,
+                NumberStyles.Any, CultureInfo.GetCultureInfo("es-CL"), out var w) ? w : 0m;
 
             var row = new MaterialRow
             {
