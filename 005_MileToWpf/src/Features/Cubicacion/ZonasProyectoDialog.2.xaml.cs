@@ -186,7 +186,7 @@ public sealed class ZonasProyectoViewModel : INotifyPropertyChanged
         {
             // Selection moves to the row that took the removed row's place, or to the new last row
             // when the last one was removed.
-            var newIdx = Math.Min(idx, Rows.Count - 1);
+            var newIdx = Math.Min(Math.Max(idx, 0), Rows.Count - 1);
             SelectedRow = Rows[newIdx];
         }
         else
