@@ -214,7 +214,9 @@ public partial class ZonasProyectoDialog : Window
                 var row = ViewModel.AgregarZona(e.Text);
                 ViewModel.SelectedRow = row;
                 ZonasGrid.SelectedItem = row;
-                BeginEditNombre(e.Text);
+                ZonasGrid.ScrollIntoView(row);
+                var initialText = e.Text;
+                Dispatcher.InvokeAsync(() => BeginEditNombre(initialText), System.Windows.Threading.DispatcherPriority.Background);
                 e.Handled = true;
                 return;
             }
