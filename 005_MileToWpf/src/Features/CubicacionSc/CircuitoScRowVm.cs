@@ -909,6 +909,7 @@ public sealed class CircuitoScRowVm : ViewModelBase
             Categoria = a.Categoria,
             Cantidad = a.Cantidad,
             ZonaId = a.ZonaId,
+            AlturaBajada = a.AlturaBajada,
         }).ToList();
         row.SensoresMovimiento = template.SensoresMovimiento;
         row.Senaleticas = template.Senaleticas;
