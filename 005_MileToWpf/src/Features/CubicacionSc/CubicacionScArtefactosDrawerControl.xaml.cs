@@ -108,6 +108,11 @@ namespace MileTo.Wpf.Features.CubicacionSc
                     e.Handled = true;
                     return;
                 }
+                if (SearchBox != null && SearchBox.IsKeyboardFocusWithin && !string.IsNullOrWhiteSpace(coordinator.SearchText))
+                {
+                    // Con texto en la caja de búsqueda, la caja se encarga de limpiarlo
+                    return;
+                }
                 coordinator.IsOpen = false;
                 e.Handled = true;
                 return;
@@ -237,8 +242,8 @@ namespace MileTo.Wpf.Features.CubicacionSc
             // Escape sobre la caja de búsqueda → cerrar el panel del lateral
             else if (e.Key == Key.Escape)
             {
-                // This runs on the TextBox before the control-level PreviewKeyDown handler sees
-                // it, which differs from the panel-wide Escape. Clearing non-empty text comes
+                // The control-level PreviewKeyDown handler sees it first and lets it through to
+                // the TextBox only while the box holds text. Clearing non-empty text comes
                 // before closing the panel, so closing from a filled box takes two presses.
                 if (coordinator.IsSearchPopupOpen)
                 {
