@@ -127,7 +127,7 @@ public sealed class CubicacionScCatalogoDrawerCoordinator : ViewModelBase
         // The value is tried in invariant culture first, so a dot decimal like "12.5" reads as
         // typed. The current culture is the fallback for input in the local format. A percent sign
         // is stripped before parsing.
-        if (decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var dec) ||
+        if (decimal.TryParse(cleaned, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dec) ||
             decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out dec))
         {
             // Merma is clamped to 0–100 rather than rejected, so "150" is stored as 100.
@@ -177,7 +177,7 @@ public sealed class CubicacionScCatalogoDrawerCoordinator : ViewModelBase
         // Any "m" is removed in either case, so "1.5m" and "1.5 M" both parse as 1.5. Negative
         // values become 0; there is no upper limit.
         var cleaned = val.Trim().Replace("m", "", StringComparison.OrdinalIgnoreCase).Trim();
-        if (decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var dec) ||
+        if (decimal.TryParse(cleaned, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dec) ||
             decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out dec))
         {
             if (dec < 0) dec = 0;
@@ -419,6 +419,7 @@ public sealed class CubicacionScCatalogoDrawerCoordinator : ViewModelBase
         else if (item.RawItem is ArtefactoCatalogoItem art)
         {
             art.Nombre = cleaned;
+            item.Code = cleaned;
             item.DisplayName = cleaned;
             _vm.MarkDirty();
             _vm.SetStatusMessage($"Artefacto actualizado a '{cleaned}'.");
