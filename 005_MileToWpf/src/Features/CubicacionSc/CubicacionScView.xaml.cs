@@ -1485,7 +1485,7 @@ public partial class CubicacionScView : UserControl, IInGridSearchable
                 var combo = FindAncestor<ComboBox>(focused);
                 if (combo != null)
                     _cancelledFilterCombos.Add(combo);
-                else if (focused is TextBox tb)
+                else if (focused is TextBox tb && !(CatalogPopup.IsOpen && ReferenceEquals(tb, _activeCatalogEditor)))
                     tb.Tag = CancelledEditTag;
             }
         }
