@@ -66,7 +66,7 @@ public sealed class ItemizadoPartidaVm : ViewModelBase
             if (string.IsNullOrWhiteSpace(value)) { Cantidad = 0; return; }
             // Invariant parsing is tried first and the current culture second; text neither
             // accepts is ignored and keeps the old Cantidad.
-            if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ||
+            if (decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ||
                 decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out d))
                 Cantidad = d;
         }
