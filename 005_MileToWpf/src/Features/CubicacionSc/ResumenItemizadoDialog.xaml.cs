@@ -149,6 +149,10 @@ public partial class ResumenItemizadoDialog : Window
 
         if (key == Key.Escape)
         {
+            // Escape in a quick-edit box is left to the quick-edit handler.
+            if (Keyboard.FocusedElement == EditCodeBox || Keyboard.FocusedElement == EditDescBox
+                || Keyboard.FocusedElement == EditUnidadBox || Keyboard.FocusedElement == EditCantBox)
+                return;
             // With text in the search box, the first Escape only clears the search; the next one
             // closes the dialog.
             if (SearchBox.IsKeyboardFocusWithin && !string.IsNullOrEmpty(SearchBox.Text))
@@ -262,8 +266,8 @@ public partial class ResumenItemizadoDialog : Window
         // Enter: cascade through quick-edit fields, then confirm
         if (key == Key.Enter)
         {
-            // Enter moves code, description, unit, quantity, then confirms; a quantity typed in
-            // EditCantBox is committed when that box loses focus.
+            // Enter moves code, description, unit, quantity, then confirms; EditCantBox commits
+            // only on focus loss, so its quantity is pushed to the row before confirming.
             if (Keyboard.Modifiers == ModifierKeys.None || Keyboard.Modifiers == ModifierKeys.Shift)
             {
                 if (Keyboard.FocusedElement is TextBox tb)
@@ -285,6 +289,7 @@ public partial class ResumenItemizadoDialog : Window
                     }
                     if (tb == EditCantBox)
                     {
+                        tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                         ConfirmSelection();
                         e.Handled = true; return;
                     }
