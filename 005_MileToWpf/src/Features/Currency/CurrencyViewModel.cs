@@ -34,6 +34,8 @@ public sealed class CurrencyViewModel : ViewModelBase, IPageWithPendingChanges, 
     private decimal _cachedUsdValue;
     private string _cachedUfPrompt = "";
 
+    private static readonly NumberFormatInfo ChileanNumberFormat = new() { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
     public CurrencyViewModel(WpfAppHost host) : this(host.Session, host.UndoService) { }
 
     [ActivatorUtilitiesConstructor]
@@ -86,7 +88,11 @@ public sealed class CurrencyViewModel : ViewModelBase, IPageWithPendingChanges, 
     public DateTime FechaVigencia
     {
         get => _fechaVigencia;
-        private set => SetProperty(ref _fechaVigencia, value);
+        private set
+        {
+            if (!SetProperty(ref _fechaVigencia, value)) return;
+            OnPropertyChanged(nameof(FechaVigenciaDisplay));
+        }
     }
 
     public string EditUfClp
@@ -177,9 +183,9 @@ public sealed class CurrencyViewModel : ViewModelBase, IPageWithPendingChanges, 
 
         // Only a positive cached USD value overwrites the USD box, while UF is always written; the
         // date is set to today rather than the cache's fetch date.
-        EditUfClp = CachedUfValue.ToString("N2");
+        EditUfClp = CachedUfValue.ToString("N2", ChileanNumberFormat);
         if (CachedUsdValue > 0)
-            EditUsdClp = CachedUsdValue.ToString("N2");
+            EditUsdClp = CachedUsdValue.ToString("N2", ChileanNumberFormat);
         EditFecha = DateTime.Today.ToString("dd/MM/yyyy");
         HasPendingChanges = true;
         ShowSuccessFeedback = false;
@@ -210,9 +216,12 @@ public sealed class CurrencyViewModel : ViewModelBase, IPageWithPendingChanges, 
 
         // Edit fields are assigned through their backing fields so the load neither flags pending
         // changes nor re-runs validation; a zero rate shows as an empty box.
-        _editUfClp = ValorUfClp > 0 ? ValorUfClp.ToString("N2") : "";
-        _editUsdClp = TipoCambioUsdClp > 0 ? TipoCambioUsdClp.ToString("N2") : "";
+        _editUfClp = ValorUfClp > 0 ? ValorUfClp.ToString("N2", ChileanNumberFormat) : "";
+        _editUsdClp = TipoCambioUsdClp > 0 ? TipoCambioUsdClp.ToString("N2", ChileanNumberFormat) : "";
         _editFecha = FechaVigencia.ToString("dd/MM/yyyy");
+        OnPropertyChanged(nameof(EditUfClp));
+        OnPropertyChanged(nameof(EditUsdClp));
+        OnPropertyChanged(nameof(EditFecha));
         HasPendingChanges = false;
         ValidationError = "";
 
