@@ -84,11 +84,11 @@ public static class DashboardCockpitComposer
             execution + risk + overhead + profit, projectCost, "gg", "+", false, false, false)));
         steps.Add(new Step("Costo total proyecto", 0m, projectCost, "exec", "", true, false, false));
 
-        // Tested by magnitude so a negative factor still shows, drawn from project cost down to
-        // net base with a "+" sign.
+        // Tested by magnitude so a negative factor still shows, drawn from project cost to net
+        // base with a "−" sign when the factors lower the price.
         AddIf(Math.Abs(factor), () => steps.Add(new Step(
             "Diferencia por factores",
-            projectCost, netBase, "fact", "+", false, false, false)));
+            projectCost, netBase, "fact", factor < 0m ? "−" : "+", false, false, false)));
 
         AddIf(discount, () => steps.Add(new Step(
             $"Descuento comercial ({Pct(policy.DescuentoPct)})", netBase, net, "neg", "−", false, false, false)));
