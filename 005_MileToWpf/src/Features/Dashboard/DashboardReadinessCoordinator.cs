@@ -148,8 +148,8 @@ public sealed class DashboardReadinessCoordinator
                     : "El proyecto avanza; continúe con el paso actual del flujo.";
 
             // Matches on the step titles produced by BuildWorkflow, so renaming a title there
-            // sends that step to the default branch. "Precios" has no case of its own and gets the
-            // default text and the takeoff route.
+            // sends that step to the default branch. "Precios" has no case of its own in the text
+            // switch and gets the default text.
             nextStepCta = current.Title switch
             {
                 "Proyecto" => "Completar proyecto",
@@ -166,6 +166,7 @@ public sealed class DashboardReadinessCoordinator
                 "Proyecto" => ShellRoute.Project,
                 "Itemizado" => ShellRoute.Itemized,
                 "Cubicación" => ShellRoute.Takeoff,
+                "Precios" => ShellRoute.Prices,
                 "APU/Costos" => ShellRoute.Apu,
                 "Revisión" => ShellRoute.Review,
                 "Exportar" => ShellRoute.OfferDocuments,
