@@ -100,7 +100,7 @@ public sealed class SensitivityChartConverter : System.Windows.Data.IValueConver
         {
             // The area figure is closed and runs along the Bottom baseline at both ends, which
             // fills it down to the axis.
-            ctx.BeginFigure(new System.Windows.Point(points[0].X, Bottom), false, true);
+            ctx.BeginFigure(new System.Windows.Point(points[0].X, Bottom), true, true);
             foreach (var point in points)
             {
                 ctx.LineTo(point, true, false);
