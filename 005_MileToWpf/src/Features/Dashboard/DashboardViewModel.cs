@@ -919,6 +919,8 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
             if (this.SetProperty(ref this.selectedParetoFilter, value))
             {
                 this.OnPropertyChanged(nameof(this.FilteredTopPartidas));
+                this.OnPropertyChanged(nameof(this.FilteredCockpitPartidas));
+                this.OnPropertyChanged(nameof(this.FilteredCockpitPartidasCountLabel));
                 this.OnPropertyChanged(nameof(this.IsParetoFilterAll));
                 this.OnPropertyChanged(nameof(this.IsParetoFilterA));
                 this.OnPropertyChanged(nameof(this.IsParetoFilterB));
@@ -1327,6 +1329,7 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
                 this.goToReviewCommand.RaiseCanExecuteChanged();
                 this.goToOfferDocumentsCommand.RaiseCanExecuteChanged();
                 this.goToItemizadoCommand.RaiseCanExecuteChanged();
+                this.goToVersionsCommand.RaiseCanExecuteChanged();
             }
         }
     }
@@ -1660,6 +1663,8 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
             if (this.SetProperty(ref this.selectedCategoryFilter, value))
             {
                 this.OnPropertyChanged(nameof(FilteredTopPartidas));
+                this.OnPropertyChanged(nameof(FilteredCockpitPartidas));
+                this.OnPropertyChanged(nameof(FilteredCockpitPartidasCountLabel));
                 this.OnPropertyChanged(nameof(IsFilteringMateriales));
                 this.OnPropertyChanged(nameof(IsFilteringLabor));
                 this.OnPropertyChanged(nameof(IsFilteringOtros));
