@@ -288,6 +288,21 @@ public sealed partial class OfferSettingsEditorVm : ObservableObject
     [ObservableProperty]
     private OfferBrandRowVm? selectedMarca;
 
+    partial void OnSelectedConditionChanged(OfferCommercialConditionRowVm? value)
+    {
+        OnPropertyChanged(nameof(RemoveConditionCommand));
+    }
+
+    partial void OnSelectedPlanoChanged(OfferPlanRowVm? value)
+    {
+        OnPropertyChanged(nameof(RemovePlanoCommand));
+    }
+
+    partial void OnSelectedMarcaChanged(OfferBrandRowVm? value)
+    {
+        OnPropertyChanged(nameof(RemoveMarcaCommand));
+    }
+
     /// <summary>Cantidad de planos vigentes en Antecedentes (para botón Importar).</summary>
     public int UploadedPlanosCount =>
         OfferLetterPlanCatalog.FromUploads(_session.AntecedentesTecnicos).Count;
