@@ -853,12 +853,14 @@ public sealed class DocumentsViewModel : ViewModelBase, IPageWithPendingChanges,
         if (session.IsReadOnly || SelectedRow is null) return;
         documents.MarkVigente(SelectedRow.Model);
         // Marking one row as vigente can change the state of other rows in the service, so every
-        // row refreshes. The KPIs are not recalculated here.
+        // row refreshes. The filter and the KPIs are then recalculated.
         foreach (var row in allRows)
         {
             row.RefreshEstado();
         }
+        ApplyFilter();
         MarkDirtyLocal();
+        NotifyKpisChanged();
     }
 
     private void AttachFile()
