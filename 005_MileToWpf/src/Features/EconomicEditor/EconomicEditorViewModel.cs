@@ -121,10 +121,13 @@ public sealed class EconomicEditorViewModel : SessionAwareViewModelBase
         var nextOrder = Concepts.Count > 0
             ? Concepts.Max(c => c.SortOrder) + 1
             : 1;
+        var codeNumber = nextOrder;
+        while (Concepts.Any(c => string.Equals(c.ConceptCode, $"CON-{codeNumber}", StringComparison.OrdinalIgnoreCase)))
+            codeNumber++;
 
         Concepts.Add(new EconomicConceptVm
         {
-            ConceptCode = $"CON-{nextOrder}",
+            ConceptCode = $"CON-{codeNumber}",
             ConceptName = "Nuevo concepto",
             SortOrder = nextOrder,
         });
