@@ -66,7 +66,7 @@ public partial class EstadosPagoView : System.Windows.Controls.UserControl
 
         // The offset is measured from the panel's own top, so pinning starts only once the panel's
         // top edge has scrolled out of view.
-        double shift = e.VerticalOffset - topLimit;
+        double shift = PagoScroll.VerticalOffset - topLimit;
         if (shift <= 0)
         {
             return; // columna entera arriba: el panel arranca alineado arriba
