@@ -366,9 +366,9 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
                 IsSelected = anio == SelectedAnio && mes == SelectedMes
             };
 
-            if (generated && totalesPorMes.TryGetValue(mes, out var calc))
+            if (generated && row != null)
             {
-                cell.MontoLabel = FormatMoney(calc.Total);
+                cell.MontoLabel = FormatMoney(TotalesDeFila(row).Total);
             }
 
             Meses.Add(cell);
@@ -694,17 +694,17 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
 
         foreach (var cell in Meses)
         {
-            if (totalesPorMes.TryGetValue(cell.Mes, out var calc))
+            var cellRow = FindRow(cell.Anio, cell.Mes);
+            if (cellRow != null)
             {
-                cell.MontoLabel = FormatMoney(calc.Total);
+                cell.MontoLabel = FormatMoney(TotalesDeFila(cellRow).Total);
             }
         }
 
-        // The detail totals are refreshed only when the selected month has a row and a computed
-        // total.
-        if (currentRow != null && totalesPorMes.TryGetValue(SelectedMes, out var calcDetalle))
+        // The detail totals are refreshed only when the selected month has a row.
+        if (currentRow != null)
         {
-            ApplyTotalesTexts(calcDetalle, cfg);
+            ApplyTotalesTexts(TotalesDeFila(currentRow), cfg);
         }
 
         RebuildKpis();
@@ -828,6 +828,15 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
     private EstadoPagoMesRow? FindRow(int mes)
     {
         return workflowCoordinator.FindRow(SelectedAnio, mes);
+    }
+
+    // Totales de un estado generado, calculados para su propio año y mes.
+    private EstadoPagoMesCalc TotalesDeFila(EstadoPagoMesRow row)
+    {
+        var cfg = session.EstadoPagoConfig;
+        var previo = EstadoPagoCalculator.PreviousMonth(row.Anio, row.Mes);
+        var acumulado = EstadoPagoCalculator.BuildAcumulado(session.EstadoPagoMeses, previo.Anio, previo.Mes, cfg.Anio);
+        return EstadoPagoCalculator.CalcularMes(partidas, acumulado, row.AvancesPorItem, cfg).Totales;
     }
 
     private EstadoPagoMesRow? PreviousGeneratedRow(int anio, int mes)
