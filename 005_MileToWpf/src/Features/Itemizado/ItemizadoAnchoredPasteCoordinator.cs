@@ -86,6 +86,8 @@ internal static class ItemizadoAnchoredPasteCoordinator
         // rows and the pasted values.
         undo.PushUndoPoint(session, "Pegar celdas itemizado");
         var usedAllRows = false;
+        var viewRows = ((System.Windows.Data.CollectionView)grid.Items).OfType<ItemizadoRowVm>().ToList();
+        var rowCountBefore = allRowsList.Count;
         if (rowsNeeded > 0 && canCreateRows)
         {
             // New rows are appended after the last row of the whole list, each one chained below
@@ -101,11 +103,11 @@ internal static class ItemizadoAnchoredPasteCoordinator
             overflowRows = rowsNeeded;
         }
 
-        // After rows are created the grid view may not include them yet, so the full list is used;
-        // it is valid because canCreateRows guarantees no filter.
+        // After rows are created the grid view may not include them yet, so the new rows are taken
+        // from the full list and appended after the view order; canCreateRows guarantees no filter.
         var visibleRows = usedAllRows
-            ? allRowsList
-            : (IReadOnlyList<ItemizadoRowVm>)((System.Windows.Data.CollectionView)grid.Items).OfType<ItemizadoRowVm>().ToList();
+            ? viewRows.Concat(allRowsList.Skip(rowCountBefore)).ToList()
+            : viewRows;
         var rows = session.Itemizado;
         var applied = 0;
         for (var offset = 0; offset < lines.Length && visibleStartIndex + offset < visibleRows.Count; offset++)
