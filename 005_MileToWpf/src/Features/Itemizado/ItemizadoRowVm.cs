@@ -91,16 +91,14 @@ public sealed class ItemizadoRowVm : ViewModelBase, IGridCellValidationSource
             if (Cantidad <= 0) Cantidad = model.CantidadOriginal > 0 ? model.CantidadOriginal : 1m;
             if (string.IsNullOrWhiteSpace(Unidad)) Unidad = "GL";
         }
-        else
-        {
-            // Titles carry no quantity, so it is zeroed before EsTitulo flips. This order means
-            // Cantidad is set while the row is still a partida.
-            Cantidad = 0;
-        }
 
-        // EsTitulo goes last because its setter runs validation, which must see the quantity and
-        // unit already adjusted.
+        // EsTitulo goes after the partida adjustments because its setter runs validation, which
+        // must see the quantity and unit already adjusted.
         EsTitulo = newValue;
+
+        // Titles carry no quantity, so it is zeroed after EsTitulo flips, once BeforeFieldChanging
+        // has seen the original value.
+        if (newValue) Cantidad = 0;
     }
 
     public event Action<ItemizadoRowVm, string>? BeforeFieldChanging;
