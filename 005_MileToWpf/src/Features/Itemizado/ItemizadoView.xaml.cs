@@ -415,14 +415,15 @@ public partial class ItemizadoView : UserControl, IInGridSearchable
         // Alt+Up/Down mueven filas del itemizado bajo el foco de la grilla.
         if (Keyboard.Modifiers == ModifierKeys.Alt && !IsGridEditing())
         {
-            if (e.Key == Key.Up)
+            var altKey = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (altKey == Key.Up)
             {
                 Vm.MoveUpCommand.Execute(null);
                 e.Handled = true;
                 return;
             }
 
-            if (e.Key == Key.Down)
+            if (altKey == Key.Down)
             {
                 Vm.MoveDownCommand.Execute(null);
                 e.Handled = true;
