@@ -1551,9 +1551,22 @@ public sealed class ManoDeObraViewModel : ViewModelBase, IRefreshablePage, IPage
         dotPicoPending = false;
         pendingDotCargo = null;
         staffingEditsPending = false;
-        cellOverrides.Clear();
+        ReloadCommittedOverrides();
         Load();
         return true;
+    }
+
+    /// <summary>Restores the monthly overrides stored in the project, dropping unapplied ones.</summary>
+    private void ReloadCommittedOverrides()
+    {
+        cellOverrides.Clear();
+        var proj = session.Data;
+        if (proj.MoDirecta is { Count: > 0 })
+            foreach (var row in proj.MoDirecta)
+                LoadMensualOverrides(string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, true, 0) : row.Id, row.DotacionMensual);
+        if (proj.MoIndirecta is { Count: > 0 })
+            foreach (var row in proj.MoIndirecta)
+                LoadMensualOverrides(string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, false, 0) : row.Id, row.DotacionMensual);
     }
 
     /// <summary>Stores staffing in the view as pending; it is only applied on Apply or page navigation.</summary>
