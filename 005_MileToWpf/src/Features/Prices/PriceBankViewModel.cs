@@ -282,6 +282,8 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
     public ICommand ClearFiltersCommand => _clearFiltersCommand;
     public ICommand ClearSearchCommand => _clearSearchCommand;
 
+    private int _refreshGeneration;
+
     public async void Refresh()
     {
         // Cambios locales sin guardar: nunca se recargan en silencio encima.
@@ -294,6 +296,7 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
             return;
         }
 
+        var generation = ++_refreshGeneration;
         IsBusy = true;
         try
         {
@@ -316,6 +319,10 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
             {
                 loaded = _store.GetAll();
             }
+
+            // A newer refresh started while this one was loading; only the newest fills the list.
+            if (generation != _refreshGeneration)
+                return;
 
             var materializeOnUi = () =>
             {
@@ -356,14 +363,15 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
         }
         finally
         {
-            IsBusy = false;
+            if (generation == _refreshGeneration)
+                IsBusy = false;
         }
     }
 
     public bool TryDiscardChanges()
     {
         Refresh();
-        return true;
+        return !_entries.Any(x => x.HasChanges);
     }
 
     bool IPageWithPendingChanges.HasPendingChanges => _entries.Any(x => x.HasChanges);
@@ -506,8 +514,18 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
             }
         }
 
+        if (!MatchesOption(SelectedProvider, x.Proveedor) || !MatchesOption(SelectedCurrency, x.MonedaPrecio))
+            return false;
+
         return true;
     }
+
+    // Blank values are offered as "—" by RebuildOptions; "Todos" and "Todas" mean no filter.
+    private static bool MatchesOption(string? selected, string? value) =>
+        string.IsNullOrEmpty(selected)
+        || string.Equals(selected, "Todos", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(selected, "Todas", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(string.IsNullOrWhiteSpace(value) ? "—" : value.Trim(), selected, StringComparison.OrdinalIgnoreCase);
 
     private int _cachedProviderCount;
     private int _cachedCategoryCount;
@@ -636,7 +654,16 @@ public sealed class PriceBankViewModel : SessionAwareViewModelBase, IRefreshable
         // A rename removes the row under the old key before the upsert, so the store ends with one
         // row under the new code instead of two.
         if (isRename)
+        {
+            var existing = _store.GetByCodigo(newCode);
+            if (existing is not null && !string.Equals(existing.Codigo, originalCode, StringComparison.OrdinalIgnoreCase))
+            {
+                WpfDialogService.Info("Banco de precios", $"Ya existe un precio con el código '{newCode}'.");
+                return;
+            }
+
             _store.Delete(originalCode);
+        }
 
         SelectedEntry.Source.ActualizadoEn = AppClock.Now;
         _store.Upsert(SelectedEntry.Source);
