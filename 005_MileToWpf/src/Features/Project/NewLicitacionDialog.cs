@@ -37,17 +37,16 @@ public partial class NewLicitacionDialog : Window
         get
         {
             var txt = MontoUfBox.Text.Trim();
-            // Invariant culture is tried first so a value written by the edit constructor parses
-            // back unchanged; only if that fails is the user's culture tried, and unparseable text
-            // yields 0.
-            if (decimal.TryParse(txt, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var inv))
-            {
-                return inv;
-            }
-
+            // The user's culture is tried first, matching how the edit constructor writes the value;
+            // only if that fails is invariant culture tried, and unparseable text yields 0.
             if (decimal.TryParse(txt, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var cur))
             {
                 return cur;
+            }
+
+            if (decimal.TryParse(txt, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var inv))
+            {
+                return inv;
             }
 
             return 0m;
@@ -84,7 +83,7 @@ public partial class NewLicitacionDialog : Window
         EstimadorBox.Text = item.Estimador == "Sin asignar" ? "" : item.Estimador;
         // Zero or negative amounts show as an empty box; "G29" keeps every significant digit so
         // re-reading gives the same decimal.
-        MontoUfBox.Text = item.MontoUf > 0 ? item.MontoUf.ToString("G29", System.Globalization.CultureInfo.InvariantCulture) : "";
+        MontoUfBox.Text = item.MontoUf > 0 ? item.MontoUf.ToString("G29", System.Globalization.CultureInfo.CurrentCulture) : "";
 
         foreach (System.Windows.Controls.ComboBoxItem cbItem in EstadoBox.Items)
         {
