@@ -47,6 +47,9 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
     /// <summary>True cuando el usuario primero toca a mano el código, no lo regeneramos automático.</summary>
     private bool _codeUserEdited;
 
+    /// <summary>Guarda anti recursión: <c>true</c> mientras el código automático está reescribiendo el código.</summary>
+    private bool _updatingCode;
+
     /// <summary>True cuando el usuario tocó la UF a mano; una vez true, no sobreescribimos más.</summary>
     private bool _ufUserEdited;
 
@@ -382,8 +385,11 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
 
     private void OnCodeChanged(object sender, TextChangedEventArgs e)
     {
-        _codeUserEdited = true;
-        CodeHintBlock.Visibility = Visibility.Collapsed;
+        if (!_updatingCode)
+        {
+            _codeUserEdited = true;
+            CodeHintBlock.Visibility = Visibility.Collapsed;
+        }
         OnLiveStateChanged();
     }
 
@@ -435,7 +441,9 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
         if (!_codeUserEdited)
         {
             CodeHintBlock.Visibility = Visibility.Visible;
+            _updatingCode = true;
             CodeBox.Text = GenerateNextProjectCode(selectedFolder);
+            _updatingCode = false;
         }
     }
 
@@ -472,7 +480,9 @@ public sealed partial class NewProjectDialog : Window, INotifyPropertyChanged
         // Clearing the flag lets a later folder browse regenerate the code again.
         _codeUserEdited = false;
         CodeHintBlock.Visibility = Visibility.Visible;
+        _updatingCode = true;
         CodeBox.Text = GenerateNextProjectCode(TargetFolder);
+        _updatingCode = false;
     }
 
     private void OnWindowKeyDown(object sender, KeyEventArgs e)
