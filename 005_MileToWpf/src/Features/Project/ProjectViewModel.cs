@@ -721,8 +721,12 @@ public sealed class ProjectViewModel : ViewModelBase, IPageWithPendingChanges, I
         EstadoPresupuesto = "Adjudicado";
         // Save runs before the snapshot is taken so that, when validation passes, the session
         // already holds the applied edits including the Adjudicado state. When validation fails,
-        // Save returns early with its issues in ValidationSummary.
+        // Save returns early with its issues in ValidationSummary, and awarding stops there.
         Save();
+        if (HasPendingChanges)
+        {
+            return;
+        }
 
         // 2. Congelar Línea Base "Adjudicación / Línea Base Contractual"
         var baselineLocked = BudgetVersionData.FromProjectFileData(session.CreateSnapshot());
