@@ -382,7 +382,7 @@ public sealed class PurchaseListViewModel : SessionAwareViewModelBase, IRefresha
         if (obj is not CompraMaterialViewModel row) return false;
         var search = materialSearch.Normalize(SearchText);
         if (!string.IsNullOrWhiteSpace(search) && !materialSearch.Normalize(string.Join(' ', row.Codigo, row.Descripcion, row.Categoria, row.Unidad)).Contains(search, StringComparison.OrdinalIgnoreCase)) return false;
-        if (!string.Equals(SelectedCategory, "Todas", StringComparison.OrdinalIgnoreCase) && !string.Equals(row.Categoria, SelectedCategory, StringComparison.OrdinalIgnoreCase)) return false;
+        if (!string.Equals(SelectedCategory, "Todas", StringComparison.OrdinalIgnoreCase) && !string.Equals(string.IsNullOrWhiteSpace(row.Categoria) ? "Sin categoría" : row.Categoria.Trim(), SelectedCategory, StringComparison.OrdinalIgnoreCase)) return false;
         return true;
     }
 
