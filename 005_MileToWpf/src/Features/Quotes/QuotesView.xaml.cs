@@ -22,6 +22,12 @@ public partial class QuotesView : System.Windows.Controls.UserControl
         // Unloading also unhooks, since a DataContext change is not raised when the control leaves
         // the tree.
         Unloaded += (_, _) => this.DetachVm();
+        // Loading again rehooks the current view model when it was unhooked while unloaded.
+        Loaded += (_, _) =>
+        {
+            if (vm is null)
+                OnDataContextChanged(this, default);
+        };
     }
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
