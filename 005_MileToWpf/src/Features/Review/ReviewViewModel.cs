@@ -543,6 +543,8 @@ public sealed class ReviewViewModel : SessionAwareViewModelBase, IRefreshablePag
         OnPropertyChanged(nameof(WarRoomProgressText));
         OnPropertyChanged(nameof(FocusIssueSummary));
         OnPropertyChanged(nameof(BlockerCount));
+        OnPropertyChanged(nameof(WarningCount));
+        OnPropertyChanged(nameof(TotalIssueCount));
         OnPropertyChanged(nameof(HasBlockers));
         OnPropertyChanged(nameof(HasZeroIssues));
         OnPropertyChanged(nameof(HasActiveFilters));
