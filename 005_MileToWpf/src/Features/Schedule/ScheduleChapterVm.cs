@@ -187,8 +187,8 @@ public sealed class ScheduleChapterVm : ViewModelBase
             var raw = (double)DuracionSemanas / total * 100.0;
             // Width never runs past the right edge: with left at 90, width is at most 10.
             var maxWidth = Math.Max(1.0, 100.0 - BarLeftPercent);
-            // At least 1.5% so very short chapters stay visible on a long timeline.
-            return Math.Clamp(Math.Round(raw, 2), 1.5, maxWidth);
+            // At least 1.5%, or the room left if less, so very short chapters stay visible on a long timeline.
+            return Math.Clamp(Math.Round(raw, 2), Math.Min(1.5, maxWidth), maxWidth);
         }
     }
 
