@@ -189,8 +189,8 @@ public sealed class ScheduleViewModel : SessionAwareViewModelBase
     {
         var info = _session.ProjectInfo;
         
-        // Stored schedules longer than 52 weeks are reset to 48 weeks and 12 months.
-        if (info.CronogramaTotalSemanas > 52)
+        // Stored schedules longer than 144 weeks are reset to 48 weeks and 12 months.
+        if (info.CronogramaTotalSemanas > 144)
         {
             info.CronogramaTotalSemanas = 48;
             info.MoDuracionMeses = 12;
