@@ -88,9 +88,9 @@ public partial class SolicitudMaterialPickerDialog : Window
 
         if (!string.Equals(category, "Todas las categorías", StringComparison.OrdinalIgnoreCase))
         {
-            // This compares the raw Categoria, so items shown under "General" because their
-            // category is blank, and items with surrounding spaces, do not match their own entry.
-            filtered = filtered.Where(x => string.Equals(x.Categoria, category, StringComparison.OrdinalIgnoreCase));
+            // Categoria is normalized as in PopulateCategories, so items with a blank category
+            // match "General" and surrounding spaces are ignored.
+            filtered = filtered.Where(x => string.Equals(string.IsNullOrWhiteSpace(x.Categoria) ? "General" : x.Categoria.Trim(), category, StringComparison.OrdinalIgnoreCase));
         }
 
         // The collection is rebuilt in place, so the grid keeps the same ItemsSource instance.
