@@ -185,6 +185,7 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
             if (items.Count == 0 && session.Solicitudes.Any(s => s.Estado != "Aprobado"))
             {
                 items = session.Solicitudes.Where(s => s.Estado != "Aprobado").ToList();
+                foreach (var legacy in items) legacy.SolicitudCodigo = CodigoSolicitud;
             }
 
             foreach (var row in items)
@@ -640,6 +641,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 session.ProjectInfo.SolicitudCorrelativo++;
                 session.MarkDirty(ProjectDirtyScope.ProjectInfo);
                 OnPropertyChanged(nameof(CodigoSolicitud));
+                foreach (var r in Materiales.Concat(Epps)) r.SolicitudCodigo = CodigoSolicitud;
+                SaveToSession();
             }
         }
         catch (Exception ex)
@@ -663,6 +666,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 session.ProjectInfo.SolicitudCorrelativo++;
                 session.MarkDirty(ProjectDirtyScope.ProjectInfo);
                 OnPropertyChanged(nameof(CodigoSolicitud));
+                foreach (var r in Materiales.Concat(Epps)) r.SolicitudCodigo = CodigoSolicitud;
+                SaveToSession();
             }
         }
         catch (Exception ex)
@@ -698,7 +703,7 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                     SolicitadoPor = RequestedBy,
                     Fecha = RequestDate,
                     Estado = "Pendiente",
-                    Items = session.Solicitudes.ToList()
+                    Items = session.Solicitudes.Where(s => string.Equals(s.SolicitudCodigo, CodigoSolicitud, StringComparison.OrdinalIgnoreCase)).ToList()
                 };
                 packet.SignatureHash = ComputeSignature(packet);
 
@@ -735,8 +740,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                         return false;
                 }
 
-                WorkName = packet.Obra;
-                RequestedBy = packet.SolicitadoPor;
+                workName = packet.Obra; OnPropertyChanged(nameof(WorkName));
+                requestedBy = packet.SolicitadoPor; OnPropertyChanged(nameof(RequestedBy));
                 RequestDate = packet.Fecha;
                 if (!string.IsNullOrWhiteSpace(packet.Estado)) StatusLabel = packet.Estado;
                 Materiales.Clear();
@@ -745,7 +750,7 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 {
                     foreach (var it in packet.Items)
                     {
-                        if (string.IsNullOrWhiteSpace(it.SolicitudCodigo)) it.SolicitudCodigo = packet.Correlativo;
+                        it.SolicitudCodigo = CodigoSolicitud;
                         if (string.IsNullOrWhiteSpace(it.Fecha)) it.Fecha = packet.Fecha;
                         if (string.IsNullOrWhiteSpace(it.SolicitadoPor)) it.SolicitadoPor = packet.SolicitadoPor;
 
@@ -766,8 +771,8 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 {
                     var projNombre = wsMaterials.Cell(2, 5).Value.ToString();
                     var solNombre = wsMaterials.Cell(3, 2).Value.ToString();
-                    if (!string.IsNullOrWhiteSpace(projNombre)) WorkName = projNombre;
-                    if (!string.IsNullOrWhiteSpace(solNombre)) RequestedBy = solNombre;
+                    if (!string.IsNullOrWhiteSpace(projNombre)) { workName = projNombre; OnPropertyChanged(nameof(WorkName)); }
+                    if (!string.IsNullOrWhiteSpace(solNombre)) { requestedBy = solNombre; OnPropertyChanged(nameof(RequestedBy)); }
 
                     var lastRow = wsMaterials.LastRowUsed()?.RowNumber() ?? 5;
                     for (var r = 6; r <= lastRow; r++)
