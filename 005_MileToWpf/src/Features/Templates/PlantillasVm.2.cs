@@ -338,9 +338,9 @@ public sealed class PlantillasVm : ViewModelBase, IRefreshablePage, IPageWithPen
             }
         }
 
-        // Pending changes are cleared even on failure, so a failed library save is reported only
-        // in StatusMessage and not kept as unsaved.
-        hasPendingChanges = false;
+        // Pending changes are cleared unless the library save failed and the project did not
+        // receive the mirror, in which case they stay unsaved.
+        hasPendingChanges = error != null && !reflejadoEnSesion;
         OnPropertyChanged(nameof(HasPendingChanges));
         ((RelayCommand)SaveCommand).RaiseCanExecuteChanged();
         StatusMessage = error != null
@@ -349,9 +349,9 @@ public sealed class PlantillasVm : ViewModelBase, IRefreshablePage, IPageWithPen
             : conjuntoStore == null
                 ? "Biblioteca global no disponible: plantillas solo en el proyecto abierto."
                 : "Plantillas guardadas.";
-        // Always true, so the shell never blocks navigation on a failed save; the outcome is
-        // reported only through StatusMessage.
-        return true;
+        // False only when the edits were kept nowhere, so the shell does not navigate away and
+        // lose them; the outcome is also reported through StatusMessage.
+        return !hasPendingChanges;
     }
 
     bool IPageWithPendingChanges.HasPendingChanges => hasPendingChanges;
@@ -662,10 +662,11 @@ public sealed class PlantillasVm : ViewModelBase, IRefreshablePage, IPageWithPen
                 return;
             }
             int creadas = 0, actualizadas = 0;
-            // Existing templates are keyed by trimmed, upper-cased name; ToDictionary throws on
-            // two stored names that collide this way, which ends the import through the catch
-            // below.
-            var byName = templateStore.GetAll().ToDictionary(t => t.Nombre.Trim().ToUpperInvariant(), t => t);
+            // Existing templates are keyed by trimmed, upper-cased name; when two stored names
+            // collide this way, the first one is used.
+            var byName = templateStore.GetAll()
+                .GroupBy(t => t.Nombre.Trim().ToUpperInvariant())
+                .ToDictionary(g => g.Key, g => g.First());
             foreach (var row in items)
             {
                 // Imported rows without a name are skipped and counted in neither total.
