@@ -50,12 +50,12 @@ public static class AutoFillSeriesGenerator
         {
             for (var i = 0; i < count; i++)
             {
-                // Offsets start at 1, so the first filled cell is one step away from the source
-                // and not a copy of it.
-                var step = (i + 1) * (isBackward ? -1 : 1);
-                // With several source formulas the templates cycle, and each one moves by the
-                // distance from the end of the source block.
-                var template = source[i % source.Count];
+                // Offsets are whole multiples of the block size, so the first filled cell is one
+                // block away from its template and not a copy of it.
+                var step = (i / source.Count + 1) * source.Count * (isBackward ? -1 : 1);
+                // With several source formulas the templates cycle, in reverse for a backward fill,
+                // so each filled cell takes the template one or more blocks away from it.
+                var template = source[isBackward ? source.Count - 1 - (i % source.Count) : i % source.Count];
                 int colOffset = isHorizontal ? step : 0;
                 int rowOffset = isHorizontal ? 0 : step;
                 result.Add(ShiftFormula(template, colOffset, rowOffset));
@@ -104,7 +104,7 @@ public static class AutoFillSeriesGenerator
                 var numFormatLength = parsedList[^1].RawNumberStr.Length;
                 // The zero-padding width comes from the last source cell: "007" gives width 3, so
                 // the next value is "008". Negative results are not padded.
-                bool hasLeadingZeros = numFormatLength > 1 && parsedList[^1].RawNumberStr.StartsWith("0");
+                bool hasLeadingZeros = numFormatLength > 1 && parsedList[^1].RawNumberStr.StartsWith("0") && parsedList[^1].RawNumberStr.All(char.IsDigit);
 
                 for (var i = 0; i < count; i++)
                 {
