@@ -28,6 +28,8 @@ public sealed class AutoSaveService : INotifyPropertyChanged, IDisposable
     private readonly EventHandler<ProjectSessionChangedEventArgs> _sessionChangedHandler;
     private Timer? sidecarTimer;
     private Timer? persistDebounceTimer;
+    private readonly object persistDebounceLock = new();
+    private string? unsavedBackupPath;
     private bool sessionSubscribed;
     private bool isPersisting;
     private bool isWritingSidecar;
@@ -246,6 +248,8 @@ public sealed class AutoSaveService : INotifyPropertyChanged, IDisposable
      if (disposed) return;
      // One timer is reused. Each edit calls Change and pushes the deadline back, so edits at 0 s
      // and 2 s save at 4.5 s.
+     lock (persistDebounceLock)
+     {
      if (persistDebounceTimer == null)
      {
          persistDebounceTimer = new Timer(async _ =>
@@ -255,16 +259,20 @@ public sealed class AutoSaveService : INotifyPropertyChanged, IDisposable
      }
 
      persistDebounceTimer.Change(PersistDebounceInterval, Timeout.InfiniteTimeSpan);
+     }
  }
 
  private void CancelPersistDebounce()
  {
+     lock (persistDebounceLock)
+     {
      if (persistDebounceTimer == null) return;
      // The timer is stopped before disposal so a pending callback does not fire after it is
      // released.
      persistDebounceTimer.Change(Timeout.Infinite, Timeout.Infinite);
      persistDebounceTimer.Dispose();
      persistDebounceTimer = null;
+     }
  }
 
  /// <summary>Cierra la celda abierta en la planilla antes de leer el modelo.</summary>
@@ -331,6 +339,8 @@ public sealed class AutoSaveService : INotifyPropertyChanged, IDisposable
          var path = session.CurrentProjectPath;
          if (!string.IsNullOrWhiteSpace(path))
              DeleteAutoSave(path);
+         TryDelete(unsavedBackupPath);
+         unsavedBackupPath = null;
          MarkSaved();
          StatusText = "Guardado automático";
      }
@@ -402,7 +412,10 @@ public sealed class AutoSaveService : INotifyPropertyChanged, IDisposable
  // Sidecar de respaldo (.bak): junto al proyecto, o en la carpeta de
  // recuperación con un GUID si todavía no se guardó. Se sobreescribe
  // en cada escritura.
- var backupPath = GetAutoSavePath(session.CurrentProjectPath!);
+ var currentPath = session.CurrentProjectPath;
+ var backupPath = string.IsNullOrWhiteSpace(currentPath)
+     ? (unsavedBackupPath ??= GetAutoSavePath(currentPath!))
+     : GetAutoSavePath(currentPath);
 
  var dir = Path.GetDirectoryName(backupPath);
  if (!string.IsNullOrWhiteSpace(dir))
