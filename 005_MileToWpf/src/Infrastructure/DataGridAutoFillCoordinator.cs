@@ -180,6 +180,10 @@ public sealed class DataGridAutoFillCoordinator
             {
                 _isDragging = true;
                 _dragStartPoint = p;
+                // The target starts inside the source range, so a release without moving fills
+                // nothing.
+                _targetHoverRowIndex = _maxRowIndex;
+                _targetHoverColIndex = _maxColIndex;
                 // Capturing the mouse keeps move and up events coming when the pointer leaves the
                 // grid during a drag.
                 _grid.CaptureMouse();
