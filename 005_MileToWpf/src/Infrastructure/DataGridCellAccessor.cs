@@ -53,7 +53,7 @@ public static class DataGridCellAccessor
             // "1.500" parses as 1500, while "0.500" keeps its dot and parses as 0.5; more than one
             // dot means every dot is grouping.
             var trailing = s.Length - lastDot - 1;
-            if (s.Count(c => c == '.') > 1 || (trailing == 3 && !s.StartsWith("0.")))
+            if (s.Count(c => c == '.') > 1 || (trailing == 3 && !s.TrimStart('-').StartsWith("0.")))
                 s = s.Replace(".", "");
         }
         else if (lastComma >= 0)
@@ -61,7 +61,7 @@ public static class DataGridCellAccessor
             // The comma rule mirrors the dot rule: "1,500" becomes 1500, "0,500" and "12,5" become
             // decimal values, and "1,234,567" drops every comma.
             var trailing = s.Length - lastComma - 1;
-            if (s.Count(c => c == ',') > 1 || (trailing == 3 && !s.StartsWith("0,")))
+            if (s.Count(c => c == ',') > 1 || (trailing == 3 && !s.TrimStart('-').StartsWith("0,")))
                 s = s.Replace(",", "");
             else
                 s = s.Replace(',', '.');
@@ -316,12 +316,10 @@ public static class DataGridCellAccessor
         var secondText = GetCellText(ordered[1].Item, ordered[1].Column);
 
         // Both parses must run so both out values are assigned, which is why the non-short-circuit
-        // & is used; commas are turned into dots here without the thousands handling of
-        // TryParseFlexibleDecimal.
-        var isNumericPair = decimal.TryParse(firstText.Replace(',', '.'), System.Globalization.NumberStyles.Any,
-            System.Globalization.CultureInfo.InvariantCulture, out var start)
-            & decimal.TryParse(secondText.Replace(',', '.'), System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var second);
+        // & is used; both cells are read with TryParseFlexibleDecimal, the same parser used when
+        // writing.
+        var isNumericPair = TryParseFlexibleDecimal(firstText, out var start)
+            & TryParseFlexibleDecimal(secondText, out var second);
 
         if (isNumericPair)
         {
@@ -331,7 +329,11 @@ public static class DataGridCellAccessor
             for (int i = 2; i < ordered.Count; i++)
             {
                 var value = start + (increment * (decimal)i);
-                SetCellText(ordered[i].Item, ordered[i].Column, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                var text = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                var dot = text.IndexOf('.');
+                if (dot >= 0 && text.Length - dot - 1 == 3)
+                    text += "0";
+                SetCellText(ordered[i].Item, ordered[i].Column, text);
             }
         }
         else
