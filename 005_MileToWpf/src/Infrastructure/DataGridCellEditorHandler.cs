@@ -109,6 +109,8 @@ internal static class DataGridCellEditorHandler
         // 2) ComboBox editable editor
         else if (element is System.Windows.Controls.ComboBox cb)
         {
+            LastEditInitiatedByF2 = false;
+            LastEditInitiatedByChar = false;
             cb.PreviewKeyDown -= OnComboBoxEditorPreviewKeyDown;
             cb.PreviewKeyDown += OnComboBoxEditorPreviewKeyDown;
 
