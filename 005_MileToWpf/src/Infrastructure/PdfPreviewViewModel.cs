@@ -329,6 +329,7 @@ public sealed class PdfPreviewViewModel : ViewModelBase
         SetZoom(DefaultZoom);
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
+            renderSequence++;
             IsLoading = false;
             PageCount = 0;
             CurrentPage = 0;
@@ -362,6 +363,7 @@ public sealed class PdfPreviewViewModel : ViewModelBase
     public void Clear()
     {
         pdfPath = null;
+        renderSequence++;
         IsLoading = false;
         PageCount = 0;
         CurrentPage = 0;
@@ -429,6 +431,7 @@ public sealed class PdfPreviewViewModel : ViewModelBase
                 newPages.Add(new PdfPreviewPageItem(i, null));
             }
             Pages.Clear();
+            SecondPageImage = null;
             foreach (var p in newPages)
             {
                 Pages.Add(p);
