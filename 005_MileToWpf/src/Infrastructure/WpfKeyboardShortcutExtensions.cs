@@ -37,12 +37,11 @@ public static class WpfKeyboardShortcutExtensions
     {
         gestureText = null;
 
-        // Modifier keys pressed on their own are ignored, so capture waits for the real key.
-        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
-            or Key.LeftShift or Key.RightShift or Key.System)
-            return false;
-
         Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+        // Modifier keys pressed on their own are ignored, so capture waits for the real key.
+        if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
+            or Key.LeftShift or Key.RightShift)
+            return false;
         // Escape is never captured, so it stays free to cancel the capture.
         if (key == Key.Escape)
             return false;
