@@ -180,14 +180,11 @@ namespace MileTo
                 throw;
             }
 
-            // The target is removed first because File.Move without overwrite fails when the
-            // destination exists.
-            if (File.Exists(filePath))
-                File.Delete(filePath);
-
+            // The target is replaced by the move itself, so the previous file stays in place
+            // when the replacement fails.
             try
             {
-                File.Move(tempPath, filePath);
+                File.Move(tempPath, filePath, true);
             }
             catch (IOException ex)
             {
