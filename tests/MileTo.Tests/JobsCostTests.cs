@@ -70,4 +70,15 @@ public class JobsCostTests
         var invalid = economic.Calculate(new EconomicInput { UnitDirectCost = 100m, Config = new EconomicConfig { Concepts = [new EconomicConcept { Code = "A", Order = 1, Value = 5 }, new EconomicConcept { Code = "B", Order = 1, Value = 5 }] } });
         Assert.NotEmpty(invalid.Errors);
     }
+
+    [Fact]
+    public void EconomicCalculation_OfAConceptLeftOutOfTheTotal_ReportsItWithoutRaisingThePrice()
+    {
+        using var backend = JobsKit.Backend();
+        var config = new EconomicConfig { Concepts = [new EconomicConcept { Code = "OVERHEAD", Category = EconomicCategory.Overhead, CalculationBase = CalculationBase.DirectCost, Value = 14, Order = 1, AffectsFinalPrice = false }] };
+
+        var result = backend.Get<IEconomicCalculationService>().Calculate(new EconomicInput { UnitDirectCost = 100m, PartidaQuantity = 10m, Config = config });
+
+        Assert.Equal((14m, 100m, 1_000m), (result.Overhead, result.FinalUnitPrice, result.TotalPartidaCost));
+    }
 }
