@@ -24,4 +24,19 @@ public class JobsTakeoffTests
         var totals = presenter.CalculatePartidaTotals("1.1", [cable]);
         Assert.Equal((85_000m, 15_000m, 100_000m, 1_000m), (totals.Materiales, totals.ManoObra, totals.CostoDirecto, totals.PrecioUnitario));
     }
+
+    [Fact]
+    public void LegacyTakeoffRow_WithoutIdAndWithLabourInUf_OpensAsOneRowPricedInPesos()
+    {
+        using var backend = JobsKit.Backend();
+        var session = backend.Get<BudgetProjectSession>();
+        var legacy = new ProjectFileData { Proyecto = new ProjectInfoRow { ValorUfClp = JobsKit.Uf } };
+        legacy.Cubicacion.Add(new CubicacionRow { Id = "", ItemId = "1.1", Codigo = "CAB-25", Descripcion = "Cable THHN 2,5 mm2", Unidad = "m", Cantidad = 100m, MatClp = 850m, MoUf = 2.5m });
+
+        session.ApplySnapshot(legacy);
+
+        var row = Assert.Single(session.Cubicacion);
+        Assert.Equal(100_000m, row.MoClp);
+        Assert.Equal(row.Id, Assert.Single(session.Data.CubicacionRecursos).Id);
+    }
 }
