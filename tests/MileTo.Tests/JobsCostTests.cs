@@ -20,6 +20,21 @@ public class JobsCostTests
     }
 
     [Fact]
+    public void Budget_RecalculatedForAnEditedItem_KeepsItsFrozenSale()
+    {
+        using var backend = JobsKit.Backend();
+        var session = backend.SmallProject();
+        var budget = backend.Get<IBudgetCalculationService>();
+        var settings = new BudgetSettings { FrozenSalesByItemId = { ["1.1"] = 120_000m } };
+        budget.CalculateBudget(session.Cubicacion, settings, null, session.Itemizado);
+
+        budget.MarkDirtyItem("1.1");
+        var cost = budget.CalculateBudget(session.Cubicacion, settings, null, session.Itemizado);
+
+        Assert.Equal(120_000m, cost.Origenes.Where(o => o.ItemId == "1.1").Sum(o => o.VentaClp));
+    }
+
+    [Fact]
     public void LabourStaffing_IsProjectedOverTheWorkMonths_AndDrivesTheEppBudgetIntoOperatingExpenses()
     {
         using var backend = JobsKit.Backend();
