@@ -82,4 +82,18 @@ public class JobsProjectViewsTests
         Assert.Equal(page.Cost.TotalVentaUf, page.Executive.SensitivityCurve.Single(p => p.MaterialVariationPct == 0m).TotalVentaUf);
         Assert.True(page.Executive.SensitivityCurve.Single(p => p.MaterialVariationPct == 10m).TotalVentaUf > page.Cost.TotalVentaUf);
     }
+
+    [Fact]
+    public void TenderPortfolio_ThatCannotBeRead_IsNotOverwrittenByTheNextSave()
+    {
+        using var backend = JobsKit.Backend();
+        var pipeline = backend.Get<ILicitacionPipelineService>();
+        pipeline.Save(new LicitacionItem { Correlativo = "PEL-001-2026", Nombre = "Edificio Los Aromos" });
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MileTo", "cartera_licitaciones.json");
+        var broken = File.ReadAllText(path).TrimEnd()[..^1];
+        File.WriteAllText(path, broken);
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => pipeline.Save(new LicitacionItem { Correlativo = "PEL-002-2026", Nombre = "Bodega Sur" }));
+        Assert.Equal(broken, File.ReadAllText(path));
+    }
 }
