@@ -39,4 +39,17 @@ public class JobsTakeoffTests
         Assert.Equal(100_000m, row.MoClp);
         Assert.Equal(row.Id, Assert.Single(session.Data.CubicacionRecursos).Id);
     }
+
+    [Fact]
+    public void MaterialBatchReplace_InAnalysesOnly_ReportsNoCostChangeForTheTakeoffRowsLeftAsTheyWere()
+    {
+        using var backend = JobsKit.Backend();
+        var session = backend.SmallProject();
+        var target = new MaterialRow { Codigo = "CAB-40", Descripcion = "Cable THHN 4 mm2", Unidad = "m", MatClp = 1_300m, MoClp = 200m };
+
+        var result = new MaterialBatchReplaceService().ExecuteReplacement(session, null, "CAB-25", target, replaceInCubicacion: false, replaceInApu: true);
+
+        Assert.Equal((0, 0m, 0), (result.FilasCubicacionModificadas, result.DeltaTotalClp, result.Ocurrencias.Count));
+        Assert.Equal("CAB-25", session.Cubicacion.Single(r => r.ItemId == "1.1").Codigo);
+    }
 }
