@@ -37,7 +37,7 @@ public class OfferSummaryExcelExporter : IOfferSummaryExcelExporter, ISolvozoOff
         // A path with no directory part creates the current directory ("."), which already exists.
         // Any existing file is deleted first, so a file that cannot be removed makes the export
         // fail before the workbook is built.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
         // Deleting first means the SaveAs call always writes a new file.
         if (File.Exists(path)) File.Delete(path);
 
