@@ -602,7 +602,7 @@ public sealed class CubicacionSCTechnicalReportExcelExporter : ICubicacionSCRepo
             throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
 
         using var wb = new XLWorkbook();
         wb.Style.Font.FontName = "Segoe UI";
