@@ -92,6 +92,17 @@ public class ExportRevisionDiffTests
         Assert.Contains("MAYOR METRAJE", text);
         Assert.Contains("+$ 34,515", text);
     }
+
+    [Fact]
+    public void DiffExcel_RequestsOnlyTheIncreaseOfARepricedPartida()
+    {
+        var path = ExportTestProject.NewPath(".xlsx");
+        project.Services.RevisionDiffExcelExporter.Export(Compare(), path);
+        var lines = ExportTestProject.ExcelText(path).Split('\n');
+
+        // Partida 1.1 keeps its quantity of 1 GL while its price rises by $ 34,515.
+        Assert.Equal(["TOTAL ADICIONALES APROBACIÓN:", "$ 34,515"], lines.SkipWhile(l => l != "TOTAL ADICIONALES APROBACIÓN:").Take(2));
+    }
 }
 
 /// <summary>The purchase screen's list, request for quotation and purchase order.</summary>
