@@ -1,3 +1,4 @@
+using MileTo.Infrastructure;
 using Xunit;
 
 namespace MileTo.Tests;
@@ -35,5 +36,15 @@ public class JobsPricesTests
         Assert.Equal("CAB-NYA-2.5", search.FindMatches("nya 2,5", session.Materiales, search.BuildIndex(session.Materiales)).First().Codigo);
 
         PriceTraceabilityRow Trace() => traceability.Build(session.Materiales, session.Cubicacion, session.Apus, session.ProjectInfo).Single(t => t.Codigo == "CAB-NYA-2.5");
+    }
+
+    [Fact]
+    public void ImportedCsv_ReadsPesoPricesWrittenWithThousandsDots()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("mileto-prices-").FullName, "lista.csv");
+        File.WriteAllText(path, "Código;Descripción;UN;Precio CLP;Familia;MO\nCAB-6;Cable NYA 6 mm2;m;1.250;Conductores;2.350,50\n");
+
+        var entry = Assert.Single(PriceBankSeeder.ParseFile(path));
+        Assert.Equal((1250m, 2350.50m), (entry.MatClp, entry.MoClp));
     }
 }
