@@ -250,7 +250,8 @@ public static class SQLiteProjectStore
             return;
 
         var directory = Path.GetDirectoryName(databasePath) ?? AppContext.BaseDirectory;
-        Directory.CreateDirectory(directory);
+        if (!string.IsNullOrEmpty(directory))
+            Directory.CreateDirectory(directory);
 
         using var connection = Open(databasePath);
         EnsureSchema(connection);
