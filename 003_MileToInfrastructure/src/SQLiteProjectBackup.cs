@@ -149,7 +149,9 @@ public static class SQLiteProjectBackup
         if (!IsDatabaseHealthy(backupPath)) return false;
 
         SqliteConnection.ClearAllPools();
-        Directory.CreateDirectory(Path.GetDirectoryName(databasePath) ?? AppContext.BaseDirectory);
+        var directory = Path.GetDirectoryName(databasePath) ?? AppContext.BaseDirectory;
+        if (!string.IsNullOrEmpty(directory))
+            Directory.CreateDirectory(directory);
 
         // Stale WAL and shared-memory files would be replayed over the restored copy, so they are
         // removed before and after the copy.
