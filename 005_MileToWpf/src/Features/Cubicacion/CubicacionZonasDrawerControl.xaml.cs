@@ -284,7 +284,7 @@ public partial class CubicacionZonasDrawerControl : UserControl
                 var nueva = ViewModel.AgregarZona(e.Text);
                 ViewModel.SelectedRow = nueva;
                 ZonasGrid.SelectedItem = nueva;
-                BeginEditNombre(e.Text);
+                Dispatcher.InvokeAsync(() => BeginEditNombre(e.Text), DispatcherPriority.Background);
                 e.Handled = true;
                 return;
             }
