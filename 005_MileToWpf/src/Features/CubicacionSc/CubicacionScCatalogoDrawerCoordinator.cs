@@ -249,7 +249,7 @@ public sealed class CubicacionScCatalogoDrawerCoordinator : ViewModelBase
         // A null input is treated as empty, which then fails to parse and shows the validation
         // message.
         var cleaned = textValue?.Trim().Replace("m", "", StringComparison.OrdinalIgnoreCase).Trim() ?? "";
-        if (!decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var dec) &&
+        if (!decimal.TryParse(cleaned, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dec) &&
             !decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out dec))
         {
             _vm.SetStatusMessage("Por favor ingrese una altura numérica válida en metros (ej. 1.5).");
@@ -1151,7 +1151,7 @@ public sealed class CubicacionScCatalogoDrawerCoordinator : ViewModelBase
                 if (!string.IsNullOrWhiteSpace(NewItemAltura))
                 {
                     var hClean = NewItemAltura.Trim().Replace("m", "");
-                    if (decimal.TryParse(hClean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var hp) ||
+                    if (decimal.TryParse(hClean, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hp) ||
                         decimal.TryParse(hClean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out hp))
                     {
                         alturaBajada = hp >= 0 ? hp : 0m;
