@@ -1,172 +1,250 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
+using System.Windows.Input;
 using MileTo.Wpf.Infrastructure;
 
-namespace MileTo.Wpf.Features.Cubicacion.Tipologias
+namespace MileTo.Wpf.Features.Cubicacion.Tipologias;
+
+/// <summary>
+/// Holds the building's apartment types, their per-floor spread and the consolidated cost rows;
+/// totals are derived on read and refreshed by raising change notifications after each mutation.
+/// </summary>
+public sealed class TipologiasEdificioViewModel : ViewModelBase
 {
-    /// <summary>
-    /// TipologiaRecursoItemVm - ViewModel para un recurso en una tipología.
-    /// </summary>
-    public sealed class TipologiaRecursoItemVm : ViewModelBase
+    private TipologiaVm? selectedTipologia;
+    private TipologiaRecursoItemVm? selectedItem;
+    private int selectedTab;
+    private readonly decimal valorUf;
+
+    public ObservableCollection<TipologiaVm> Tipologias { get; } = [];
+    public ObservableCollection<DistribucionPisoVm> Distribucion { get; } = [];
+    public ObservableCollection<MaterialConsolidadoTipologiaDto> Consolidados { get; } = [];
+
+    public TipologiaVm? SelectedTipologia
     {
-        private string codigo = "";
-        private string descripcion = "";
-        private string unidad = "un";
-        private string categoria = "Artefactos";
-        private decimal cantidadPorDepto = 1;
-        private decimal matClp;
-        private decimal moClp;
-        private string partidaCodigo = "";
-
-        public string Id { get; }
-        public string Codigo { get => codigo; set => SetProperty(ref codigo, value); }
-        public string Descripcion { get => descripcion; set => SetProperty(ref descripcion, value); }
-        public string Unidad { get => unidad; set => SetProperty(ref unidad, value); }
-        public string Categoria { get => categoria; set => SetProperty(ref categoria, value); }
-        /// <summary>
-        /// The totals are derived, so each input that feeds them re-raises the ones it affects.
-        /// </summary>
-        public decimal CantidadPorDepto { get => cantidadPorDepto; set { if (SetProperty(ref cantidadPorDepto, value)) { OnPropertyChanged(nameof(TotalMatClp)); OnPropertyChanged(nameof(TotalMoClp)); OnPropertyChanged(nameof(TotalClp)); } } }
-        public decimal MatClp { get => matClp; set { if (SetProperty(ref matClp, value)) { OnPropertyChanged(nameof(TotalMatClp)); OnPropertyChanged(nameof(TotalClp)); } } }
-        public decimal MoClp { get => moClp; set { if (SetProperty(ref moClp, value)) { OnPropertyChanged(nameof(TotalMoClp)); OnPropertyChanged(nameof(TotalClp)); } } }
-        public string PartidaCodigo { get => partidaCodigo; set => SetProperty(ref partidaCodigo, value); }
-
-        /// <summary>
-        /// Per-apartment totals: 2 units at 1,000 material and 500 labour give TotalMatClp 2,000,
-        /// TotalMoClp 1,000 and TotalClp 3,000.
-        /// </summary>
-        public decimal TotalMatClp => CantidadPorDepto * MatClp;
-        public decimal TotalMoClp => CantidadPorDepto * MoClp;
-        public decimal TotalClp => TotalMatClp + TotalMoClp;
-
-        public TipologiaRecursoItemVm(TipologiaRecursoItem item)
+        get => selectedTipologia;
+        set
         {
-            Id = string.IsNullOrWhiteSpace(item.Id) ? Guid.NewGuid().ToString("N") : item.Id;
-            codigo = item.Codigo;
-            descripcion = item.Descripcion;
-            unidad = item.Unidad;
-            categoria = item.Categoria;
-            cantidadPorDepto = item.CantidadPorDepto;
-            matClp = item.MatClp;
-            moClp = item.MoClp;
-            partidaCodigo = item.PartidaCodigo;
-        }
-
-        public TipologiaRecursoItem ToDomain()
-        {
-            return new TipologiaRecursoItem
+            if (SetProperty(ref selectedTipologia, value))
             {
-                Id = Id,
-                Codigo = Codigo,
-                Descripcion = Descripcion,
-                Unidad = Unidad,
-                Categoria = Categoria,
-                CantidadPorDepto = CantidadPorDepto,
-                MatClp = MatClp,
-                MoClp = MoClp,
-                PartidaCodigo = PartidaCodigo
-            };
+                OnPropertyChanged(nameof(HasSelectedTipologia));
+            }
+        }
+    }
+
+    public bool HasSelectedTipologia => SelectedTipologia is not null;
+
+    public TipologiaRecursoItemVm? SelectedItem
+    {
+        get => selectedItem;
+        set => SetProperty(ref selectedItem, value);
+    }
+
+    public int SelectedTab
+    {
+        get => selectedTab;
+        set
+        {
+            // Only tab index 2 triggers a recalculation, so edits made on other tabs reach the
+            // consolidated rows only when that tab is entered or RecalcularCommand runs.
+            if (SetProperty(ref selectedTab, value) && value == 2)
+            {
+                RecalcularConsolidado();
+            }
         }
     }
 
     /// <summary>
-    /// TipologiaVm - ViewModel para una tipología de edificio.
+    /// Negative apartment counts on a floor add zero instead of cancelling other floors, e.g. 4, -2
+    /// and 3 total 7.
     /// </summary>
-    public sealed class TipologiaVm : ViewModelBase
-    {
-        private string codigo = "";
-        private string nombre = "";
-        private string descripcion = "";
-        private decimal superficieM2;
-
-        public ObservableCollection<TipologiaRecursoItemVm> Items { get; } = new();
-
-        public string Id { get; }
-        public string Codigo { get => codigo; set => SetProperty(ref codigo, value); }
-        public string Nombre { get => nombre; set => SetProperty(ref nombre, value); }
-        public string Descripcion { get => descripcion; set => SetProperty(ref descripcion, value); }
-        public decimal SuperficieM2 { get => superficieM2; set => SetProperty(ref superficieM2, value); }
-
-        public int TotalItems => Items.Count;
-        /// <summary>
-        /// Sum of the item totals, recomputed on every read; NotifyTotalsChanged must be called by
-        /// the owner, as item edits and list changes do not raise it here.
-        /// </summary>
-        public decimal CostoDirectoUnitarioClp => Items.Sum(i => i.TotalClp);
-
-        public void NotifyTotalsChanged()
-        {
-            OnPropertyChanged(nameof(TotalItems));
-            OnPropertyChanged(nameof(CostoDirectoUnitarioClp));
-        }
-
-        public TipologiaVm(TipologiaDefinicion def)
-        {
-            Id = string.IsNullOrWhiteSpace(def.Id) ? Guid.NewGuid().ToString("N") : def.Id;
-            codigo = def.Codigo;
-            nombre = def.Nombre;
-            descripcion = def.Descripcion;
-            superficieM2 = def.SuperficieM2;
-
-            // A null item list loads as empty.
-            foreach (var item in def.Items ?? new List<TipologiaRecursoItem>())
-                Items.Add(new TipologiaRecursoItemVm(item));
-        }
-
-        public TipologiaDefinicion ToDomain()
-        {
-            return new TipologiaDefinicion
-            {
-                Id = Id,
-                Codigo = Codigo,
-                Nombre = Nombre,
-                Descripcion = Descripcion,
-                SuperficieM2 = SuperficieM2,
-                Items = Items.Select(i => i.ToDomain()).ToList()
-            };
-        }
-    }
-
+    public int TotalDepartamentos => Distribucion.Sum(d => Math.Max(0, d.CantidadDeptos));
+    public int TotalTipologiasCount => Tipologias.Count;
+    public decimal TotalMaterialesClp => Consolidados.Sum(c => c.TotalMatClp);
+    public decimal TotalManoObraClp => Consolidados.Sum(c => c.TotalMoClp);
+    public decimal TotalCostoClp => TotalMaterialesClp + TotalManoObraClp;
     /// <summary>
-    /// DistribucionPisoVm - ViewModel para asignación tipología→piso.
+    /// A non-positive UF value yields 0 instead of dividing by zero; e.g. 3,850,000 CLP at 38,500
+    /// per UF gives 100.000 UF, rounded to three decimals.
     /// </summary>
-    public sealed class DistribucionPisoVm : ViewModelBase
+    public decimal TotalCostoUf => valorUf <= 0m ? 0m : Math.Round(TotalCostoClp / valorUf, 3);
+
+    public ICommand AgregarTipologiaCommand { get; }
+    public ICommand EliminarTipologiaCommand { get; }
+    public ICommand AgregarInsumoCommand { get; }
+    public ICommand EliminarInsumoCommand { get; }
+    public ICommand GenerarPisosCommand { get; }
+    public ICommand RecalcularCommand { get; }
+
+    public TipologiasEdificioViewModel(TipologiasEdificioData? initialData, decimal valorUfClp = 38_500m)
     {
-        private string zonaNombre = "";
-        private int cantidadDeptos;
+        // A non-positive argument falls back to 39,000, not to the 38,500 parameter default, so
+        // the two values differ depending on how the caller omits it.
+        valorUf = valorUfClp > 0m ? valorUfClp : 39_000m;
+        TipologiasEdificioData data = initialData ?? TipologiasEdificioData.Default();
 
-        public string Id { get; }
-        public string ZonaId { get; set; }
-        public string ZonaNombre { get => zonaNombre; set => SetProperty(ref zonaNombre, value); }
-        public string TipologiaId { get; set; }
-        public string TipologiaNombre { get; set; } = "";
-        /// <summary>
-        /// Negative counts are clamped to 0 before storing.
-        /// </summary>
-        public int CantidadDeptos { get => cantidadDeptos; set => SetProperty(ref cantidadDeptos, Math.Max(0, value)); }
-
-        public DistribucionPisoVm(TipologiaDistribucionPiso dist, string tipologiaNombre = "")
+        // Both null collections in the data are treated as empty.
+        foreach (TipologiaDefinicion def in data.Tipologias ?? [])
         {
-            Id = string.IsNullOrWhiteSpace(dist.Id) ? Guid.NewGuid().ToString("N") : dist.Id;
-            ZonaId = dist.ZonaId;
-            zonaNombre = dist.ZonaNombre;
-            TipologiaId = dist.TipologiaId;
-            cantidadDeptos = dist.CantidadDeptos;
-            TipologiaNombre = tipologiaNombre;
+            Tipologias.Add(new TipologiaVm(def));
         }
 
-        public TipologiaDistribucionPiso ToDomain()
+        // ToDictionary throws if two types share an Id, so loaded data must have unique type Ids.
+        var dict = Tipologias.ToDictionary(t => t.Id, t => $"{t.Codigo} - {t.Nombre}");
+        foreach (TipologiaDistribucionPiso piso in data.Distribucion ?? [])
         {
-            return new TipologiaDistribucionPiso
-            {
-                Id = Id,
-                ZonaId = ZonaId,
-                ZonaNombre = ZonaNombre,
-                TipologiaId = TipologiaId,
-                CantidadDeptos = CantidadDeptos
-            };
+            // Floor rows pointing at an unknown type still load, labelled with the generic
+            // "Tipología" text.
+            dict.TryGetValue(piso.TipologiaId, out string? nombre);
+            Distribucion.Add(new DistribucionPisoVm(piso, nombre ?? "Tipología"));
         }
+
+        if (Tipologias.Count > 0)
+        {
+            SelectedTipologia = Tipologias[0];
+        }
+
+        AgregarTipologiaCommand = new RelayCommand(AgregarTipologia);
+        EliminarTipologiaCommand = new RelayCommand(EliminarTipologia, () => HasSelectedTipologia);
+        AgregarInsumoCommand = new RelayCommand(AgregarInsumo, () => HasSelectedTipologia);
+        EliminarInsumoCommand = new RelayCommand(EliminarInsumo, () => SelectedItem is not null);
+        GenerarPisosCommand = new RelayCommand(GenerarPisosDefault);
+        RecalcularCommand = new RelayCommand(RecalcularConsolidado);
+
+        // Computes the consolidated rows once at construction so totals are populated before any
+        // tab change.
+        RecalcularConsolidado();
     }
+
+    private void AgregarTipologia()
+    {
+        // The letter comes from the current count, so after a deletion a new type can reuse an
+        // existing code; past 26 types the character runs beyond 'Z'.
+        int n = Tipologias.Count + 1;
+        var tipo = new TipologiaDefinicion
+        {
+            Codigo = $"TIPO-{(char)('A' + n - 1)}",
+            Nombre = $"Departamento Tipo {(char)('A' + n - 1)}",
+            SuperficieM2 = 50m,
+            Items =
+            {
+                new TipologiaRecursoItem { Codigo="LUM-01", Descripcion="Centro de Alumbrado", Unidad="un", Categoria="Artefactos", CantidadPorDepto=10m, MatClp=4500m, MoClp=2500m },
+                new TipologiaRecursoItem { Codigo="ENC-01", Descripcion="Enchufe Doble 10A", Unidad="un", Categoria="Artefactos", CantidadPorDepto=14m, MatClp=3200m, MoClp=1800m },
+                new TipologiaRecursoItem { Codigo="TAB-01", Descripcion="Tablero TDA Domiciliario", Unidad="un", Categoria="Tableros", CantidadPorDepto=1m, MatClp=85000m, MoClp=35000m },
+                new TipologiaRecursoItem { Codigo="CON-01", Descripcion="Conductor EVA 2.5 mm2", Unidad="m", Categoria="Conductores", CantidadPorDepto=150m, MatClp=420m, MoClp=280m }
+            }
+        };
+        var vm = new TipologiaVm(tipo);
+        Tipologias.Add(vm);
+        SelectedTipologia = vm;
+        OnPropertyChanged(nameof(TotalTipologiasCount));
+    }
+
+    private void EliminarTipologia()
+    {
+        if (SelectedTipologia is null) return;
+        string id = SelectedTipologia.Id;
+        Tipologias.Remove(SelectedTipologia);
+
+        // Materialised with ToList because removing from Distribucion while enumerating it would
+        // throw.
+        var toRemove = Distribucion.Where(d => d.TipologiaId == id).ToList();
+        foreach (var d in toRemove)
+        {
+            Distribucion.Remove(d);
+        }
+
+        // Selection falls to the first remaining type, or null when the list is now empty, which
+        // disables the selection-dependent commands.
+        SelectedTipologia = Tipologias.FirstOrDefault();
+        OnPropertyChanged(nameof(TotalTipologiasCount));
+        OnPropertyChanged(nameof(TotalDepartamentos));
+        RecalcularConsolidado();
+    }
+
+    private void AgregarInsumo()
+    {
+        if (SelectedTipologia is null) return;
+        var item = new TipologiaRecursoItemVm(new TipologiaRecursoItem
+        {
+            Descripcion = "Nuevo punto / recurso",
+            Unidad = "un",
+            Categoria = "Materiales",
+            CantidadPorDepto = 1m
+        });
+        SelectedTipologia.Items.Add(item);
+        SelectedItem = item;
+        // Item totals of the type are not recalculated here; the consolidated view refreshes only
+        // on recalculation.
+        SelectedTipologia.NotifyTotalsChanged();
+    }
+
+    private void EliminarInsumo()
+    {
+        if (SelectedTipologia is null || SelectedItem is null) return;
+        SelectedTipologia.Items.Remove(SelectedItem);
+        // Selection moves to the first remaining item, or null if the type has no items left.
+        SelectedItem = SelectedTipologia.Items.FirstOrDefault();
+        SelectedTipologia.NotifyTotalsChanged();
+    }
+
+    public void GenerarPisosDefault()
+    {
+        if (Tipologias.Count == 0) return;
+        // Replaces any existing distribution entirely, including manual edits.
+        Distribucion.Clear();
+        var tA = Tipologias[0];
+        var tB = Tipologias.Count > 1 ? Tipologias[1] : null;
+
+        // Fixed layout: 15 floors with 4 apartments of the first type and, if a second type
+        // exists, 2 of it, giving 60 or 90 apartments.
+        for (int p = 1; p <= 15; p++)
+        {
+            Distribucion.Add(new DistribucionPisoVm(new TipologiaDistribucionPiso
+            {
+                ZonaId = $"piso-{p}",
+                ZonaNombre = $"Piso {p}",
+                TipologiaId = tA.Id,
+                CantidadDeptos = 4
+            }, $"{tA.Codigo} - {tA.Nombre}"));
+
+            if (tB is not null)
+            {
+                Distribucion.Add(new DistribucionPisoVm(new TipologiaDistribucionPiso
+                {
+                    ZonaId = $"piso-{p}",
+                    ZonaNombre = $"Piso {p}",
+                    TipologiaId = tB.Id,
+                    CantidadDeptos = 2
+                }, $"{tB.Codigo} - {tB.Nombre}"));
+            }
+        }
+
+        OnPropertyChanged(nameof(TotalDepartamentos));
+        RecalcularConsolidado();
+    }
+
+    public void RecalcularConsolidado()
+    {
+        // Cleared and refilled rather than diffed, so any UI selection in the consolidated list is
+        // lost on each recalculation.
+        Consolidados.Clear();
+        var data = ToDomain();
+        foreach (var row in TipologiasEngine.CalcularConsolidadoMateriales(data))
+        {
+            Consolidados.Add(row);
+        }
+        // The totals are computed properties without backing fields, so they must be announced
+        // explicitly after Consolidados changes.
+        OnPropertyChanged(nameof(TotalDepartamentos));
+        OnPropertyChanged(nameof(TotalMaterialesClp));
+        OnPropertyChanged(nameof(TotalManoObraClp));
+        OnPropertyChanged(nameof(TotalCostoClp));
+        OnPropertyChanged(nameof(TotalCostoUf));
+    }
+
+    public TipologiasEdificioData ToDomain() => new()
+    {
+        Tipologias = Tipologias.Select(t => t.ToDomain()).ToList(),
+        Distribucion = Distribucion.Select(d => d.ToDomain()).ToList()
+    };
 }
