@@ -10,7 +10,7 @@ namespace MileTo.Infrastructure
     {
         private sealed partial class et
         {
-            internal void bhw(ColumnDescriptor c)
+            internal void ComposeRecipient(ColumnDescriptor c)
             {
                 c.Item().Text("Fecha: " + bhj(date)).FontSize(8).FontColor(CMuted);
                 c.Item().PaddingTop(4).Text("SEÑORES:").FontSize(7.5f).Bold().FontColor(CNavy);
@@ -25,7 +25,7 @@ namespace MileTo.Infrastructure
                 c.Item().PaddingTop(2).Text($"Proyecto: {ctx.ProjectTitle}").FontSize(8).FontColor(CMuted);
             }
 
-            internal void bid(ColumnDescriptor c)
+            internal void ComposeOfferReference(ColumnDescriptor c)
             {
                 if (!string.IsNullOrWhiteSpace(offer.OfferNumber))
                     c.Item().Text($"Oferta N°: {offer.OfferNumber} · {offer.RevisionTag}")
@@ -36,7 +36,7 @@ namespace MileTo.Infrastructure
                     .FontSize(7.5f).FontColor(CMuted);
             }
 
-            internal void bih(ColumnDescriptor card)
+            internal void ComposeProposalSynthesis(ColumnDescriptor card)
             {
                 card.Item().Text("SÍNTESIS DE LA PROPUESTA ECONÓMICA")
                     .FontSize(8).Bold().FontColor(CNavy);
@@ -48,7 +48,7 @@ namespace MileTo.Infrastructure
                         // With UF shown, the gross total prints in both units, UF to three
                         // decimals in the Spanish culture and pesos with no decimals.
                         cc.Item().Text(muestraUf
-                                ? $"UF {netUf.ToString("#,##0.000", (IFormatProvider)cultureES)}  ·  $ {netClp:N0} CLP"
+                                ? $"UF {netUf.ToString("#,##0.000", cultureES)}  ·  $ {netClp:N0} CLP"
                                 : $"$ {netClp:N0}")
                             .FontSize(9.5f).Bold().FontColor(CNavy);
                         if (offer.IncludeIvaNote)
@@ -64,7 +64,7 @@ namespace MileTo.Infrastructure
                 });
             }
 
-            internal void bip(RowDescriptor fr)
+            internal void ComposeSignatureRow(RowDescriptor fr)
             {
                 fr.RelativeItem(3).Column(sc =>
                 {
@@ -106,7 +106,7 @@ namespace MileTo.Infrastructure
                 fr.RelativeItem(2);
             }
 
-            internal void biu(PageDescriptor page)
+            internal void ComposeSummaryPage(PageDescriptor page)
             {
                 bhk(page);
                 page.Content().PaddingHorizontal(36).PaddingTop(14).PaddingBottom(14).Column(col =>

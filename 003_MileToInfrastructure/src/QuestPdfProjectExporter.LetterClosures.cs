@@ -27,9 +27,9 @@ public sealed partial class QuestPdfProjectExporter : IPdfProjectExporter
                 .Border(1)
                 .BorderColor(CLine)
                 .Padding(10)
-                .Column(bok.bnx.bih);
+                .Column(bok.bnx.ComposeProposalSynthesis);
             col.Item().PaddingTop(10).Text(er.bau.bcm);
-            col.Item().PaddingTop(12).Row(bok.bnx.bip);
+            col.Item().PaddingTop(12).Row(bok.bnx.ComposeSignatureRow);
         }
 
         /// <summary>
