@@ -7,7 +7,7 @@ namespace MileTo;
 public sealed class BudgetEngine
 {
     /// <summary>
-    /// Conjunto de items marcados como sucios (modificados). GAP #24: Dirty items gestionados con HashSet.
+    /// Conjunto de items marcados como sucios (modificados). Dirty items gestionados con HashSet.
     /// </summary>
     private readonly HashSet<string> dirtyItems = new(StringComparer.OrdinalIgnoreCase);
 
@@ -42,7 +42,7 @@ public sealed class BudgetEngine
     }
 
     /// <summary>
-    /// GAP #24: Calcula solo los cambios incrementales basados en dirty items.
+    /// Calcula solo los cambios incrementales basados en dirty items.
     /// Los orígenes de items no modificados se conservan desde el cálculo anterior.
     /// Si no hay dirty items (o no hay cálculo anterior), recalcula todo.
     /// </summary>
@@ -74,7 +74,7 @@ public sealed class BudgetEngine
             return fullResult;
         }
 
-        // ⚡ GAP #24: Incremental mode - recalcular solo items dirty
+        // ⚡ Incremental mode - recalcular solo items dirty
         var cubList = (cubicacion ?? Enumerable.Empty<CubicacionRow>()).ToList();
         var apuList = (apus ?? Enumerable.Empty<ApuRow>()).Where(x => x != null).ToList();
         var itemList = (itemizado ?? Enumerable.Empty<ItemizadoRow>()).ToList();
@@ -702,7 +702,7 @@ public sealed class BudgetEngine
             return;
         }
 
-        // GAP #9 corregido: detectar y advertir sobre merma en doble nivel (recursos MAT + APU).
+        // Detectar y advertir sobre merma en doble nivel (recursos MAT + APU).
         if (fullApu && apu.TieneMermaEnDosNiveles)
         {
             result.Inconsistencias.Add(new BudgetInconsistencia

@@ -175,7 +175,7 @@ public record CircuitoPisoTramo
 
 /// <summary>Una fila de <c>ConjuntoElectricoRow.ConjuntoRecursos</c> en memoria/JSON — mismos datos que persisten en la tabla <c>conjuntos_recursos</c>. El FK solo existe a nivel de relacional.
 /// Vincula explícitamente <see cref="ConjuntoElectricoId"/> con <see cref="SistemaId"/> (<see cref="RecursosDeArtefactoRow.SistemaId"/>).
-/// Enlaza al conjunto eléctrico por su <c>ConjuntoElectricoId</c> (GAP-2).</summary>
+/// Enlaza al conjunto eléctrico por su <c>ConjuntoElectricoId</c>.</summary>
 public record ConjuntoRecursoRow
 {
     /// <summary>

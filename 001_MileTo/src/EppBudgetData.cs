@@ -3,7 +3,7 @@ using System.Linq;
 namespace MileTo;
 
 /// <summary>
-/// Presupuesto EPP independiente (#104). No mezclar con ItemRow de materiales
+/// Presupuesto EPP independiente. No mezclar con ItemRow de materiales
 /// (Id hashable 'X-YY-NNN'; EPP usa conceptos funcionales sin catálogo obligatorio).
 /// </summary>
 public sealed class EppBudgetData
@@ -11,11 +11,11 @@ public sealed class EppBudgetData
     public int MesesDirecta { get; set; } = 3;
     public int MesesIndirecta { get; set; } = 6;
     public bool OpcionalesIncluidos { get; set; } = true;
-    /// <summary>Meses de proyecto desde Driver Operacional (#98-E.7).</summary>
+    /// <summary>Meses de proyecto desde Driver Operacional.</summary>
     public int MesesObra { get; set; }
-    /// <summary>Dotación MO directa para cantidades EPP (#65).</summary>
+    /// <summary>Dotación MO directa para cantidades EPP.</summary>
     public int DotacionDirecta { get; set; }
-    /// <summary>Dotación MO indirecta para cantidades EPP (#65).</summary>
+    /// <summary>Dotación MO indirecta para cantidades EPP.</summary>
     public int DotacionIndirecta { get; set; }
     public bool HasContent => MoDirecta.Count > 0 || MoIndirecta.Count > 0 || AccesoriosOpcionales.Count > 0;
 
@@ -25,7 +25,7 @@ public sealed class EppBudgetData
 
     public static EppBudgetData Default() => new();
 
-    /// <summary>Tabla maestra inicial (#104): CLP por unidad.</summary>
+    /// <summary>Tabla maestra inicial: CLP por unidad.</summary>
     public static IReadOnlyList<(string Concepto, decimal PrecioUnitarioClp, string CatalogoSku)> Catalog { get; } =
     [
         ("Zapatos de seguridad", 6900m, "EPP-ZAPAT-S"),
@@ -154,7 +154,7 @@ public sealed class EppBudgetData
     }
 
     /// <summary>
-    /// Driver MO (#98-E.7, #65): duración de obra + promedios MO directo/indirecto.
+    /// Driver MO: duración de obra + promedios MO directo/indirecto.
     /// Fallback a cuotas mensuales y totales de dotación si no hay serie mensual.
     /// </summary>
     public readonly record struct EppMoDrivers(int MesesObra, int PromedioDirecto, int DotacionIndirecta);
@@ -238,7 +238,7 @@ public sealed class EppBudgetData
         return meses;
     }
 
-    /// <summary>Aplica meses de obra (#65) y recalcula cantidades EPP.</summary>
+    /// <summary>Aplica meses de obra y recalcula cantidades EPP.</summary>
     public void ApplyMoDotacion(int mesesObra, int promedioDirecto, int dotacionIndirecta)
     {
         MesesObra = Math.Max(0, mesesObra);
@@ -247,7 +247,7 @@ public sealed class EppBudgetData
         SyncQuantitiesFromDotacion();
     }
 
-    /// <summary>Recalcula cantidades EPP desde driver MO y dotaciones (#65).</summary>
+    /// <summary>Recalcula cantidades EPP desde driver MO y dotaciones.</summary>
     public void SyncQuantitiesFromDotacion()
     {
         // Every item in a section gets the same quantity, and only the unit price differs between
@@ -307,7 +307,7 @@ public sealed class EppBudgetData
     }
 
     /// <summary>
-    /// Sync completo desde MO Driver al cargar/guardar el proyecto (#65):
+    /// Sync completo desde MO Driver al cargar/guardar el proyecto:
     /// siembra o reajusta EPP y publica totales en GO 3.5 — Costos por EPP.
     /// </summary>
     public static bool SyncEppAndGoFromMo(ProjectFileData? data)

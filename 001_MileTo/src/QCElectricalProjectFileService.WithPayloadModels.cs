@@ -27,7 +27,7 @@ namespace MileTo
         public List<PartidaWorkflowRow>? WorkflowStates { get; set; }
         public List<PrecioCongeladoRow>? FrozenPrices { get; set; }
 
-        /// <summary>Reglas de alerta proactiva por partida (TORNERIA-030/031). Versión en JSON del alert-engine.</summary>
+        /// <summary>Reglas de alerta proactiva por partida. Versión en JSON del alert-engine.</summary>
         public List<ProactiveAlertRuleRow>? ProactiveAlertRules { get; set; }
     }
 
@@ -230,7 +230,7 @@ namespace MileTo
             // extracted in that case.
             var project = JsonSerializer.Deserialize(json, ProjectFileDataJsonContext.Default.ProjectFileData);
 
-            // Follow-up #1 (EQA-002): validate the embedded workbook entry — declared
+            // Validate the embedded workbook entry — declared
             // size BEFORE extracting/materializing it, and match the workbook signature
             // by extension, not just a fixed entry name.
             var workbookEntry = FindWorkbookEntry(zip);
@@ -270,7 +270,7 @@ namespace MileTo
                 e => QubiCostIoLimits.HasWorkbookExtension(e.FullName));
         }
 
-        // Follow-up #1 (EQA-002): validate the workbook sidecar path through the shared
+        // Validate the workbook sidecar path through the shared
         // QubiCostIoLimits contract (path-traversal containment + workbook extension).
         public static bool IsValidSidecarPath(string path)
             => QubiCostIoLimits.TryValidateSidecarPath(path, out _);

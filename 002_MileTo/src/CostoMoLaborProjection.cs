@@ -8,13 +8,13 @@ namespace MileTo;
 /// <see cref="LaborLineClassifier"/> white-list; Indirecta to the reference's indirecta labels.
 /// </summary>
 public sealed record CostoMoLaborLine(
-    // The cargo label grid column `Cargo`, verbatim — there is no cargo code list (D-CMO-06).
+    // The cargo label grid column `Cargo`, verbatim — there is no cargo code list.
     string Cargo,
     // Grid column (reference C): headcount for the cargo
     int Dotacion,
-    // Grid column (reference D): monthly salary, CLP, not indexed across months (D-CMO-10)
+    // Grid column (reference D): monthly salary, CLP, not indexed across months
     decimal SueldoMensualClp,
-    // Grid column (reference E): resolved per-cargo share (D-CMO-09); 0 = no applicable percentage
+    // Grid column (reference E): resolved per-cargo share; 0 = no applicable percentage
     decimal Pct,
     // Grid column (reference A): from the LaborLineClassifier white-list (Directa); from the reference indirecta list (Indirecta)
     bool IsDirecta,
@@ -23,25 +23,25 @@ public sealed record CostoMoLaborLine(
     decimal TotalMensualClp = 0m,
     // Grid column (reference K): project months staffed
     int Meses = 1,
-    // Derived (computed): reference §3/§4 — the calculation message's project cost, monthly cost × K; NOT the xlsm's bare salary (D-CMO-11a)
+    // Derived (computed): reference §3/§4 — the calculation message's project cost, monthly cost × K; NOT the xlsm's bare salary
     decimal TotalObraClp = 0m);
 
 /// <summary>
 /// Per-funnel and overall project-labor totals — monthly, pre-"cantidad de obras", matching the
-/// xlsm <c>VentasMOCargo4</c> (projection) cards verbatim (D-CMO-12).
+/// xlsm <c>VentasMOCargo4</c> (projection) cards verbatim.
 /// </summary>
 public sealed record CostoMoLaborTotals(
-    // Grid columns H summed over Directa lines: monthly cost, salary × dotación × pct (D-CMO-11a)
+    // Grid columns H summed over Directa lines: monthly cost, salary × dotación × pct
     decimal DirectaClp,
-    // Grid columns H summed over Indirecta lines: monthly cost, salary × dotación × pct (D-CMO-11a)
+    // Grid columns H summed over Indirecta lines: monthly cost, salary × dotación × pct
     decimal IndirectaClp,
-    // Grid columns H summed over all lines: DirectaClp + IndirectaClp (D-CMO-11a)
+    // Grid columns H summed over all lines: DirectaClp + IndirectaClp
     decimal TotalClp,
-    // Grid column E summed over Directa lines (D-CMO-10: Pct is a share, not a multiplier)
+    // Grid column E summed over Directa lines (Pct is a share, not a multiplier)
     decimal DirectaPct,
-    // Grid column E summed over Indirecta lines (D-CMO-10: Pct is a share, not a multiplier)
+    // Grid column E summed over Indirecta lines (Pct is a share, not a multiplier)
     decimal IndirectaPct,
-    // Grid column C summed over Directa lines, integer per the write-time C rule (D-CMO-05)
+    // Grid column C summed over Directa lines, integer per the write-time C rule
     int DirectaDotacion,
     // Grid column C summed over all lines
     int TotalDotacion,
@@ -53,13 +53,13 @@ public sealed record CostoMoLaborTotals(
     decimal TotalObraClp = 0m);
 
 /// <summary>
-/// The projection view: every labor line partitioned by funnel, with its totals (D-CMO-12).
+/// The projection view: every labor line partitioned by funnel, with its totals.
 /// </summary>
 public sealed record CostoMoLaborProjection(
-    // Labor lines with IsDirecta true (white-list); drives the funnel revenue projection (D-CMO-13)
+    // Labor lines with IsDirecta true (white-list); drives the funnel revenue projection
     IReadOnlyList<CostoMoLaborLine> Directa,
     // Labor lines with IsDirecta false — the xlsm projection has no indirecta section; carried
-    // for callers (D-CMO-12)
+    // for callers
     IReadOnlyList<CostoMoLaborLine> Indirecta,
     // Sums per CostoMoLaborTotals role
     CostoMoLaborTotals Totals

@@ -1,7 +1,7 @@
 namespace MileTo;
 
 /// <summary>
-/// Fila del ítem desagregado ya lista para el árbol (CGU-001): lleva la fila
+/// Fila del ítem desagregado ya lista para el árbol: lleva la fila
 /// original y, cuando el sub-ítem no tiene glosa propia, la descripción <b>del
 /// ítem padre</b> (autodescripción). <see cref="Nivel"/> es la profundidad del sub-ítem.
 /// </summary>

@@ -2,11 +2,11 @@ using System.Collections.Generic;
 
 namespace MileTo;
 
-// CGU-001: "Lista de Compra · Detalle" (P8a) es el entregable PRINCIPAL
+// "Lista de Compra · Detalle" es el entregable PRINCIPAL
 // de la app; su diseño (tabla con borde, header azul, datos en UF)
 // converge al de la OC.
 //
-// MUESTRA UF (CGU-001 A1): cuando MuestraUf es true (la global del toolbar que
+// MUESTRA UF: cuando MuestraUf es true (la global del toolbar que
 // comparte con el Dashboard/Resumen financiero: ICU QubiCost vs comparado), el
 // entregable muestra SÓLO el header (N° columnas + Qty Im.) y el extendido
 // (merge H:S) en UF, SIN importe en $ ni columnas U–Z ($/U, Total $, $/U im.,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MileTo;
 
 /// <summary>
-/// Entrada del PDF de solicitud de cotización (RFQ, CGU-001). A diferencia del
+/// Entrada del PDF de solicitud de cotización (RFQ). A diferencia del
 /// Excel de Compra, el RFQ sólo va para que el contratista cotice materiales, así
 /// que excluye las columnas de presupuesto (P.U./Total/Val. Im./Var.) y muestra un
 /// espacio en blanco por ítem para el precio unitario marcado a mano.

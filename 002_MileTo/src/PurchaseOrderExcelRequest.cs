@@ -7,7 +7,7 @@ namespace MileTo;
 // carátula es de OC al proveedor (proveedor, N° OC, fecha, obra, EPS, vía,
 // observaciones) y las firmas son Preparado por / Aprobado por.
 //
-// MUESTRA UF (CGU-001 A1): análogo al de PurchaseListExcelRequest. Cuando MuestraUf
+// MUESTRA UF: análogo al de PurchaseListExcelRequest. Cuando MuestraUf
 // es true, el resumen final de la OC (TOTAL + codación de materiales en dos
 // columnas) se emite SÓLO en UF, sin las columnas $ (valor total OC ICU $,
 // Destajo, $/UF, Acum. UF, Acum. $). Cuando es false (codación en pesos nominales),

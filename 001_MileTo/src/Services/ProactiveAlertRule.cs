@@ -3,13 +3,13 @@ using System.Text.Json;
 
 namespace MileTo.Services;
 
-/// <summary>Regla declarativa de alerta proactiva (TORNERIA-031 / ADR-005).</summary>
+/// <summary>Regla declarativa de alerta proactiva.</summary>
 public sealed class ProactiveAlertRuleRow
 {
     /// <summary>0 = Warning, 1 = Critical, 2 = Blocking.</summary>
     public int Tier { get; set; }
 
-    /// <summary>Métrica canónica (catálogo TORNERIA-030 o compuesta).</summary>
+    /// <summary>Métrica canónica (del catálogo o compuesta).</summary>
     public string FactorKey { get; set; } = string.Empty;
 
     /// <summary>
@@ -24,7 +24,7 @@ public sealed class ProactiveAlertRuleRow
     public string? Origin { get; set; }
 }
 
-/// <summary>Condición atómica o compuesta (TORNERIA-033).</summary>
+/// <summary>Condición atómica o compuesta.</summary>
 public sealed class AlertRuleCondition
 {
     /// <summary>threshold | delta | compound</summary>
@@ -46,7 +46,7 @@ public sealed class AlertRuleCondition
     public List<AlertRuleCondition>? Subconditions { get; set; }
 }
 
-/// <summary>Resultado de evaluar reglas contra métricas de una partida (TORNERIA-014/015).</summary>
+/// <summary>Resultado de evaluar reglas contra métricas de una partida.</summary>
 public sealed class ProactiveAlertFiring
 {
     /// <summary>

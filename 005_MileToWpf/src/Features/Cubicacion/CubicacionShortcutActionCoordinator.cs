@@ -11,7 +11,7 @@ using MileTo.Wpf.Infrastructure;
 namespace MileTo.Wpf.Features.Cubicacion;
 
 /// <summary>
-/// Coordinador P3-D T21.5: ejecución pura de acciones keyboard-first del módulo Cubicación.
+/// Coordinador: ejecución pura de acciones keyboard-first del módulo Cubicación.
 /// </summary>
 internal sealed class CubicacionShortcutActionCoordinator
 {
@@ -582,7 +582,7 @@ internal sealed class CubicacionShortcutActionCoordinator
             return;
         }
 
-        // Solo un drawer warm activo a la vez (P2-4)
+        // Solo un drawer warm activo a la vez
         _vm.IsScInspectorOpen = false;
         _vm.IsZonasDrawerOpen = false;
 
@@ -623,7 +623,7 @@ internal sealed class CubicacionShortcutActionCoordinator
 
     /// <summary>
     /// Aplica el resumen actual de la cubicación (unidad y cantidad) a la partida/título seleccionado.
-    /// Paso de cubicar lo hecho (T-VAL-01): captura automática de cantidad global en valorización.
+    /// Paso de cubicar lo hecho: captura automática de cantidad global en valorización.
     /// </summary>
     public void AplicarCantidadALaPartida()
     {
