@@ -222,10 +222,10 @@ public sealed class QuestPdfCubicacionReportExporter : ICubicacionReportPdfExpor
                                 pr.RelativeItem().Column(pc =>
                                 {
                                     pc.Item().Text(t => {
-                                        t.Span("PARTIDA " + Iu(item.Item) + " · ").FontSize(9).Bold().FontColor(cNavy);
-                                        t.Span(Iu(item.Descripcion)).FontSize(9).Bold().FontColor(cText);
+                                        t.Span("PARTIDA " + DashIfEmpty(item.Item) + " · ").FontSize(9).Bold().FontColor(cNavy);
+                                        t.Span(DashIfEmpty(item.Descripcion)).FontSize(9).Bold().FontColor(cText);
                                     });
-                                    pc.Item().PaddingTop(2).Text(t => t.Span("Unidad: " + Iu(item.Unidad) + "   |   Cantidad presupuestada: " + Fmt3(item.Cantidad)).FontSize(7.5f).FontColor(cMuted));
+                                    pc.Item().PaddingTop(2).Text(t => t.Span("Unidad: " + DashIfEmpty(item.Unidad) + "   |   Cantidad presupuestada: " + Fmt3(item.Cantidad)).FontSize(7.5f).FontColor(cMuted));
                                 });
                                 pr.AutoItem().AlignMiddle().Column(sub =>
                                 {
@@ -269,10 +269,10 @@ public sealed class QuestPdfCubicacionReportExporter : ICubicacionReportPdfExpor
                             {
                                 string bg = rowAlt ? CRowAlt : CWhite;
 
-                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).Text(t => t.Span(Iu(line.Area)).FontSize(7.5f).FontColor(cMuted));
-                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).Text(t => t.Span(Iu(line.Codigo)).FontSize(7.5f).FontColor(cText));
-                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).Text(t => t.Span(Iu(line.Descripcion)).FontSize(8f).FontColor(cText));
-                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).AlignCenter().Text(t => t.Span(Iu(line.Unidad)).FontSize(7.5f).FontColor(cMuted));
+                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).Text(t => t.Span(DashIfEmpty(line.Area)).FontSize(7.5f).FontColor(cMuted));
+                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).Text(t => t.Span(DashIfEmpty(line.Codigo)).FontSize(7.5f).FontColor(cText));
+                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).Text(t => t.Span(DashIfEmpty(line.Descripcion)).FontSize(8f).FontColor(cText));
+                                table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).AlignCenter().Text(t => t.Span(DashIfEmpty(line.Unidad)).FontSize(7.5f).FontColor(cMuted));
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).AlignRight().Text(t => t.Span(Fmt3(line.Cantidad)).FontSize(8f).FontColor(cText));
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).AlignRight().Text(t => t.Span(MoneyWithDualCurrency(line.UfUnit)).FontSize(8f).FontColor(cText));
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(cLine).PaddingVertical(3.5f).PaddingHorizontal(4f).AlignRight().Text(t => t.Span(MoneyWithDualCurrency(line.UfTotal)).FontSize(8f).Bold().FontColor(cText));
@@ -457,5 +457,5 @@ public sealed class QuestPdfCubicacionReportExporter : ICubicacionReportPdfExpor
     /// <summary>
     /// Blank or null text becomes "-" so that table cells are never empty. Other text is trimmed.
     /// </summary>
-    internal static string Iu(string? s) => string.IsNullOrWhiteSpace(s) ? "-" : s.Trim();
+    internal static string DashIfEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? "-" : s.Trim();
 }
