@@ -14,7 +14,7 @@ using MileTo.Wpf.Infrastructure;
 using MileTo.Wpf.Navigation;
 using MileTo.Wpf.Shell;
 
-using ProjectDataDao = MileTo.Infrastructure.ProjectRepository;
+using ProjectRepository = MileTo.Infrastructure.ProjectRepository;
 
 namespace MileTo.Wpf.Features.Versions;
 
@@ -371,7 +371,7 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
 
         try
         {
-            var repo = projectRepository ?? new ProjectDataDao();
+            var repo = projectRepository ?? new ProjectRepository();
             var compareData = repo.LoadSQLiteSnapshot(path);
             // Files with neither itemizado rows nor cubicacion rows are rejected before any
             // comparison state is touched.
