@@ -139,7 +139,7 @@ public sealed class EppBudgetData
             return ComputeCantidadDirecta(mesesObra, cicloDirecta, promedioDirecto);
         if (c.Contains("Bloqueador", StringComparison.OrdinalIgnoreCase)
             || c.Contains("Solar", StringComparison.OrdinalIgnoreCase))
-            return (decimal)mesesObra / 2m;
+            return mesesObra / 2m;
         if (c.Contains("Arnés", StringComparison.OrdinalIgnoreCase)
             || c.Contains("Arnes", StringComparison.OrdinalIgnoreCase)
             || c.Contains("Cabo", StringComparison.OrdinalIgnoreCase))

@@ -78,7 +78,7 @@ public static class ExcelCostosBridge
         // With no calendar and no fallback, each row counts as a single month of base headcount.
         if (calendarMonths <= 0)
         {
-            return list.Sum(r => (decimal)Math.Max(0, r.Dotacion) * Math.Max(0m, r.SueldoMensualClp));
+            return list.Sum(r => Math.Max(0, r.Dotacion) * Math.Max(0m, r.SueldoMensualClp));
         }
 
         decimal total = 0m;
@@ -116,7 +116,7 @@ public static class ExcelCostosBridge
         {
             // FraccionEfectiva is not clamped, so a value above 1 or below 0 scales the cost as
             // given.
-            return list.Sum(r => (decimal)Math.Max(0, r.Dotacion) * Math.Max(0m, r.SueldoMensualClp) * r.FraccionEfectiva);
+            return list.Sum(r => Math.Max(0, r.Dotacion) * Math.Max(0m, r.SueldoMensualClp) * r.FraccionEfectiva);
         }
 
         decimal total = 0m;

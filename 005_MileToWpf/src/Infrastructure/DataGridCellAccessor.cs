@@ -328,7 +328,7 @@ public static class DataGridCellAccessor
             var increment = second - start;
             for (int i = 2; i < ordered.Count; i++)
             {
-                var value = start + (increment * (decimal)i);
+                var value = start + (increment * i);
                 var text = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 var dot = text.IndexOf('.');
                 if (dot >= 0 && text.Length - dot - 1 == 3)
@@ -380,8 +380,8 @@ public static class DataGridCellAccessor
 
         // Rows and columns of the copy form the bounding set of the selection, so unselected cells
         // inside that rectangle are copied as well.
-        var indexByItem = new Dictionary<object, int>(((System.Windows.Data.CollectionView)grid.Items).Count);
-        for (int i = 0; i < ((System.Windows.Data.CollectionView)grid.Items).Count; i++)
+        var indexByItem = new Dictionary<object, int>(grid.Items.Count);
+        for (int i = 0; i < grid.Items.Count; i++)
             indexByItem[grid.Items[i]!] = i;
 
         var rows = cells

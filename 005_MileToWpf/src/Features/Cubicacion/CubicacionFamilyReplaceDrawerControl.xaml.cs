@@ -467,14 +467,14 @@ namespace MileTo.Wpf.Features.Cubicacion
                 CockpitPartidasCountText.Text = $"{selectedPartidasDistintas} / {totalPartidasDistintas}";
                 // Coverage counts distinct partidas, ignoring case. For example, 3 selected of 4
                 // shows "75% cubierto".
-                decimal cov = ((decimal)selectedPartidasDistintas / (decimal)totalPartidasDistintas) * 100m;
+                decimal cov = ((decimal)selectedPartidasDistintas / totalPartidasDistintas) * 100m;
                 CockpitPartidasSubText.Text = $"{cov:N0}% cubierto";
             }
             else
             {
                 int selectedCount = displayedMappings.Count(m => m.IsSelected);
                 CockpitPartidasCountText.Text = $"{selectedCount} / {displayedMappings.Count}";
-                decimal cov = displayedMappings.Count > 0 ? ((decimal)selectedCount / (decimal)displayedMappings.Count) * 100m : 0m;
+                decimal cov = displayedMappings.Count > 0 ? ((decimal)selectedCount / displayedMappings.Count) * 100m : 0m;
                 CockpitPartidasSubText.Text = $"{cov:N0}% cubierto";
             }
 

@@ -645,7 +645,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
                 // Plain Enter falls back to the first suggestion whatever it is.
                 var suggestionVm = enterCtrl
                     ? (AutocompleteList.SelectedItem as AutocompleteSuggestionVm
-                       ?? (Vm.AutocompleteFirstItemIsExactMatch ? Vm.AutocompleteFirstItem : null)) as AutocompleteSuggestionVm
+                       ?? (Vm.AutocompleteFirstItemIsExactMatch ? Vm.AutocompleteFirstItem : null))
                     : AutocompleteList.SelectedItem as AutocompleteSuggestionVm
                       ?? Vm.AutocompleteFirstItem;
                 // With no suggestion the key is left unhandled, so the grid processes Enter or Tab

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows;
@@ -175,7 +174,7 @@ public partial class HojaCubicacionDialog : Window
             // Inicializar modo apuntar
             var cell = FindAncestor<DataGridCell>(editor!);
             var row = FindAncestor<DataGridRow>(editor!);
-            int editRowIdx = row != null ? ((IList)grid.Items).IndexOf(row.Item) : grid.SelectedIndex;
+            int editRowIdx = row != null ? grid.Items.IndexOf(row.Item) : grid.SelectedIndex;
             int editColIdx = cell != null ? grid.Columns.IndexOf(cell.Column) : -1;
             
             if (editRowIdx < 0) editRowIdx = grid.SelectedIndex >= 0 ? grid.SelectedIndex : 0;
@@ -646,7 +645,7 @@ private void OnItemGridPreviewKeyDown(object sender, KeyEventArgs e)
 
         // The reference shown is the header plus a one-based row number, for example header "C" on
         // the third row gives "C3".
-        var rowIndex = ((IList)grid.Items).IndexOf(cell.Item) + 1;
+        var rowIndex = grid.Items.IndexOf(cell.Item) + 1;
         refBlock.Text = $"{cell.Column.Header}{rowIndex}";
 
         box.Tag = cell;
@@ -806,10 +805,10 @@ private void OnItemGridPreviewKeyDown(object sender, KeyEventArgs e)
                         // clicks on them fall through to normal selection.
                         if (!string.IsNullOrEmpty(headerStr) && headerStr != "Descripción" && headerStr != "Suma")
                         {
-                            var targetRowIndex = ((IList)grid.Items).IndexOf(cellInfo.Item) + 1;
+                            var targetRowIndex = grid.Items.IndexOf(cellInfo.Item) + 1;
                             var targetColIndex = grid.Columns.IndexOf(cellInfo.Column);
 
-                            int rowIdx = ((IList)grid.Items).IndexOf(cellInfo.Item);
+                            int rowIdx = grid.Items.IndexOf(cellInfo.Item);
 
                             var refString = $"{headerStr}{targetRowIndex}";
 

@@ -56,7 +56,7 @@ namespace MileTo.Wpf.Features.Cubicacion
         /// <summary>
         /// Parcial de la línea. Delegado a MeasurementLineService para consistencia.
         /// </summary>
-        public decimal Parcial => MeasurementLineService.ComputeParcial(Source, (IReadOnlyDictionary<string, decimal>?)null);
+        public decimal Parcial => MeasurementLineService.ComputeParcial(Source, null);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public sealed class DashboardReadinessContract
     /// <summary>
     /// Capped at 100 and 0 when there are no items, so no division by zero.
     /// </summary>
-    public double ListasPercent => TotalPartidas <= 0 ? 0 : Math.Min(100d, (double)Listas * 100d / TotalPartidas);
+    public double ListasPercent => TotalPartidas <= 0 ? 0 : Math.Min(100d, Listas * 100d / TotalPartidas);
     public bool CubIcacionOk => TotalPartidas > 0 && EmptyPartidas == 0;
     public bool PreciosOk => TotalPartidas > 0 && MaterialsWithoutPrice == 0;
     public bool RevisioNOk => BlockingCount == 0 && CriticalCount == 0;
@@ -68,8 +68,8 @@ public sealed class DashboardReadinessContract
         get
         {
             if (TotalPartidas <= 0) return 0d;
-            var cub = (double)(TotalPartidas - EmptyPartidas) * 100d / TotalPartidas;
-            var pre = (double)(TotalPartidas - MaterialsWithoutPrice) * 100d / TotalPartidas;
+            var cub = (TotalPartidas - EmptyPartidas) * 100d / TotalPartidas;
+            var pre = (TotalPartidas - MaterialsWithoutPrice) * 100d / TotalPartidas;
             // Blocking alerts zero the review score; critical alerts alone give half credit.
             var rev = RevisioNOk ? 100d : (BlockingCount > 0 ? 0d : 50d);
             // The clamp covers unpriced materials exceeding the total, which can make the price

@@ -56,7 +56,7 @@ internal static class ItemizadoAnchoredPasteCoordinator
 
         // Index within the grid's current (filtered and sorted) view, not within the full row
         // list.
-        var visibleStartIndex = ((System.Windows.Data.CollectionView)grid.Items).IndexOf(item);
+        var visibleStartIndex = grid.Items.IndexOf(item);
         if (visibleStartIndex < 0)
             return false;
 
@@ -80,7 +80,7 @@ internal static class ItemizadoAnchoredPasteCoordinator
         // matches the full row list and the appended rows land right after the visible end.
         var canCreateRows = !session.IsReadOnly && filterMode == ItemizadoFilterMode.Todos
             && string.IsNullOrWhiteSpace(debouncedSearchText);
-        var rowsNeeded = visibleStartIndex + lines.Length - ((System.Windows.Data.CollectionView)grid.Items).Count;
+        var rowsNeeded = visibleStartIndex + lines.Length - grid.Items.Count;
         var overflowRows = 0;
         // The undo point is pushed before rows are added, so one undo removes both the created
         // rows and the pasted values.
