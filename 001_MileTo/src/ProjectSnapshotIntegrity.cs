@@ -145,7 +145,7 @@ public static class ProjectSnapshotIntegrity
     {
         // A missing or non-positive UF value falls back to 39,000 CLP per UF so legacy rows still
         // convert rather than staying at zero.
-        var uf = data.Proyecto.ValorUfClp > 0m ? data.Proyecto.ValorUfClp : 39_000m;
+        var uf = data.Proyecto.ValorUfClp > 0m ? data.Proyecto.ValorUfClp : PriceConversion.DefaultValorUfClp;
         foreach (var v in data.CubicacionValorizaciones)
         {
             if (v.MatClp == 0 && v.MatUf > 0) v.MatClp = PriceConversion.LegacyUfFieldToClp(v.MatUf, uf);
@@ -186,7 +186,7 @@ public static class ProjectSnapshotIntegrity
 
     private static void EnsureMaterialesClp(IEnumerable<MaterialRow> materiales, decimal valorUfClp)
     {
-        var uf = valorUfClp > 0m ? valorUfClp : 39_000m;
+        var uf = valorUfClp > 0m ? valorUfClp : PriceConversion.DefaultValorUfClp;
         foreach (var mat in materiales)
         {
             if (mat.MoClp == 0 && mat.MoUf > 15m)

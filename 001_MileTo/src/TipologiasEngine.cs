@@ -128,7 +128,7 @@ public static class TipologiasEngine
 
         // A zero or negative rate falls back to 39000, which differs from the 38500 parameter
         // default.
-        decimal uf = valorUfClp > 0 ? valorUfClp : 39000m;
+        decimal uf = valorUfClp > 0 ? valorUfClp : PriceConversion.DefaultValorUfClp;
 
         foreach (var mat in consolidado)
         {

@@ -82,7 +82,7 @@ public static class ApuFromCubicacionService
         apu.Recursos.Clear();
 
         // Without a positive project UF value, 39000 CLP per UF is used for conversion.
-        var valorUf = project is not null && project.ValorUfClp > 0 ? project.ValorUfClp : 39000m;
+        var valorUf = project is not null && project.ValorUfClp > 0 ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         foreach (var cub in cubicacion.Where(x => string.Equals(x.ItemId, item.Id, StringComparison.OrdinalIgnoreCase)))
         {
@@ -239,7 +239,7 @@ public static class ApuFromCubicacionService
             return 0;
         }
 
-        var valorUf = project is not null && project.ValorUfClp > 0 ? project.ValorUfClp : 39000m;
+        var valorUf = project is not null && project.ValorUfClp > 0 ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         var actualizados = 0;
         foreach (var apu in apus)

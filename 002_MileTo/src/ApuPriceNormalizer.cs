@@ -19,7 +19,7 @@ public static class ApuPriceNormalizer
         }
 
         // Falls back to 39000 CLP per UF when the project value is missing or not positive.
-        var valorUf = data.Proyecto?.ValorUfClp > 0 ? data.Proyecto.ValorUfClp : 39000m;
+        var valorUf = data.Proyecto?.ValorUfClp > 0 ? data.Proyecto.ValorUfClp : PriceConversion.DefaultValorUfClp;
         var matDict = (data.Materiales ?? [])
             .Where(m => !string.IsNullOrWhiteSpace(m.Codigo))
             .GroupBy(m => CodeHelper.Normalize(m.Codigo))

@@ -42,7 +42,7 @@ public sealed class BudgetVersionComparisonSummary
     public decimal NetVariationClp => DeltaClp;
     public string BaselineLabel { get; init; } = "Versión base";
     public string CurrentLabel { get; init; } = "Estado actual";
-    public decimal ValorUf { get; init; } = 39000m;
+    public decimal ValorUf { get; init; } = PriceConversion.DefaultValorUfClp;
     public string MonedaPresupuesto { get; init; } = "CLP";
     public string ProjectTitle { get; init; } = "Proyecto";
     public string ClientName { get; init; } = "";

@@ -56,7 +56,7 @@ namespace MileTo
         {
             // With no rate a fixed 39000 CLP per UF is used instead of returning the input, unlike
             // the other conversions. Example: 78000 CLP becomes 2 UF.
-            decimal valor = valorUfClp > 0m ? valorUfClp : 39000m;
+            decimal valor = valorUfClp > 0m ? valorUfClp : PriceConversion.DefaultValorUfClp;
             return Math.Round(clp / valor, 6, MidpointRounding.AwayFromZero);
         }
 

@@ -57,7 +57,7 @@ public sealed record EstadoPagoExportRequest(
     public bool MuestraUf => !string.Equals(string.IsNullOrWhiteSpace(MonedaPresupuesto) ? "CLP" : MonedaPresupuesto.Trim(), "CLP", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Tasa UF→CLP normalizada (fallback 39.000).</summary>
-    public decimal UfRate => ValorUfClp > 0m ? ValorUfClp : 39000m;
+    public decimal UfRate => ValorUfClp > 0m ? ValorUfClp : PriceConversion.DefaultValorUfClp;
 }
 
 /// <summary>Capítulo con sus partidas de entrada.</summary>

@@ -252,7 +252,7 @@ public sealed class ExportCurrencyPresenter
         Moneda = conversion.NormalizeCurrency(moneda);
         // A zero or negative UF value falls back to 39,000 pesos per UF, so 2 UF still shows as "$
         // 78.000"-style output instead of zero.
-        ValorUfClp = valorUfClp > 0m ? valorUfClp : 39_000m;
+        ValorUfClp = valorUfClp > 0m ? valorUfClp : PriceConversion.DefaultValorUfClp;
         TipoCambioUsdClp = tipoCambioUsdClp;
     }
 

@@ -99,7 +99,7 @@ public sealed class PurchaseListService : IPurchaseListService
         // base subtotal is recomputed so it matches the new unit price.
         if (matClpBase <= 0 && matUfBase > 0)
         {
-            matClpBase = PriceConversion.UfToClp(matUfBase, 39000m);
+            matClpBase = PriceConversion.UfToClp(matUfBase, PriceConversion.DefaultValorUfClp);
             subtotalClpBase = cantidadBase * matClpBase;
         }
         // Purchase totals use the quantity with tolerance applied, while the subtotals use the

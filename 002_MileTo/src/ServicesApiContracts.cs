@@ -1072,7 +1072,7 @@ public interface IFamilyBatchReplaceService
         string sourcePrefix,
         string targetPrefix,
         IPriceBankStore priceBankStore,
-        decimal valorUfClp = 39000m,
+        decimal valorUfClp = PriceConversion.DefaultValorUfClp,
         IReadOnlyDictionary<string, string> explicitOverrides = null,
         BudgetProjectSession session = null
     );

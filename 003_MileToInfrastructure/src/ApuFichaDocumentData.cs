@@ -64,7 +64,7 @@ public sealed class ApuFichaDocumentData
 
         // A missing or non-positive exchange rate falls back to a fixed value. Every division by
         // ufBase below is also guarded, which keeps a zero rate from throwing.
-        decimal ufBase = session.ValorUfClp > 0 ? session.ValorUfClp : 39_000m;
+        decimal ufBase = session.ValorUfClp > 0 ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         // The unit is resolved in order: the APU's own unit, then the argument, then "UD".
         string u = string.IsNullOrWhiteSpace(apu.Unidad) ? (string.IsNullOrWhiteSpace(unidad) ? "UD" : unidad) : apu.Unidad;

@@ -55,7 +55,7 @@ public static class OfferSummaryOption2SheetBuilder
         string offerNum = !string.IsNullOrWhiteSpace(offerSettings.OfferNumber) ? offerSettings.OfferNumber.Trim() : $"OFT-{date:yyyyMMdd}-01";
         // A project UF value of zero or below falls back to 39000 so the UF conversion still has a
         // positive divisor.
-        decimal valorUf = project.ValorUfClp > 0m ? project.ValorUfClp : 39000m;
+        decimal valorUf = project.ValorUfClp > 0m ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         bool muestraUf = ctx.MuestraUf;
         // This symbol is used in the header, the column titles and the total labels, and it must
         // agree with currentFormat below.

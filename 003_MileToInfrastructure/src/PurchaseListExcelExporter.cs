@@ -136,7 +136,7 @@ public sealed class PurchaseListExcelExporter : IPurchaseListExcelExporter
     /// A UF value of zero or below is replaced by the fixed 39000 so the peso conversion never
     /// yields zero from a missing rate.
     /// </summary>
-    private static decimal ValorUf(decimal valorUfClp) => valorUfClp > 0 ? valorUfClp : 39000m;
+    private static decimal ValorUf(decimal valorUfClp) => valorUfClp > 0 ? valorUfClp : PriceConversion.DefaultValorUfClp;
 
     private static string FormatoMoneda(PurchaseListExcelRequest request) =>
         request.MuestraUf ? ClosedXmlExportStyler.UfExcelFormat() : "$ #,##0";

@@ -213,7 +213,7 @@ internal static class QuestPdfCoverComposer
                     totRow.RelativeItem().Column(tl =>
                     {
                         tl.Item().Text(t => t.Span("VALOR TOTAL NETO PROPUESTA").FontSize(8.5f).Bold().FontColor(primaryColor));
-                        var valorUfCover = ctx.Project.ValorUfClp > 0 ? ctx.Project.ValorUfClp : 39000m;
+                        var valorUfCover = ctx.Project.ValorUfClp > 0 ? ctx.Project.ValorUfClp : PriceConversion.DefaultValorUfClp;
                         if (ctx.MuestraUf)
                         {
                             tl.Item().PaddingTop(2).Text(t =>
@@ -378,7 +378,7 @@ internal static class QuestPdfCoverComposer
                 case ReportCoverSectionKind.Summary:
                     // A project UF value of zero or less falls back to 39000 CLP per UF for the
                     // conversion below.
-                    var valorUfCover = ctx.Project.ValorUfClp > 0 ? ctx.Project.ValorUfClp : 39000m;
+                    var valorUfCover = ctx.Project.ValorUfClp > 0 ? ctx.Project.ValorUfClp : PriceConversion.DefaultValorUfClp;
                     if (ctx.MuestraUf)
                     {
                         card.Item().PaddingTop(6).Text(t => t.Span($"UF {netUf.ToString("#,##0.000", cultureES)}").FontSize(24).Bold().FontColor(primaryColor));

@@ -110,7 +110,7 @@ public static class OfferSummaryInMemoryPreviewBuilder
 
         // Any UF value that is not positive falls back to a fixed constant, so conversions never
         // divide by zero or a negative rate.
-        decimal valorUf = p.ValorUfClp > 0m ? p.ValorUfClp : 39000m;
+        decimal valorUf = p.ValorUfClp > 0m ? p.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         bool muestraUf = ctx.MuestraUf;
         // UF amounts show three decimals and no symbol. Peso amounts show no decimals and a "$ "
@@ -527,7 +527,7 @@ public static class OfferSummaryInMemoryPreviewBuilder
             ? cfg.OfferNumber!.Trim()
             : $"OFT-{offerFecha:yyyyMMdd}-01";
 
-        decimal valorUf = p.ValorUfClp > 0m ? p.ValorUfClp : 39000m;
+        decimal valorUf = p.ValorUfClp > 0m ? p.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         bool muestraUf = ctx.MuestraUf;
         string FormatMoney(decimal value) =>
@@ -783,7 +783,7 @@ public static class OfferSummaryInMemoryPreviewBuilder
 
         // Uses the same positive-value fallback as the other layouts, so conversions never use
         // zero.
-        decimal valorUf = p.ValorUfClp > 0m ? p.ValorUfClp : 39000m;
+        decimal valorUf = p.ValorUfClp > 0m ? p.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         bool muestraUf = ctx.MuestraUf;
         string FormatMoney(decimal value) =>

@@ -1312,7 +1312,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
             // The rate from project info wins over the session rate; if neither is positive, 39000
             // is used so the conversion never divides by zero.
             var finalUfRate = info.ValorUfClp > 0 ? info.ValorUfClp : session.ValorUfClp;
-            if (finalUfRate <= 0) finalUfRate = 39000m;
+            if (finalUfRate <= 0) finalUfRate = PriceConversion.DefaultValorUfClp;
 
             TickerMargen = $"{info.UtilidadPct:N1}%";
 

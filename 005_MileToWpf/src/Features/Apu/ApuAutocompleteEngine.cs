@@ -36,7 +36,7 @@ public sealed class ApuAutocompleteEngine
         var query   = rawQuery.Trim();
         // With no valid UF value in the session, 39,000 CLP per UF is used, e.g. 2 UF → 78,000
         // CLP.
-        var valorUf = session.ValorUfClp > 0 ? session.ValorUfClp : 39_000m;
+        var valorUf = session.ValorUfClp > 0 ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // UF is shown for every budget currency except CLP, compared case-insensitively.
         var muestraUf = !string.Equals(session.ProjectInfo.MonedaPresupuesto, "CLP", StringComparison.OrdinalIgnoreCase);
 

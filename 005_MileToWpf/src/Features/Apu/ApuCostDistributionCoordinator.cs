@@ -57,7 +57,7 @@ public sealed class ApuCostDistributionCoordinator : ViewModelBase
 
     private static readonly CurrencyConversionService Currency = new();
     private string moneda = "CLP";
-    private decimal valorUfClp = 39_000m;
+    private decimal valorUfClp = PriceConversion.DefaultValorUfClp;
 
     private string FmtClp(decimal clp)
     {
@@ -86,7 +86,7 @@ public sealed class ApuCostDistributionCoordinator : ViewModelBase
         // Currency and UF value are stored for the tooltip formatting; a nonpositive UF falls back
         // to 39,000 CLP.
         this.moneda = Currency.NormalizeCurrency(moneda);
-        this.valorUfClp = valorUfClp > 0m ? valorUfClp : 39_000m;
+        this.valorUfClp = valorUfClp > 0m ? valorUfClp : PriceConversion.DefaultValorUfClp;
 
         // A zero or negative direct cost zeroes every share rather than dividing by it.
         if (directo <= 0m)

@@ -107,7 +107,7 @@ public static class ApuCuadrillaCoordinator
         // A missing FA or one of zero or less falls back to 0,1.
         decimal fa = FactorAjusteMoService.CalcularParaProyecto(session.Data, session.ProjectInfo)?.Fa ?? 0.1m;
         if (fa <= 0m) fa = 0.1m;
-        decimal ufVal = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+        decimal ufVal = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // In UF budgets with a material base under 1.000, the amount ignores the material base and
         // uses 0,025 × FA × UF value. Example: 0,025 × 0,1 × 39.000 = 97,5, which rounds to 98.
         // Otherwise it is 2,5% of material times FA.
@@ -241,7 +241,7 @@ public static class ApuCuadrillaCoordinator
         if (row?.PrecioVentaCongeladoClp is > 0m)
         {
             decimal cant = row.Cantidad > 0m ? row.Cantidad : 1m;
-            decimal uf = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+            decimal uf = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
             return string.Equals(session.ProjectInfo?.MonedaPresupuesto, "UF", StringComparison.OrdinalIgnoreCase)
                 ? Math.Round(row.PrecioVentaCongeladoClp.Value / uf / cant, 3)
                 : Math.Round(row.PrecioVentaCongeladoClp.Value / cant, 0);
@@ -268,7 +268,7 @@ public static class ApuCuadrillaCoordinator
                 (!string.IsNullOrWhiteSpace(itemCode) && string.Equals(r.Item, itemCode, StringComparison.OrdinalIgnoreCase))));
             if (match != null && match.Cantidad > 0m)
             {
-                decimal uf = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+                decimal uf = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
                 return string.Equals(session.ProjectInfo?.MonedaPresupuesto, "UF", StringComparison.OrdinalIgnoreCase)
                     ? Math.Round(match.TotalUf / uf / match.Cantidad, 3)
                     : Math.Round(match.TotalUf / match.Cantidad, 0);
@@ -292,7 +292,7 @@ public static class ApuCuadrillaCoordinator
 
         // 1. Herramientas menores (% sobre costo directo o MO)
         decimal herrPct = currentApu.HerramientasPct > 0m ? currentApu.HerramientasPct : (project.HerramientasPct > 0m ? project.HerramientasPct : 3m);
-        decimal ufVal = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+        decimal ufVal = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         // 2. Desarmar el precio oferta → costo directo meta
         //    Método 2: costoDirecto = precioOferta × (1 - Utilidad/100) / (1 + GG/100)
@@ -405,7 +405,7 @@ public static class ApuCuadrillaCoordinator
         decimal utilidad = project.UtilidadPct;
         int metodo = Enum.TryParse<MarkupMethod>(project.MarkupMethod, true, out var m) ? (int)m : 2;
         decimal herrPct = currentApu.HerramientasPct > 0m ? currentApu.HerramientasPct : (project.HerramientasPct > 0m ? project.HerramientasPct : 3m);
-        decimal ufVal = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+        decimal ufVal = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         // Desarmar precio oferta → costo directo meta (en CLP)
         decimal costoDirectoMetaUf;

@@ -34,7 +34,7 @@ public static class ApuFichaCoordinator
         var info = session.ProjectInfo ?? new ProjectInfoRow();
         // A parity of zero or less falls back to 39000 CLP/UF, so every later "ufPar > 0" guard
         // only matters if that fallback changes.
-        var ufPar = session.ValorUfClp > 0 ? session.ValorUfClp : 39000m;
+        var ufPar = session.ValorUfClp > 0 ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         var code = partida?.CodigoItem ?? "—";
         var desc = apu.Descripcion;

@@ -16,7 +16,7 @@ public partial class ChangeOrderMaterialsSummaryDialog : Window
 
         // A zero or negative UF rate falls back to 39000, so the UF conversions below always get a
         // positive rate.
-        var rate = ufRate > 0m ? ufRate : 39000m;
+        var rate = ufRate > 0m ? ufRate : PriceConversion.DefaultValorUfClp;
 
         // Null line lists and null material lists count as empty. Rows with neither a code nor a
         // description are dropped.

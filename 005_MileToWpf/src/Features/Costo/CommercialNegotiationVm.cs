@@ -15,7 +15,7 @@ public sealed class CommercialNegotiationVm : ViewModelBase
 
     private decimal baseDirectCostClp;
     private decimal baseSaleClp;
-    private decimal ufRate = 39000m;
+    private decimal ufRate = PriceConversion.DefaultValorUfClp;
     private decimal discountPct;
 
     public CommercialNegotiationVm(Action<decimal> onApplyAsTargetPrice, Func<bool>? canEdit = null)

@@ -862,7 +862,7 @@ public sealed class CubicacionViewModel : ViewModelBase, IRefreshablePage, IPage
     public decimal PrecioVentaUnitarioUf => PriceConversion.ClpToUf(PrecioVentaUnitario, ValorUfVigente);
     public decimal TotalVentaPartidaUf => PriceConversion.ClpToUf(TotalVentaPartida, ValorUfVigente);
 
-    private decimal ValorUfVigente => session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+    private decimal ValorUfVigente => session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
     public bool MuestraUf =>
         !string.Equals(session.ProjectInfo.MonedaPresupuesto, "CLP", StringComparison.OrdinalIgnoreCase);

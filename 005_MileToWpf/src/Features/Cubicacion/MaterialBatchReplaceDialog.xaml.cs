@@ -150,8 +150,8 @@ namespace MileTo.Wpf.Features.Cubicacion
                             seenCodes.Add(entry.Codigo);
                             // A missing or non-positive UF value falls back to 39000. Example: a
                             // bank entry with MatClp 0 and MatUf 1.5 gets 1.5 × 39000 = 58500 CLP.
-                            var ufClp = session.ProjectInfo?.ValorUfClp ?? 39000;
-                            if (ufClp <= 0) ufClp = 39000;
+                            var ufClp = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
+                            if (ufClp <= 0) ufClp = PriceConversion.DefaultValorUfClp;
                             decimal matClpVal = entry.MatClp > 0 ? entry.MatClp : entry.MatUf * ufClp;
 
                             var materialRow = new MaterialRow

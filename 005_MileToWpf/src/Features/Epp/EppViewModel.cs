@@ -518,7 +518,7 @@ public sealed class EppViewModel : SessionAwareViewModelBase, IRefreshablePage, 
         {
             // If the session has no positive UF value, a fixed fallback rate is used so the UF
             // label can still be shown.
-            decimal uf = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+            decimal uf = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
             return PriceConversion.ClpToUf(TotalEpp, uf);
         }
     }

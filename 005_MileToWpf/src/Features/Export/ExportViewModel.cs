@@ -673,7 +673,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
         get
         {
             if (!MuestraUf) return $"Neto: $ {TotalClp:N0} CLP";
-            var uf = session.ProjectInfo.ValorUfClp > 0 ? session.ProjectInfo.ValorUfClp : 39000m;
+            var uf = session.ProjectInfo.ValorUfClp > 0 ? session.ProjectInfo.ValorUfClp : PriceConversion.DefaultValorUfClp;
             return $"Neto: $ {TotalClp:N0} CLP · {TotalUf:N3} UF (Tasa UF: $ {uf:N0})";
         }
     }
@@ -791,7 +791,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
             // A missing or non-positive UF rate falls back to 39000 CLP per UF so the conversion
             // never divides by zero; TotalOfertaSecondaryTooltip uses the same fallback so both
             // show the same rate.
-            var ufValue = session.ProjectInfo.ValorUfClp > 0 ? session.ProjectInfo.ValorUfClp : 39000m;
+            var ufValue = session.ProjectInfo.ValorUfClp > 0 ? session.ProjectInfo.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
             // Despite its name, TotalVentaUf is used here as the net amount in CLP, and the UF
             // total is derived from it. For example 3,900,000 CLP at 39000 gives 100 UF.

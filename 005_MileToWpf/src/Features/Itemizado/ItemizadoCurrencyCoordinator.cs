@@ -39,7 +39,7 @@ public static class ItemizadoCurrencyCoordinator
         // conversion never work with a non-positive rate.
         return new CurrencyPresentationContext(
             normalized,
-            valorUfClp > 0 ? valorUfClp : 39000m,
+            valorUfClp > 0 ? valorUfClp : PriceConversion.DefaultValorUfClp,
             tipoCambioUsd > 0 ? tipoCambioUsd : 950m,
             tipoCambioEur > 0 ? tipoCambioEur : 1050m);
     }

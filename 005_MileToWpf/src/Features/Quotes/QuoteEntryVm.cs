@@ -9,7 +9,7 @@ public sealed class QuoteEntryVm
         Source = source;
         // Zero or negative UF values fall back to 39000 pesos per UF so conversions never divide
         // by zero.
-        ValorUf = valorUf > 0m ? valorUf : 39000m;
+        ValorUf = valorUf > 0m ? valorUf : PriceConversion.DefaultValorUfClp;
     }
 
     public PriceBankEntry Source { get; }

@@ -666,7 +666,7 @@ public sealed class QuotesViewModel : SessionAwareViewModelBase, IRefreshablePag
 
         // If the session has no positive UF value, a fixed fallback rate is used for the CLP and
         // UF conversions in the entry rows.
-        var valorUf = session.ValorUfClp > 0 ? session.ValorUfClp : 39000m;
+        var valorUf = session.ValorUfClp > 0 ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         var rows = allEntries
             .Where(x => string.Equals(Normalize(x.Proveedor), Normalize(SelectedProvider.Proveedor), StringComparison.OrdinalIgnoreCase))
@@ -732,7 +732,7 @@ public sealed class QuotesViewModel : SessionAwareViewModelBase, IRefreshablePag
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         var rows = new List<QuoteComparisonRowVm>();
-        var valorUf = session.ValorUfClp > 0 ? session.ValorUfClp : 39000m;
+        var valorUf = session.ValorUfClp > 0 ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         // Uses UF when MatUf + MoUf is positive, and otherwise converts the CLP values with the
         // fallback rate. Returns 0 when neither is available.
@@ -950,7 +950,7 @@ public sealed class QuotesViewModel : SessionAwareViewModelBase, IRefreshablePag
             return false;
 
         // The project's UF value is used here, with the same fixed fallback as the comparison.
-        var valorUf = session.ProjectInfo.ValorUfClp > 0 ? session.ProjectInfo.ValorUfClp : 39_000m;
+        var valorUf = session.ProjectInfo.ValorUfClp > 0 ? session.ProjectInfo.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // CLP is preferred. Otherwise UF is converted, so 0.5 UF at the fallback rate gives 19,500
         // CLP. The material's UF is then recalculated from this CLP value.
         material.MatClp = row.PrecioMejorClp > 0 ? row.PrecioMejorClp : row.PrecioMejor * valorUf;

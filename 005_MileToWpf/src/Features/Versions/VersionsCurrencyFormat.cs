@@ -14,7 +14,7 @@ namespace MileTo.Wpf.Features.Versions
             MuestraUf = muestraUf;
             // A zero or negative rate is replaced by 39000 so conversions never produce zero or
             // negative amounts.
-            UfRate = ufRate > 0m ? ufRate : 39000m;
+            UfRate = ufRate > 0m ? ufRate : PriceConversion.DefaultValorUfClp;
         }
 
         public bool MuestraUf { get; }

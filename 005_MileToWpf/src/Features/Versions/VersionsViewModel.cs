@@ -730,7 +730,7 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
     /// A missing or non-positive UF rate falls back to 39,000 CLP per UF, so conversions never
     /// divide by zero or go negative.
     /// </summary>
-    private decimal UfRate => session.ValorUfClp > 0m ? session.ValorUfClp : 39_000m;
+    private decimal UfRate => session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
     /// <summary>
     /// A new formatter is built on every access, so it always reflects the current currency and

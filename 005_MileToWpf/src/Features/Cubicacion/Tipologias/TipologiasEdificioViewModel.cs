@@ -79,7 +79,7 @@ public sealed class TipologiasEdificioViewModel : ViewModelBase
     {
         // A non-positive argument falls back to 39,000, not to the 38,500 parameter default, so
         // the two values differ depending on how the caller omits it.
-        valorUf = valorUfClp > 0m ? valorUfClp : 39_000m;
+        valorUf = valorUfClp > 0m ? valorUfClp : PriceConversion.DefaultValorUfClp;
         TipologiasEdificioData data = initialData ?? TipologiasEdificioData.Default();
 
         // Both null collections in the data are treated as empty.
