@@ -1486,8 +1486,7 @@ public sealed class ExportViewModel : SessionAwareViewModelBase, IRefreshablePag
     {
         if (!string.IsNullOrWhiteSpace(ExportResult.PreviewFilePath))
             return ExportResult.PreviewFilePath;
-        var lastFolder = ExportResult.Results.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.FilePath))?.FilePath;
-        return lastFolder;
+        return ExportResult.Results.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.FilePath))?.FilePath;
     }
 
     private void OpenPreviewFolder()
