@@ -13,7 +13,7 @@ internal static class CubicacionFillHelper
     {
         // Sector slots are valid from 0 through 399; any other index returns before the undo point
         // is pushed.
-        if (vm.IsReadOnly || sourceRow == null || targetRows.Count == 0 || sectorSlot < 0 || sectorSlot >= 400)
+        if (vm.IsReadOnly || sourceRow == null || targetRows.Count == 0 || sectorSlot < 0 || sectorSlot >= CubicacionViewModel.MaximumSectorCount)
             return;
 
         vm.PushUndoPoint("Rellenar abajo (Ctrl+D)");
@@ -51,7 +51,7 @@ internal static class CubicacionFillHelper
 
     public static void FillRight(CubicacionViewModel vm, CubicacionRowVm row, int sourceSlot, IReadOnlyList<int> targetSlots)
     {
-        if (vm.IsReadOnly || row == null || sourceSlot < 0 || sourceSlot >= 400 || targetSlots.Count == 0)
+        if (vm.IsReadOnly || row == null || sourceSlot < 0 || sourceSlot >= CubicacionViewModel.MaximumSectorCount || targetSlots.Count == 0)
             return;
 
         vm.PushUndoPoint("Rellenar a la derecha (Ctrl+R)");
@@ -60,7 +60,7 @@ internal static class CubicacionFillHelper
         // Out-of-range target slots are skipped silently, and the others are still filled.
         foreach (int slot in targetSlots)
         {
-            if (slot >= 0 && slot < 400)
+            if (slot >= 0 && slot < CubicacionViewModel.MaximumSectorCount)
             {
                 row.SectorValues[slot] = expr;
                 touched.Add(slot);
@@ -75,7 +75,7 @@ internal static class CubicacionFillHelper
 
     public static void RepeatMeasurement(CubicacionViewModel vm, CubicacionRowVm row, int targetSlot, string expression)
     {
-        if (vm.IsReadOnly || row == null || targetSlot < 0 || targetSlot >= 400 || string.IsNullOrWhiteSpace(expression))
+        if (vm.IsReadOnly || row == null || targetSlot < 0 || targetSlot >= CubicacionViewModel.MaximumSectorCount || string.IsNullOrWhiteSpace(expression))
             return;
 
         vm.PushUndoPoint("Repetir medición (F4)");

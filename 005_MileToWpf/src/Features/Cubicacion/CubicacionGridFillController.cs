@@ -98,7 +98,7 @@ internal sealed class CubicacionGridFillController
             var slot = getSectorSlot(col);
             // Slots 0 to 399 are sector columns; any other column is filled only when it is the
             // quantity column, and all others are ignored.
-            if (slot >= 0 && slot < 400)
+            if (slot >= 0 && slot < CubicacionViewModel.MaximumSectorCount)
             {
                 vm.ExecuteFillDownSector(source, targets, slot);
             }
@@ -146,7 +146,7 @@ internal sealed class CubicacionGridFillController
             // the source.
             var sectorCols = rowGroup
                 .Select(c => (Column: c.Column, Slot: getSectorSlot(c.Column)))
-                .Where(x => x.Slot >= 0 && x.Slot < 400)
+                .Where(x => x.Slot >= 0 && x.Slot < CubicacionViewModel.MaximumSectorCount)
                 .OrderBy(x => x.Slot)
                 .ToList();
 
@@ -160,7 +160,7 @@ internal sealed class CubicacionGridFillController
                 sourceSlot = sectorCols[0].Slot;
                 // A single cell copies into the next slot to the right; slot 399 has no neighbour
                 // within range, so that row is skipped.
-                if (sourceSlot + 1 >= 400) continue;
+                if (sourceSlot + 1 >= CubicacionViewModel.MaximumSectorCount) continue;
                 targetSlots = new List<int> { sourceSlot + 1 };
             }
             else
@@ -193,7 +193,7 @@ internal sealed class CubicacionGridFillController
             return;
 
         var slot = getSectorSlot(cell.Column);
-        if (slot >= 0 && slot < 400)
+        if (slot >= 0 && slot < CubicacionViewModel.MaximumSectorCount)
         {
             vm.ExecuteRepeatMeasurement(row, slot, _lastEnteredMeasurement);
         }

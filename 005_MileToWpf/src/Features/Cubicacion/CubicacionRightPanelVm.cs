@@ -43,7 +43,7 @@ public sealed class CubicacionRightPanelVm : ViewModelBase
         this.session = session;
         this.parent = parent;
         Mediciones = new CubicacionMedicionesVm(session, parent);
-        for (var i = 0; i < 400; i++)
+        for (var i = 0; i < CubicacionViewModel.MaximumSectorCount; i++)
             allZonesMaster.Add(new ZoneDistributionItem(this, i + 1, string.Empty, string.Empty));
     }
 
@@ -232,7 +232,7 @@ public sealed class CubicacionRightPanelVm : ViewModelBase
 
         // Every master item is refreshed, including ones that will not be listed, so hidden items
         // never keep a name or expression from the previous row.
-        for (var i = 0; i < 400; i++)
+        for (var i = 0; i < CubicacionViewModel.MaximumSectorCount; i++)
         {
             var expr = i < QtyExpressions.Length ? QtyExpressions[i] : "";
             string displayName;
@@ -262,7 +262,7 @@ public sealed class CubicacionRightPanelVm : ViewModelBase
         // an expression at index 7 list items 1, 2, 3 and 8.
         if (sectors.Count > 0)
         {
-            for (var i = 0; i < 400; i++)
+            for (var i = 0; i < CubicacionViewModel.MaximumSectorCount; i++)
             {
                 var hasHeader = i < sectors.Count;
                 var hasExpr = i < QtyExpressions.Length && !string.IsNullOrWhiteSpace(QtyExpressions[i]);
@@ -274,7 +274,7 @@ public sealed class CubicacionRightPanelVm : ViewModelBase
         {
             // With no sectors, the first 15 slots are always listed as a default grid, plus any
             // later slot that holds an expression.
-            for (var i = 0; i < 400; i++)
+            for (var i = 0; i < CubicacionViewModel.MaximumSectorCount; i++)
             {
                 var hasDefault = i < 15;
                 var hasExpr = i < QtyExpressions.Length && !string.IsNullOrWhiteSpace(QtyExpressions[i]);
@@ -325,7 +325,7 @@ public sealed class CubicacionRightPanelVm : ViewModelBase
         QtyExpressions = Array.Empty<string>();
         QtyHeaders = Array.Empty<string>();
         
-        for (var i = 0; i < 400; i++)
+        for (var i = 0; i < CubicacionViewModel.MaximumSectorCount; i++)
             allZonesMaster[i].Update("", string.Empty);
 
         HasZonasConfiguradas = false;

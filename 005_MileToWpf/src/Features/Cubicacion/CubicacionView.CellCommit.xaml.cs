@@ -856,7 +856,7 @@ public partial class CubicacionView : IInGridSearchable
 
         // Salta sobre los huecos internos hasta el primer o el ultimo dato.
         int target = FindSectorDataEdge(
-            (item as CubicacionRowVm)?.Source.QtyExpressions, startSlot, direction, 400);
+            (item as CubicacionRowVm)?.Source.QtyExpressions, startSlot, direction, CubicacionViewModel.MaximumSectorCount);
 
         // The edit is committed before moving, so the text typed in the current sector is not
         // lost.

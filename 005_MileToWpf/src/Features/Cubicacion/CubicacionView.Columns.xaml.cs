@@ -334,7 +334,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
         {
             // A formula in slot 30 opens 41 columns (30 + 11). The count only grows here and is
             // capped at 400, the number of instantiated sector columns.
-            this._zonaLibreVisibleCount = Math.Min(400, highestByFormula + 11); // +10 extra de colchón
+            this._zonaLibreVisibleCount = Math.Min(CubicacionViewModel.MaximumSectorCount, highestByFormula + 11); // +10 extra de colchón
         }
 
         if (!this.Vm.IsZonaLibreMode)
@@ -347,7 +347,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
 
         // The 25..400 clamp applies only in zona libre. The upper bound must not exceed the 400
         // columns made by InstantiateSectorColumns.
-        return Math.Clamp(this._zonaLibreVisibleCount, 25, 400);
+        return Math.Clamp(this._zonaLibreVisibleCount, 25, CubicacionViewModel.MaximumSectorCount);
     }
 
     /// <summary>
@@ -437,7 +437,7 @@ public partial class CubicacionView : UserControl, IInGridSearchable
         var accentForeground = (System.Windows.Media.Brush)FindResource("Brush.Blue");
         var zebraHeaderStyle = (Style)FindResource("DataGridColumnHeader.CasillasZebra");
 
-        for (var i = 0; i < 400; i++)
+        for (var i = 0; i < CubicacionViewModel.MaximumSectorCount; i++)
         {
             // The index is copied into a local for each slot, so every converter parameter and
             // binding path keeps its own slot number.
@@ -548,9 +548,9 @@ public partial class CubicacionView : UserControl, IInGridSearchable
 
         // Growth starts when the edited slot is within 3 of the visible edge. With 25 visible and
         // slot 22, the count becomes max(32, 40) = 40.
-        if (slot >= this._zonaLibreVisibleCount - 3 && this._zonaLibreVisibleCount < 400)
+        if (slot >= this._zonaLibreVisibleCount - 3 && this._zonaLibreVisibleCount < CubicacionViewModel.MaximumSectorCount)
         {
-            this._zonaLibreVisibleCount = Math.Min(400, Math.Max(slot + 10, this._zonaLibreVisibleCount + 15));
+            this._zonaLibreVisibleCount = Math.Min(CubicacionViewModel.MaximumSectorCount, Math.Max(slot + 10, this._zonaLibreVisibleCount + 15));
             UpdateSectorColumnsVisibility();
         }
     }
