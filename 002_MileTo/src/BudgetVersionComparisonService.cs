@@ -27,7 +27,7 @@ namespace MileTo
                 ? current.Proyecto.ValorUfClp
                 : baseline.Proyecto?.ValorUfClp > 0
                     ? baseline.Proyecto.ValorUfClp
-                    : 39000m;
+                    : PriceConversion.DefaultValorUfClp;
 
             var title = !string.IsNullOrWhiteSpace(current.Proyecto?.Nombre)
                 ? current.Proyecto.Nombre
@@ -243,7 +243,7 @@ namespace MileTo
 
             decimal value = currentProject.Proyecto?.ValorUfClp > 0
                 ? currentProject.Proyecto.ValorUfClp
-                : 39000m;
+                : PriceConversion.DefaultValorUfClp;
 
             var title = !string.IsNullOrWhiteSpace(currentProject.Proyecto?.Nombre)
                 ? currentProject.Proyecto.Nombre

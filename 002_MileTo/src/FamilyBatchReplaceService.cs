@@ -90,9 +90,9 @@ namespace MileTo
             if (!scanCubicacionOnly)
             {
                 // A missing or non-positive UF value falls back to 39000.
-                decimal valorUf = session.ProjectInfo?.ValorUfClp ?? 39000m;
+                decimal valorUf = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
                 if (valorUf <= 0m)
-                    valorUf = 39000m;
+                    valorUf = PriceConversion.DefaultValorUfClp;
 
                 var itemizadoLookupApu = session.Itemizado
                     .GroupBy(i => i.Id, StringComparer.OrdinalIgnoreCase)
@@ -265,7 +265,7 @@ namespace MileTo
             string? sourcePrefix,
             string? targetPrefix,
             IPriceBankStore priceBankStore,
-            decimal valorUfClp = 39000m,
+            decimal valorUfClp = PriceConversion.DefaultValorUfClp,
             IReadOnlyDictionary<string, string>? explicitOverrides = null,
             BudgetProjectSession? session = null)
         {
@@ -275,7 +275,7 @@ namespace MileTo
             // A missing or non-positive rate falls back to 39000, the same default the scan, the
             // preview and the execution use.
             if (valorUfClp <= 0m)
-                valorUfClp = 39000m;
+                valorUfClp = PriceConversion.DefaultValorUfClp;
 
             string src = sourcePrefix?.Trim() ?? string.Empty;
             string tgt = targetPrefix?.Trim() ?? string.Empty;
@@ -524,9 +524,9 @@ namespace MileTo
             // 2. Preview APU resource prices changes
             if (replaceApu)
             {
-                decimal valorUf = session.ProjectInfo?.ValorUfClp ?? 39000m;
+                decimal valorUf = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
                 if (valorUf <= 0m)
-                    valorUf = 39000m;
+                    valorUf = PriceConversion.DefaultValorUfClp;
 
                 var itemizadoLookup = session.Itemizado
                     .GroupBy(i => i.Id, StringComparer.OrdinalIgnoreCase)
@@ -638,9 +638,9 @@ namespace MileTo
             decimal oldTotal = 0m;
             decimal newTotal = 0m;
 
-            decimal valorUf = session.ProjectInfo?.ValorUfClp ?? 39000m;
+            decimal valorUf = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
             if (valorUf <= 0m)
-                valorUf = 39000m;
+                valorUf = PriceConversion.DefaultValorUfClp;
 
             // 1. Replace in Itemizado quantity lines (CubicacionRow)
             if (replaceCubicacion)

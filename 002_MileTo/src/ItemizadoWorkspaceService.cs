@@ -289,7 +289,7 @@ public sealed class ItemizadoWorkspaceService : IItemizadoWorkspaceService
     {
         // If the session has no positive UF value, a fixed rate of 39000 CLP per UF is used so the
         // CLP-to-UF conversion still works.
-        var ufRate = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+        var ufRate = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
         if (perspective == ItemizadoPerspectiveMode.Venta)
         {
             // The net sale total is used when it is positive; otherwise the gross sale total is

@@ -40,7 +40,7 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
 
         // A ValorUf of zero or less falls back to 39000, so B2 always holds a positive multiplier.
         // For example, 10 UF shows as 390000 in the CLP column.
-        var valorUfRef = summary.ValorUf > 0 ? summary.ValorUf : 39000m;
+        var valorUfRef = summary.ValorUf > 0 ? summary.ValorUf : PriceConversion.DefaultValorUfClp;
         bool muestraUf = summary.MuestraUf;
         // One format serves every amount column, chosen once from the currency mode.
         string ufClpFormat = muestraUf ? ClosedXmlExportStyler.UfExcelFormat() : ClosedXmlExportStyler.ClpExcelFormat();

@@ -238,7 +238,7 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         // project-currency column.
         void WriteKpi(IXLWorksheet s, int row, string label, decimal clpValue, string source)
         {
-            decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : 39000m;
+            decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : PriceConversion.DefaultValorUfClp;
             decimal ufValue = PriceConversion.ClpToUf(clpValue, valorUfClp);
             s.Cell(row, 4).Value = label;
             s.Cell(row, 5).SetValue(D(ufValue));
@@ -362,7 +362,7 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         // When ValorUfClp is zero or negative, 39000 is used as the reference factor so
         // conversions never divide by zero. The same fallback appears in ExportControl,
         // ExportHojaCosto and ExportOfertaCliente.
-        decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : 39000m;
+        decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         s.Cell(2, 1).Value = "VALOR UF REF:";
         s.Cell(2, 1).Style.Font.Bold = true;
         s.Cell(2, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
@@ -793,7 +793,7 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         var s = wb.Worksheets.Add("06_HOJA_COSTO");
         Prep(s);
         Title(s, "06 · HOJA DE COSTO", 4);
-        decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : 39000m;
+        decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // Column C is =B×$B$2, so the currency value follows the reference factor in B2 rather
         // than clpValue.
         void WriteCost(IXLWorksheet s, int row, string label, decimal clpValue, string note)
@@ -914,7 +914,7 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         var c = Cost();
         // An explicit offer amount overrides the calculated net sale when it is positive.
         decimal total = ctx.OfferNetAmountUf > 0m ? ctx.OfferNetAmountUf : c.TotalVentaNetoUf;
-        decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : 39000m;
+        decimal valorUfClp = Project.ValorUfClp > 0m ? Project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         decimal totalUf = PriceConversion.ClpToUf(total, valorUfClp);
         int r = 3;
         Info(s, r++, "Proyecto", ctx.ProjectTitle);

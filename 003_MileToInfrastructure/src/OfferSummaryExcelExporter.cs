@@ -115,7 +115,7 @@ public class OfferSummaryExcelExporter : IOfferSummaryExcelExporter, ISolvozoOff
 
         // The conversion uses the project's value when it is positive. Otherwise the fixed
         // fallback is used, so a missing value never causes a division by zero.
-        decimal ufToClp = project.ValorUfClp > 0 ? project.ValorUfClp : 39000m;
+        decimal ufToClp = project.ValorUfClp > 0 ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         bool muestraUf = ctx.MuestraUf;
         string monedaSimbolo = muestraUf ? "UF" : "$";
         const string numFormatUf = "#,##0.000";

@@ -58,7 +58,7 @@ public static class OfferSummaryOption3SheetBuilder
             ? o.OfferNumber.Trim()
             : $"OFT-{offerDate:yyyyMMdd}-01";
         // Uses this rate whenever the project's value is zero or negative.
-        decimal ufClp = proj.ValorUfClp > 0 ? proj.ValorUfClp : 39000m;
+        decimal ufClp = proj.ValorUfClp > 0 ? proj.ValorUfClp : PriceConversion.DefaultValorUfClp;
         bool u = ctx.MuestraUf;
         // The currency label appears in the header and total captions. The number format below
         // switches with it: three decimals when showing UF, whole pesos otherwise.

@@ -96,7 +96,7 @@ public sealed class PartidasAbiertasExcelExporter : IPartidasAbiertasExcelExport
 
         // A UF value of 0 or less falls back to 39000. It is used only to convert UF amounts into
         // pesos.
-        decimal ufValue = project.ValorUfClp > 0 ? project.ValorUfClp : 39000m;
+        decimal ufValue = project.ValorUfClp > 0 ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         var showInUf = ctx.MuestraUf;
         var moneyFormat2 = "#,##0.000";
         var moneyFormat0 = "$ #,##0";

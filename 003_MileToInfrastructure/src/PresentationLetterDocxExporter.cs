@@ -73,7 +73,7 @@ public sealed class PresentationLetterDocxExporter : IPresentationLetterDocxExpo
         string projectName = context.ProjectTitle;
         // A zero or negative UF rate on the project falls back to a fixed rate. This keeps the
         // conversions below from dividing by zero or flipping sign.
-        decimal ufRate = project.ValorUfClp > 0m ? project.ValorUfClp : 39000m;
+        decimal ufRate = project.ValorUfClp > 0m ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
         decimal amountUf;
         decimal amountClp;

@@ -90,7 +90,7 @@ public sealed class QuestPdfOfferLetterExporter : IOfferLetterPdfExporter
 
         // A missing or non-positive UF value is replaced by 39000 so the UF/CLP conversions never
         // divide by zero. For example, 3,900,000 CLP at 39000 is 100 UF.
-        decimal valorUf = project.ValorUfClp > 0m ? project.ValorUfClp : 39000m;
+        decimal valorUf = project.ValorUfClp > 0m ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         decimal netUf;
         decimal rawNetClp;
 

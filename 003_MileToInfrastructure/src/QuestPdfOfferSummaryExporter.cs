@@ -98,7 +98,7 @@ public sealed class QuestPdfOfferSummaryExporter : IOfferSummaryPdfExporter
             : $"OFT-{date:yyyyMMdd}-01";
 
         // Cálculos económicos maestros
-        var valorUf = project.ValorUfClp > 0 ? project.ValorUfClp : 39000m;
+        var valorUf = project.ValorUfClp > 0 ? project.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // This flag switches the label, the currency conversion and the number of decimals
         // together for the whole document.
         var muestraUf = ctx.MuestraUf;

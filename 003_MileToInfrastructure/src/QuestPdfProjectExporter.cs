@@ -97,7 +97,7 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
         var proj = ctx.Project;
         // A project UF value of zero or less falls back to 39000 CLP per UF, so the conversion
         // below never divides by zero or a negative rate.
-        var valorUf = proj.ValorUfClp > 0m ? proj.ValorUfClp : 39000m;
+        var valorUf = proj.ValorUfClp > 0m ? proj.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // Precedence is the explicit offer amount first, then the net sale total, then the gross
         // sale total. Each source counts only when it is greater than zero.
         var netClp = ctx.OfferNetAmountUf > 0m ? ctx.OfferNetAmountUf : (cost.TotalVentaNetoUf > 0m ? cost.TotalVentaNetoUf : cost.TotalVentaUf);

@@ -37,7 +37,7 @@ namespace MileTo.Wpf.Features.Apu
             // When the session rate is zero or negative, a fixed fallback rate is used, so ufRate
             // is always positive here. The "ufRate > 0m" guards below therefore only matter if
             // this line changes.
-            var ufRate = session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+            var ufRate = session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
             // Encabezado de la ficha
             var itemCode = partida?.CodigoItem ?? "—";

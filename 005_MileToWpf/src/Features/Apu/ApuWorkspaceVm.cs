@@ -807,7 +807,7 @@ public sealed partial class ApuWorkspaceVm : ViewModelBase, IRefreshablePage, IP
         !string.Equals(session.ProjectInfo.MonedaPresupuesto, "CLP", StringComparison.OrdinalIgnoreCase);
 
     private decimal ValorUfVigente =>
-        session.ProjectInfo.ValorUfClp > 0m ? session.ProjectInfo.ValorUfClp : 39000m;
+        session.ProjectInfo.ValorUfClp > 0m ? session.ProjectInfo.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
     private string Money(decimal clp)
     {

@@ -29,7 +29,7 @@ public sealed partial class ChangeOrderEditorViewModel : ObservableObject
     public List<ChangeOrderPartidaPickerItem> AvailableContractPartidas { get; set; } = new();
 
     public bool MuestraUf { get; private set; } = true;
-    public decimal UfRate { get; private set; } = 39000m;
+    public decimal UfRate { get; private set; } = PriceConversion.DefaultValorUfClp;
     public decimal GastosGeneralesPct { get; private set; }
     public decimal UtilidadPct { get; private set; }
 
@@ -87,7 +87,7 @@ public sealed partial class ChangeOrderEditorViewModel : ObservableObject
         MuestraUf = muestraUf;
         // A rate of zero or less falls back to 39000, so peso conversions never multiply or divide
         // by zero.
-        UfRate = ufRate > 0 ? ufRate : 39000m;
+        UfRate = ufRate > 0 ? ufRate : PriceConversion.DefaultValorUfClp;
 
         OnPropertyChanged(nameof(MuestraUf));
         OnPropertyChanged(nameof(EtiquetaMoneda));

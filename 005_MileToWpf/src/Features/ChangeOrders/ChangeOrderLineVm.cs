@@ -28,7 +28,7 @@ public sealed partial class ChangeOrderLineVm : ObservableObject
     public string Observaciones { get => Nota; set => Nota = value; }
 
     public bool MuestraUf { get; set; } = true;
-    public decimal UfRate { get; set; } = 39000m;
+    public decimal UfRate { get; set; } = PriceConversion.DefaultValorUfClp;
 
     public bool IsPriceReadOnly => EsContractual || EsTitulo;
 
@@ -279,7 +279,7 @@ public sealed partial class ChangeOrderLineVm : ObservableObject
         var vm = new ChangeOrderLineVm(onChanged)
         {
             MuestraUf = muestraUf,
-            UfRate = ufRate > 0m ? ufRate : 39000m,
+            UfRate = ufRate > 0m ? ufRate : PriceConversion.DefaultValorUfClp,
             ItemId = model.ItemId,
             Item = model.Item,
             DescripcionPartida = model.DescripcionPartida,

@@ -179,7 +179,7 @@ public sealed partial class ChangeOrderMaterialVm : ObservableObject
     public Action? OnRecalculateFormulasRequested { get; set; }
 
     public bool MuestraUf { get; set; } = true;
-    public decimal UfRate { get; set; } = 39000m;
+    public decimal UfRate { get; set; } = PriceConversion.DefaultValorUfClp;
     public bool SuppressNotifications { get; set; }
     private readonly Action _onChanged;
 
@@ -355,7 +355,7 @@ public sealed partial class ChangeOrderMaterialVm : ObservableObject
     {
         // A non-positive rate falls back to 39000 so the conversion never divides by zero.
         // FromModel and ToModel apply the same fallback.
-        var effectiveRate = UfRate > 0m ? UfRate : 39000m;
+        var effectiveRate = UfRate > 0m ? UfRate : PriceConversion.DefaultValorUfClp;
         MatUf = PriceConversion.ClpToUf(MatClp, effectiveRate);
         MoUf  = PriceConversion.ClpToUf(MoClp,  effectiveRate);
 
@@ -398,7 +398,7 @@ public sealed partial class ChangeOrderMaterialVm : ObservableObject
             GgUtFactor  = row.GgUtFactor > 0m ? row.GgUtFactor : 1.00m,
             NotaInterna = row.NotaInterna ?? "",
             MuestraUf   = muestraUf,
-            UfRate      = ufRate > 0m ? ufRate : 39000m
+            UfRate      = ufRate > 0m ? ufRate : PriceConversion.DefaultValorUfClp
         };
 
         if (row.QtyExpressions is { Length: > 0 })
@@ -420,7 +420,7 @@ public sealed partial class ChangeOrderMaterialVm : ObservableObject
 
     public CubicacionRow ToModel(string itemId)
     {
-        var ufRate = UfRate > 0m ? UfRate : 39000m;
+        var ufRate = UfRate > 0m ? UfRate : PriceConversion.DefaultValorUfClp;
         var row = new CubicacionRow
         {
             Id          = Id,

@@ -370,7 +370,7 @@ public sealed class CostoViewModel : SessionAwareViewModelBase, IRefreshablePage
     /// <summary>
     /// This is the fallback UF value used until the first Refresh finds a project or session value.
     /// </summary>
-    decimal currentValorUf = 39000m;
+    decimal currentValorUf = PriceConversion.DefaultValorUfClp;
     string gastosGeneralesText = "";
     string utilidadText = "";
     string valorAgregadoEquiposText = "";

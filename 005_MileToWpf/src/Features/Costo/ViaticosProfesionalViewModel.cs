@@ -104,7 +104,7 @@ public sealed class ViaticosProfesionalViewModel : ViewModelBase
         muestraEquivalenciaUf = !ocultarEquivalenciaUf;
         // A missing or non-positive UF value falls back to a default rate, so the UF totals always
         // have a divisor.
-        valorUf = valorUfClp > 0 ? valorUfClp : 39000m;
+        valorUf = valorUfClp > 0 ? valorUfClp : PriceConversion.DefaultValorUfClp;
         dotDir = Math.Max(0, picoDirecta);
         // The relocated counts start equal to the full staffing, which means every worker is
         // assumed relocated until edited.

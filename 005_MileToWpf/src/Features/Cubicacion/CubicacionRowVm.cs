@@ -55,14 +55,14 @@ public sealed class CubicacionRowVm : ViewModelBase, IGridCellValidationSource
         // them together.
         SectorValues =
         [
-            .. Enumerable.Repeat(string.Empty, 400)
+            .. Enumerable.Repeat(string.Empty, CubicacionViewModel.SectorWindowSize)
         ];
         // Only SectorValues is watched. SectorDisplayValues is for display and never raises
         // expression callbacks.
         SectorValues.CollectionChanged += OnSectorValuesChanged;
         SectorDisplayValues =
         [
-            .. Enumerable.Repeat(string.Empty, 400)
+            .. Enumerable.Repeat(string.Empty, CubicacionViewModel.SectorWindowSize)
         ];
     }
     /// <summary>
@@ -614,7 +614,7 @@ public sealed class CubicacionRowVm : ViewModelBase, IGridCellValidationSource
         try
         {
             string[] expressions = Source.QtyExpressions;
-            for (int i = 0; i < 400; i++)
+            for (int i = 0; i < CubicacionViewModel.SectorWindowSize; i++)
             {
                 int absoluteIndex = start + i;
                 string value = expressions is not null && absoluteIndex < expressions.Length

@@ -180,7 +180,7 @@ public partial class FamilyBatchReplaceDialog : Window
         }
 
         // The fallback rate here applies only when ProjectInfo is missing.
-        var ufClp = session.ProjectInfo?.ValorUfClp ?? 39000m;
+        var ufClp = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
         batchService.AutoMapWithPriceBank(displayedMappings, srcPrefix, tgtPrefix, priceBankStore, ufClp, overrides, session);
 
         // Mapping fields are changed in place by the service, so the grid is refreshed to show
@@ -327,12 +327,12 @@ public partial class FamilyBatchReplaceDialog : Window
         {
             try
             {
-                var ufClp = session.ProjectInfo?.ValorUfClp ?? 39000m;
+                var ufClp = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
                 // A zero or negative UF rate would price every UF-only entry at 0, so it is
                 // replaced by the fallback rate.
                 if (ufClp <= 0m)
                 {
-                    ufClp = 39000m;
+                    ufClp = PriceConversion.DefaultValorUfClp;
                 }
 
                 foreach (var bankEntry in priceBankStore.Search(query))
@@ -378,10 +378,10 @@ public partial class FamilyBatchReplaceDialog : Window
         }
 
         var entry = suggestion.Entry;
-        var ufClp = session.ProjectInfo?.ValorUfClp ?? 39000m;
+        var ufClp = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
         if (ufClp <= 0m)
         {
-            ufClp = 39000m;
+            ufClp = PriceConversion.DefaultValorUfClp;
         }
 
         // Asignar los datos completos a la fila seleccionada
@@ -423,10 +423,10 @@ public partial class FamilyBatchReplaceDialog : Window
 
     private void LookupAndAssignCode(FamilyItemMapping mapping, string code)
     {
-        var ufClp = session.ProjectInfo?.ValorUfClp ?? 39000m;
+        var ufClp = session.ProjectInfo?.ValorUfClp ?? PriceConversion.DefaultValorUfClp;
         if (ufClp <= 0m)
         {
-            ufClp = 39000m;
+            ufClp = PriceConversion.DefaultValorUfClp;
         }
 
         mapping.TargetCodigo = code;

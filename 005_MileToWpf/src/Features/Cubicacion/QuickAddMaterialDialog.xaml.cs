@@ -18,7 +18,7 @@ namespace MileTo.Wpf.Features.Cubicacion
             InitializeComponent();
             // Zero or a negative value falls back to 39000 CLP per UF, so the UF recalculation
             // always has a positive divisor.
-            this.valorUfClp = valorUfClp > 0 ? valorUfClp : 39000m;
+            this.valorUfClp = valorUfClp > 0 ? valorUfClp : PriceConversion.DefaultValorUfClp;
 
             CodigoBox.Text = codigo ?? "";
             DescripcionBox.Text = descripcion ?? "";

@@ -995,7 +995,7 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
     /// y para mostrar montos en CLP cuando el proyecto está en CLP.
     /// </summary>
     private decimal UfRate =>
-        session.ValorUfClp > 0m ? session.ValorUfClp : 39000m;
+        session.ValorUfClp > 0m ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
 
     // Formatea un monto en UF, o convertido a CLP cuando el proyecto está en CLP.
     internal string FormatMoney(decimal valor)

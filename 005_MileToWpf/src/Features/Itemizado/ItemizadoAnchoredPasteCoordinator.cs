@@ -86,7 +86,7 @@ internal static class ItemizadoAnchoredPasteCoordinator
         // rows and the pasted values.
         undo.PushUndoPoint(session, "Pegar celdas itemizado");
         var usedAllRows = false;
-        var viewRows = ((System.Windows.Data.CollectionView)grid.Items).OfType<ItemizadoRowVm>().ToList();
+        var viewRows = grid.Items.OfType<ItemizadoRowVm>().ToList();
         var rowCountBefore = allRowsList.Count;
         if (rowsNeeded > 0 && canCreateRows)
         {

@@ -405,7 +405,7 @@ public sealed class PurchaseListViewModel : SessionAwareViewModelBase, IRefresha
         var compra = rowsView.Cast<CompraMaterialViewModel>().Sum(x => x.TotalCompraUf);
         // When the session has no positive UF value, 39000 CLP per UF is used as the conversion.
         // For example, 2.5 UF becomes 97,500 CLP.
-        var ufValor = session.ValorUfClp > 0 ? session.ValorUfClp : 39000m;
+        var ufValor = session.ValorUfClp > 0 ? session.ValorUfClp : PriceConversion.DefaultValorUfClp;
         // A row's own CLP total wins when positive; otherwise its UF total is converted. A row
         // with 0 CLP and 1 UF adds 39,000 when the fallback rate applies.
         var netoClp = rowsView.Cast<CompraMaterialViewModel>().Sum(x => x.TotalNetoClp > 0 ? x.TotalNetoClp : x.TotalNetoUf * ufValor);
