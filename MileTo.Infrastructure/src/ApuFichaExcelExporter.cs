@@ -25,10 +25,7 @@ public static class ApuFichaExcelExporter
         if (data == null) throw new System.ArgumentNullException(nameof(data));
         if (string.IsNullOrWhiteSpace(filePath)) throw new System.ArgumentException("Ruta de archivo inválida.", nameof(filePath));
 
-        // GetDirectoryName returns null for a root path and an empty string for a bare file name;
-        // the "." fallback covers both, so CreateDirectory always gets a usable path.
-        var targetDir = System.IO.Path.GetDirectoryName(filePath);
-        System.IO.Directory.CreateDirectory(string.IsNullOrEmpty(targetDir) ? "." : targetDir);
+        ExportPaths.EnsureFolderOf(filePath);
 
         using var wb = new XLWorkbook();
         var ws = wb.Worksheets.Add("Ficha APU");

@@ -24,9 +24,7 @@ public sealed class BudgetRevisionDiffExcelExporter : IBudgetRevisionDiffExcelEx
             throw new ArgumentException("Ruta de exportación requerida.", nameof(outputPath));
         }
 
-        // When GetDirectoryName returns null or empty, the current directory is used instead.
-        var outputDir = Path.GetDirectoryName(outputPath);
-        Directory.CreateDirectory(string.IsNullOrEmpty(outputDir) ? "." : outputDir);
+        ExportPaths.EnsureFolderOf(outputPath);
 
         // Any existing file is removed first, so SaveAs always writes a fresh workbook.
         if (File.Exists(outputPath))

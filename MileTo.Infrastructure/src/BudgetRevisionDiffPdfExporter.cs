@@ -35,10 +35,7 @@ public sealed class BudgetRevisionDiffPdfExporter : IBudgetRevisionDiffPdfExport
             throw new ArgumentException("Ruta de exportación requerida.", nameof(outputPath));
         }
 
-        // GetDirectoryName returns null for a root path and an empty string for a bare file name,
-        // hence the "." fallback; CreateDirectory does nothing if the folder already exists.
-        var outputDir = Path.GetDirectoryName(outputPath);
-        Directory.CreateDirectory(string.IsNullOrEmpty(outputDir) ? "." : outputDir);
+        ExportPaths.EnsureFolderOf(outputPath);
         // The QuestPDF license must be configured before Document.Create renders anything.
         QuestPdfBootstrap.EnsureCommunityLicense();
 

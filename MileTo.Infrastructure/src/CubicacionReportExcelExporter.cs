@@ -30,7 +30,7 @@ public sealed class CubicacionReportExcelExporter : ICubicacionReportExcelExport
         if (context == null) throw new ArgumentNullException(nameof(context));
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta de exportación vacía.", nameof(path));
 
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
         using var wb = new XLWorkbook();
         ExportMemoria(wb, context);
         ExportResumenAreas(wb, context);

@@ -39,8 +39,7 @@ public sealed class CubicacionSCTechnicalReportExcelExporter : ICubicacionSCRepo
             throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
         }
 
-        // When GetDirectoryName yields null or empty, the current directory is used instead.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
 
         using var wb = new XLWorkbook();
         wb.Style.Font.FontName = "Segoe UI";
@@ -602,7 +601,7 @@ public sealed class CubicacionSCTechnicalReportExcelExporter : ICubicacionSCRepo
             throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
 
         using var wb = new XLWorkbook();
         wb.Style.Font.FontName = "Segoe UI";

@@ -9,10 +9,7 @@ public sealed class EstadoPagoExcelExporter : IEstadoPagoExcelExporter
     {
         if (request is null) throw new ArgumentNullException(nameof(request));
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
-        // GetDirectoryName returns null for a root path and an empty string for a bare file name;
-        // both cases fall back to the current directory.
-        var directory = Path.GetDirectoryName(path);
-        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
+        ExportPaths.EnsureFolderOf(path);
         // An existing file is removed first, so a fresh workbook always replaces it rather than
         // being merged into it.
         if (File.Exists(path)) File.Delete(path);

@@ -20,10 +20,7 @@ public sealed class EstadoPagoPdfExporter : IEstadoPagoPdfExporter
     {
         if (request is null) throw new ArgumentNullException(nameof(request));
         if (string.IsNullOrWhiteSpace(outputPath)) throw new ArgumentException("Ruta de exportación requerida.", nameof(outputPath));
-        // A bare file name gives an empty directory and a root path gives a null one; both
-        // fall back to the current folder.
-        var outputDir = Path.GetDirectoryName(outputPath);
-        Directory.CreateDirectory(string.IsNullOrEmpty(outputDir) ? "." : outputDir);
+        ExportPaths.EnsureFolderOf(outputPath);
 
         // Called before any document is built, since QuestPDF requires a license setting before
         // generating.

@@ -59,7 +59,7 @@ public sealed class ExcelExportInfrastructure : IExcelProjectExporter
         ClosedXmlExportStyler.ConfigureCorporateTheme(ctx.CorporateTheme);
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+            ExportPaths.EnsureFolderOf(path);
             using var wb = new XLWorkbook();
             wb.Style.Font.FontName = "Segoe UI";
             wb.Style.Font.FontSize = 9;

@@ -34,10 +34,9 @@ public class OfferSummaryExcelExporter : IOfferSummaryExcelExporter, ISolvozoOff
         if (context == null) throw new ArgumentNullException(nameof(context));
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
 
-        // A path with no directory part creates the current directory ("."), which already exists.
         // Any existing file is deleted first, so a file that cannot be removed makes the export
         // fail before the workbook is built.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
         // Deleting first means the SaveAs call always writes a new file.
         if (File.Exists(path)) File.Delete(path);
 

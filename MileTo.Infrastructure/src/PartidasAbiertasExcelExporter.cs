@@ -27,10 +27,7 @@ public sealed class PartidasAbiertasExcelExporter : IPartidasAbiertasExcelExport
         if (context is null) throw new ArgumentNullException(nameof(context));
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta de exportación requerida.", nameof(path));
 
-        // GetDirectoryName returns null for a root path, and "." covers that case. An empty
-        // result, for a bare file name, is treated the same way.
-        var directory = Path.GetDirectoryName(path);
-        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
+        ExportPaths.EnsureFolderOf(path);
         // The existing file is removed before saving. If the delete fails because the file is
         // locked, the export stops before any workbook is built.
         if (File.Exists(path))

@@ -27,11 +27,7 @@ public sealed class PresentationLetterDocxExporter : IPresentationLetterDocxExpo
         if (context == null) throw new ArgumentNullException(nameof(context));
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta DOCX vacía.", nameof(path));
 
-        // A bare file name has an empty directory part, and CreateDirectory rejects an empty
-        // string. A null or empty result falls back to the application folder.
-        string directory = Path.GetDirectoryName(path);
-        if (string.IsNullOrEmpty(directory)) directory = AppContext.BaseDirectory;
-        Directory.CreateDirectory(directory);
+        ExportPaths.EnsureFolderOf(path);
 
         // The file is removed first because WordprocessingDocument.Create is given a path that may
         // already hold an older export. A file locked by another program makes this throw before

@@ -20,11 +20,7 @@ public static class QuestPdfApuFichaExporter
         if (data == null) throw new ArgumentNullException(nameof(data));
         if (string.IsNullOrWhiteSpace(filePath)) throw new ArgumentException("Ruta de archivo inválida.", nameof(filePath));
 
-        // GetDirectoryName returns null or empty for a bare file name. Both cases fall back to
-        // the current directory so CreateDirectory gets a usable path. CreateDirectory does
-        // nothing when the folder already exists.
-        var directory = Path.GetDirectoryName(filePath);
-        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
+        ExportPaths.EnsureFolderOf(filePath);
         // Runs before Document.Create so the QuestPDF license is set before any document is
         // generated.
         QuestPdfBootstrap.EnsureCommunityLicense();

@@ -34,9 +34,7 @@ public sealed class QuestPdfCubicacionReportExporter : ICubicacionReportPdfExpor
             throw new ArgumentException("Ruta vacía.", nameof(path));
         }
 
-        // GetDirectoryName returns null for a root path, so this falls back to the current
-        // directory. An empty result for a bare file name falls back the same way.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
         QuestPdfBootstrap.EnsureCommunityLicense();
 
         // All numbers and the issue date use Chilean formatting. For example, 1234.5m gives

@@ -28,9 +28,7 @@ public sealed class QuestPdfOfferLetterExporter : IOfferLetterPdfExporter
             throw new ArgumentException("Ruta vacia.", nameof(path));
         }
 
-        // GetDirectoryName returns null for a root path. The "." fallback keeps CreateDirectory
-        // from throwing, and an existing folder is left as is.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
 
         // The QuestPDF license must be set before Document.Create is used, or generation fails at
         // runtime.

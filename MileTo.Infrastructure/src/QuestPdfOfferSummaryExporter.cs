@@ -46,11 +46,7 @@ public sealed class QuestPdfOfferSummaryExporter : IOfferSummaryPdfExporter
             throw new ArgumentException("Ruta de exportación vacía.", nameof(path));
         }
 
-        // GetDirectoryName returns null for a root path and an empty string for a bare file name,
-        // and "." then keeps CreateDirectory from receiving either. The folder must exist before
-        // GeneratePdf writes the file.
-        var exportDir = Path.GetDirectoryName(path);
-        Directory.CreateDirectory(string.IsNullOrEmpty(exportDir) ? "." : exportDir);
+        ExportPaths.EnsureFolderOf(path);
 
         // Aplicar Licencia Community Gratuita si no existe de forma centralizada y segura (idempotente)
         QuestPdfBootstrap.EnsureCommunityLicense();

@@ -86,9 +86,7 @@ public sealed class QuestPdfProjectExporter : IPdfProjectExporter
     {
         if (ctx is null) throw new ArgumentNullException(nameof(ctx));
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta vacía.", nameof(path));
-        // GetDirectoryName returns null for a root path and an empty string for a bare file name.
-        // The current directory is used then.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
+        ExportPaths.EnsureFolderOf(path);
         // The license must be set before Document.Create, or QuestPDF refuses to generate.
         QuestPdfBootstrap.EnsureCommunityLicense();
 
