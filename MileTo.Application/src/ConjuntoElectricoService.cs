@@ -632,9 +632,11 @@ public sealed class ConjuntoElectricoService
         return codigo.Length > 0 ? codigo : "sin código";
     }
 
-    private static decimal ComputeRendimiento(decimal baseQty, ConjuntoRecursoRow recurso, Dictionary<string, decimal> parametros) =>
-        ApplyMin((baseQty > 0m ? baseQty : 1m) * recurso.Rendimiento * Scale(recurso, parametros), recurso.Minimo)
-            / (baseQty > 0m ? baseQty : 1m);
+    private static decimal ComputeRendimiento(decimal baseQty, ConjuntoRecursoRow recurso, Dictionary<string, decimal> parametros)
+    {
+        var lineQty = baseQty > 0m ? baseQty : 1m;
+        return ApplyMin(lineQty * recurso.Rendimiento * Scale(recurso, parametros), recurso.Minimo) / lineQty;
+    }
 
     private static decimal Scale(ConjuntoRecursoRow recurso, Dictionary<string, decimal> parametros)
     {

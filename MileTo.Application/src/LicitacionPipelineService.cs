@@ -33,10 +33,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
             try {
                 // A missing or unreadable portfolio file reads as an empty list rather than
                 // throwing.
-                if (!File.Exists(_storagePath)) return Array.Empty<LicitacionItem>();
-                var json = File.ReadAllText(_storagePath);
-                var items = JsonSerializer.Deserialize<List<LicitacionItem>>(json);
-                return items ?? [];
+                return Load();
             }
             catch {
                 return Array.Empty<LicitacionItem>();
@@ -49,7 +46,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
         lock (_syncRoot) {
             // Every write rereads the file inside the lock, so each change applies to the latest
             // saved list.
-            var list = LoadForWrite();
+            var list = Load();
             // An existing entry is replaced when either its Id or its correlativo matches;
             // otherwise the new item goes first.
             var idx = list.FindIndex(x => string.Equals(x.Id, item.Id, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Correlativo, item.Correlativo, StringComparison.OrdinalIgnoreCase));
@@ -62,7 +59,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
     public void Delete(string id) {
         if (string.IsNullOrWhiteSpace(id)) return;
         lock (_syncRoot) {
-            var list = LoadForWrite();
+            var list = Load();
             list.RemoveAll(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase));
             Persist(list);
         }
@@ -107,7 +104,7 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
     public void LinkQce(string correlativo, string qcePath) {
         if (string.IsNullOrWhiteSpace(correlativo)) return;
         lock (_syncRoot) {
-            var list = LoadForWrite();
+            var list = Load();
             var item = list.FirstOrDefault(x => string.Equals(x.Correlativo, correlativo, StringComparison.OrdinalIgnoreCase));
             if (item != null) {
                 item.QceFilePath = qcePath;
@@ -124,7 +121,11 @@ public sealed class LicitacionPipelineService : ILicitacionPipelineService
         File.WriteAllText(_storagePath, json);
     }
 
-    private List<LicitacionItem> LoadForWrite() {
+    /// <summary>
+    /// A missing file reads as an empty list; an unreadable one throws, so a write never replaces
+    /// a portfolio it could not read.
+    /// </summary>
+    private List<LicitacionItem> Load() {
         if (!File.Exists(_storagePath)) return new List<LicitacionItem>();
         var json = File.ReadAllText(_storagePath);
         return JsonSerializer.Deserialize<List<LicitacionItem>>(json) ?? new List<LicitacionItem>();
