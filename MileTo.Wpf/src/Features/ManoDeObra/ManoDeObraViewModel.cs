@@ -1410,25 +1410,7 @@ public sealed class ManoDeObraViewModel : ViewModelBase, IRefreshablePage, IPage
         peakHeadcount = cargos.Where(c => c.EsDirecta).Select(c => c.DotPico).DefaultIfEmpty(0).Max();
         OnPropertyChanged(nameof(PeakHeadcount));
 
-        cellOverrides.Clear();
-        // Override keys here come from row.Id, or from a tag guessed with index 0 when the id is
-        // blank. Only rows with an Id line up with the cargo Ids built above.
-        if (proj.MoDirecta is { Count: > 0 })
-        {
-            foreach (var row in proj.MoDirecta)
-            {
-                var tag = string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, true, 0) : row.Id;
-                LoadMensualOverrides(tag, row.DotacionMensual);
-            }
-        }
-        if (proj.MoIndirecta is { Count: > 0 })
-        {
-            foreach (var row in proj.MoIndirecta)
-            {
-                var tag = string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, false, 0) : row.Id;
-                LoadMensualOverrides(tag, row.DotacionMensual);
-            }
-        }
+        ReloadCommittedOverrides();
 
         // The reset must happen after the overrides are loaded, because it clears them again.
         // Persisting straight away stops the demo staffing from being reseeded on the next open.
@@ -1559,14 +1541,26 @@ public sealed class ManoDeObraViewModel : ViewModelBase, IRefreshablePage, IPage
     /// <summary>Restores the monthly overrides stored in the project, dropping unapplied ones.</summary>
     private void ReloadCommittedOverrides()
     {
-        cellOverrides.Clear();
         var proj = session.Data;
+        cellOverrides.Clear();
+        // Override keys here come from row.Id, or from a tag guessed with index 0 when the id is
+        // blank. Only rows with an Id line up with the cargo Ids that SeedCargos builds.
         if (proj.MoDirecta is { Count: > 0 })
+        {
             foreach (var row in proj.MoDirecta)
-                LoadMensualOverrides(string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, true, 0) : row.Id, row.DotacionMensual);
+            {
+                var tag = string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, true, 0) : row.Id;
+                LoadMensualOverrides(tag, row.DotacionMensual);
+            }
+        }
         if (proj.MoIndirecta is { Count: > 0 })
+        {
             foreach (var row in proj.MoIndirecta)
-                LoadMensualOverrides(string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, false, 0) : row.Id, row.DotacionMensual);
+            {
+                var tag = string.IsNullOrWhiteSpace(row.Id) ? GuessTag(row.Cargo, false, 0) : row.Id;
+                LoadMensualOverrides(tag, row.DotacionMensual);
+            }
+        }
     }
 
     /// <summary>Stores staffing in the view as pending; it is only applied on Apply or page navigation.</summary>
