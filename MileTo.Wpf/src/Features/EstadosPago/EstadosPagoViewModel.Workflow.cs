@@ -246,12 +246,12 @@ public sealed class EstadosPagoWorkflowCoordinator
 
     /// <summary>
     /// Recalcula los totales de TODOS los estados generados, en orden cronológico
-    /// —cada mes usa el acumulado de los anteriores—, y los deja por mes del año en
+    /// —cada mes usa el acumulado de los anteriores—, y los deja por año y mes en
     /// <paramref name="totalesPorMes"/>.
     /// </summary>
     public void RecomputeMonthTotals(
         IReadOnlyList<EstadoPagoPartidaInput> partidas,
-        IDictionary<int, EstadoPagoMesCalc> totalesPorMes)
+        IDictionary<(int Anio, int Mes), EstadoPagoMesCalc> totalesPorMes)
     {
         // The output is cleared first so that months that no longer exist leave no stale totals.
         totalesPorMes.Clear();
@@ -262,9 +262,8 @@ public sealed class EstadosPagoWorkflowCoordinator
             var acumuladoPrev = EstadoPagoCalculator.BuildAcumulado(
                 session.EstadoPagoMeses, prevAnio, prevMes, anioInicio: cfg.Anio);
             var calc = EstadoPagoCalculator.CalcularMes(partidas, acumuladoPrev, row.AvancesPorItem, cfg);
-            // The key is only the month number, so with several years a later year's month
-            // overwrites the earlier one; chronological order makes the latest year win.
-            totalesPorMes[row.Mes] = calc.Totales;
+            // Keyed by year and month, so the same month of two years keeps its own totals.
+            totalesPorMes[(row.Anio, row.Mes)] = calc.Totales;
         }
     }
 }

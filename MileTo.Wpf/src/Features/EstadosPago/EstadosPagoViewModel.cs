@@ -366,9 +366,9 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
                 IsSelected = anio == SelectedAnio && mes == SelectedMes
             };
 
-            if (generated && row != null)
+            if (generated && totalesPorMes.TryGetValue((anio, mes), out var calc))
             {
-                cell.MontoLabel = FormatMoney(TotalesDeFila(row).Total);
+                cell.MontoLabel = FormatMoney(calc.Total);
             }
 
             Meses.Add(cell);
@@ -694,17 +694,17 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
 
         foreach (var cell in Meses)
         {
-            var cellRow = FindRow(cell.Anio, cell.Mes);
-            if (cellRow != null)
+            if (totalesPorMes.TryGetValue((cell.Anio, cell.Mes), out var calc))
             {
-                cell.MontoLabel = FormatMoney(TotalesDeFila(cellRow).Total);
+                cell.MontoLabel = FormatMoney(calc.Total);
             }
         }
 
-        // The detail totals are refreshed only when the selected month has a row.
-        if (currentRow != null)
+        // The detail totals are refreshed only when the selected month has a row and a computed
+        // total.
+        if (currentRow != null && totalesPorMes.TryGetValue((SelectedAnio, SelectedMes), out var calcDetalle))
         {
-            ApplyTotalesTexts(TotalesDeFila(currentRow), cfg);
+            ApplyTotalesTexts(calcDetalle, cfg);
         }
 
         RebuildKpis();
@@ -828,15 +828,6 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
     private EstadoPagoMesRow? FindRow(int mes)
     {
         return workflowCoordinator.FindRow(SelectedAnio, mes);
-    }
-
-    // Totales de un estado generado, calculados para su propio año y mes.
-    private EstadoPagoMesCalc TotalesDeFila(EstadoPagoMesRow row)
-    {
-        var cfg = session.EstadoPagoConfig;
-        var previo = EstadoPagoCalculator.PreviousMonth(row.Anio, row.Mes);
-        var acumulado = EstadoPagoCalculator.BuildAcumulado(session.EstadoPagoMeses, previo.Anio, previo.Mes, cfg.Anio);
-        return EstadoPagoCalculator.CalcularMes(partidas, acumulado, row.AvancesPorItem, cfg).Totales;
     }
 
     private EstadoPagoMesRow? PreviousGeneratedRow(int anio, int mes)
@@ -1150,7 +1141,7 @@ public sealed class EstadosPagoViewModel : SessionAwareViewModelBase, IRefreshab
     public ObservableCollection<EstadoPagoSeccionVm> Secciones { get; } = new();
     private List<EstadoPagoPartidaInput> partidas = new();
     private readonly List<SeccionTemplate> seccionesTemplate = new();
-    private readonly Dictionary<int, EstadoPagoMesCalc> totalesPorMes = new();
+    private readonly Dictionary<(int Anio, int Mes), EstadoPagoMesCalc> totalesPorMes = new();
 
     private string totTrabajoMesText = "—";
     public string TotTrabajoMesText
