@@ -636,19 +636,23 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 dialog.Owner = Application.Current.MainWindow;
 
             if (dialog.ShowDialog() == true)
-            {
-                // Consumir folio al confirmar desde la vista previa
-                session.ProjectInfo.SolicitudCorrelativo++;
-                session.MarkDirty(ProjectDirtyScope.ProjectInfo);
-                OnPropertyChanged(nameof(CodigoSolicitud));
-                foreach (var r in Materiales.Concat(Epps)) r.SolicitudCodigo = CodigoSolicitud;
-                SaveToSession();
-            }
+                ConsumirFolio();
         }
         catch (Exception ex)
         {
             WpfDialogService.Error("Error de Vista Previa", OperationFailureMessages.ToUserMessage(ex));
         }
+    }
+
+    // Consumir folio al confirmar desde la vista previa: el borrador sigue con el folio nuevo y
+    // la solicitud exportada queda en el historial con el suyo.
+    private void ConsumirFolio()
+    {
+        session.ProjectInfo.SolicitudCorrelativo++;
+        session.MarkDirty(ProjectDirtyScope.ProjectInfo);
+        OnPropertyChanged(nameof(CodigoSolicitud));
+        foreach (var r in Materiales.Concat(Epps)) r.SolicitudCodigo = CodigoSolicitud;
+        SaveToSession();
     }
 
     private void ExportExcel()
@@ -661,14 +665,7 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
                 dialog.Owner = Application.Current.MainWindow;
 
             if (dialog.ShowDialog() == true)
-            {
-                // Consumir folio al confirmar desde la vista previa
-                session.ProjectInfo.SolicitudCorrelativo++;
-                session.MarkDirty(ProjectDirtyScope.ProjectInfo);
-                OnPropertyChanged(nameof(CodigoSolicitud));
-                foreach (var r in Materiales.Concat(Epps)) r.SolicitudCodigo = CodigoSolicitud;
-                SaveToSession();
-            }
+                ConsumirFolio();
         }
         catch (Exception ex)
         {
