@@ -85,15 +85,15 @@ internal static class NumeroPresupuesto
 {
     public static string Generate()
     {
-        // Reads UtcNow separately for the year, month and day, so a call made exactly at midnight
-        // UTC can mix two dates. The random suffix is 0 to 98 and has no padding, so numbers vary
-        // in length and can collide on the same day. For 2025-03-07 with draw 7 the result is
-        // "TPM2503077".
+        // Reads UtcNow once, so the year, month and day come from the same date. The random
+        // suffix is six padded digits, so numbers keep one length and rarely collide on the same
+        // day. For 2025-03-07 with draw 7 the result is "TPM250307000007".
+        var ahora = DateTimeOffset.UtcNow;
         return "TPM" 
-            + (DateTimeOffset.UtcNow.Year - 2000)
-            + DateTimeOffset.UtcNow.Month.ToString("D2")
-            + DateTimeOffset.UtcNow.Day.ToString("D2")
-            + Random.Shared.Next(0, 99);
+            + (ahora.Year - 2000)
+            + ahora.Month.ToString("D2")
+            + ahora.Day.ToString("D2")
+            + Random.Shared.Next(0, 1_000_000).ToString("D6");
     }
 }
 
