@@ -15,8 +15,8 @@ public sealed record EconomicConcept
     public CalculationType CalculationType { get; init; }
     public CalculationBase CalculationBase { get; init; }
     /// <summary>
-    /// Interpreted through CalculationType: a percentage such as 8 means 8%, while FixedAmount and
-    /// AmountPerQuantity use it as an amount.
+    /// Interpreted through CalculationType: a percentage such as 8 means 8%, while FixedAmount,
+    /// AmountPerUnit and AmountPerQuantity use it as an amount.
     /// </summary>
     public decimal Value { get; init; }
     public int Order { get; init; }

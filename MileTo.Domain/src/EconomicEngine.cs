@@ -205,7 +205,7 @@ public static class EconomicEngine
         {
             CalculationType.Percentage => (baseValue * concept.Value / 100m, $"{baseValue} × {concept.Value}%"),
             CalculationType.FixedAmount => (concept.Value, $"{concept.Value} (fixed)"),
-            CalculationType.AmountPerUnit => (concept.Value * previousSubtotal, $"{concept.Value} × {previousSubtotal}"),
+            CalculationType.AmountPerUnit => (concept.Value, $"{concept.Value} (per unit)"),
             CalculationType.AmountPerQuantity => (concept.Value, $"{concept.Value} (per qty)"),
             CalculationType.CumulativePercentage => (previousSubtotal * concept.Value / 100m, $"{previousSubtotal} × {concept.Value}%"),
             CalculationType.PercentageOnSelectedBase => (baseValue * concept.Value / 100m, $"{baseValue} × {concept.Value}%"),

@@ -96,4 +96,15 @@ public class JobsCostTests
 
         Assert.Equal((14m, 100m, 1_000m), (result.Overhead, result.FinalUnitPrice, result.TotalPartidaCost));
     }
+
+    [Fact]
+    public void EconomicCalculation_OfAnAmountPerUnit_AddsThatAmountToTheUnitPrice()
+    {
+        using var backend = JobsKit.Backend();
+        var config = new EconomicConfig { Concepts = [new EconomicConcept { Code = "FLETE", Category = EconomicCategory.Surcharge, CalculationType = CalculationType.AmountPerUnit, Value = 5, Order = 1 }] };
+
+        var result = backend.Get<IEconomicCalculationService>().Calculate(new EconomicInput { UnitDirectCost = 100m, PartidaQuantity = 10m, Config = config });
+
+        Assert.Equal((5m, 105m, 1_050m), (result.TotalSurcharges, result.FinalUnitPrice, result.TotalPartidaCost));
+    }
 }
