@@ -320,6 +320,7 @@ namespace MileTo
             var contract = await LoadWritable(id, expectedRowVersion, ct);
             if (_sod.ApprovedOrObsoleteCannotEdit && (contract.Status == ContractStatus.Approved || contract.Status == ContractStatus.Effective || contract.Status == ContractStatus.Closed)) throw new InvalidOperationException("No se puede modificar un contrato aprobado o cerrado.");
 
+            if (!contract.Parties.Any(p => p.Id == partyId)) throw new KeyNotFoundException("Parte no encontrada en el contrato.");
             await _partyRepo.DeleteAsync(partyId, ct);
             contract.Parties.RemoveAll(p => p.Id == partyId);
             await SaveContractStateAsync(contract, "ELIMINAR_PARTE", actor, $"Parte eliminada ID {partyId}", ct);
@@ -352,6 +353,7 @@ namespace MileTo
             var contract = await LoadWritable(id, expectedRowVersion, ct);
             if (_sod.ApprovedOrObsoleteCannotEdit && (contract.Status == ContractStatus.Approved || contract.Status == ContractStatus.Effective || contract.Status == ContractStatus.Closed)) throw new InvalidOperationException("No se puede modificar un contrato aprobado o cerrado.");
 
+            if (!contract.Milestones.Any(m => m.Id == milestoneId)) throw new KeyNotFoundException("Hito no encontrado en el contrato.");
             await _milestoneRepo.DeleteAsync(milestoneId, ct);
             contract.Milestones.RemoveAll(m => m.Id == milestoneId);
             await SaveContractStateAsync(contract, "ELIMINAR_HITO", actor, $"Hito eliminado ID {milestoneId}", ct);
@@ -381,6 +383,7 @@ namespace MileTo
             var contract = await LoadWritable(id, expectedRowVersion, ct);
             if (_sod.ApprovedOrObsoleteCannotEdit && (contract.Status == ContractStatus.Approved || contract.Status == ContractStatus.Effective || contract.Status == ContractStatus.Closed)) throw new InvalidOperationException("No se puede modificar un contrato aprobado o cerrado.");
 
+            if (!contract.ScopeLinks.Any(l => l.Id == linkId)) throw new KeyNotFoundException("Alcance no encontrado en el contrato.");
             await _scopeRepo.DeleteAsync(linkId, ct);
             contract.ScopeLinks.RemoveAll(l => l.Id == linkId);
             await SaveContractStateAsync(contract, "ELIMINAR_ALCANCE", actor, $"Alcance eliminado ID {linkId}", ct);
@@ -408,6 +411,7 @@ namespace MileTo
         {
             Ensure(_permissions.CanContractDocumentManage, "ManageDocument");
             var contract = await LoadWritable(id, expectedRowVersion, ct);
+            if (!contract.Documents.Any(d => d.Id == documentId)) throw new KeyNotFoundException("Documento no encontrado en el contrato.");
             await _documentRepo.DeleteAsync(documentId, ct);
             contract.Documents.RemoveAll(d => d.Id == documentId);
             await SaveContractStateAsync(contract, "ELIMINAR_DOCUMENTO", actor, $"Documento eliminado ID {documentId}", ct);

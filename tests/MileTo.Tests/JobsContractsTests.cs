@@ -41,4 +41,25 @@ public class JobsContractsTests
         Assert.Equal(version.Hash, (await service.VerifyIntegrityAsync(version.Id)).Hash);
         Assert.Contains(await service.GetAuditLogAsync(id), e => e.Action == "APROBAR" && e.Actor == "gerencia");
     }
+
+    [Fact]
+    public async Task Contract_PartsOfAnotherContract_AreNotRemoved()
+    {
+        var path = JobsKit.TempPath("Las Vertientes.qce");
+        using var backend = JobsKit.Backend();
+        backend.SmallProject();
+        await backend.Get<IProjectWorkspaceService>().SaveAsAsync(path);
+        backend.Get<IPermissionService>().SetRole(UserRole.Admin);
+        var contracts = backend.Get<IProjectDbContext>().Contracts!;
+        Contract Draft(string title) => new() { Id = ContractId.New(), ProjectPath = path, Title = title, ClientName = "Inmobiliaria Sur", OriginalAmount = 100_000m, StartDate = new DateTime(2026, 3, 1), EndDate = new DateTime(2026, 9, 30) };
+
+        var first = await contracts.CreateAsync(Draft("Alumbrado"), "ana");
+        first = await contracts.AddPartyAsync(first.Id, new ContractParty { ContractId = first.Id, Name = "Eléctrica Norte" }, first.RowVersion, "ana");
+        first = await contracts.AddDocumentAsync(first.Id, new ContractDocument { ContractId = first.Id, DocumentType = "Plano" }, first.RowVersion, "ana");
+        var second = await contracts.CreateAsync(Draft("Fuerza"), "ana");
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => contracts.RemovePartyAsync(second.Id, first.Parties[0].Id, second.RowVersion, "ana"));
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => contracts.RemoveDocumentAsync(second.Id, first.Documents[0].Id, second.RowVersion, "ana"));
+        var kept = (await contracts.GetAsync(first.Id))!;
+        Assert.Equal((1, 1), (kept.Parties.Count, kept.Documents.Count));
+    }
 }
