@@ -43,7 +43,7 @@ public class JobsContractsTests
     }
 
     [Fact]
-    public async Task Contract_PartsOfAnotherContract_AreNotRemoved()
+    public async Task Contract_PartsOfAnotherContract_AreNotRemoved_AndTheLastEditorCannotApproveAfterAnotherSubmits()
     {
         var path = JobsKit.TempPath("Las Vertientes.qce");
         using var backend = JobsKit.Backend();
@@ -61,5 +61,10 @@ public class JobsContractsTests
         await Assert.ThrowsAsync<KeyNotFoundException>(() => contracts.RemoveDocumentAsync(second.Id, first.Documents[0].Id, second.RowVersion, "ana"));
         var kept = (await contracts.GetAsync(first.Id))!;
         Assert.Equal((1, 1), (kept.Parties.Count, kept.Documents.Count));
+
+        first = await contracts.UpdateDraftAsync(first, first.RowVersion, "pedro");
+        first = await contracts.SubmitForReviewAsync(first.Id, first.RowVersion, "luis");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => contracts.ApproveAsync(first.Id, first.RowVersion, "pedro", "ok"));
+        Assert.Equal(ContractStatus.Effective, (await contracts.ApproveAsync(first.Id, first.RowVersion, "gerencia", "Conforme")).Status);
     }
 }
