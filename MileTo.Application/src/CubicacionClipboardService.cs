@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace MileTo
 {
@@ -28,6 +29,9 @@ namespace MileTo
     {
         // Only TAB separates columns.
         private static readonly char[] ColumnSeparators = ['\t'];
+        // One line of clipboard text. Excel wraps a cell that holds a line break in quotes (inner
+        // quotes doubled, no TAB inside), so a line break within such a cell does not end the line.
+        private static readonly Regex ExcelLine = new("((?:(?<![^\t\n])\"(?:[^\"\t]|\"\")*\"(?![^\t\n])|[^\n])*)(?:\n|$)");
 
         /// <summary>
         /// Parses Excel TAB-delimited clipboard text.
@@ -44,7 +48,7 @@ namespace MileTo
 
             // Normalises CRLF and lone CR to LF so clipboard text from any platform splits the
             // same way.
-            var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n').ToList();
+            var lines = ExcelLine.Matches(text.Replace("\r\n", "\n").Replace('\r', '\n')).Select(m => m.Groups[1].Value).ToList();
             // Drops only trailing empty lines, such as the final newline Excel appends; blank
             // lines in the middle are skipped later.
             while (lines.Count > 0 && string.IsNullOrEmpty(lines[^1]))
@@ -59,6 +63,8 @@ namespace MileTo
                 var line = lines[lineIndex];
                 // Split on TAB only, so commas or spaces inside a cell stay in that cell.
                 var cols = line.Split(ColumnSeparators);
+                // A cell holding a line break came quoted; its quotes are taken off here.
+                cols = cols.Select(c => c.Contains('\n') ? c[1..^1].Replace("\"\"", "\"") : c).ToArray();
 
                 // Short lines get empty strings for missing columns instead of failing.
                 var codigo = cols.Length > 0 ? cols[0].Trim() : "";

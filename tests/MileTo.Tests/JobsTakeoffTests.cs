@@ -52,4 +52,12 @@ public class JobsTakeoffTests
         Assert.Equal((0, 0m, 0), (result.FilasCubicacionModificadas, result.DeltaTotalClp, result.Ocurrencias.Count));
         Assert.Equal("CAB-25", session.Cubicacion.Single(r => r.ItemId == "1.1").Codigo);
     }
+
+    [Fact]
+    public void ExcelPaste_OfACellWithALineBreak_KeepsItInOneRow()
+    {
+        var result = CubicacionClipboardService.ParseExcelText("CAB-25\t\"Cable \"\"libre de halógenos\"\"\n2,5 mm2\"\tm\t100\r\nCAB-40\tCable THHN 4 mm2\tm\t40\r\n");
+
+        Assert.Equal(new[] { ("CAB-25", "Cable \"libre de halógenos\"\n2,5 mm2", "m", "100"), ("CAB-40", "Cable THHN 4 mm2", "m", "40") }, result.Rows.Select(r => (r.Codigo, r.Descripcion, r.Unidad, r.CantidadRaw)));
+    }
 }
