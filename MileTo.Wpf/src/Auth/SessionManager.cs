@@ -48,16 +48,17 @@ public static class SessionManager
 
     public static void SetSession(UserSession session)
     {
-        Current = session;
-        // A null session or account falls back to Viewer, the minimum role.
+        // A null session or account falls back to Viewer, the minimum role. The role is set before
+        // Current, so CurrentChanged handlers read the new session's role.
         Permissions.SetRole(session?.Account?.Role ?? UserRole.Viewer);
+        Current = session;
     }
 
     public static void ClearSession()
     {
-        // Current changes before the role, so CurrentChanged handlers still read the previous
-        // role.
-        Current = null;
+        // The role is reset before Current changes, so CurrentChanged handlers read Viewer, not
+        // the previous role.
         Permissions.SetRole(UserRole.Viewer); // reset al rol mínimo
+        Current = null;
     }
 }
