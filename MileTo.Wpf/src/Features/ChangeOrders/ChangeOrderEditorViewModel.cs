@@ -903,7 +903,10 @@ public sealed partial class ChangeOrderEditorViewModel : ObservableObject
             .Replace("UF", "")
             .Trim();
 
-        if (decimal.TryParse(clean, System.Globalization.NumberStyles.Any,
+        // A comma is read as invariant grouping only before exactly three digits, as in "1,234,567";
+        // otherwise ("2,5") it is a Chilean decimal comma, left to es-CL below instead of giving 25.
+        if (!Regex.IsMatch(clean, @",(?!\d{3}(?!\d))")
+            && decimal.TryParse(clean, System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.InvariantCulture, out val))
             return true;
 
