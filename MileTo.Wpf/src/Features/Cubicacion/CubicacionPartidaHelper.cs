@@ -212,8 +212,13 @@ internal static class CubicacionPartidaHelper
             return result.Success;
         }
 
-        // Current culture is tried first here, unlike the cell parsing in BuildVariables.
-        return decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed)
+        // Current culture is tried first here, unlike the cell parsing in BuildVariables. Its group
+        // separator counts only before exactly three digits, so where it is a dot "2.5" falls to the
+        // invariant parse as 2.5 instead of 25, while "1.500" still reads as 1500.
+        var styles = Regex.IsMatch(clean, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(?!\d))")
+            ? NumberStyles.Number & ~NumberStyles.AllowThousands
+            : NumberStyles.Number;
+        return decimal.TryParse(clean, styles, CultureInfo.CurrentCulture, out parsed)
                || decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed);
     }
 
