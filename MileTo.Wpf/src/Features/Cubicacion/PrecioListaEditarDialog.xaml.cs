@@ -7,12 +7,25 @@ namespace MileTo.Wpf.Features.Cubicacion;
 public partial class PrecioListaEditarDialog : Window
 {
     private readonly PrecioListaResumenVm vm;
+    private readonly PrecioListaMaterialVm? initialItem;
     public string? CodigoCreado { get; private set; }
     public PrecioListaEditarDialog(PrecioListaResumenVm vm, PrecioListaMaterialVm? initialItem = null, string? initialCodigo = null, string? initialDescripcion = null, string? initialUnidad = null)
     {
         InitializeComponent();
         this.vm = vm;
+        this.initialItem = initialItem;
         FechaPicker.SelectedDate = DateTime.Today;
+        // A given item fills the fields, and Guardar then edits it instead of adding a material.
+        if (initialItem != null)
+        {
+            initialCodigo = initialItem.Codigo;
+            initialDescripcion = initialItem.Descripcion;
+            initialUnidad = initialItem.Unidad;
+            CategoriaBox.Text = initialItem.Categoria;
+            MatClpBox.Text = initialItem.MatClp.ToString(System.Globalization.CultureInfo.CurrentCulture);
+            MoClpBox.Text = initialItem.MoClp.ToString(System.Globalization.CultureInfo.CurrentCulture);
+            ProveedorBox.Text = initialItem.Proveedor;
+        }
         if (!string.IsNullOrWhiteSpace(initialCodigo))
             CodigoBox.Text = initialCodigo;
         if (!string.IsNullOrWhiteSpace(initialDescripcion))
@@ -180,6 +193,20 @@ public partial class PrecioListaEditarDialog : Window
         var matClp = ParseDecimal(MatClpBox.Text);
         var moClp = ParseDecimal(MoClpBox.Text);
         var unidad = UnidadCombo.SelectedItem is ComboBoxItem item ? item.Content as string ?? "un" : "un";
+        if (initialItem != null)
+        {
+            initialItem.Codigo = codigo;
+            initialItem.Descripcion = descripcion;
+            initialItem.Unidad = unidad;
+            initialItem.MatClp = matClp;
+            initialItem.MoClp = moClp;
+            initialItem.Proveedor = ProveedorBox.Text.Trim();
+            // Guardar stamps today's date on the saved price, so the row shows it too.
+            initialItem.FechaPrecio = DateTime.Today;
+            vm.ActualizarPrecioEnSesion(initialItem);
+            DialogResult = true;
+            return;
+        }
         // Only a positive labour amount is tagged "Factor"; a blank or zero one leaves the origin
         // empty.
         var precioOrigen = moClp > 0m ? "Factor" : "";
