@@ -198,9 +198,10 @@ public sealed class LicitacionRowVm : ViewModelBase
         get => _selectedEstadoOption;
         set
         {
-            // Picking an option writes the estado straight into Item while editing, so
-            // CancelInline restores the selection from an estado that has already changed.
-            if (SetProperty(ref _selectedEstadoOption, value) && value != null)
+            // Only a selection made outside edit mode (the fallback when the row is filled) is
+            // written into Item; while editing, SaveInline writes it, so CancelInline restores
+            // the selection from the stored estado.
+            if (SetProperty(ref _selectedEstadoOption, value) && value != null && !IsEditing)
             {
                 Item.Estado = value.Estado;
             }
