@@ -310,8 +310,8 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
         decimal sentUf = 0;
         decimal wonUf = 0;
         int pendingCount = 0, studyCount = 0, sentCount = 0, wonCount = 0;
-        // Starts at int.MaxValue, which means no pending tender was seen. The deadline text below
-        // checks for it to show the "no urgencies" message.
+        // Starts at int.MaxValue, which means no pending tender with a deadline was seen. The
+        // deadline text below checks for it to show the "no urgencies" message.
         int minHoursToDeadline = int.MaxValue;
 
         foreach (var item in items)
@@ -350,8 +350,9 @@ public sealed class DashboardViewModel : ViewModelBase, IRefreshablePage, IDispo
                     pendingUf += item.MontoUf;
                     // Both sides are dates at midnight, so this is always a whole multiple of 24.
                     // A deadline today gives 0, tomorrow 24, in three days 72, and yesterday -24.
+                    // A tender with no deadline set (DateTime.MinValue) is left out.
                     var h = (int)(item.FechaTope.Date - DateTime.Today).TotalHours;
-                    if (h < minHoursToDeadline) minHoursToDeadline = h;
+                    if (item.FechaTope != DateTime.MinValue && h < minHoursToDeadline) minHoursToDeadline = h;
                     break;
                 case LicitacionEstado.EnEstudio:
                     studyCount++;

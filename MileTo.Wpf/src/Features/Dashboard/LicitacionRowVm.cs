@@ -312,6 +312,13 @@ public sealed class LicitacionRowVm : ViewModelBase
             IsUrgent = false;
             IsWarning = false;
         }
+        else if (Item.FechaTope == DateTime.MinValue)
+        {
+            // No deadline set: nothing to count down, so the row is neither overdue nor urgent.
+            CountdownText = "Sin fecha";
+            IsUrgent = false;
+            IsWarning = false;
+        }
         else
         {
             var today = DateTime.Today;
