@@ -134,11 +134,12 @@ namespace MileTo.Wpf.Features.Documents
             get => row.FechaDocumento == DateTime.MinValue ? null : row.FechaDocumento;
             set
             {
-                // A null value is stored as today's date, so after clearing, the getter returns
-                // today rather than null.
-                row.FechaDocumento = value ?? DateTime.Today;
+                // A null value is stored as DateTime.MinValue, the unset marker, so after clearing,
+                // the getter returns null.
+                row.FechaDocumento = value ?? DateTime.MinValue;
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(FechaDocumentoText));
+                markDirty?.Invoke();
             }
         }
 
@@ -224,6 +225,7 @@ namespace MileTo.Wpf.Features.Documents
             {
                 row.ResponsableRevision = value;
                 OnPropertyChanged();
+                markDirty?.Invoke();
             }
         }
 
@@ -234,6 +236,7 @@ namespace MileTo.Wpf.Features.Documents
             {
                 row.Notas = value;
                 OnPropertyChanged();
+                markDirty?.Invoke();
             }
         }
 
