@@ -453,7 +453,7 @@ public sealed class VersionsViewModel : SessionAwareViewModelBase, IRefreshableP
                     Estado = "Congelada",
                     CreadoPor = compareData.Proyecto?.UsuarioNombre ?? "Archivo externo",
                     FechaCreacion = compareData.Proyecto?.FechaModificacion ?? AppClock.Now,
-                    MontoVentaUf = summary.BaselineUf,
+                    MontoVentaUf = summary.BaselineClp,
                     Snapshot = externalSnapshot
                 };
                 session.Versiones.Add(comparedRow);
