@@ -2264,8 +2264,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
             acquired = projectLock.TryAcquireLock(path, currentUser);
         }
 
-        // A lock already owned by this client counts as writable even when TryAcquireLock returned
-        // false, so no dialog is shown in that case.
+        // TryAcquireLock returns true for a lock this client still owns, so false after an OwnLock
+        // inspection means the lock is no longer this client's; no dialog is shown in that case and
+        // the project opens read-only.
         if (!acquired && lockInspection.State != ProjectLockState.OwnLock)
         {
             var resolution = Infrastructure.WpfDialogService.ResolveProjectLock(lockInspection);
