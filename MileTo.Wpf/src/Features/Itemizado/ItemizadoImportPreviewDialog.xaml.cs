@@ -162,12 +162,12 @@ public partial class ItemizadoImportPreviewDialog : Window
     /// </summary>
     private void UpdateState()
     {
-        var (totalRows, rejected, warnings) = ItemizadoImportSummary.CountPreviewRows(_rows
+        // The first count already leaves out rejected rows, so it is the importable count itself.
+        var (importable, rejected, warnings) = ItemizadoImportSummary.CountPreviewRows(_rows
             .Select(r => r.Preview)
             .Where(p => p != null)
             .Cast<ItemizadoImportPreviewRow>()
             .ToList());
-        var importable = totalRows - rejected;
         RejectedCount = rejected;
         WarningCount = warnings;
         AcceptButton.Content = rejected > 0 ? $"Aceptar ({importable:N0} filas)" : "Aceptar";
