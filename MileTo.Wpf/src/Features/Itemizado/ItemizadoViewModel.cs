@@ -1293,6 +1293,8 @@ namespace MileTo.Wpf.Features.Itemizado
                 }
 
                 ShowEmptyItemizado = session.Itemizado.Count == 0;
+                // The counts above read the empty flag before it was set, so they are taken again.
+                UpdateFilterCounts();
                 UpdateHeader(state);
                 UpdateSaveState();
 
@@ -1487,8 +1489,9 @@ namespace MileTo.Wpf.Features.Itemizado
             ReorderRowsFromSession();
             RefreshPresentation(includeCosts: true);
             SafeRefreshView();
-            UpdateFilterCounts();
+            // The empty flag is set before the counts, which read it.
             ShowEmptyItemizado = session.Itemizado.Count == 0;
+            UpdateFilterCounts();
             // RestoreSelection runs after the view refresh so that the pending row it selects
             // exists in allRows.
             RestoreSelection();
