@@ -205,8 +205,8 @@ namespace MileTo
             if (_sod.ApprovalRequiresPriorReview && contract.Status != ContractStatus.PendingReview) throw new InvalidOperationException("La aprobación requiere que el contrato esté en revisión.");
             if (_sod.CreatorCannotApprove && string.Equals(contract.CreatedBy, actor, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("SoD: El creador del contrato no puede aprobarlo.");
             if (_sod.LastEditorCannotApprove && string.Equals(contract.ModifiedBy, actor, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("SoD: El último editor no puede aprobar el contrato.");
-            // Submitting or rejecting also stamps ModifiedBy, so the author of the last content change is taken from the audit trail.
-            var lastEdit = (await _auditRepo.GetByContractAsync(id, 100, ct)).OrderByDescending(e => e.TimestampUtc).FirstOrDefault(e => e.Action is "CREAR" or "EDITAR" || e.Action.StartsWith("AGREGAR_", StringComparison.Ordinal) || e.Action.StartsWith("ELIMINAR_", StringComparison.Ordinal));
+            // Submitting or rejecting also stamps ModifiedBy, so the author of the last content change is taken from the audit trail (newest first).
+            var lastEdit = (await _auditRepo.GetByContractAsync(id, ct: ct)).FirstOrDefault(e => e.Action is "CREAR" or "EDITAR" || e.Action.StartsWith("AGREGAR_", StringComparison.Ordinal) || e.Action.StartsWith("ELIMINAR_", StringComparison.Ordinal));
             if (_sod.LastEditorCannotApprove && string.Equals(lastEdit?.Actor, actor, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("SoD: El último editor no puede aprobar el contrato.");
 
             contract.Status = ContractStatus.Effective;
