@@ -38,11 +38,13 @@ namespace MileTo.Wpf.Features.Documents
                 row.Tipo = value;
                 OnPropertyChanged();
                 // The four type flags are computed from Tipo, so they are raised here so bound
-                // type markers update.
+                // type markers update; the format badge and flags fall back to the type, so
+                // RefreshEstado raises them too.
                 OnPropertyChanged(nameof(IsTipoPlano));
                 OnPropertyChanged(nameof(IsTipoEspec));
                 OnPropertyChanged(nameof(IsTipoAddenda));
                 OnPropertyChanged(nameof(IsTipoConsulta));
+                RefreshEstado();
                 markDirty?.Invoke();
             }
         }
@@ -149,9 +151,10 @@ namespace MileTo.Wpf.Features.Documents
             get => FechaDocumento?.ToString("dd/MM/yyyy") ?? "";
             set
             {
-                // Parsed with the current culture. Text that is not empty and fails to parse
-                // leaves the date unchanged.
-                if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var d))
+                // Parsed first in the shown day/month/year form, then with the current culture.
+                // Text that is not empty and fails to parse leaves the date unchanged.
+                if (DateTime.TryParseExact(value, "d/M/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.None, out var d)
+                    || DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out d))
                     FechaDocumento = d;
                 else if (string.IsNullOrWhiteSpace(value))
                     FechaDocumento = null;
@@ -250,6 +253,7 @@ namespace MileTo.Wpf.Features.Documents
                 OnPropertyChanged(nameof(RutaArchivoNombre));
                 OnPropertyChanged(nameof(DisplayName));
                 OnPropertyChanged(nameof(HasFile));
+                RefreshEstado();
                 markDirty?.Invoke();
             }
         }
