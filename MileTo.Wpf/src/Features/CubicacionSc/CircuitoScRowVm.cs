@@ -868,7 +868,8 @@ public sealed class CircuitoScRowVm : ViewModelBase
     /// Copies the template's values onto this row, keeping its own Id and Numero. Tramos and items
     /// are deep-copied into new objects, so later edits to the template do not reach this row. The
     /// model is written directly, so no per-property notifications or onChanged callbacks fire
-    /// while copying. The owner is not told through onChanged, onEstadoChanged or onPisosChanged.
+    /// while copying; the changed values are raised at the end and the owner is told through
+    /// onPisosChanged. The caller marks the change and refreshes the board's totals.
     /// </summary>
     public void ApplyClipboardFrom(CircuitoSCRow template)
     {
@@ -935,5 +936,14 @@ public sealed class CircuitoScRowVm : ViewModelBase
         OnPropertyChanged(nameof(Cajas58)); OnPropertyChanged(nameof(Cajas100x100));
         OnPropertyChanged(nameof(Cajas100x65));
         OnPropertyChanged(nameof(TmfCantidad)); OnPropertyChanged(nameof(TmfMedida));
+        OnPropertyChanged(nameof(Estado)); OnPropertyChanged(nameof(EsDisponible));
+        OnPropertyChanged(nameof(TipoNombre)); OnPropertyChanged(nameof(DistanciaTablero));
+        OnPropertyChanged(nameof(LargoCircuito)); OnPropertyChanged(nameof(TipoRecorrido));
+        OnPropertyChanged(nameof(EsPorTuberia)); OnPropertyChanged(nameof(EsPorBandeja));
+        OnPropertyChanged(nameof(TipoBandeja)); OnPropertyChanged(nameof(AnchoBandeja));
+        OnPropertyChanged(nameof(NumConductores)); OnPropertyChanged(nameof(MermaPct));
+        OnPropertyChanged(nameof(TotalCajas)); OnPropertyChanged(nameof(TotalDucto));
+        OnPropertyChanged(nameof(PotenciaEstimadaW)); OnPropertyChanged(nameof(PotenciaEstimadaKw));
+        onPisosChanged?.Invoke();
     }
 }
