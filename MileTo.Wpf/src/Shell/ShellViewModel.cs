@@ -2171,8 +2171,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigationHost
                 }
                 catch { }
 
-                // The request's signature covers the sending project's name and user, so the
-                // temporary project takes the work's name and the requester as its user.
+                // The temporary project takes the work's name and the requester as its user.
                 session.NewProject(
                     solicitadoPor,
                     permissions.CurrentRole.ToString(),

@@ -1002,8 +1002,10 @@ public sealed class SolicitudesViewModel : SessionAwareViewModelBase, IRefreshab
             }
         }
         var itemsString = string.Join(",", itemsList);
-        var projectName = session?.ProjectInfo?.Nombre ?? "QCE_PROJECT";
-        var userName = session?.ProjectInfo?.UsuarioNombre ?? "USER";
+        // The sending project's name and user travel in the packet as Obra and SolicitadoPor, so
+        // the importing project checks the signature with the sender's values, not its own.
+        var projectName = packet.Obra ?? "QCE_PROJECT";
+        var userName = packet.SolicitadoPor ?? "USER";
         var rawString = $"{packet.Correlativo}|{packet.Obra}|{packet.SolicitadoPor}|{packet.Fecha}|{itemsString}|{projectName}|{userName}";
         var appKey = System.Text.Encoding.UTF8.GetBytes($"QCE_SIGN_{projectName}_{ProductVersionInfo.DatabaseSchemaVersion}");
         using var sha = System.Security.Cryptography.SHA256.Create();
